@@ -1,0 +1,10 @@
+namespace TELTATRO.LingoTranslationMemoryInterfaceKit
+{
+	public enum SegmentationType
+	{
+		sentence,
+		paragraph,
+		phrase,
+		block
+	}
+}

@@ -1,0 +1,3521 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Xml;
+using TELTATRO.AppKit;
+using TELTATRO.CoreKit;
+using TELTATRO.SqlKit;
+using TELTATRO.TextUtilitiesKit;
+using TELTATRO.XmlKit;
+
+using System.Windows.Forms;
+using System.Data.Linq;
+
+namespace TELTATRO.LingoTranslationMemoryInterfaceKit
+{
+	public class LingoTranslationMemoryDatabaseWrapper : DatabaseWrapper, ILingoTranslationMemoryDatabaseWrapper
+	{
+		public int TranslationCount
+		{
+			get
+			{
+				return GetRowCount("Translations");
+			}
+		}
+		
+		public int SegmentCount
+		{
+			get
+			{
+				return GetRowCount("Segments");
+			}
+		}
+		
+		public int UsedLanguageCount
+		{
+			get
+			{
+				string text = "SELECT COUNT(DISTINCT [language_id]) FROM [Segments]";
+				DbConnection dbConnection = this.CreateConnection();
+				
+				try
+				{
+					using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+					{
+						using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+						{
+							if (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
+							{
+								return (int) dbDataReader.GetInt32(0);
+							}
+						}
+					}
+				}
+				finally
+				{
+					if (this.Connection != dbConnection)
+					{
+						dbConnection.Dispose();
+					}
+				}
+				return 0;
+			}
+		}
+		
+		private int GetRowCount(string tableName)
+		{
+			string text = string.Format("SELECT COUNT(*) FROM [{0}]", tableName);
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
+						{
+							return (int) dbDataReader.GetInt32(0);
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return 0;
+		}
+		
+		private ITokenizedString BuildSegmentWithMarkup(int segmentID, string segmentText)
+		{
+			if (this.SchemaVersion < 2)
+			{
+				return new TokenizedString(segmentText);
+			}
+			string text = "SELECT [TokenId], [Type], [Location], [Text] FROM [Markup] WHERE [segment_id] = @segmentID ORDER BY [Location] ASC";		
+			IList<ITagToken> list = new List<ITagToken>();
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "segmentID", segmentID);
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						while (dbDataReader.Read())
+						{
+							int num = (int)dbDataReader.GetInt32(0);
+							TagType type = (TagType)((int)dbDataReader.GetInt16(1));
+							int num2 = (int)dbDataReader.GetInt32(2);
+							string content = dbDataReader.GetString(3);
+							TagToken tagToken = new TagToken(num2, content, type, num);
+							if (num2 >= segmentText.Length || (num2 >= 0 && segmentText[num2] != tagToken.Marker[0]))
+							{
+								tagToken.Location = (num2 = (segmentText.Length - 1));
+							}
+							list.Add(tagToken);
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return new TokenizedString(segmentText, list);
+		}
+		
+		private void BulkStoreMarkup(int segmentID, TokenizedString segment)
+		{
+			foreach (TagToken tagToken in segment.Tags)
+			{
+				DataRow dataRow = this.BulkInsertMarkup.NewRow();
+				dataRow["segmentID"] = segmentID;
+				dataRow["tokenID"] = tagToken.ID;
+				dataRow["type"] = tagToken.Type;
+				dataRow["location"] = tagToken.Location;
+				dataRow["text"] = tagToken.Content;
+				this.BulkInsertMarkup.Rows.Add(dataRow);
+			}
+		}
+		
+		private Dictionary<int, IList<ITagToken>> GetSegmentsMarkup(Dictionary<int, string> segments)
+		{
+			Dictionary<int, IList<ITagToken>> dictionary = new Dictionary<int, IList<ITagToken>>();
+			if (segments.Count > 0)
+			{
+				string text = "SELECT [Segment_id], [TokenId], [Type], [Location], [Text] FROM [Markup] ORDER BY [segment_ID], [Location] ASC";		
+				DbConnection dbConnection = this.CreateConnection();
+				
+				try
+				{
+					using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+					{
+						using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+						{
+							while (dbDataReader.Read())
+							{
+								if (segments.ContainsKey((int)dbDataReader.GetInt32(0)))
+								{
+									List<ITagToken> list = dictionary.ContainsKey((int)dbDataReader.GetInt32(0)) ? (dictionary[(int)dbDataReader.GetInt32(0)] as List<ITagToken>) : new List<ITagToken>();
+									string text2 = segments[(int)dbDataReader.GetInt32(0)];
+									int num = (int)dbDataReader.GetInt32(1);
+									TagType type = (TagType)((int)dbDataReader.GetInt16(2));
+									int num2 = (int)dbDataReader.GetInt32(3);
+									string content = dbDataReader.GetString(4);
+									TagToken tagToken = new TagToken(num2, content, type, num);
+									if (num2 >= text2.Length || (num2 >= 0 && text2[num2] != tagToken.Marker[0]))
+									{
+										tagToken.Location = (num2 = text2.Length - 1);
+									}
+									list.Add(tagToken);
+									dictionary[(int)dbDataReader.GetInt32(0)] = list;
+								}
+							}
+						}
+					}
+				}
+				finally
+				{
+					if (this.Connection != dbConnection)
+					{
+						dbConnection.Dispose();
+					}
+				}
+			}
+			return dictionary;
+		}
+		
+		private void StoreMarkup(int segmentID, TokenizedString segment)
+		{
+			if (segment == null)
+			{
+				return;
+			}
+			this.DeleteMarkup(segmentID);
+			string text = "INSERT INTO [Markup] ([segment_id], [TokenId], [Type], [Location], [Text]) VALUES (@segmentID, @tokenID, @type, @location, @text)";
+			DbConnection dbConnection = this.CreateConnection();
+			segment.UpdateLocationsAfterSplit();
+			try
+			{
+				DbCommand dbCommand;
+				foreach (TagToken tagToken in segment.Tags)
+				{
+					dbCommand = this.CreateCommand(text, dbConnection);
+					try
+					{
+						AddWithValue(dbCommand, "segmentID", segmentID);
+						AddWithValue(dbCommand, "tokenID", tagToken.ID);
+						AddWithValue(dbCommand, "type", tagToken.Type);
+						AddWithValue(dbCommand, "location", tagToken.Location);
+						AddWithValue(dbCommand, "text", tagToken.Content);
+						int num = (int)dbCommand.ExecuteNonQuery();
+						if (num < 0)
+						{
+							throw new ApplicationException();
+						}
+					}
+					finally
+					{
+						if (dbCommand != null)
+						{
+							((IDisposable)dbCommand).Dispose();
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+		}
+
+		private void DeleteMarkup(int segmentID)
+		{
+			string text = "DELETE FROM [Markup] WHERE [segment_id] = @segmentID";
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "segmentID", segmentID);
+					int num = (int)dbCommand.ExecuteNonQuery();
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+		}
+		
+		private Dictionary<string, int> CachedLanguages
+		{
+			get;
+			set;
+		}
+
+		private int? mSchemaVersion;
+		private int mNewSegmentId;
+		private int mNewTranslationId;
+		private DataTable mBulkInsertTranslations;
+		private DataTable mBulkInsertSegments;
+		private DataTable mBulkInsertMarkup;
+		
+		protected object GlobalLock
+		{
+			get
+			{
+				return typeof(LingoTranslationMemoryDatabaseWrapper);
+			}
+		}
+		
+		public LingoTranslationMemoryDatabaseWrapper(string server, IUrl url) : base(server, url)
+		{
+			this.CachedLanguages = new Dictionary<string, int>();
+		}
+
+		public LingoTranslationMemoryDatabaseWrapper(string sname, string dbname, string username, string password) : base(sname, dbname, username, password)
+		{
+			this.CachedLanguages = new Dictionary<string, int>();
+		}
+
+		public void DisconnectWrapper()
+		{
+			CommitTransaction();
+			Close();
+		}
+		
+		public override XmlDocument Search(string filter)
+		{
+			return Search(filter, null, null, 0, 0).Document;
+		}
+
+		public virtual TMXFile Search(string filter, string sourceLanguage, string targetLanguage, int offset, int rowsPerPage)
+		{
+			return MetadataSearch(null, null, null, null, null, null, null, null, null, null, null, filter, sourceLanguage, targetLanguage, offset, rowsPerPage);
+		}
+		
+		public virtual TMXFile MetadataSearch(string creator, string project, string domain, string client, string document, string lastModifier, string dateCreatedStart, string dateCreatedEnd, string dateModifiedStart, string dateModifiedEnd, string sortSelection, string filter, string sourceLanguage, string targetLanguage, int offset, int rowsPerPage)
+		{
+			return MetadataSearch(null, creator, project, domain, client, document, lastModifier, dateCreatedStart, dateCreatedEnd, dateModifiedStart, dateModifiedEnd, sortSelection, filter, sourceLanguage, targetLanguage, offset, rowsPerPage);
+		}
+		
+		public virtual TMXFile MetadataSearch(SearchStatusDialog dlg, string creator, string project, string domain, string client, string document, string lastModifier, string dateCreatedStart, string dateCreatedEnd, string dateModifiedStart, string dateModifiedEnd, string sortSelection, string filter, string sourceLanguage, string targetLanguage, int offset, int rowsPerPage)
+		{
+			if (dlg != null)
+			{
+				dlg.SetProgress(0, 1);
+				dlg.SetStatus("Processing search queries...");
+				dlg.SetProgress2(0, 4);
+				dlg.SetStatus2("");
+			}
+			
+			bool flag = !string.IsNullOrEmpty(creator);
+			bool flag2 = !string.IsNullOrEmpty(project);
+			bool flag3 = !string.IsNullOrEmpty(domain);
+			bool flag4 = !string.IsNullOrEmpty(client);
+			bool flag5 = !string.IsNullOrEmpty(document);
+			bool flag6 = !string.IsNullOrEmpty(lastModifier);
+			bool flag7 = !string.IsNullOrEmpty(dateCreatedStart) || !string.IsNullOrEmpty(dateCreatedEnd);
+			bool flag8 = !string.IsNullOrEmpty(dateModifiedStart) || !string.IsNullOrEmpty(dateModifiedEnd);
+			bool flag9 = !string.IsNullOrEmpty(sourceLanguage);
+			bool flag10 = !string.IsNullOrEmpty(targetLanguage);
+			if (filter == null)
+			{
+				filter = "*";
+			}
+			string friendlyFilter = MakeFriendlyFilter(filter);
+			DateTime dateTime = new DateTime(1, 1, 1);
+			DateTime t = DateTime.Now.AddYears(1), dateTime2 = new DateTime(1, 1, 1), dateTime3 = DateTime.Now.AddYears(1);
+			UserAssistent userAssistent = new UserAssistent();
+			if (!string.IsNullOrEmpty(dateCreatedStart) && !DateTime.TryParse(dateCreatedStart, out dateTime))
+			{
+				userAssistent.ConfirmOK("The 'Created On' start date was entered incorrectly.");
+			}
+			if (!string.IsNullOrEmpty(dateCreatedEnd) && !DateTime.TryParse(dateCreatedEnd, out t))
+			{
+				userAssistent.ConfirmOK("The 'Created On' end date was entered incorrectly.");
+			}
+			if (!string.IsNullOrEmpty(dateModifiedStart) && !DateTime.TryParse(dateModifiedStart, out dateTime2))
+			{
+				userAssistent.ConfirmOK("The 'Modified On' start date was entered incorrectly.");
+			}
+			if (!string.IsNullOrEmpty(dateModifiedEnd) && !DateTime.TryParse(dateModifiedEnd, out dateTime3))
+			{
+				userAssistent.ConfirmOK("The 'Modified On' end date was entered incorrectly.");
+			}
+			if (dlg != null)
+			{
+				dlg.SetProgress(0, 3);
+				dlg.SetProgress2(1, 4);
+				dlg.SetStatus("Building TM query...");
+				dlg.SetStatus2("Querying database...");
+			}
+			TMXFile tmxfile = new TMXFile();
+			tmxfile.LoadTemplate();
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.AppendFormat("SELECT TOP {0} sub.SuggestionID, sub.SuggestionCreatedOn, sub.SuggestionCreator, ", rowsPerPage);
+			stringBuilder.AppendLine("sub.SourceSegment, sub.SourceID, sub.SourceCreated, sub.SourceModified, sub.SourceLastModifier, ");
+			stringBuilder.AppendLine("sub.SourceDocument, sub.SourceProject, sub.SourceDomain, sub.SourceClient, sub.SourceCreator, sub.SourceLanguage, ");
+			stringBuilder.AppendLine("sub.TargetSegment, sub.TargetID, sub.TargetCreated, sub.TargetModified, sub.TargetLastModifier, ");
+			stringBuilder.AppendLine("sub.TargetDocument, sub.TargetProject, sub.TargetDomain, sub.TargetClient, sub.TargetCreator, sub.TargetLanguage FROM (");
+			StringBuilder stringBuilder2 = new StringBuilder();
+			stringBuilder2.AppendLine("SELECT trans.id as 'SuggestionID', trans.CreatedOn as 'SuggestionCreatedOn', trans.Creator as 'SuggestionCreator', ");
+			stringBuilder2.AppendLine("s1.SegmentText as 'SourceSegment', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', ");
+			stringBuilder2.AppendLine("s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', sLang.Code as 'SourceLanguage', ");
+			stringBuilder2.AppendLine("s2.SegmentText as 'TargetSegment', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', ");
+			stringBuilder2.AppendLine("s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', tLang.Code as 'TargetLanguage' ");
+			if (rowsPerPage > 0)
+			{
+				stringBuilder2.AppendLine(", ROW_NUMBER() OVER (ORDER BY s1.SegmentText) rownum ");
+			}
+			stringBuilder2.AppendLine("FROM Translations trans ");
+			stringBuilder2.AppendLine("INNER JOIN Segments s1 ON s1.id = trans.sourceSegment_id ");
+			stringBuilder2.AppendLine("INNER JOIN Segments s2 ON s2.id = trans.targetSegment_id ");
+			stringBuilder2.AppendLine("INNER JOIN Languages sLang ON s1.language_id = sLang.id ");
+			stringBuilder2.AppendLine("INNER JOIN Languages tLang ON s2.language_id = tLang.id ");
+			stringBuilder2.AppendLine("WHERE (s1.SegmentText LIKE @filter OR s2.SegmentText LIKE @filter) ");
+			if (flag9)
+			{
+				stringBuilder2.AppendLine("AND sLang.Code = @sourceLanguage ");
+			}
+			if (flag10)
+			{
+				stringBuilder2.AppendLine("AND tLang.Code = @targetLanguage ");
+			}
+			if (flag)
+			{
+				stringBuilder2.AppendLine("AND (trans.Creator LIKE @creator OR s1.Creator LIKE @creator OR s2.Creator LIKE @creator) ");
+			}
+			if (flag2)
+			{
+				stringBuilder2.AppendLine("AND (s1.Project LIKE @project OR s2.Project LIKE @project) ");
+			}
+			if (flag3)
+			{
+				stringBuilder2.AppendLine("AND (s1.Domain LIKE @domain OR s2.Domain LIKE @domain) ");
+			}
+			if (flag4)
+			{
+				stringBuilder2.AppendLine("AND (s1.Client LIKE @client OR s2.Client LIKE @client) ");
+			}
+			if (flag5)
+			{
+				stringBuilder2.AppendLine("AND (s1.Document LIKE @document OR S2.Document LIKE @document) ");
+			}
+			if (flag6)
+			{
+				stringBuilder2.AppendLine("AND (s1.LastModifier LIKE @lastModifier OR s2.LastModifier LIKE @lastModifier) ");
+			}
+			if (dlg != null)
+			{
+				dlg.IncProgress(1);
+				dlg.SetStatus("Counting queried fields...");
+			}
+			base.LastFullCount = GetCount(stringBuilder2.ToString(), friendlyFilter, creator, project, domain, client, document, lastModifier, sourceLanguage, targetLanguage);
+			if (dlg != null)
+			{
+				dlg.IncProgress(1);
+				dlg.SetStatus("Finalizing TM query...");
+			}
+			stringBuilder.Append(stringBuilder2);
+			stringBuilder.AppendLine(") AS sub ");
+			if (rowsPerPage > 0)
+			{
+				stringBuilder.AppendFormat("WHERE sub.rownum BETWEEN {0} AND {1} ", offset + 1, rowsPerPage + offset);
+			}
+			if (dlg != null)
+			{
+				dlg.SetProgress(0, 4);
+				dlg.SetStatus("Connecting to TM...");
+				dlg.SetProgress2(2, 4);
+				dlg.SetStatus2("Communicating with TM...");
+			}
+			List<TranslationUnit> list = new List<TranslationUnit>();
+			DbConnection dbConnection = this.CreateConnection();
+			string text = stringBuilder.ToString();
+			Dictionary<int, string> dataOfInterest = new Dictionary<int, string>();
+
+			if (dlg != null)
+			{
+				dlg.IncProgress(1);
+				dlg.SetStatus("Applying search terms...");
+			}
+			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			{
+				AddWithValue(dbCommand, "filter", friendlyFilter);
+				if (flag9)
+				{
+					AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
+				}
+				if (flag10)
+				{
+					AddWithValue(dbCommand, "targetLanguage", targetLanguage);
+				}
+				if (flag)
+				{
+					AddWithValue(dbCommand, "creator", this.MakeFriendlyFilter(creator));
+				}
+				if (flag2)
+				{
+					AddWithValue(dbCommand, "project", this.MakeFriendlyFilter(project));
+				}
+				if (flag3)
+				{
+					AddWithValue(dbCommand, "domain", this.MakeFriendlyFilter(domain));
+				}
+				if (flag4)
+				{
+					AddWithValue(dbCommand, "client", this.MakeFriendlyFilter(client));
+				}
+				if (flag5)
+				{
+					AddWithValue(dbCommand, "document", this.MakeFriendlyFilter(document));
+				}
+				if (flag6)
+				{
+					AddWithValue(dbCommand, "lastModifier", this.MakeFriendlyFilter(lastModifier));
+				}
+				if (dlg != null)
+				{
+					dlg.IncProgress(1);
+					dlg.SetStatus("Retrieving results...");
+				}
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					if (dlg != null)
+					{
+						dlg.IncProgress(1);
+						dlg.SetStatus("Importing results to Lingo...");
+					}
+					GetTranslationsFromReader(dbDataReader, list, flag7, flag8, dateTime, t, dateTime2, dateTime3);
+				}
+			}
+			if (base.Connection != dbConnection)
+			{
+				dbConnection.Dispose();
+			}
+			if (dlg != null)
+			{
+				dlg.SetProgress(0, 2);
+				dlg.SetStatus("Sorting Translations...");
+				dlg.SetProgress2(3, 4);
+				dlg.SetStatus2("Finalizing results...");
+			}
+
+			SortSearchedData(list, sortSelection);
+			int num = 1;
+			foreach (TranslationUnit translationUnit in list)
+			{
+				translationUnit.Index = num++ + offset;
+				foreach (TranslationUnitVariant translationUnitVariant in translationUnit)
+				{
+					if (!dataOfInterest.ContainsKey(translationUnitVariant.ID))
+					{
+						dataOfInterest.Add(translationUnitVariant.ID, translationUnitVariant.SegmentText);
+					}
+				}
+			}
+
+			if (dlg != null)
+			{
+				dlg.IncProgress(1);
+				dlg.SetStatus(string.Format("Tagging... (0 of {0})", list.Count));
+			}
+			
+			Dictionary<int, IList<ITagToken>> segmentsMarkup = GetSegmentsMarkup(dataOfInterest);
+
+			foreach (TranslationUnit item in list)
+			{
+				if (dlg != null)
+				{
+					dlg.SetStatus(string.Format("Tagging... ({0} of {1})", item.Index, list.Count));
+				}
+				
+				foreach (TranslationUnitVariant item2 in item)
+				{
+					if (segmentsMarkup.ContainsKey(item2.ID))
+					{
+						item2.TokenizedString = new TokenizedString(item2.Root.InnerText, segmentsMarkup[(int)item2.ID]);
+						item2.TokenizedString = TokenizedString.CreateFromTmx(item2.TokenizedString.TmxString);
+					}
+					else
+					{
+						item2.TokenizedString = new TokenizedString(item2.Root.InnerText);
+					}
+					item2.IsUpToDate = true;
+					item2.ID = -1;
+				}
+			}
+
+			tmxfile.TranslationUnits = list;
+			return tmxfile;
+		}
+		
+		private int GetCount(string p, string filter, string creator, string project, string domain, string client, string document, string lastModifier, string sourceLanguage, string targetLanguage)			
+		{
+			string text = string.Format("SELECT COUNT(*) FROM ({0}) AS sub", p);
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "filter", filter);
+					if (!string.IsNullOrEmpty(sourceLanguage))
+					{
+						AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
+					}
+					if (!string.IsNullOrEmpty(targetLanguage))
+					{
+						AddWithValue(dbCommand, "targetLanguage", targetLanguage);
+					}
+					if (!string.IsNullOrEmpty(creator))
+					{
+						AddWithValue(dbCommand, "creator", this.MakeFriendlyFilter(creator));
+					}
+					if (!string.IsNullOrEmpty(project))
+					{
+						AddWithValue(dbCommand, "project", this.MakeFriendlyFilter(project));
+					}
+					if (!string.IsNullOrEmpty(domain))
+					{
+						AddWithValue(dbCommand, "domain", this.MakeFriendlyFilter(domain));
+					}
+					if (!string.IsNullOrEmpty(client))
+					{
+						AddWithValue(dbCommand, "client", this.MakeFriendlyFilter(client));
+					}
+					if (!string.IsNullOrEmpty(document))
+					{
+						AddWithValue(dbCommand, "document", this.MakeFriendlyFilter(document));
+					}
+					if (!string.IsNullOrEmpty(lastModifier))
+					{
+						AddWithValue(dbCommand, "lastModifier", this.MakeFriendlyFilter(lastModifier));
+					}
+					DbDataReader dbDataReader = dbCommand.ExecuteReader();
+					if (dbDataReader.Read())
+					{
+						return dbDataReader.GetInt32(0);
+					}
+					return 0;
+				}
+			}
+			finally
+			{
+				if (base.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+		}
+		
+		private void GetTranslationsFromReader(DbDataReader reader, List<TranslationUnit> data, bool dateCreatedQueried, bool dateModifiedQueried, DateTime createdStart, DateTime createdEnd, DateTime modifiedStart, DateTime modifiedEnd)
+		{
+			while (reader.Read())
+			{
+				int num = 0;
+				TranslationUnit translationUnit = new TranslationUnit();
+				translationUnit.ID = (int)reader.GetInt32(num);
+				num++;
+				DateTime t = DateTime.Now;
+				string creationId = null;
+				if (!reader.IsDBNull(num))
+				{
+					t = reader.GetDateTime(num);
+				}
+				t = DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime();
+				translationUnit.CreationDate = new DateTime?(t);
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					creationId = reader.GetString(num);
+				}
+				translationUnit.CreationId = creationId;
+				num++;
+				string segmentText = reader.GetString(num++);
+				int id = (int)reader.GetInt32(num++);
+				t = DateTime.Now;
+				DateTime dateTime = DateTime.Now;
+				string text = null;
+				string project = null;
+				string domain = null;
+				string client = null;
+				string modifier = null;
+				string document = null;
+				if (!reader.IsDBNull(num))
+				{
+					t = reader.GetDateTime(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					dateTime = reader.GetDateTime(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					modifier = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					document = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					project = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					domain = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					client = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					text = reader.GetString(num);
+				}
+				num++;
+				string language = reader.GetString(num++);
+				TranslationUnitVariant translationUnitVariant = new TranslationUnitVariant(language, (ITokenizedString)null);
+				translationUnitVariant.ID = id;
+				translationUnitVariant.SegmentText = segmentText;
+				t = DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime();
+				translationUnitVariant.CreationDate = new DateTime?(t);
+				dateTime = DateTime.SpecifyKind(dateTime, DateTimeKind.Utc).ToLocalTime();
+				translationUnitVariant.ChangeDate = new DateTime?(dateTime);
+				translationUnitVariant.LastModifier = modifier;
+				translationUnitVariant.Document = document;
+				translationUnitVariant.Project = project;
+				translationUnitVariant.Domain = domain;
+				translationUnitVariant.Client = client;
+				translationUnitVariant.Creator = text;
+				translationUnitVariant.IsUpToDate = true;
+				translationUnit.Add(translationUnitVariant);
+				translationUnit.SourceLanguage = language;
+				segmentText = reader.GetString(num++);
+				id = (int)reader.GetInt32(num++);
+				t = DateTime.Now;
+				DateTime dateTime2 = DateTime.Now;
+				text = null;
+				project = null;
+				domain = null;
+				client = null;
+				modifier = null;
+				document = null;
+				if (!reader.IsDBNull(num))
+				{
+					t = reader.GetDateTime(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					dateTime2 = reader.GetDateTime(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					modifier = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					document = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					project = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					domain = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					client = reader.GetString(num);
+				}
+				num++;
+				if (!reader.IsDBNull(num))
+				{
+					text = reader.GetString(num);
+				}
+				num++;
+				language = reader.GetString(num++);
+				TranslationUnitVariant translationUnitVariant2 = new TranslationUnitVariant(language, (ITokenizedString)null);
+				translationUnitVariant2.ID = id;
+				translationUnitVariant2.SegmentText = segmentText;
+				t = DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime();
+				translationUnitVariant2.CreationDate = new DateTime?(t);
+				dateTime2 = DateTime.SpecifyKind(dateTime2, DateTimeKind.Utc).ToLocalTime();
+				translationUnitVariant2.ChangeDate = new DateTime?(dateTime2);
+				translationUnitVariant2.LastModifier = modifier;
+				translationUnitVariant2.Document = document;
+				translationUnitVariant2.Project = project;
+				translationUnitVariant2.Domain = domain;
+				translationUnitVariant2.Client = client;
+				translationUnitVariant2.Creator = text;
+				translationUnitVariant2.IsUpToDate = true;
+				translationUnit.Add(translationUnitVariant2);
+				if (DateTime.Compare(dateTime, dateTime2) > 0)
+				{
+					translationUnit.ChangeDate = new DateTime?(dateTime);
+				}
+				else
+				{
+					translationUnit.ChangeDate = new DateTime?(dateTime2);
+				}
+				bool flag = true;
+				if (dateCreatedQueried && (DateTime.Compare(translationUnit.CreationDate.Value, createdStart) < 0 && DateTime.Compare(translationUnitVariant.CreationDate.Value, createdStart) < 0 && DateTime.Compare(translationUnitVariant2.CreationDate.Value, createdStart) < 0 || DateTime.Compare(translationUnit.CreationDate.Value, createdEnd) > 0 && DateTime.Compare(translationUnitVariant.CreationDate.Value, createdEnd) > 0 && DateTime.Compare(translationUnitVariant2.CreationDate.Value, createdEnd) > 0))
+				{
+					flag = false;
+				}
+				if (dateModifiedQueried && (DateTime.Compare(translationUnit.ChangeDate.Value, modifiedStart) < 0 && DateTime.Compare(translationUnitVariant.ChangeDate.Value, modifiedStart) < 0 && DateTime.Compare(translationUnitVariant2.ChangeDate.Value, modifiedStart) < 0 || DateTime.Compare(translationUnit.ChangeDate.Value, modifiedEnd) > 0 && DateTime.Compare(translationUnitVariant.ChangeDate.Value, modifiedEnd) > 0 && DateTime.Compare(translationUnitVariant2.ChangeDate.Value, modifiedEnd) > 0))
+				{
+					flag = false;
+				}
+				if (flag)
+				{
+					data.Add(translationUnit);
+				}
+			}
+		}
+		
+		private void SortSearchedData(List<TranslationUnit> data, string sortSelection)
+		{
+			switch (sortSelection)
+			{
+				case "creatorDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByCreator));
+					data.Reverse();
+					return;
+				case "creatorIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByCreator));
+					return;
+				case "projectDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByProject));
+					data.Reverse();
+					return;
+				case "projectIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByProject));
+					return;
+				case "domainDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDomain));
+					data.Reverse();
+					return;
+				case "domainIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDomain));
+					return;
+				case "clientDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByClient));
+					data.Reverse();
+					return;
+				case "clientIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByClient));
+					return;
+				case "documentDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDocument));
+					data.Reverse();
+					return;
+				case "documentIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDocument));
+					return;
+				case "lastModifierDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByLastModifier));
+					data.Reverse();
+					return;
+				case "lastModifierIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByLastModifier));
+					return;
+				case "dateCreatedDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDateCreated));
+					data.Reverse();
+					return;
+				case "dateCreatedIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDateCreated));
+					return;
+				case "dateModifiedDecreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDateModified));
+					data.Reverse();
+					return;
+				case "dateModifiedIncreasing":
+					data.Sort(new Comparison<TranslationUnit>(TranslationUnit.CompareByDateModified));
+					return;
+				default:
+					return;
+			}
+		}
+		
+		public static void Drop(string connect, string name)
+		{
+			using (ServerRawSqlWrapper serverRawSqlWrapper = new ServerRawSqlWrapper(connect))
+			{
+				serverRawSqlWrapper.Connect();
+				serverRawSqlWrapper.DropDatabase(name);
+			}
+		}
+		
+		private string MakeFriendlyFilter(string filter)
+		{
+			if (filter.IndexOf('*') == -1)
+			{
+				return string.Format("%{0}%", filter);
+			}
+			return SqlHelpers.WildcardToSqlLike(filter);
+		}
+
+		public override void RollBackTransaction()
+		{
+			this.BulkInsertSegments = null;
+			this.BulkInsertTranslations = null;
+			base.RollBackTransaction();
+		}
+		
+		DbConnection ILingoTranslationMemoryDatabaseWrapper.Connection
+		{
+			get
+			{
+				return Connection;
+			}
+		}
+
+		bool ILingoTranslationMemoryDatabaseWrapper.Pooling
+		{
+			get
+			{
+				return Pooling;
+			}
+			set
+			{
+				Pooling = value;
+			}
+		}
+		
+		bool ILingoTranslationMemoryDatabaseWrapper.TryConnect()
+		{
+			return TryConnect();
+		}
+		
+		bool ILingoTranslationMemoryDatabaseWrapper.ConnectIfNeeded()
+		{
+			return ConnectIfNeeded();
+		}
+
+		public int SchemaVersion
+		{
+			get
+			{
+				bool lockTaken = false;
+				DbConnection dbConnection = null;
+				if (!mSchemaVersion.HasValue)
+				{
+					try
+					{
+						System.Threading.Monitor.Enter(dbConnection = Connection, ref lockTaken);
+						if (!CheckTableExists("Admin"))
+						{
+							mSchemaVersion = 1;
+						}
+						else
+						{
+							mSchemaVersion = LookupSchemaVersion();
+						}
+					}
+					finally
+					{
+						if (lockTaken)
+							System.Threading.Monitor.Exit(dbConnection);
+					}
+				}
+				return mSchemaVersion.Value;
+			}
+			internal set
+			{
+				mSchemaVersion = value;
+			}
+		}
+
+		public bool NeedsSchemaUpdate
+		{
+			get
+			{
+				if (SchemaVersion >= GlobalVariables.TranslationMemoryVersion)
+				{
+					return false;
+				}
+				return true;
+			}
+		}
+		
+		public int BulkTargetCheckReps(string language, ITokenizedString segment)
+		{
+			if (this.BulkInsertSegments.Rows.Count > 0)
+			{
+				int langID = FindLanguage(language);
+				ITokenizedString trimmedSegment = segment.Trim();
+				var foundSegs = BulkInsertSegments.Select("Hash = " + trimmedSegment.GetHashCode() + " AND Language_ID = " + langID);
+				if (foundSegs.Length > 0)
+				{
+					return (int)foundSegs[0]["id"];
+				}
+			}
+			return 0;
+		}
+		
+		private DataTable BulkInsertSegments
+		{
+			get
+			{
+				if (mBulkInsertSegments == null || mBulkInsertSegments.Columns.Count == 0)
+				{
+					mBulkInsertSegments = new DataTable("Segments");
+					mBulkInsertSegments.Columns.Add("id", typeof(int));
+					mBulkInsertSegments.Columns.Add("language_id", typeof(int));
+					mBulkInsertSegments.Columns.Add("SegmentText");
+					mBulkInsertSegments.Columns.Add("RawText");
+					mBulkInsertSegments.Columns.Add("Hash", typeof(int));
+					mBulkInsertSegments.Columns.Add("Length", typeof(int));
+					mBulkInsertSegments.Columns.Add("Context");
+					mBulkInsertSegments.Columns.Add("CreatedOn", typeof(DateTime));
+					mBulkInsertSegments.Columns.Add("ModifiedOn", typeof(DateTime));
+					mBulkInsertSegments.Columns.Add("Document");
+					mBulkInsertSegments.Columns.Add("Project");
+					mBulkInsertSegments.Columns.Add("Creator");
+					mBulkInsertSegments.Columns.Add("Domain");
+					mBulkInsertSegments.Columns.Add("Client");
+					mBulkInsertSegments.Columns.Add("LastModifier");
+				}
+				return mBulkInsertSegments;
+			}
+			set
+			{
+				mBulkInsertSegments = value;
+			}
+		}
+		
+		private DataTable BulkInsertTranslations
+		{
+			get
+			{
+				if (mBulkInsertTranslations == null || mBulkInsertTranslations.Columns.Count == 0)
+				{
+					mBulkInsertTranslations = new DataTable("Segments");
+					mBulkInsertTranslations.Columns.Add("id", typeof(int));
+					mBulkInsertTranslations.Columns.Add("sourceSegment_id", typeof(int));
+					mBulkInsertTranslations.Columns.Add("targetSegment_id", typeof(int));
+					mBulkInsertTranslations.Columns.Add("createdOn", typeof(DateTime));
+					mBulkInsertTranslations.Columns.Add("creator");
+				}
+				return mBulkInsertTranslations;
+			}
+			set
+			{
+				mBulkInsertTranslations = value;
+			}
+		}
+		
+		private DataTable BulkInsertMarkup
+		{
+			get
+			{
+				if (mBulkInsertMarkup == null || mBulkInsertMarkup.Columns.Count == 0)
+				{
+					mBulkInsertMarkup = new DataTable("Markup");
+					mBulkInsertMarkup.Columns.Add("segmentID", typeof(int));
+					mBulkInsertMarkup.Columns.Add("TokenID", typeof(int));
+					mBulkInsertMarkup.Columns.Add("Type", typeof(int));
+					mBulkInsertMarkup.Columns.Add("Location", typeof(int));
+					mBulkInsertMarkup.Columns.Add("Text", typeof(string));
+				}
+				return mBulkInsertMarkup;
+			}
+			set
+			{
+				mBulkInsertMarkup = value;
+			}
+		}
+		
+		private int NewSegmentId
+		{
+			get
+			{
+				if (mNewSegmentId == 0)
+				{
+					mNewSegmentId = GetMaxIdForTable("Segments");
+				}
+				return mNewSegmentId;
+			}
+			set
+			{
+				mNewSegmentId = value;
+			}
+		}
+		
+		private int NewTranslationId
+		{
+			get
+			{
+				if (mNewTranslationId == 0)
+				{
+					mNewTranslationId = GetMaxIdForTable("Translations");
+				}
+				return mNewTranslationId;
+			}
+			set
+			{
+				mNewTranslationId = value;
+			}
+		}
+		
+		public int BulkSegmentInsert(TranslationUnitVariant segment, TranslationUnit trans, bool importingExternalTMX)
+		{
+			string language = segment.Language;
+			ITokenizedString item = segment.TokenizedString;
+			string context = trans.Context;
+			int langID = FindLanguage(language);
+			ITokenizedString trimmedSegment = item.Trim();
+			if (this.BulkInsertSegments.Rows.Count == 0)
+			{
+				NewSegmentId = 0;
+			}
+			
+			DataRow row = BulkInsertSegments.NewRow();
+			NewSegmentId += 1;
+			int resultId = NewSegmentId;
+			row["id"] = resultId;
+			row["SegmentText"] = trimmedSegment.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker);
+			row["Hash"] = trimmedSegment.GetHashCode();
+			row["RawText"] = trimmedSegment.TaggedString;
+			row["language_id"] = langID;
+			row["Length"] = trimmedSegment.Length;
+			row["Context"] = context;		
+			row["CreatedOn"] = ((!segment.CreationDate.HasValue) ? DateTime.UtcNow : segment.CreationDate.Value);
+			if (!segment.CreationDate.HasValue)
+			{
+				segment.CreationDate = new DateTime?(((DateTime)row["CreatedOn"]).ToLocalTime());
+			}
+			row["ModifiedOn"] = ((!segment.ChangeDate.HasValue) ? DateTime.UtcNow : segment.ChangeDate.Value);
+			if (!segment.ChangeDate.HasValue)
+			{
+				segment.ChangeDate = new DateTime?(((DateTime)row["ModifiedOn"]).ToLocalTime());
+			}
+			row["Document"] = segment.Document;
+			row["Project"] = segment.Project;
+			row["Creator"] = segment.Creator;
+			row["Domain"] = segment.Domain;
+			row["Client"] = segment.Client;
+			row["LastModifier"] = segment.LastModifier;
+			BulkInsertSegments.Rows.Add(row);
+			BulkStoreMarkup(NewSegmentId, trimmedSegment as TELTATRO.TextUtilitiesKit.TokenizedString);
+			return resultId;
+		}
+		
+		public int InsertSegment(string language, ITokenizedString segment, string preContext, string postContext, string document, string project, string domain, string client, string creator, string modifier, DateTime created, DateTime modified, string[] otherProps)
+		{
+			int langID = FindLanguage(language);
+			SegmentContext context;
+			if (preContext != null)
+			{
+				if (postContext != null)
+				{
+					context = new SegmentContext(preContext.ToLowerInvariant(), postContext.ToLowerInvariant());
+				}
+				else
+				{
+					context = new SegmentContext(preContext);
+				}
+			}
+			else
+			{
+				context = new SegmentContext();
+			}
+			
+			string dbString = context.GetDbString();
+			string text = "INSERT INTO [Segments]([SegmentText], [Hash], [RawText], [language_id], [Length], [Context], [CreatedOn], [ModifiedOn], [Document], [Project], [Domain], [Client], [LastModifier], [Creator]) VALUES (@segmentText, @hash, @raw, @lang, @length, @context, @createdOn, @modifiedOn, @document, @project, @domain, @client, @lastModifier, @creator)";
+			ITokenizedString trimmedSegment = segment.Trim();
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "segmentText", trimmedSegment.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker));
+					AddWithValue(dbCommand, "hash", trimmedSegment.GetHashCode());
+					AddWithValue(dbCommand, "raw", trimmedSegment.TaggedString);
+					AddWithValue(dbCommand, "lang", langID);
+					AddWithValue(dbCommand, "length", trimmedSegment.Length);
+					AddWithValue(dbCommand, "context", dbString);
+					AddWithValue(dbCommand, "createdOn", created.ToUniversalTime());
+					AddWithValue(dbCommand, "modifiedOn", modified.ToUniversalTime());
+					AddWithValue(dbCommand, "document", document);
+					AddWithValue(dbCommand, "project", project);
+					AddWithValue(dbCommand, "domain", domain);
+					AddWithValue(dbCommand, "client", client);
+					AddWithValue(dbCommand, "lastModifier", modifier);
+					AddWithValue(dbCommand, "creator", creator);
+					int num = (int)dbCommand.ExecuteNonQuery();
+					if (num < 0)
+					{
+						return num;
+					}
+				}
+				text = "SELECT @@IDENTITY";
+				int valueInt;
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					valueInt = SqlHelpers.GetValueInt(dbCommand.ExecuteScalar(), -1);
+				}
+				StoreMarkup(valueInt, trimmedSegment as TELTATRO.TextUtilitiesKit.TokenizedString);
+				return valueInt;
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+		}
+		
+		public void UpdateTranslation(int translationID, int sourceID, int targetID)
+		{
+			string commandText = "UPDATE [Translations] SET [sourceSegment_id] = @sourceID, [targetSegment_id] = @targetID, [Creator] = @creator, [CreatedOn] = @createdOn WHERE [id] = @id";
+			DbConnection prepCon = this.CreateConnection();
+			using (DbCommand prepCmd = this.CreateCommand(commandText, prepCon))
+			{
+				AddWithValue(prepCmd, "sourceID", sourceID);
+				AddWithValue(prepCmd, "targetID", targetID);
+				AddWithValue(prepCmd, "id", translationID);
+				AddWithValue(prepCmd, "creator", Environment.UserName);
+				AddWithValue(prepCmd, "createdOn", DateTime.UtcNow);
+				prepCmd.ExecuteNonQuery();
+			}
+			if (prepCon != this.Connection)
+			{
+				prepCon.Dispose();
+			}
+		}
+		
+		public int BulkTranslationInsert(int sourceID, int targetID, DateTime? creationTime, string creator, bool importingExternalTMX)
+		{
+			if (this.BulkInsertTranslations.Rows.Count == 0)
+			{
+				NewTranslationId = 0;
+			}
+			
+			DataRow row = this.BulkInsertTranslations.NewRow();
+			NewTranslationId += 1;
+			int resultId = NewTranslationId;
+			row["id"] = resultId;
+			row["sourceSegment_id"] = sourceID;
+			row["targetSegment_id"] = targetID;
+			row["createdOn"] = ((!creationTime.HasValue) ? DateTime.UtcNow : creationTime.Value);
+			row["creator"] = creator;
+			BulkInsertTranslations.Rows.Add(row);
+			return resultId;
+		}
+		
+		public void DoBulkInserts(ExecContext context)
+		{
+			SqlConnection sqlConnection = (SqlConnection)CreateConnection();
+			sqlConnection.Close();
+			
+			try
+			{
+				SqlConnectionStringBuilder sqlConnectionStringBuilder = new SqlConnectionStringBuilder(sqlConnection.ConnectionString);
+				if (!string.IsNullOrEmpty(base.Password))
+				{
+					sqlConnectionStringBuilder.Password = base.Password;
+				}
+				context.SetStatus2("Committing segments to TM...");
+				context.SetProgress2(0, 3);
+				using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(sqlConnectionStringBuilder.ToString(), SqlBulkCopyOptions.KeepIdentity))
+				{
+					sqlBulkCopy.BulkCopyTimeout = 120;
+					sqlBulkCopy.DestinationTableName = "Segments";
+					sqlBulkCopy.ColumnMappings.Add("id", "id");
+					sqlBulkCopy.ColumnMappings.Add("language_id", "language_id");
+					sqlBulkCopy.ColumnMappings.Add("SegmentText", "SegmentText");
+					sqlBulkCopy.ColumnMappings.Add("RawText", "RawText");
+					sqlBulkCopy.ColumnMappings.Add("Hash", "Hash");
+					sqlBulkCopy.ColumnMappings.Add("Length", "Length");
+					sqlBulkCopy.ColumnMappings.Add("Context", "Context");
+					sqlBulkCopy.ColumnMappings.Add("CreatedOn", "CreatedOn");
+					sqlBulkCopy.ColumnMappings.Add("ModifiedOn", "ModifiedOn");
+					sqlBulkCopy.ColumnMappings.Add("Document", "Document");
+					sqlBulkCopy.ColumnMappings.Add("Project", "Project");
+					sqlBulkCopy.ColumnMappings.Add("Domain", "Domain");
+					sqlBulkCopy.ColumnMappings.Add("Client", "Client");
+					sqlBulkCopy.ColumnMappings.Add("Creator", "Creator");
+					sqlBulkCopy.ColumnMappings.Add("LastModifier", "LastModifier");
+					sqlBulkCopy.WriteToServer(this.BulkInsertSegments);
+				}
+				context.SetStatus2("Committing segment details to TM...");
+				context.SetProgress2(1, 3);
+				using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(sqlConnectionStringBuilder.ToString(), SqlBulkCopyOptions.KeepIdentity))
+				{
+					sqlBulkCopy.DestinationTableName = "Translations";
+					sqlBulkCopy.ColumnMappings.Add("id", "id");
+					sqlBulkCopy.ColumnMappings.Add("sourceSegment_id", "sourceSegment_id");
+					sqlBulkCopy.ColumnMappings.Add("targetSegment_id", "targetSegment_id");
+					sqlBulkCopy.ColumnMappings.Add("createdOn", "CreatedOn");
+					sqlBulkCopy.ColumnMappings.Add("creator", "Creator");
+					sqlBulkCopy.WriteToServer(this.BulkInsertTranslations);
+				}
+				context.SetStatus2("Finalizing segment upload...");
+				context.SetProgress2(2, 3);
+				using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(sqlConnectionStringBuilder.ToString(), SqlBulkCopyOptions.KeepIdentity))
+				{
+					sqlBulkCopy.DestinationTableName = "Markup";
+					sqlBulkCopy.ColumnMappings.Add("segmentID", "segment_id");
+					sqlBulkCopy.ColumnMappings.Add("TokenID", "TokenId");
+					sqlBulkCopy.ColumnMappings.Add("Type", "Type");
+					sqlBulkCopy.ColumnMappings.Add("Location", "Location");
+					sqlBulkCopy.ColumnMappings.Add("Text", "Text");
+					sqlBulkCopy.WriteToServer(this.BulkInsertMarkup);
+				}
+				context.SetProgress2(3, 3);
+				context.SetStatus2("");
+				context.SetProgress2(0, 3);
+			}
+			finally
+			{
+				BulkInsertMarkup.Dispose();
+				BulkInsertSegments.Dispose();
+				BulkInsertTranslations.Dispose();
+				BulkInsertTranslations = null;
+				BulkInsertSegments = null;
+				BulkInsertMarkup = null;
+				
+				if (sqlConnection != this.Connection)
+				{
+					sqlConnection.Dispose();
+				}
+			}
+		}
+		
+		public int InsertTranslation(int sourceID, int targetID, DateTime creationTime, string creator)
+		{
+			if (this.SchemaVersion < 2)
+			{
+				return this.InsertTranslation(sourceID, targetID, null, null, creationTime, null, null, null);
+			}
+			
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("INSERT INTO [Translations] (");
+			stringBuilder.Append("[sourceSegment_id], [targetSegment_id], [CreatedOn], [Creator]");
+			stringBuilder.Append(") VALUES (");
+			stringBuilder.Append("@source, @target, @createdOn, @creator");
+			stringBuilder.Append(")");
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
+				{
+					AddWithValue(dbCommand, "source", sourceID);
+					AddWithValue(dbCommand, "target", targetID);
+					AddWithValue(dbCommand, "createdOn", creationTime.ToUniversalTime());
+					AddWithValue(dbCommand, "creator", creator);
+					int num = (int)dbCommand.ExecuteNonQuery();
+					if (num < 1)
+					{
+						return num;
+					}
+				}
+				string text = "SELECT @@IDENTITY";
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					return SqlHelpers.GetValueInt(dbCommand.ExecuteScalar(), -1);
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+		}
+
+		public int ChangeSegmentText(int segmentID, TranslationUnitVariant tuv)
+		{
+			tuv.ChangeDate = new DateTime?(DateTime.Now);
+			tuv.LastModifier = Environment.UserName;
+			tuv.IsUpToDate = true;
+			return ChangeSegmentText(segmentID, tuv.TokenizedString, tuv.Language, DateTime.UtcNow);
+		}
+
+		public int ChangeSegmentText(int segmentID, ITokenizedString newSegment, string lang)
+		{
+			return ChangeSegmentText(segmentID, newSegment, lang, DateTime.UtcNow);
+		}
+
+		public int ChangeSegmentText(int segmentID, ITokenizedString newSegment, string lang, DateTime modified)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("UPDATE [Segments] SET [Hash] = @hash, ");
+			stringBuilder.Append("[SegmentText] = @segtext, [RawText] = @rawtext, ");
+			if (lang != null)
+			{
+				stringBuilder.Append("[language_id] = @lang, ");
+			}
+			stringBuilder.Append("[ModifiedOn] = @modifiedOn, ");
+			stringBuilder.Append("[LastModifier] = @lastModifier ");
+			stringBuilder.Append("WHERE [id] = @id");
+			string text = stringBuilder.ToString();
+			int num = -1;
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			{
+				dbCommand.Connection = this.Connection;
+				AddWithValue(dbCommand, "hash", newSegment.GetHashCode());
+				AddWithValue(dbCommand, "rawtext", newSegment.TaggedString);
+				AddWithValue(dbCommand, "segtext", newSegment.ComparisonString);
+				if (lang != null)
+				{
+					AddWithValue(dbCommand, "lang", FindLanguage(lang));
+				}
+				AddWithValue(dbCommand, "id", segmentID);
+				AddWithValue(dbCommand, "modifiedOn", modified);
+				AddWithValue(dbCommand, "lastModifier", Environment.UserName);
+				num = (int)dbCommand.ExecuteNonQuery();
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			if (num > 0)
+			{
+				StoreMarkup(segmentID, newSegment as TELTATRO.TextUtilitiesKit.TokenizedString);
+			}
+			return num;
+		}
+		
+		public void UpdateContext( int sourceID, SegmentContext context)
+		{
+			string dmlSql = "UPDATE [Segments] SET [Context] = @context, [ModifiedOn] = @modifiedOn WHERE [id] = @id";
+			DbConnection myConn = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(dmlSql, myConn))
+			{
+				dbCommand.Connection = this.Connection;
+				
+				AddWithValue(dbCommand, "context", context.GetDbString());
+				AddWithValue(dbCommand, "modifiedOn", DateTime.UtcNow);
+				AddWithValue(dbCommand, "id", sourceID);
+				dbCommand.ExecuteNonQuery();
+			}
+			if (myConn != this.Connection)
+			{
+				myConn.Dispose();
+			}
+		}
+
+		private int InsertTranslation(int sourceID, int targetID, string category, string creatorName, DateTime creationTime, string dataType, string state, string stateQualifier)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("INSERT INTO [Translations] (");
+			stringBuilder.Append("[sourceSegment_id], [targetSegment_id], [CreationTime], [Creator], [ModificationTime], [Approved]");
+			if (!string.IsNullOrEmpty(category))
+			{
+				stringBuilder.Append(", [category_id]");
+			}
+			if (!string.IsNullOrEmpty(state))
+			{
+				stringBuilder.Append(", [state_id]");
+			}
+			if (!string.IsNullOrEmpty(stateQualifier))
+			{
+				stringBuilder.Append(", [stateQualifier_id]");
+			}
+			stringBuilder.Append(") VALUES (");
+			stringBuilder.Append("@source, @target, @creationtime, @creator, @modtime, @approved");
+			if (!string.IsNullOrEmpty(category))
+			{
+				stringBuilder.Append(", @category");
+			}
+			if (!string.IsNullOrEmpty(state))
+			{
+				stringBuilder.Append(", @state");
+			}
+			if (!string.IsNullOrEmpty(stateQualifier))
+			{
+				stringBuilder.Append(", @statequalifier");
+			}
+			stringBuilder.Append(")");
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
+				{
+					AddWithValue(dbCommand, "source", sourceID);
+					AddWithValue(dbCommand, "target", targetID);
+					AddWithValue(dbCommand, "creationtime", creationTime);
+					AddWithValue(dbCommand, "creator", Environment.UserName);
+					AddWithValue(dbCommand, "modtime", creationTime);
+					AddWithValue(dbCommand, "approved", false);
+					if (!string.IsNullOrEmpty(category))
+					{
+						AddWithValue(dbCommand, "category", FindCategory(category));
+					}
+					if (!string.IsNullOrEmpty(state))
+					{
+						AddWithValue(dbCommand, "state", FindState(state));
+					}
+					if (!string.IsNullOrEmpty(stateQualifier))
+					{
+						AddWithValue(dbCommand, "statequalifier", FindStateQualifier(stateQualifier));
+					}
+					int num = (int)dbCommand.ExecuteNonQuery();
+					if (num < 1)
+					{
+						return num;
+					}
+				}
+				string text = "SELECT @@IDENTITY";
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					return SqlHelpers.GetValueInt(dbCommand.ExecuteScalar(), -1);
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+		}
+		
+		private int FindLanguage(string language)
+		{
+			string text = language.ToLower();
+
+			int langId;
+			if (this.CachedLanguages.TryGetValue(language, out langId))
+			{
+				return langId;
+			}
+			
+			langId = FindID("Languages", "Code", text);
+			if (langId < 0)
+			{
+				langId = InsertLanguageForCode(text);
+			}
+
+			this.CachedLanguages[language] = langId;
+			return langId;
+		}
+		
+		private int InsertLanguageForCode(string languageCode)
+		{
+			if (string.IsNullOrEmpty(languageCode))
+			{
+				return -1;
+			}
+			string fullName = XmlLanguageManager.Shared.GetFullName(languageCode);
+			string text = fullName;
+			string text2 = "INSERT INTO [Languages] ([Code], [EnglishName], [NativeName]) VALUES (@code, @englishName, @nativeName)";
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text2, dbConnection))
+				{
+					AddWithValue(dbCommand, "code", languageCode);
+					AddWithValue(dbCommand, "englishName", fullName);
+					AddWithValue(dbCommand, "nativeName", text);
+					int num = (int)dbCommand.ExecuteNonQuery();
+					if (num < 1)
+					{
+						return -1;
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return FindLanguage(languageCode);
+		}
+		
+		private int LookupSchemaVersion()
+		{
+			string text = "SELECT TOP(1) [SchemaVersion] FROM [Admin]";
+			int? result = null;
+			DbConnection dbConnection = this.CreateConnection();
+			
+			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			{
+				result = (int?)dbCommand.ExecuteScalar();
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			if (result.HasValue)
+			{
+				return result.Value;
+			}
+			return 1;
+		}
+		
+		private Guid FindCategory(string category)
+		{
+			return FindGuid("Categories", "Name", category);
+		}
+
+		private Guid FindUser(string userName)
+		{
+			return FindGuid("Users", "Name", userName);
+		}
+		
+		private int FindStateQualifier(string qualifier)
+		{
+			return FindID("StateQualifiers", "Code", qualifier);
+		}
+		
+		private int FindState(string state)
+		{
+			return FindID("States", "Code", state);
+		}
+		
+		private int GetMaxIdForTable(string tableName)
+		{
+			if (string.IsNullOrEmpty(tableName))
+			{
+				throw new ArgumentOutOfRangeException();
+			}
+			string text = string.Format("SELECT MAX(id) FROM [{0}]", tableName);
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
+						{
+							return dbDataReader.GetInt32(0);
+						}
+						return 1;
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+		}
+		
+		private int FindID(string table, string column, string value)
+		{
+			if (string.IsNullOrEmpty(value))
+			{
+				throw new ArgumentOutOfRangeException();
+			}
+			string text = string.Format("SELECT [id] FROM [{0}] WHERE [{1}] = @{1}", table, column);
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, column, value);
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
+						{
+							return dbDataReader.GetInt32(0);
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return -1;
+		}
+		
+		private Guid FindGuid(string table, string column, string value)
+		{
+			if (string.IsNullOrEmpty(value))
+			{
+				throw new ArgumentOutOfRangeException();
+			}
+			string text = string.Format("SELECT [id] FROM [{0}] WHERE [{1}] = @{1}", table, column);
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, column, value);
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						while (dbDataReader.Read())
+						{
+							return dbDataReader.GetGuid(0);
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return Guid.Empty;
+		}
+		
+		public int FindTranslationID(int sourceID, int targetID)
+		{
+			DataRow[] array;
+			if (this.BulkInsertTranslations.Rows.Count > 0)
+			{
+				array = this.BulkInsertTranslations.Select("sourceSegment_id = " + sourceID + " AND targetSegment_id = " + targetID);
+				if (array.Length > 0)
+				{
+					return (int)array[0]["id"];
+				}
+			}
+			
+			string text = "SELECT [id] FROM [Translations] WHERE [sourceSegment_id] = @source AND [targetSegment_id] = @target";
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "source", sourceID);
+					AddWithValue(dbCommand, "target", targetID);
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0)) {
+							return dbDataReader.GetInt32(0);
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return -1;
+		}
+		
+		public int[] FindSegmentIDsForTranslationID(int translationId)
+		{
+			string text = "SELECT [sourcesegment_id], [targetsegment_id] FROM [Translations] WHERE [id] = @id";
+			List<int> ids = new List<int>();
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "id", translationId);
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						while (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
+						{
+							ids.Add(dbDataReader.GetInt32(0));
+							ids.Add(dbDataReader.GetInt32(1));
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return ids.ToArray();
+		}
+
+		public int FindSegmentID(string language, ITokenizedString segment, bool checkInternalReps, ref SegmentContext context, out bool foundContext)
+		{
+			foundContext = false;
+			if (segment.IsEmpty || string.IsNullOrEmpty(language))
+			{
+				return -1;
+			}
+			ITokenizedString trimmedSegment = segment.Trim();
+			if (this.BulkInsertSegments.Rows.Count > 0)
+			{
+				if (checkInternalReps)
+				{
+					var foundSegs = this.BulkInsertSegments.Select("Hash = " + trimmedSegment.GetHashCode() + " AND Language_ID = " + this.FindLanguage(language));
+					if (foundSegs.Length > 0)
+					{
+						SegmentContext ctx = new SegmentContext(foundSegs[0]["Context"].ToString());
+						foundContext = ctx.ContainsSegmentContext(context);
+						if (!foundContext)
+						{
+							context.AddContexts(ctx.GetDbString());
+						}
+						return (int)foundSegs[0]["id"];
+					}
+				}
+			}
+			string text = "SELECT s.[id], s.[Context] FROM [Segments] AS s INNER JOIN [Languages] AS l ON (s.[language_id] = l.[id]) WHERE (l.[Code] = @lang) AND (s.[Hash] = @hash)";
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "lang", language.ToLowerInvariant());
+					AddWithValue(dbCommand, "hash", trimmedSegment.GetHashCode());
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0) && !dbDataReader.IsDBNull(1))
+						{
+							SegmentContext ctx = new SegmentContext(dbDataReader.GetString(1));
+							foundContext = ctx.ContainsSegmentContext(context);
+							if (!foundContext)
+							{
+								context.AddContexts(ctx.GetDbString());
+							}
+							return (int)dbDataReader.GetInt32(0);
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return -1;
+		}
+
+		public int[] FindSegmentIDS(string[] languages, ITokenizedString[] segments, bool checkInternalReps)
+		{
+			int[] array = new int[segments.Length];
+			if (segments.Length == 0 || languages.Length == 0)
+			{
+				return array;
+			}
+			if (this.BulkInsertSegments.Rows.Count > 0)
+			{
+				if (checkInternalReps)
+				{
+					bool flag = true;
+					for (int i = 0; i < segments.Length; i++)
+					{
+						var foundSegs = this.BulkInsertSegments.Select("Hash = " + segments[i].Trim().GetHashCode() + " AND Language_ID = " + this.FindLanguage(languages[i]));
+						if (foundSegs.Length > 0)
+						{
+							array[i] = (int)foundSegs[0]["id"];
+						}
+						else
+						{
+							flag = false;
+						}
+					}
+					if (flag)
+					{
+						return array;
+					}
+				}
+			}
+			StringBuilder stringBuilder = new StringBuilder("SELECT s.[id], s.[Hash], l.[Code] FROM [Segments] AS s INNER JOIN [Languages] AS l ON (s.[language_id] = l.[id]) WHERE (l.[Code] in (@langReplace)) AND (s.[Hash] in (@hashReplace))");
+			for (int i = 0; i < segments.Length; i++)
+			{
+				if (segments[i] != null)
+				{
+					stringBuilder.Replace("@hashReplace", "@hash" + i + ",@hashReplace");
+				}
+				if (languages.Length > i && !string.IsNullOrEmpty(languages[i]))
+				{
+					stringBuilder.Replace("@langReplace", "@lang" + i + ",@langReplace");
+				}
+			}
+			stringBuilder = stringBuilder.Replace(",@langReplace", "");
+			stringBuilder = stringBuilder.Replace("@langReplace", "");
+			stringBuilder = stringBuilder.Replace(",@hashReplace", "");
+			stringBuilder = stringBuilder.Replace("@hashReplace", "");
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
+				{
+					for (int j = 0; j < segments.Length; j++)
+					{
+						if (segments[j] != null)
+						{
+							AddWithValue(dbCommand, "hash" + j, segments[j].Trim().GetHashCode());
+						}
+						if (languages.Length > j && !string.IsNullOrEmpty(languages[j]))
+						{
+							AddWithValue(dbCommand, "lang" + j, languages[j].ToLowerInvariant());
+						}
+					}
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						while (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
+						{
+							int num = -1;
+							for (int k = 0; k < segments.Length; k++)
+							{
+								if (segments[k].Trim().GetHashCode() == (int)dbDataReader.GetInt32(1) && languages[k].ToLowerInvariant() == dbDataReader.GetString(2))
+								{
+									num = k;
+								}
+							}
+							if (num != -1 && array[num] == 0)
+							{
+								array[num] = (int)dbDataReader.GetInt32(0);
+							}
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this.Connection != dbConnection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return array;
+		}
+
+		private IDictionary<int, ITranslationSuggestion> GetExactTranslations(string sourceLanguage, ITokenizedString segment, string targetLanguage, string preContextSource, string postContextSource, FuzzyMatcher matcher)
+		{
+			IDictionary<int, ITranslationSuggestion> dictionary = new Dictionary<int, ITranslationSuggestion>();
+			string text = "SELECT trans.id as 'TransId', trans.CreatedOn as 'TransCreated', trans.Creator as 'TransCreator', s1.Context as 'Context', s1.SegmentText as 'SourceText', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', s2.SegmentText as 'TargetText', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', s2.Context as 'TargetContext' FROM Translations trans, Segments s1, Segments s2 WHERE s1.id = trans.sourceSegment_id AND s2.id = trans.targetSegment_id AND s2.language_id in (SELECT id from Languages WHERE Code LIKE @targetLanguage) AND s1.language_id in (SELECT id from Languages WHERE Code LIKE @sourceLanguage) ";
+			string text2 = "AND s1.SegmentText = @sourceText ORDER BY trans.id ASC";
+			Dictionary<int, KeyValuePair<int, string>> dictionary2 = new Dictionary<int, KeyValuePair<int, string>>();
+			Dictionary<int, KeyValuePair<int, string>> dictionary3 = new Dictionary<int, KeyValuePair<int, string>>();
+			Dictionary<int, KeyValuePair<int, SegmentContext>> dictionary4 = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
+			Dictionary<int, KeyValuePair<int, SegmentContext>> dictionary5 = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
+			List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> list2 = new List<Dictionary<string, DateTime?>>();
+			DbConnection dbConnection = this.CreateConnection();
+			ITokenizedString tokenizedString = segment.Trim();
+			bool flag = tokenizedString.ComparisonString.Contains(TagHelpers.AtomicMarker);
+			bool flag2 = tokenizedString.ComparisonString.Contains(TagHelpers.PlaceholderMarker);
+			string text3 = string.Empty;
+			bool flag3 = flag || flag2;
+			if (flag3)
+			{
+				text2 = "AND (s1.SegmentText IN (@sourceText, @replacedSourceText)) ORDER BY trans.id ASC";
+				if (flag)
+				{
+					text3 = tokenizedString.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker);
+				}
+				else
+				{
+					if (flag2)
+					{
+						text3 = tokenizedString.ComparisonString.Replace(TagHelpers.PlaceholderMarker, TagHelpers.AtomicMarker);
+					}
+				}
+			}
+			text += text2;
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
+					AddWithValue(dbCommand, "targetLanguage", targetLanguage);
+					AddWithValue(dbCommand, "sourceText", tokenizedString.ComparisonString);
+					if (flag3)
+					{
+						AddWithValue(dbCommand, "replacedSourceText", text3);
+					}
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						while (dbDataReader.Read())
+						{
+							if (dbDataReader.FieldCount < 5)
+							{
+								return dictionary;
+							}
+							int key = dbDataReader.GetInt32(0);
+							int key2 = dbDataReader.GetInt32(5);
+							string text4 = dbDataReader.GetString(4).Trim();
+							int num = matcher.MatchSegmentToString(segment, text4);
+							if (num == 100)
+							{
+								string value = (dbDataReader.IsDBNull(3)) ? "" : dbDataReader.GetString(3);
+								string value2 = dbDataReader.IsDBNull(24) ? "" : dbDataReader.GetString(24);
+								int key3 = dbDataReader.GetInt32(15);
+								string text5 = dbDataReader.GetString(14).Trim();
+								dictionary2[key] = new KeyValuePair<int, string>(key2, text4);
+								dictionary3[key] = new KeyValuePair<int, string>(key3, text5);
+								dictionary4[key] = new KeyValuePair<int, SegmentContext>(key2, new SegmentContext(value));
+								dictionary5[key] = new KeyValuePair<int, SegmentContext>(key3, new SegmentContext(value2));
+							}
+							Dictionary<string, string> item = new Dictionary<string, string>
+							{
+								{
+									"transCreator",
+									(dbDataReader.IsDBNull(2)) ? "" : dbDataReader.GetString(2)
+								},
+								{
+									"sourceModifier",
+									(dbDataReader.IsDBNull(8)) ? "" : dbDataReader.GetString(8)
+								},
+								{
+									"sourceDocument",
+									(dbDataReader.IsDBNull(9)) ? "" : dbDataReader.GetString(9)
+								},
+								{
+									"sourceProject",
+									(dbDataReader.IsDBNull(10)) ? "" : dbDataReader.GetString(10)
+								},
+								{
+									"sourceDomain",
+									(dbDataReader.IsDBNull(11)) ? "" : dbDataReader.GetString(11)
+								},
+								{
+									"sourceClient",
+									(dbDataReader.IsDBNull(12)) ? "" : dbDataReader.GetString(12)
+								},
+								{
+									"sourceCreator",
+									(dbDataReader.IsDBNull(13)) ? "" : dbDataReader.GetString(13)
+								},
+								{
+									"targetModifier",
+									(dbDataReader.IsDBNull(18)) ? "" : dbDataReader.GetString(18)
+								},
+								{
+									"targetDocument",
+									(dbDataReader.IsDBNull(19)) ? "" : dbDataReader.GetString(19)
+								},
+								{
+									"targetProject",
+									(dbDataReader.IsDBNull(20)) ? "" : dbDataReader.GetString(20)
+								},
+								{
+									"targetDomain",
+									(dbDataReader.IsDBNull(21)) ? "" : dbDataReader.GetString(21)
+								},
+								{
+									"targetClient",
+									(dbDataReader.IsDBNull(22)) ? "" : dbDataReader.GetString(22)
+								},
+								{
+									"targetCreator",
+									(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
+								}
+							};
+							list.Add(item);
+							Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+							{
+								{
+									"transCreated",
+									new DateTime?((dbDataReader.IsDBNull(1)) ? DateTime.UtcNow : dbDataReader.GetDateTime(1) )
+								},
+								{
+									"sourceCreated",
+									new DateTime?((dbDataReader.IsDBNull(6)) ? DateTime.UtcNow : dbDataReader.GetDateTime(6) )
+								},
+								{
+									"sourceModified",
+									new DateTime?((dbDataReader.IsDBNull(7)) ? DateTime.UtcNow : dbDataReader.GetDateTime(7) )
+								},
+								{
+									"targetCreated",
+									new DateTime?((dbDataReader.IsDBNull(16)) ? DateTime.UtcNow : dbDataReader.GetDateTime(16) )
+								},
+								{
+									"targetModified",
+									new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17) )
+								}
+							};
+							list2.Add(item2);
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (dbConnection != this.Connection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			int num2 = 0;
+			foreach (int key4 in dictionary2.Keys)
+			{
+				int key5 = dictionary2[key4].Key;
+				string value3 = dictionary2[key4].Value;
+				int key6 = dictionary3[key4].Key;
+				string value4 = dictionary3[key4].Value;
+				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key5, value3);
+				ITokenizedString tags = BuildSegmentWithMarkup(key6, value4);
+				int confirmationLevel = 100;
+				if (dictionary4[key4].Value.GetDbString() != "")
+				{
+					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
+					if (dictionary4[key4].Value.ContainsSegmentContext(context))
+					{
+						if (dictionary5[key4].Value.ContainsSegmentContext(context))
+						{
+							confirmationLevel = 101;
+						}
+					}
+				}
+				Dictionary<string, string> dictionary6 = list[num2];
+				string tIDCreator = dictionary6["transCreator"];
+				string tSrcPrj = dictionary6["sourceProject"];
+				string tSrcDom = dictionary6["sourceDomain"];
+				string tSrcClt = dictionary6["sourceClient"];
+				string tSrcDoc = dictionary6["sourceDocument"];
+				string tSrcMod = dictionary6["sourceModifier"];
+				string tSrcCreator = dictionary6["sourceCreator"];
+				string tTarPrj = dictionary6["targetProject"];
+				string tTarDom = dictionary6["targetDomain"];
+				string tTarClt = dictionary6["targetClient"];
+				string tTarDoc = dictionary6["targetDocument"];
+				string tTarMod = dictionary6["targetModifier"];
+				string tTarCreator = dictionary6["targetCreator"];
+				Dictionary<string, DateTime?> dictionary7 = list2[num2];
+				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(dictionary7["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(dictionary7["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString2, tags, preContextSource, postContextSource, 0, confirmationLevel, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
+				dictionary[key4] = translationSuggestion;
+				num2++;
+			}
+			return dictionary;
+		}
+
+		public IList<ITranslationSuggestion> GetRelevantTranslations(int threshold, string sourceLanguage, ITokenizedString segment, string targetLanguage, string preContextSource, string postContextSource, FuzzyMatcher matcher)
+		{
+			IDictionary<int, ITranslationSuggestion> dictionary = GetExactTranslations(sourceLanguage, segment, targetLanguage, preContextSource, postContextSource, matcher);
+			IList<ITranslationSuggestion> list = new List<ITranslationSuggestion>(dictionary.Values);
+			if (list.Count > 0 || threshold == 100)
+			{
+				return list;
+			}
+			ITokenizedString tokenizedString = segment.Trim();
+			int num = (int)((float)threshold / 100.0 * (float)tokenizedString.Length);
+			int num2 = tokenizedString.Length * 2 - num;
+			int num3 = ((int)((float)tokenizedString.DisplayString.Length * (0.004 * (double) threshold)) > 2)? (int)((float)tokenizedString.DisplayString.Length * (0.004 * (double) threshold)) : 2;
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("SELECT trans.id, trans.CreatedOn, trans.Creator, ");
+			stringBuilder.Append("s1.Context, s1.SegmentText, s1.id, s1.CreatedOn, s1.ModifiedOn, s1.LastModifier, s1.Document, s1.Project, s1.Domain, s1.Client, s1.Creator, ");
+			stringBuilder.Append("s2.SegmentText, s2.id, s2.CreatedOn, s2.ModifiedOn, s2.LastModifier, s2.Document, s2.Project, s2.Domain, s2.Client, s2.Creator ");
+			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
+			stringBuilder.Append("WHERE s1.id = trans.sourceSegment_id ");
+			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
+			stringBuilder.Append("AND s1.Length BETWEEN @minLength AND @maxLength ");
+			stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
+			stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
+            int prepStart = 0;
+            int prepInd = 0;
+			stringBuilder.Append("AND (");
+			while (prepStart + num3 < tokenizedString.DisplayString.Length)
+			{
+				stringBuilder.Append("s1.RawText LIKE @preparedRawText" + prepInd + " OR ");
+                prepInd++;
+				prepStart += num3;
+			}
+            stringBuilder.Append("s1.RawText LIKE @preparedRawText" + prepInd + ") ");
+			stringBuilder.Append("ORDER BY ABS(s1.Length - @segmentLength) ");
+			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
+			List<int> list4 = new List<int>();
+			List<Dictionary<string, string>> list5 = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> list6 = new List<Dictionary<string, DateTime?>>();
+			int num4 = threshold;
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
+			{
+				AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
+				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
+				AddWithValue(dbCommand, "minLength", num);
+				AddWithValue(dbCommand, "maxLength", num2);
+				AddWithValue(dbCommand, "segmentLength", segment.Length);
+                prepInd = 0;
+                prepStart = 0;
+				while (prepStart + num3 < tokenizedString.DisplayString.Length)
+				{
+					AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + tokenizedString.DisplayString.Substring(prepStart, num3) + "%");
+					prepStart += num3;
+                    prepInd++;
+				}
+                int pEnd = num3 < tokenizedString.DisplayString.Length
+                    ? num3 - (tokenizedString.DisplayString.Length - prepStart)
+                    : 0;
+				AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + tokenizedString.DisplayString.Substring(prepStart - pEnd) + "%");
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					int num5 = 0;
+					while (dbDataReader.Read())
+					{
+						int num6 = dbDataReader.GetInt32(5);
+						string text = dbDataReader.GetString(4).Trim();
+						int num7 = matcher.MatchSegmentToString(tokenizedString, text);
+						Dictionary<string, string> item = new Dictionary<string, string>
+						{
+							{
+								"transCreator",
+								(dbDataReader.IsDBNull(2)) ? "" : dbDataReader.GetString(2)
+							},
+							{
+								"sourceModifier",
+								(dbDataReader.IsDBNull(8)) ? "" : dbDataReader.GetString(8)
+							},
+							{
+								"sourceDocument",
+								(dbDataReader.IsDBNull(9)) ? "" : dbDataReader.GetString(9)
+							},
+							{
+								"sourceProject",
+								(dbDataReader.IsDBNull(10)) ? "" : dbDataReader.GetString(10)
+							},
+							{
+								"sourceDomain",
+								(dbDataReader.IsDBNull(11)) ? "" : dbDataReader.GetString(11)
+							},
+							{
+								"sourceClient",
+								(dbDataReader.IsDBNull(12)) ? "" : dbDataReader.GetString(12)
+							},
+							{
+								"sourceCreator",
+								(dbDataReader.IsDBNull(13)) ? "" : dbDataReader.GetString(13)
+							},
+							{
+								"targetModifier",
+								(dbDataReader.IsDBNull(18)) ? "" : dbDataReader.GetString(18)
+							},
+							{
+								"targetDocument",
+								(dbDataReader.IsDBNull(19)) ? "" : dbDataReader.GetString(19)
+							},
+							{
+								"targetProject",
+								(dbDataReader.IsDBNull(20)) ? "" : dbDataReader.GetString(20)
+							},
+							{
+								"targetDomain",
+								(dbDataReader.IsDBNull(21)) ? "" : dbDataReader.GetString(21)
+							},
+							{
+								"targetClient",
+								(dbDataReader.IsDBNull(22)) ? "" : dbDataReader.GetString(22)
+							},
+							{
+								"targetCreator",
+								(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
+							}
+						};
+						list5.Add(item);
+						Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+						{
+							{
+								"transCreated",
+								new DateTime?((dbDataReader.IsDBNull(1)) ? DateTime.UtcNow : dbDataReader.GetDateTime(1))
+							},
+							{
+								"sourceCreated",
+								new DateTime?((dbDataReader.IsDBNull(6)) ? DateTime.UtcNow : dbDataReader.GetDateTime(6))
+							},
+							{
+								"sourceModified",
+								new DateTime?((dbDataReader.IsDBNull(7)) ? DateTime.UtcNow : dbDataReader.GetDateTime(7))
+							},
+							{
+								"targetCreated",
+								new DateTime?((dbDataReader.IsDBNull(16)) ? DateTime.UtcNow : dbDataReader.GetDateTime(16))
+							},
+							{
+								"targetModified",
+								new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17))
+							}
+						};
+						list6.Add(item2);
+						num5++;
+						if (num7 >= num4)
+						{
+							int num8 = dbDataReader.GetInt32(15);
+							string text2 = dbDataReader.GetString(14).Trim();
+							list2.Add(new KeyValuePair<int, string>(num6, text));
+							list2.Add(new KeyValuePair<int, string>(num8, text2));
+							list3.Add(new KeyValuePair<int, SegmentContext>(num6, (dbDataReader.IsDBNull(3)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(3))));
+							list4.Add(num7);
+							num4 = num7;
+						}
+					}
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			for (int i = 0; i < list2.Count; i += 2)
+			{
+				int num9 = i + 1;
+				int key = list2[i].Key;
+				string value = list2[i].Value;
+				int key2 = list2[num9].Key;
+				string value2 = list2[num9].Value;
+				int num10 = list4[(int)i / 2];
+				Dictionary<string, string> dictionary2 = list5[(int)i / 2];
+				string tIDCreator = dictionary2["transCreator"];
+				string tSrcPrj = dictionary2["sourceProject"];
+				string tSrcDom = dictionary2["sourceDomain"];
+				string tSrcClt = dictionary2["sourceClient"];
+				string tSrcDoc = dictionary2["sourceDocument"];
+				string tSrcMod = dictionary2["sourceModifier"];
+				string tSrcCreator = dictionary2["sourceCreator"];
+				string tTarPrj = dictionary2["targetProject"];
+				string tTarDom = dictionary2["targetDomain"];
+				string tTarClt = dictionary2["targetClient"];
+				string tTarDoc = dictionary2["targetDocument"];
+				string tTarMod = dictionary2["targetModifier"];
+				string tTarCreator = dictionary2["targetCreator"];
+				Dictionary<string, DateTime?> dictionary3 = list6[(int)i / 2];
+				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(dictionary3["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(dictionary3["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key, value);
+				ITokenizedString tags = BuildSegmentWithMarkup(key2, value2);
+				if (!string.IsNullOrEmpty(list3[(int)i / 2].Value.GetDbString()))
+				{
+					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
+					if (list3[(int)i / 2].Value.ContainsSegmentContext(context))
+					{
+						num10++;
+					}
+				}
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString2, tags, preContextSource, postContextSource, 0, num10, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
+				list.Add(translationSuggestion);
+			}
+			return list;
+		}
+
+		public IList<ITranslationSuggestion> GetSubsegmentMatches(string sourceLanguage, string subsegment, string targetLanguage, string preContextSource, string postContextSource, bool searchTarget, bool contains)
+		{
+			IList<ITranslationSuggestion> list = new List<ITranslationSuggestion>();
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("SELECT TOP 100 trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID', s1.Context ");
+			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
+			stringBuilder.Append("WHERE s1.id = trans.sourceSegment_id ");
+			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
+			if (!string.IsNullOrEmpty(sourceLanguage))
+			{
+				stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
+			}
+			if (!string.IsNullOrEmpty(targetLanguage))
+			{
+				stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
+			}
+			if (!searchTarget)
+			{
+				if (contains)
+				{
+					stringBuilder.Append("AND (s1.SegmentText LIKE @preparedRawText) ");
+				}
+				else
+				{
+					stringBuilder.Append("AND (s1.SegmentText NOT LIKE @preparedRawText) ");
+				}
+			}
+			else
+			{
+				if (contains)
+				{
+					stringBuilder.Append("AND (s2.SegmentText LIKE @preparedRawText) ");
+				}
+				else
+				{
+					stringBuilder.Append("AND (s2.SegmentText NOT LIKE @preparedRawText) ");
+				}
+			}
+			stringBuilder.Append("ORDER BY ABS(s1.Length) ");
+			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
+			{
+				AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
+				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
+				AddWithValue(dbCommand, "preparedRawText", "%" + subsegment + "%");
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					int num = 0;
+					while (dbDataReader.Read() && num < 100)
+					{
+						int key = dbDataReader.GetInt32(3);
+						string text = dbDataReader.GetString(1).Trim();
+						num++;
+						int key2 = dbDataReader.GetInt32(4);
+						string text2 = dbDataReader.GetString(2).Trim();
+						string text3 = (dbDataReader.IsDBNull(5)) ? "" : dbDataReader.GetString(5).Trim();
+						list2.Add(new KeyValuePair<int, string>(key, text));
+						list2.Add(new KeyValuePair<int, string>(key2, text2));
+						list3.Add(new KeyValuePair<int, SegmentContext>(key, new SegmentContext(text3)));
+					}
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			for (int i = 0; i < list2.Count; i += 2)
+			{
+				int num2 = i + 1;
+				int key3 = list2[i].Key;
+				string value = list2[i].Value;
+				int key5 = list2[num2].Key;
+				string value3 = list2[num2].Value;
+				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
+				ITokenizedString tags = BuildSegmentWithMarkup(key5, value3);
+				SegmentContext segmentContext = list3[(int)i / 2].Value;
+				if (!string.IsNullOrEmpty(segmentContext.GetDbString()))
+				{
+					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
+					list3[(int)i / 2].Value.ContainsSegmentContext(context);
+				}
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString, tags, preContextSource, postContextSource, 0, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
+				list.Add(translationSuggestion);
+			}
+			return list;
+		}
+
+		public IList<TranslationUnit> FindExactSegmentPairs(string sourceLanguage, string targetLanguage, bool isDBUpdate)
+		{
+			if (string.IsNullOrEmpty(sourceLanguage) || string.IsNullOrEmpty(targetLanguage))
+			{
+				throw new ArgumentOutOfRangeException();
+			}
+			IList<TranslationUnit> list = new List<TranslationUnit>();
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("SELECT trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID', s1.Context as 'Context', ");
+			stringBuilder.Append("trans.Creator as 'TransCreator', trans.CreatedOn as 'TransDateCreated', s2.Creator as 'TargetCreator', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Document as 'TargetDocument', s2.LastModifier as 'TargetLastModifier', s2.CreatedOn as 'TargetCreatedOn', s2.ModifiedOn as 'TargetDateModified', ");
+			stringBuilder.Append("s1.Creator as 'SourceCreator', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Document as 'SourceDocument', s1.LastModifier as 'SourceLastModifier', s1.CreatedOn as 'SourceCreatedOn', s1.ModifiedOn as 'SourceDateModified' ");
+			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
+			stringBuilder.Append("WHERE s1.id = trans.sourceSegment_id ");
+			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
+			stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
+			stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
+			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
+			List<Dictionary<string, string>> list4 = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> list5 = new List<Dictionary<string, DateTime?>>();
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
+			{
+				AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
+				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					int num = 0;
+					while (dbDataReader.Read())
+					{
+						int key = dbDataReader.GetInt32(3);
+						string text = dbDataReader.GetString(1).Trim();
+						Dictionary<string, string> item = new Dictionary<string, string>
+						{
+							{
+								"transCreator",
+								(dbDataReader.IsDBNull(6)) ? "" : dbDataReader.GetString(6)
+							},
+							{
+								"targetCreator",
+								(dbDataReader.IsDBNull(8)) ? "" : dbDataReader.GetString(8)
+							},
+							{
+								"targetProject",
+								(dbDataReader.IsDBNull(9)) ? "" : dbDataReader.GetString(9)
+							},
+							{
+								"targetDomain",
+								(dbDataReader.IsDBNull(10)) ? "" : dbDataReader.GetString(10)
+							},
+							{
+								"targetClient",
+								(dbDataReader.IsDBNull(11)) ? "" : dbDataReader.GetString(11)
+							},
+							{
+								"targetDocument",
+								(dbDataReader.IsDBNull(12)) ? "" : dbDataReader.GetString(12)
+							},
+							{
+								"targetLastModifier",
+								(dbDataReader.IsDBNull(13)) ? "" : dbDataReader.GetString(13)
+							},
+							{
+								"sourceCreator",
+								(dbDataReader.IsDBNull(16)) ? "" : dbDataReader.GetString(16)
+							},
+							{
+								"sourceProject",
+								(dbDataReader.IsDBNull(17)) ? "" : dbDataReader.GetString(17)
+							},
+							{
+								"sourceDomain",
+								(dbDataReader.IsDBNull(18)) ? "" : dbDataReader.GetString(18)
+							},
+							{
+								"sourceClient",
+								(dbDataReader.IsDBNull(19)) ? "" : dbDataReader.GetString(19)
+							},
+							{
+								"sourceDocument",
+								(dbDataReader.IsDBNull(20)) ? "" : dbDataReader.GetString(20)
+							},
+							{
+								"sourceLastModifier",
+								(dbDataReader.IsDBNull(21)) ? "" : dbDataReader.GetString(21)
+							}
+						};
+						Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+						{
+							{
+								"transCreated",
+								new DateTime?(dbDataReader.GetDateTime(7))
+							},
+							{
+								"targetCreatedOn",
+								new DateTime?(dbDataReader.GetDateTime(14))
+							},
+							{
+								"targetDateModified",
+								new DateTime?(dbDataReader.GetDateTime(15))
+							},
+							{
+								"sourceCreatedOn",
+								new DateTime?(dbDataReader.GetDateTime(22))
+							},
+							{
+								"sourceDateModified",
+								new DateTime?(dbDataReader.GetDateTime(23))
+							}
+						};
+						list5.Add(item2);
+						list4.Add(item);
+						num++;
+						int key2 = dbDataReader.GetInt32(4);
+						string text2 = dbDataReader.GetString(2).Trim();
+						list2.Add(new KeyValuePair<int, string>(key, text));
+						list2.Add(new KeyValuePair<int, string>(key2, text2));
+						list3.Add(new KeyValuePair<int, SegmentContext>(key, (dbDataReader.IsDBNull(5)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(5))));
+					}
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			for (int i = 0; i < list2.Count; i += 2)
+			{
+				int num2 = i + 1;
+				int key3 = list2[i].Key;
+				string value = list2[i].Value;
+				int key4 = list2[num2].Key;
+				string value2 = list2[num2].Value;
+				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
+				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key4, value2);
+				TranslationUnit translationUnit = new TranslationUnit();
+				Dictionary<string, string> dictionary = list4[(int)i / 2];
+				Dictionary<string, DateTime?> dictionary2 = list5[(int)i / 2];
+				translationUnit.CreationId = dictionary["transCreator"];
+				translationUnit.CreationDate = dictionary2["transCreated"];
+				TranslationUnitVariant item3 = new TranslationUnitVariant();
+				TranslationUnitVariant item4 = new TranslationUnitVariant();
+				item3.Language = targetLanguage;
+				item4.Language = sourceLanguage;
+				item3.ID = key3;
+				item4.ID = key4;
+				item3.TokenizedString = tokenizedString2;
+				item4.TokenizedString = tokenizedString;
+				item3.ChangeDate = dictionary2["targetDateModified"];
+				item4.ChangeDate = dictionary2["sourceDateModified"];
+				item3.Client = dictionary["targetClient"];
+				item4.Client = dictionary["sourceClient"];
+				item3.CreationDate = dictionary2["targetCreatedOn"];
+				item4.CreationDate = dictionary2["sourceCreatedOn"];
+				item3.Creator = dictionary["targetCreator"];
+				item4.Creator = dictionary["sourceCreator"];
+				item3.Document = dictionary["targetDocument"];
+				item4.Document = dictionary["sourceDocument"];
+				item3.Domain = dictionary["targetDomain"];
+				item4.Domain = dictionary["sourceDomain"];
+				item3.LastModifier = dictionary["targetLastModifier"];
+				item4.LastModifier = dictionary["sourceLastModifier"];
+				item3.Project = dictionary["targetProject"];
+				item4.Project = dictionary["sourceProject"];
+				SegmentContext segmentContext = list3[(int)i / 2].Value;
+				if (!string.IsNullOrEmpty(segmentContext.GetDbString()))
+				{
+					translationUnit.Context = list3[(int)i / 2].Value.GetDbString();
+				}
+				translationUnit.Add(item4);
+				translationUnit.Add(item3);
+				list.Add(translationUnit);
+			}
+			return list;
+		}
+		
+		public IList<TranslationUnit> FindExactSegmentPairsOld(string sourceLanguage, string targetLanguage, bool isDBUpdate)
+		{
+			if (string.IsNullOrEmpty(sourceLanguage) || string.IsNullOrEmpty(targetLanguage))
+			{
+				throw new ArgumentOutOfRangeException();
+			}
+			IList<TranslationUnit> list = new List<TranslationUnit>();
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("SELECT trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID' ");
+			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
+			stringBuilder.Append("WHERE s1.id = trans.sourceSegment_id ");
+			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
+			stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
+			stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
+			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
+			{
+				AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
+				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					int num = 0;
+					while (dbDataReader.Read())
+					{
+						int key = dbDataReader.GetInt32(3);
+						string text = dbDataReader.GetString(1).Trim();
+						num++;
+						int key2 = dbDataReader.GetInt32(4);
+						string text2 = dbDataReader.GetString(2).Trim();
+						list2.Add(new KeyValuePair<int, string>(key, text));
+						list2.Add(new KeyValuePair<int, string>(key2, text2));
+					}
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			for (int i = 0; i < list2.Count; i += 2)
+			{
+				int num2 = i + 1;
+				int key3 = list2[i].Key;
+				string value = list2[i].Value;
+				int key4 = list2[num2].Key;
+				string value2 = list2[num2].Value;
+				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
+				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key4, value2);
+				TranslationUnit translationUnit = new TranslationUnit();
+				TranslationUnitVariant item = new TranslationUnitVariant();
+				TranslationUnitVariant item2 = new TranslationUnitVariant();
+				item.Language = targetLanguage;
+				item2.Language = sourceLanguage;
+				item.ID = key3;
+				item2.ID = key4;
+				item.TokenizedString = tokenizedString2;
+				item2.TokenizedString = tokenizedString;
+				translationUnit.Add(item2);
+				translationUnit.Add(item);
+				list.Add(translationUnit);
+			}
+			return list;
+		}
+
+		private List<int> GetAllMarkupIDs()
+		{
+			List<int> ids = new List<int>();
+			string qryString = "SELECT DISTINCT segment_id FROM Markup";
+			using (DbConnection conn = base.CreateConnection())
+			{
+				conn.Open();
+				using (DbCommand cmd = this.CreateCommand(qryString, conn))
+				{
+					using (DbDataReader reader = cmd.ExecuteReader())
+					{
+						while (reader.Read())
+						{
+							ids.Add(reader.GetInt32(0));
+						}
+					}
+				}
+			}
+			return ids;
+		}
+		
+		public int FindExactSegmentPairsCount(string sourceLanguage, string targetLanguage)
+		{
+			if (string.IsNullOrEmpty(sourceLanguage) || string.IsNullOrEmpty(targetLanguage))
+			{
+				throw new ArgumentOutOfRangeException();
+			}
+			int result = -1;
+			
+			string qString = "SELECT COUNT(1) FROM Translations trans INNER JOIN Segments s1 ON s1.id = trans.sourceSegment_id INNER JOIN Segments s2 ON s2.id = trans.targetSegment_id INNER JOIN Languages sLang ON s1.language_id = sLang.id INNER JOIN Languages tLang ON s2.language_id = tLang.id WHERE sLang.Code = {0} AND tLang.Code = {1}";
+			DbConnection dbConnection = this.CreateConnection();
+			using (DataContext context = new DataContext(dbConnection))
+			{
+				result = context.ExecuteQuery<int>(qString, new object[] { sourceLanguage, targetLanguage }).First();
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			return result;
+		}
+
+		public ICollection<string> UsedLanguageCodes()
+		{
+			string text = "SELECT DISTINCT l.[Code] FROM [Segments] s INNER JOIN [Languages] l ON l.[id] =  s.[language_id]";
+			List<string> list = new List<string>();
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			{
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					while (dbDataReader.Read())
+					{
+						list.Add(dbDataReader.GetString(0));
+					}
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			return list;
+		}
+		
+		public IEnumerable<LanguagePair> UsedLanguagePairs()
+		{
+			string text = "SELECT sl.[Code] AS 'Source', tl.[Code] AS 'Target' FROM [Languages] sl, [Languages] tl, (SELECT DISTINCT ss.[language_id] as 'SLang', ts.[language_id] as 'TLang' FROM [Segments] ss, [Segments] ts, [Translations] t WHERE ss.[id] = t.[sourceSegment_id] AND ts.[id] = t.[targetSegment_id]) AS [foo] WHERE sl.[id] = [foo].[SLang] AND tl.[id] = [foo].[TLang]";
+			List<LanguagePair> list = new List<LanguagePair>();
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			{
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					while (dbDataReader.Read())
+					{
+						string text2 = dbDataReader.GetString(0);
+						string text3 = dbDataReader.GetString(1);
+						LanguagePair item = new LanguagePair(text2, text3);
+						LanguagePair item2 = new LanguagePair(text3, text2);
+						if (item2.SourceLanguage != null && item2.TargetLanguage != null)
+						{
+							int num = list.IndexOf(item2);
+							if (num < 0)
+							{
+								list.Add(item);
+							}
+							else
+							{
+								list[num].IsBidirectional = true;
+							}
+						}
+					}
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			return list;
+		}
+
+		public int ChangeTargetSegment(int translationID, int newTargetID, DateTime updateTime, string creator)
+		{
+			string commandText = "UPDATE [Translations] SET [targetSegment_id] = @newtarg WHERE [id] = @id";
+			int num = -1;
+			DbConnection myConn = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(commandText, myConn))
+			{
+				AddWithValue(dbCommand, "newtarg", newTargetID);
+				AddWithValue(dbCommand, "id", translationID);
+				num = dbCommand.ExecuteNonQuery();
+			}
+			if (myConn != this.Connection)
+			{
+				myConn.Dispose();
+			}
+			return num;
+		}
+
+		public KeyValuePair<int, int> DeleteTranslation(int translationID)
+		{
+			string commandText = "SELECT [sourceSegment_id] AS 'SourceID', [targetSegment_id] AS 'TargetID' FROM [Translations] WHERE [id] = @id";
+			int key = -1;
+			int value = -1;
+
+			DbConnection myConn = this.CreateConnection();
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(commandText, myConn))
+				{
+					AddWithValue(dbCommand, "id", translationID);
+					using (DbDataReader dbReader = dbCommand.ExecuteReader())
+					{
+						if (dbReader.Read())
+						{
+							key = dbReader.GetInt32(0);
+							value = dbReader.GetInt32(1);
+						}
+					}
+				}
+				commandText = "DELETE FROM [Translations] WHERE [id] = @id";
+				using (DbCommand dbCommand = this.CreateCommand(commandText, myConn))
+				{
+					AddWithValue(dbCommand, "id", translationID);
+					int num = (int)dbCommand.ExecuteNonQuery();
+					if (num == 0){
+						return new KeyValuePair<int, int>(-1, -1);
+					}
+				}
+			}
+			finally
+			{
+				if (myConn != this.Connection)
+				{
+					myConn.Dispose();
+				}
+			}
+			return new KeyValuePair<int, int>(key, value);
+		}
+		
+		public int GetTranslationCountForSegmentWithID(int segid)
+		{
+			string text = "SELECT COUNT(t.[id]) FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
+			int num = -47;
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			{
+				AddWithValue(dbCommand, "id", segid);
+				try
+				{
+					num = (int)dbCommand.ExecuteScalar();
+				}
+				catch
+				{
+					num = 0;
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			return num;
+		}
+		
+		public List<int> GetAllTranslationIdForSegmentWithId(int segid)
+		{
+			List<int> result = new List<int>();
+			string text = "SELECT t.[id] FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
+			DbConnection dbConnection = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			{
+				dbCommand.Connection = this.Connection;
+				AddWithValue(dbCommand, "id", segid);
+				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+				{
+					while (dbDataReader.Read())
+					{
+						int item = (int)dbDataReader.GetInt32(0);
+						result.Add(item);
+					}
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			return result;
+		}
+
+		public void DeleteSegment(int segid)
+		{
+			DeleteMarkup(segid);
+			string text = "DELETE FROM [Segments] WHERE [id] = @id";
+			DbConnection myConn = this.CreateConnection();
+			using (DbCommand dbCommand = this.CreateCommand(text, myConn))
+			{
+				AddWithValue(dbCommand, "id", segid);
+				int num = (int)dbCommand.ExecuteNonQuery();
+			}
+			if (myConn != this.Connection)
+			{
+				myConn.Dispose();
+			}
+		}
+		
+		public IEnumerable<ITranslationSuggestion> FindMatchesBySegmentID(int sourceID, string targetLanguage)
+		{
+			string cmdtext = "SELECT t.id as 'ConflictID', s.id as 'SegmentID', s.SegmentText as 'MatchText' FROM Segments s INNER JOIN Translations t ON s.id = t.targetSegment_id INNER JOIN Languages g ON s.language_id = g.id WHERE g.Code = @languageCode AND t.sourceSegment_id = @sourceID";
+			Dictionary<int, string> segmentinfo = new Dictionary<int, string>();
+			Dictionary<int, int> conflictinfo = new Dictionary<int, int>();
+			DbConnection conn = this.CreateConnection();
+
+			using (DbCommand cmd = this.CreateCommand(cmdtext, conn))
+			{
+				AddWithValue(cmd, "sourceID", sourceID);
+				AddWithValue(cmd, "languageCode", targetLanguage);
+				using (DbDataReader reader = cmd.ExecuteReader())
+				{
+					while (reader.Read())
+					{
+						int key = reader.GetInt32(1);
+						string value = reader.GetString(2);
+						segmentinfo[key] = value;
+						conflictinfo[key] = reader.GetInt32(0);
+					}
+				}
+			}
+			if (conn != this.Connection)
+			{
+				conn.Dispose();
+			}
+			foreach (KeyValuePair<int, string> kvp in segmentinfo)
+			{
+				ITokenizedString segment = BuildSegmentWithMarkup(kvp.Key, kvp.Value);
+				ITokenizedString markupsegment = segment;
+				string source = "";
+				string context = "";
+				ITranslationSuggestion sug = new TranslationSuggestion(null, markupsegment, source, context, conflictinfo[kvp.Key], new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
+				yield return sug;
+			}
+			yield break;
+		}
+
+		public void PerformCleanupRemoveDuplicates()
+		{
+			string qString;
+			List<int> translationsDeleted = new List<int>();
+			List<int> segmentsDeleted = new List<int>();
+			Dictionary<int, Tuple<int, string, string>> segmentInfo = new Dictionary<int, Tuple<int, string, string>>();
+			StringBuilder mainQuery = new StringBuilder();
+			mainQuery.Append("SELECT id, language_id, SegmentText, RawText FROM Segments WHERE id NOT IN ");
+			mainQuery.Append("(SELECT MAX(id) FROM Segments GROUP BY language_id, SegmentText, CAST(RawText AS NVARCHAR(1000)))");
+			DbConnection conn = this.CreateConnection();
+			using (DbCommand cmd = this.CreateCommand(mainQuery.ToString(), conn))
+			{
+				using (DbDataReader reader = cmd.ExecuteReader())
+				{
+					while (reader.Read())
+					{
+						int id = reader.GetInt32(0);
+						int languageId = reader.GetInt32(1);
+						string segmentText = reader.GetString(2);
+						string rawText = reader.GetString(3);
+						segmentInfo.Add(id, new Tuple<int, string, string>(languageId, segmentText, rawText));
+					}
+				}
+			}
+			if (conn != this.Connection)
+			{
+				conn.Dispose();
+			}
+
+			Dictionary<int, int> maxes = new Dictionary<int, int>();
+			foreach (int id in segmentInfo.Keys)
+			{
+				qString = "SELECT MAX(id) FROM Segments WHERE (language_id = @langID AND SegmentText = @segText AND CAST(RawText AS NVARCHAR(1000)) = @rawText)";
+				conn = this.CreateConnection();
+				using (DbCommand cmd = this.CreateCommand(qString, conn))
+				{
+					Tuple<int, string, string> info = segmentInfo[id];
+					AddWithValue(cmd, "langID", info.Item1);
+					AddWithValue(cmd, "segText", info.Item2);
+					AddWithValue(cmd, "rawText", info.Item3);
+					using (DbDataReader reader = cmd.ExecuteReader())
+					{
+						while (reader.Read())
+						{
+							int max = reader.IsDBNull(0) ? -1 : (int)reader.GetInt32(0);
+							maxes.Add(id, max);
+						}
+					}
+				}
+				if (conn != this.Connection)
+				{
+					conn.Dispose();
+				}
+			}
+
+			foreach (int id in segmentInfo.Keys)
+			{
+				int oldId = id;
+				int newId = maxes[id];
+				if (newId != -1)
+				{
+					List<int> translationTargets = new List<int>();
+					qString = "SELECT targetSegment_id FROM Translations WHERE sourceSegment_id = @newID";
+					conn = this.CreateConnection();
+					using (DbCommand cmd = this.CreateCommand(qString, conn))
+					{
+						AddWithValue(cmd, "newID", newId);
+						using (DbDataReader reader = cmd.ExecuteReader())
+						{
+							while (reader.Read())
+							{
+								int id2 = (int)reader.GetInt32(0);
+								translationTargets.Add(id2);
+							}
+						}
+					}
+					if (conn != this.Connection)
+					{
+						conn.Dispose();
+					}
+
+					if (translationTargets.Count != 0)
+					{
+						List<int> translationIDs = new List<int>();
+						StringBuilder query = new StringBuilder();
+						query.Append("SELECT id FROM Translations WHERE sourceSegment_id = @oldID AND targetSegment_id IN (");
+						for (int i = 0; i < translationTargets.Count; i++)
+						{
+							int targetId = translationTargets[i];
+							query.Append("'" + targetId + "'");
+							if (i < translationTargets.Count - 1)
+							{
+								query.Append(",");
+							}
+						}
+						query.Append(")");
+						conn = this.CreateConnection();
+						using (DbCommand cmd = this.CreateCommand(query.ToString(), conn))
+						{
+							AddWithValue(cmd, "oldID", oldId);
+							using (DbDataReader reader = cmd.ExecuteReader())
+							{
+								while (reader.Read())
+								{
+									int translationId = (int)reader.GetInt32(0);
+									translationIDs.Add(translationId);
+								}
+							}
+						}
+						if (conn != this.Connection)
+						{
+							conn.Dispose();
+						}
+						foreach (int translationId in translationIDs)
+						{
+							this.DeleteTranslation(translationId);
+							if (!translationsDeleted.Contains(translationId))
+							{
+								translationsDeleted.Add(translationId);
+							}
+						}
+					}
+					qString = "UPDATE [Translations] SET [sourceSegment_id] = @newID WHERE [sourceSegment_id] = @oldID";
+					conn = this.CreateConnection();
+					using (DbCommand cmd = this.CreateCommand(qString, conn))
+					{
+						AddWithValue(cmd, "oldID", oldId);
+						AddWithValue(cmd, "newID", newId);
+						cmd.ExecuteNonQuery();
+					}
+					if (conn != this.Connection)
+					{
+						conn.Dispose();
+					}
+
+					List<int> translationSources = new List<int>();
+					qString = "SELECT sourceSegment_id FROM Translations WHERE targetSegment_id = @newID";
+					conn = this.CreateConnection();
+					using (DbCommand cmd = this.CreateCommand(qString, conn))
+					{
+						AddWithValue(cmd, "newID", newId);
+						using (DbDataReader reader = cmd.ExecuteReader())
+						{
+							while (reader.Read())
+							{
+								int id2 = (int)reader.GetInt32(0);
+								translationSources.Add(id2);
+							}
+						}
+					}
+					if (conn != this.Connection)
+					{
+						conn.Dispose();
+					}
+
+					if (translationSources.Count != 0)
+					{
+						List<int> translationIDs = new List<int>();
+						StringBuilder query = new StringBuilder();
+						query.Append("SELECT id FROM Translations WHERE targetSegment_id = @oldID AND sourceSegment_id IN (");
+						for (int i = 0; i < translationSources.Count; i++)
+						{
+							int sourceId = translationSources[i];
+							query.Append("'" + sourceId + "'");
+							if (i < translationSources.Count - 1)
+							{
+								query.Append(",");
+							}
+						}
+						query.Append(")");
+						conn = this.CreateConnection();
+						using (DbCommand cmd = this.CreateCommand(query.ToString(), conn))
+						{
+							AddWithValue(cmd, "oldID", oldId);
+							using (DbDataReader reader = cmd.ExecuteReader())
+							{
+								while (reader.Read())
+								{
+									int translationId = (int)reader.GetInt32(0);
+									translationIDs.Add(translationId);
+								}
+							}
+						}
+						if (conn != this.Connection)
+						{
+							conn.Dispose();
+						}
+
+						foreach (int translationId in translationIDs)
+						{
+							this.DeleteTranslation(translationId);
+							if (!translationsDeleted.Contains(translationId))
+							{
+								translationsDeleted.Add(translationId);
+							}
+						}
+					}
+
+					qString = "UPDATE [Translations] SET [targetSegment_id] = @newID WHERE [targetSegment_id] = @oldID";
+					conn = this.CreateConnection();
+					using (DbCommand cmd = this.CreateCommand(qString, conn))
+					{
+						AddWithValue(cmd, "oldID", oldId);
+						AddWithValue(cmd, "newID", newId);
+						cmd.ExecuteNonQuery();
+					}
+					if (conn != this.Connection)
+					{
+						conn.Dispose();
+					}
+				}
+			}
+
+			foreach (int id in segmentInfo.Keys)
+			{
+				if (maxes[id] != -1)
+				{
+					this.DeleteSegment(id);
+					if (!segmentsDeleted.Contains(id))
+					{
+						segmentsDeleted.Add(id);
+					}
+				}
+			}
+			var warn = new UserAssistent();
+			warn.ConfirmOK(string.Format(
+				"{0} duplicate translations and {1} linked identical segments were removed.",
+				translationsDeleted.Count, segmentsDeleted.Count));
+		}
+
+		public void PerformCleanupDeletions(Registry metadataSettings)
+		{
+			if (metadataSettings == null)
+			{
+				return;
+			}
+			Dictionary<int, string> segmentsToDelete = GetSegmentsWithMetadata(metadataSettings);
+			if (segmentsToDelete == null)
+			{
+				return;
+			}
+			foreach (int segmentID in segmentsToDelete.Keys)
+			{
+				List<int> translationIDs = this.GetAllTranslationIdForSegmentWithId(segmentID);
+				foreach (int id in translationIDs)
+				{
+					KeyValuePair<int, int> result = this.DeleteTranslation(id);
+					if (result.Key != segmentID)
+					{
+						if (this.GetTranslationCountForSegmentWithID(result.Key) == 0)
+						{
+							this.DeleteSegment(result.Key);
+						}
+					}
+					if (result.Value != segmentID)
+					{
+						if (this.GetTranslationCountForSegmentWithID(result.Value) == 0)
+						{
+							this.DeleteSegment(result.Value);
+						}
+					}
+				}
+				if (this.GetTranslationCountForSegmentWithID(segmentID) == 0)
+				{
+					this.DeleteSegment(segmentID);
+				}
+			}
+		}
+
+		public void PerformCleanupFindReplace(Registry metadataSettings)
+		{
+			if (metadataSettings == null)
+			{
+				return;
+			}
+
+			UserAssistent warn = new UserAssistent();
+			string findText = metadataSettings.GetString("OldText", null);
+			string replaceText = metadataSettings.GetString("NewText", null);
+			if (string.IsNullOrWhiteSpace(findText) || string.IsNullOrWhiteSpace(replaceText))
+			{
+				warn.ConfirmOK("\"Text to replace\" and \"New text\" fields may not be left blank.");
+				return;
+			}
+
+			Dictionary<int, string> segmentStrings = GetSegmentsWithMetadata(metadataSettings);
+			if (segmentStrings == null)
+			{
+				return;
+			}
+			Dictionary<int, ITokenizedString> edited = new Dictionary<int, ITokenizedString>();
+			foreach (int id in segmentStrings.Keys)
+			{
+				string tagged = segmentStrings[id];
+				ITokenizedString origTTS = TokenizedString.CreateFromTagged(tagged);
+				ITokenizedString newTTS = origTTS.ReplaceText(findText, replaceText);
+				if (!tagged.Equals(newTTS.TaggedString))
+				{
+					edited.Add(id, newTTS);
+				}
+			}
+			foreach (int id in edited.Keys)
+			{
+				this.ChangeSegmentText(id, edited[id], null, DateTime.UtcNow);
+			}
+		}
+
+		private Dictionary<int, string> GetSegmentsWithMetadata(Registry metadataSettings)
+		{
+			Dictionary<int, string> segmentsToDelete = new Dictionary<int, string>();
+			string langFilter = metadataSettings.GetString("Language", null);
+			string creator = metadataSettings.GetString("Creator", null);
+			string project = metadataSettings.GetString("Project", null);
+			string domain = metadataSettings.GetString("Domain", null);
+			string client = metadataSettings.GetString("Client", null);
+			string document = metadataSettings.GetString("Document", null);
+			string lastModifier = metadataSettings.GetString("LastModifier", null);
+			string dateCreatedStart = metadataSettings.GetString("DateCreatedStart", null);
+			string dateCreatedEnd = metadataSettings.GetString("DateCreatedEnd", null);
+			string dateModifiedStart = metadataSettings.GetString("DateModifiedStart", null);
+			string dateModifiedEnd = metadataSettings.GetString("DateModifiedEnd", null);
+
+			bool filterLang = langFilter != null;
+			bool filterCreator = creator != null;
+			bool filterProject = project != null;
+			bool filterDomain = domain != null;
+			bool filterClient = client != null;
+			bool filterDocument = document != null;
+			bool filterLastMod = lastModifier != null;
+			bool filterDateCreated = dateCreatedStart != null || dateCreatedEnd != null;
+			bool filterDateModified = dateModifiedStart != null || dateModifiedEnd != null;
+
+			if (!filterLang && !filterCreator && !filterProject && !filterDomain
+				&& !filterClient && !filterDocument && !filterLastMod && !filterDateCreated && !filterDateModified)
+			{
+				return null;
+			}
+
+			DateTime dateCreatedStartDT = new DateTime(1, 1, 1);
+			DateTime dateCreatedEndDT = DateTime.Now.AddYears(1);
+			DateTime dateModifiedStartDT = new DateTime(1, 1, 1);
+			DateTime dateModifiedEndDT = DateTime.Now.AddYears(1);
+			UserAssistent warn = new UserAssistent();
+
+			if (!string.IsNullOrEmpty(dateCreatedStart) && !DateTime.TryParse(dateCreatedStart, out dateCreatedStartDT))
+			{
+				warn.ConfirmOK("The 'Created On' start date was entered incorrectly.");
+				return null;
+			}
+			if (!string.IsNullOrEmpty(dateCreatedEnd) && !DateTime.TryParse(dateCreatedEnd, out dateCreatedEndDT))
+			{
+				warn.ConfirmOK("The 'Created On' end date was entered incorrectly.");
+				return null;
+			}
+			if (!string.IsNullOrEmpty(dateModifiedStart) && !DateTime.TryParse(dateModifiedStart, out dateModifiedStartDT))
+			{
+				warn.ConfirmOK("The 'Modified On' start date was entered incorrectly.");
+				return null;
+			}
+			if (!string.IsNullOrEmpty(dateModifiedEnd) && !DateTime.TryParse(dateModifiedEnd, out dateModifiedEndDT))
+			{
+				warn.ConfirmOK("The 'Modified On' end date was entered incorrectly.");
+				return null;
+			}
+
+			StringBuilder query = new StringBuilder();
+			query.AppendLine("SELECT sub.SegmentID, sub.Created, sub.Modified, sub.DisplayText, sub.RawText FROM (");
+			StringBuilder psub = new StringBuilder();
+			psub.AppendLine("SELECT segment.id as 'SegmentID', segment.CreatedOn as 'Created', segment.ModifiedOn as 'Modified', segment.SegmentText as 'DisplayText', segment.RawText as 'RawText' ");
+			psub.AppendLine("FROM Segments segment ");
+			if (filterLang && langFilter != "ALL")
+			{
+				psub.AppendLine("INNER JOIN Languages language ON (segment.language_id = language.id) ");
+			}
+			psub.AppendLine("WHERE segment.id = segment.id ");
+			if (filterLang && langFilter != "ALL")
+			{
+				psub.AppendLine("AND language.Code = @langCode");
+			}
+			if (filterCreator)
+			{
+				psub.AppendLine("AND segment.Creator = @creator ");
+			}
+			if (filterProject)
+			{
+				psub.AppendLine("AND segment.Project = @project ");
+			}
+			if (filterDomain)
+			{
+				psub.AppendLine("AND segment.Domain = @domain ");
+			}
+			if (filterClient)
+			{
+				psub.AppendLine("AND segment.Client = @client ");
+			}
+			if (filterDocument)
+			{
+				psub.AppendLine("AND segment.Document = @document ");
+			}
+			if (filterLastMod)
+			{
+				psub.AppendLine("AND segment.LastModifier = @lastModifier");
+			}
+			query.Append(psub);
+			query.AppendLine(") AS sub ");
+
+			string queryString = query.ToString();
+			DbConnection conn = this.CreateConnection();
+			using (DbCommand cmd = this.CreateCommand(queryString, conn))
+			{
+				if (filterLang && langFilter != "ALL")
+				{
+					AddWithValue(cmd, "langCode", langFilter);
+				}
+				if (filterCreator)
+				{
+					AddWithValue(cmd, "creator", creator);
+				}
+				if (filterProject)
+				{
+					AddWithValue(cmd, "project", project);
+				}
+				if (filterDomain)
+				{
+					AddWithValue(cmd, "domain", domain);
+				}
+				if (filterClient)
+				{
+					AddWithValue(cmd, "client", client);
+				}
+				if (filterDocument)
+				{
+					AddWithValue(cmd, "document", document);
+				}
+				if (filterLastMod)
+				{
+					AddWithValue(cmd, "lastModifier", lastModifier);
+				}
+
+				using (DbDataReader reader = cmd.ExecuteReader())
+				{
+					while (reader.Read())
+					{
+						int id = (int)reader.GetInt32(0);
+						DateTime? createdDate = reader.GetValue(1) as DateTime?;
+						DateTime? modifiedDate = reader.GetValue(2) as DateTime?;
+						string displayString = reader.GetString(3);
+						string rawTokenizedString = reader.GetString(4);
+						bool goodCreated = !filterDateCreated || (createdDate.HasValue
+							&& DateTime.Compare(createdDate.Value, dateCreatedStartDT) > 0
+							&& DateTime.Compare(createdDate.Value, dateCreatedEndDT) < 0);
+						bool goodModified = !filterDateModified || (modifiedDate.HasValue
+							&& DateTime.Compare(modifiedDate.Value, dateModifiedStartDT) > 0
+							&& DateTime.Compare(modifiedDate.Value, dateModifiedEndDT) < 0);
+						if (goodCreated)
+						{
+							if (goodModified && !segmentsToDelete.ContainsKey(id))
+							{
+								segmentsToDelete.Add(id, rawTokenizedString);
+							}
+						}
+					}
+				}
+			}
+			if (conn != this.Connection)
+			{
+				conn.Dispose();
+			}
+			return segmentsToDelete;
+		}
+		
+		public List<LanguagePair> GetLanguagePairs()
+		{
+			List<LanguagePair> list = new List<LanguagePair>();
+			string text = "SELECT DISTINCT sl.[Code] as 'orig', sl.[EnglishName], tl.[Code] as 'trans', tl.[EnglishName] FROM [Translations] as t INNER JOIN [Segments] as ss ON t.[sourceSegment_id] = ss.id INNER JOIN [Segments] as ts ON t.[targetSegment_id] = ts.id INNER JOIN [Languages] as sl ON ss.[language_id] = sl.id INNER JOIN [Languages] as tl ON ts.[language_id] = tl.id ORDER BY 'orig', 'trans'";
+			DbConnection dbConnection = this.CreateConnection();
+			
+			try
+			{
+				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				{
+					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
+					{
+						while (dbDataReader.Read())
+						{
+							XmlLanguage source = new XmlLanguage();
+							source.Code = dbDataReader.GetString(0);
+							source.Language = dbDataReader.GetString(1);
+							if (source.Language.StartsWith("Unknown"))
+							{
+								source.Language = source.Code;
+							}
+							XmlLanguage target = new XmlLanguage();
+							target.Code = dbDataReader.GetString(2);
+							target.Language = dbDataReader.GetString(3);
+							if (target.Language.StartsWith("Unknown"))
+							{
+								target.Language = target.Code;
+							}
+							list.Add(new LanguagePair(source, target));
+						}
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				if (dbConnection != this.Connection)
+				{
+					dbConnection.Dispose();
+				}
+			}
+			return list;
+		}
+
+		public List<string> GetAllValues(string subfield, string container)
+		{
+			string text = "SELECT DISTINCT c.[" + QuoteIdentifier(subfield) + "] FROM [" + QuoteIdentifier(container) + "] c";
+			List<string> list = new List<string>();
+			DbConnection dbConnection = this.CreateConnection();
+			DbCommand dbCommand = this.CreateCommand(text, dbConnection);
+			try
+			{
+				DbDataReader dbDataReader = dbCommand.ExecuteReader();
+				try
+				{
+					while (dbDataReader.Read())
+					{
+						if (!dbDataReader.IsDBNull(0))
+						{
+							list.Add(dbDataReader.GetString(0));
+						}
+					}
+				}
+				finally
+				{
+					if (dbDataReader != null)
+					{
+						dbDataReader.Dispose();
+					}
+				}
+			}
+			finally
+			{
+				if (dbCommand != null)
+				{
+					dbCommand.Dispose();
+				}
+			}
+			if (dbConnection != this.Connection)
+			{
+				dbConnection.Dispose();
+			}
+			return list;
+		}
+
+		private static string QuoteIdentifier(string name)
+		{
+			return (name ?? string.Empty).Replace("]", "]]");
+		}
+		
+		public override DbConnection CreateConnection()
+		{
+			if (base.Transaction != null)
+			{
+				if (base.Transaction.Connection != null)
+				{
+					return base.Transaction.Connection;
+				}
+				throw new Exception();
+			}
+			DbConnection result = base.CreateConnection();
+			result.Open();
+			return result;
+		}
+	}
+}

@@ -1,0 +1,777 @@
+namespace TELTATRO.LingoProjectKit
+{
+	#region Using Directives
+
+	using System;
+	using System.Collections;
+	using System.Collections.Generic;
+	using System.Data;
+	using System.Data.Common;
+	using System.Globalization;
+	using System.IO;
+	using System.Linq;
+
+	using TELTATRO.CoreKit;
+	using TELTATRO.SqlKit;
+	using TELTATRO.XmlKit;
+
+	#endregion
+
+	public class MultiLingualProjectPropertyCache : ProjectPropertyCache
+	{
+		#region Private Fields
+
+		Dictionary<IUrl, List<LingoFileMetadata>> mMultiLingualFiles;
+
+		#endregion
+
+		#region Public Properties
+
+		public override bool CanMerge
+		{
+			get
+			{
+				return (from md in mMultiLingualFiles.Values
+						from s in md
+						where !String.IsNullOrEmpty(s.FlatName)
+						select s
+					).FirstOrDefault() != null;
+			}
+		}
+
+		public override IEnumerable<IUrl> AllCompletedFiles
+		{
+			get
+			{
+				if (mMultiLingualFiles.Count == 0)
+				{
+					this.Cache();
+				}
+
+				var cf = (from md in mMultiLingualFiles.Values
+						  from a in md
+						  where a.TranslationStatus.Code == "completed"
+						  select a.Url
+						 );
+
+				return cf.Distinct();
+			}
+		}
+
+		public override Int32 FileCount
+		{
+			get
+			{
+				return mMultiLingualFiles.Count;
+			}
+		}
+
+		/// <summary>
+		/// Gets the recently completed files.
+		/// </summary>
+		/// <value>The recently completed files.</value>
+		public override IEnumerable<IUrl> RecentlyCompletedFiles
+		{
+			get
+			{
+				if (mRecentlyCompletedFiles != null)
+				{
+					return mRecentlyCompletedFiles;
+				}
+
+				mRecentlyCompletedFiles = new List<IUrl>();
+
+				const String sql = "SELECT COALESCE([LastExported], '2000-01-01') FROM [Project] LIMIT 1";
+				var lastExport = new DateTime(2000, 01, 01, 0, 0, 0, DateTimeKind.Utc);
+				lock (SourceUrl)
+				{
+					var connection = CreateConnection();
+					using (var command = CreateCommand(sql, connection))
+					using (var rdr = command.ExecuteReader())
+					{
+						if (rdr.Read() && !rdr.IsDBNull(0))
+						{
+							lastExport = rdr.GetDateTime(0);
+						}
+					}
+					if (connection != Connection)
+					{
+						connection.Dispose();
+					}
+				}
+				var cf = (from s in mMultiLingualFiles.Values
+						  from md in s
+						  where md.TranslationStatus.Code == "completed" &&
+								md.StatusChanged.CompareTo(lastExport) == 1
+						  select md.Url
+					);
+
+				mRecentlyCompletedFiles.AddRange(cf);
+				return mRecentlyCompletedFiles;
+			}
+		}
+
+		#endregion
+
+		internal override Dictionary<IUrl, LingoFileMetadata> GetLingoFileMetaData(String language = null)
+		{
+			return mMultiLingualFiles.Cast<KeyValuePair<IUrl, List<LingoFileMetadata>>>()
+							.Select(kvp => new KeyValuePair<IUrl, LingoFileMetadata>(kvp.Key, kvp.Value.Where(val => val.TargetLanguage == language || language == null).First()))
+							.ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+
+
+		}
+		/// <summary>
+		/// Initializes a new instance of the <see cref="MultiLingualProjectPropertyCache"/> class.
+		/// </summary>
+		/// <param name="url">The URL.</param>
+		/// <param name="sourceLanguage">The source language.</param>
+		/// <param name="targetLanguages">The target languages.</param>
+		public MultiLingualProjectPropertyCache(IUrl url, String sourceLanguage, StringList targetLanguages)
+			: base(url, sourceLanguage, targetLanguages)
+		{
+			mMultiLingualFiles = new Dictionary<IUrl, List<LingoFileMetadata>>();
+			this.Cache();
+		}
+
+		public override void SetTranslationStatus(IUrl url, FileTranslationStatus status, String language)
+		{
+
+			var md = this.GetMetadata(url, language);
+			if (md == null ||
+				 status.Equals(md.TranslationStatus))
+			{
+				return;
+			}
+
+			const String sql = "UPDATE [File_Xliff] SET [translation_status_id] = @translationStatus, [StatusChanged] = @now WHERE [file_id] = @id AND [TargetLanguage] = @language";
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql, connection))
+				{
+					AddWithValue(command, "translationStatus", status.Id);
+					AddWithValue(command, "id", md.Id);
+					AddWithValue(command, "now", DateTime.UtcNow);
+					AddWithValue(command, "language", md.TargetLanguage);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			if (mRecentlyCompletedFiles != null &&
+				 status.Code == "completed" &&
+				 !mRecentlyCompletedFiles.Contains(url))
+			{
+				mRecentlyCompletedFiles.Add(url);
+			}
+			md.TranslationStatus = status;
+		}
+
+		protected override void SetSegmentCount(LingoFileMetadata info, Int32 segmentCount)
+		{
+
+			if (info.SegmentCount == segmentCount)
+			{
+				return;
+			}
+
+			info.SegmentCount = segmentCount;
+
+			const String sql = "UPDATE [File_Xliff] SET [SegmentCount] = @segmentCount WHERE [file_id] = @id AND [TargetLanguage] = @language";
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql, connection))
+				{
+					AddWithValue(command, "id", info.Id);
+					AddWithValue(command, "segmentCount", segmentCount);
+					AddWithValue(command, "language", info.TargetLanguage);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+		}
+
+		protected override void Cache()
+		{
+			if (mMultiLingualFiles == null)
+			{
+				return;
+			}
+			mMultiLingualFiles.Clear();
+
+			const String sql = @"
+				SELECT DISTINCT
+					 f.[Path], x.[SegmentCount], x.[Created], x.[LastUpdated], x.[LastBundled], f.[FlatName], f.[Title], 
+					 f.[Checksum], x.[StatusChanged], x.[translation_status_id], f.[diff_status_id], t.[DisplayName], 
+					 f.[id], x.[TargetLanguage]
+				FROM
+					[File] f INNER JOIN [FileType] t ON t.[id] = f.[file_type_id] INNER JOIN [File_Xliff] x ON x.[file_id] = f.[id]"
+				;
+
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql, connection))
+				using (var rdr = command.ExecuteReader())
+				{
+					while (rdr.Read())
+					{
+						if (rdr.IsDBNull(0))
+						{
+							break;
+						}
+
+						var url = new Url(this.TargetFolder, rdr.GetString(0));
+						var md = new LingoFileMetadata(url);
+						if (rdr.IsDBNull(1))
+						{
+							md.SegmentCount = 0;
+						}
+						else
+						{
+							md.SegmentCount = rdr.GetInt32(1);
+						}
+						if (!rdr.IsDBNull(2))
+						{
+							md.Created = rdr.GetDateTime(2);
+						}
+
+						if (!rdr.IsDBNull(3))
+						{
+							try
+							{
+								md.LastUpdated = DateTime.ParseExact(rdr.GetString(3),
+															"MM-dd-yyyy HH:mm:ss", null).ToUniversalTime();
+							}
+							catch
+							{
+								md.LastUpdated = DateTime.Parse(rdr.GetString(3)).ToUniversalTime();
+							}
+						}
+						if (!rdr.IsDBNull(4))
+						{
+							md.LastBundled = rdr.GetDateTime(4);
+						}
+						if (!rdr.IsDBNull(5))
+						{
+							md.FlatName = rdr.GetString(5);
+						}
+						if (!rdr.IsDBNull(6))
+						{
+							md.Title = rdr.GetString(6);
+						}
+						if (!rdr.IsDBNull(7))
+						{
+							md.Checksum = rdr.GetString(7);
+						}
+						if (!rdr.IsDBNull(8))
+						{
+							md.StatusChanged = rdr.GetDateTime(8);
+						}
+						if (!rdr.IsDBNull(9))
+						{
+							md.TranslationStatus = TranslationStatuses.Where(s => s.Id == rdr.GetInt32(9)).SingleOrDefault();
+						}
+						if (!rdr.IsDBNull(10))
+						{
+							md.DiffStatus = this.GetDiffStatusFromId(rdr.GetInt32(10), connection);
+						}
+						if (!rdr.IsDBNull(11))
+						{
+							md.FileType = rdr.GetString(11);
+						}
+						if (!rdr.IsDBNull(12))
+						{
+							md.Id = rdr.GetInt32(12);
+						}
+						if (!rdr.IsDBNull(13))
+						{
+							md.TargetLanguage = rdr.GetString(13);
+						}
+						if (!mMultiLingualFiles.ContainsKey(url))
+						{
+							mMultiLingualFiles.Add(url, new List<LingoFileMetadata>());
+						}
+						mMultiLingualFiles[url].Add(md);
+					}
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			if (!Url.UserTempPath.IsPrefixOf(this.SourceFolder))
+			{
+				this.CleanupMissingFiles();
+			}
+
+			foreach (var lm in mMultiLingualFiles.Values)
+			{
+				RetrieveTags(lm);
+			}
+		}
+
+		/// <summary>
+		/// Looks up the unbundled URL.
+		/// </summary>
+		/// <param name="flat">The flat.</param>
+		/// <returns></returns>
+		public override IUrl LookupUnbundledUrl(IUrl flat)
+		{
+			IUrl url = (from s in mMultiLingualFiles.Values
+						from md in s
+						where md.FlatName == flat.Name
+						select md.Url
+					).FirstOrDefault();
+			return url;
+		}
+
+		/// <summary>
+		/// Gets a collection of files that were updated.
+		/// </summary>
+		/// <returns>Collection of IUrl.</returns>
+		public override IEnumerable<IUrl> GetUpdatedFiles()
+		{
+			var cf = (from s in mMultiLingualFiles.Values
+					  from md in s
+					  where md.DiffStatus != XmlDiffStatus.Equal
+					  select md.Url.ToReplacedPrefix(this.TargetFolder, this.SourceFolder)
+				);
+			return cf.Distinct();
+		}
+
+		public override void SetLastUpdated(IUrl url, DateTime dt, String language)
+		{
+			var md = this.GetMetadata(url, language);
+			if (md == null)
+			{
+				return;
+			}
+
+			const String sql = "UPDATE [File_Xliff] SET [LastUpdated] = @lastUpdated WHERE [file_id] = @id AND [TargetLanguage] = @language";
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql, connection))
+				{
+					AddWithValue(command, "id", md.Id);
+					AddWithValue(command, "language", md.TargetLanguage);
+					AddWithValue(command, "lastUpdated", dt.ToString("u", CultureInfo.InvariantCulture));
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			md.LastUpdated = dt;
+		}
+		#region IProjectPropertyCache Members
+		public override void AddFile(IUrl url, Int32 segmentCount, DateTime created, DateTime modified, StringList tags, String language, LingoProject oldProject)
+		{
+			List<LingoFileMetadata> md = null;
+			LingoFileMetadata md2 = null;
+
+			if (!mMultiLingualFiles.TryGetValue(url, out md))
+			{
+				md = new List<LingoFileMetadata>();
+				md2 = new LingoFileMetadata(url);
+				md.Add(md2);
+			}
+			else
+			{
+				foreach (var tmp in md)
+				{
+					if (tmp.TargetLanguage == language)
+					{
+						md2 = tmp;
+						break;
+					}
+				}
+			}
+			if (md2 == null)
+			{
+				md2 = new LingoFileMetadata(url);
+				md.Add(md2);
+			}
+
+			if (md2.SegmentCount >= 0)
+			{
+				if (md2.SegmentCount == segmentCount)
+				{
+					return;
+				}
+				this.SetSegmentCount(md2, segmentCount);
+				return;
+			}
+
+			var defaultStatus = (from st in TranslationStatuses
+								 where st.Code == "untranslated"
+								 select st).FirstOrDefault();
+
+			if (oldProject != null) //Change xml using basis project
+			{
+				var status = oldProject.GetTranslationStatus(oldProject.TargetFolder.AddFile(url.Name), language);
+				if (status != null)
+				{
+					defaultStatus = status;
+				}
+			}
+			md2.TranslationStatus = defaultStatus;
+			md2.Title = this.DetermineTitle(url);
+			md2.Created = created;
+			md2.LastUpdated = modified;
+			md2.SegmentCount = segmentCount;
+			md2.TargetLanguage = language;
+
+			const String sqlFile = @"INSERT INTO [File] ([Path], [file_type_id], [Title], [Created]) VALUES" +
+											" (@path, @fileType, @title, @created)";
+			lock (SourceUrl)
+			{
+				IDbConnection connection = this.CreateConnection();
+
+				var id = this.FindFileId(url, connection);
+				var type = this.FindFileTypeId(url, connection);
+				var newEntry = false;
+				if (id == 0)
+				{
+					using (IDbCommand fileCommand = this.CreateCommand(sqlFile, connection))
+					{
+						String relativePathName = this.GetRelativePath(url).ToString();
+						AddWithValue(fileCommand, "path", relativePathName);
+						AddWithValue(fileCommand, "fileType", type);
+						AddWithValue(fileCommand, "title", md2.Title);
+						AddWithValue(fileCommand, "created", created);
+						fileCommand.ExecuteNonQuery();
+					}
+					id = this.GetLastIdentity(connection);
+					newEntry = true;
+				}
+				md2.Id = id;
+
+				if (newEntry && id > 0 && tags != null && tags.Count > 0)
+				{
+					AddFileTags(connection, md2, tags);
+				}
+				else if (tags != null && tags.Count > 0)
+				{
+					md2.AddFileTags(tags);
+				}
+
+				// get the file type
+				const String sq = @"SELECT [DisplayName] FROM [FileType] WHERE [id] = @typeID";
+				using (IDbCommand command = this.CreateCommand(sq, connection))
+				{
+					AddWithValue(command, "typeID", type);
+					using (IDataReader rdr = command.ExecuteReader())
+					{
+						if (rdr.Read() && !rdr.IsDBNull(0))
+						{
+							md2.FileType = rdr.GetString(0);
+						}
+					}
+				}
+
+				const String sqlXliff = "INSERT INTO [File_Xliff] ([file_id], [SegmentCount], [Created], " +
+										"[LastUpdated], [translation_status_id], [TargetLanguage]) VALUES (@fileid, " +
+										"@count, @created, @modified, @translationStatus, @language)";
+				using (IDbCommand command = this.CreateCommand(sqlXliff, connection))
+				{
+					AddWithValue(command, "fileid", md2.Id);
+					AddWithValue(command, "count", segmentCount);
+					AddWithValue(command, "translationStatus", defaultStatus.Id);
+					AddWithValue(command, "created", created);
+					AddWithValue(command, "modified", modified.ToString("u", CultureInfo.InvariantCulture));
+					AddWithValue(command, "language", language);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+			mMultiLingualFiles[url] = md;
+			mTranslatableFiles = null;
+		}
+
+		internal override IEnumerable<IUrl> GetTranslatableFiles()
+		{
+			if (mTranslatableFiles != null)
+			{
+				return mTranslatableFiles.Distinct<IUrl>();
+			}
+			mTranslatableFiles = (from s in mMultiLingualFiles.Values
+								  from lfm in s
+								  where lfm.SegmentCount > 0 || lfm.Url.HasExtensionIn(LingoProject.ImageExtensionList)
+								  select lfm.Url
+									).ToList<IUrl>();
+
+			return mTranslatableFiles.Distinct<IUrl>();
+		}
+
+		internal override void RemoveFile(IUrl url)
+		{
+			var md = GetMetadata(url, String.Empty);
+			if (md == null)
+			{
+				return;
+			}
+
+			const String sql1 = "DELETE FROM [Bundle_File] WHERE [file_id] = @id";
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql1, connection))
+				{
+					AddWithValue(command, "id", md.Id);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			const String sql2 = "DELETE FROM [File_Tag] WHERE [file_id] = @id";
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql2, connection))
+				{
+					AddWithValue(command, "id", md.Id);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			const String sql3 = "DELETE FROM [File] WHERE [id] = @id";
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql3, connection))
+				{
+					AddWithValue(command, "id", md.Id);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			mMultiLingualFiles.Remove(url);
+			if (mRecentlyCompletedFiles != null)
+			{
+				mRecentlyCompletedFiles.Remove(url);
+			}
+			if (mTranslatableFiles != null)
+			{
+				mTranslatableFiles.Remove(url);
+			}
+		}
+
+		protected override LingoFileMetadata GetMetadata(IUrl u, String language)
+		{
+			List<LingoFileMetadata> md = null;
+
+			#region Retrieving using url and lang
+			if (mMultiLingualFiles.TryGetValue(u, out md))
+			{
+				foreach (var val in md)
+				{
+					if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+					{
+						return val;
+					}
+				}
+
+			}
+			else if (u.GetFileName().LastIndexOf("_") > -1
+				 && mMultiLingualFiles.TryGetValue(u.GetUrlWithoutLanguage(), out md))
+			{
+				foreach (var val in md)
+				{
+					if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+					{
+						return val;
+					}
+				}
+			}
+			#endregion
+
+			#region Xml file and xml in props checks
+			if (u.IsInternalXliff() || u.HasExtensionIn("xml;props"))
+			{
+				var removedExt = u.RemoveExtension();
+				var preResult = this.GetMetadata(removedExt, language);
+				if (preResult != null || !u.HasExtensionIn("xml"))
+				{
+					return preResult;
+				}
+			}
+			#endregion
+
+			#region Source folder url checks
+			if (this.SourceFolder.IsPrefixOf(u))
+			{
+				u = u.ToReplacedPrefix(this.SourceFolder, this.TargetFolder);
+				if (mMultiLingualFiles.TryGetValue(u, out md))
+				{
+					foreach (var val in md)
+					{
+						if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+						{
+							return val;
+						}
+					}
+				}
+
+				var result = (from kvp in mMultiLingualFiles
+							  where kvp.Key.HasExtensionIn(u.Extension) && TargetFolder.IsPrefixOf(kvp.Key)
+							  select kvp.Value).FirstOrDefault();
+				if (result != null)
+				{
+					return result.Where(mdclose => mdclose.TargetLanguage == language).FirstOrDefault();
+				}
+			}
+			#endregion
+
+			#region Target folder url checks
+			if (this.TargetFolder.IsPrefixOf(u))
+			{
+				u = u.ToReplacedPrefix(this.TargetFolder, this.SourceFolder);
+				if (mMultiLingualFiles.TryGetValue(u, out md))
+				{
+					foreach (var val in md)
+					{
+						if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+						{
+							return val;
+						}
+					}
+				}
+			}
+			#endregion
+
+			return null;
+		}
+
+		public override void SetTags(IUrl url, StringList tags)
+		{
+			IDbConnection connection = this.CreateConnection();
+			var fileId = base.FindFileId(url, connection);
+			const String sql = @"DELETE FROM [File_Tag] WHERE [file_id] = @fileId";
+			using (IDbCommand command = this.CreateCommand(sql, connection))
+			{
+				AddWithValue(command, "fileId", fileId);
+				command.ExecuteNonQuery();
+			}
+			AddFileTags(connection, (from x in (from x in mMultiLingualFiles select from md in x.Value where md.Id == fileId select md)
+									 where x.Count() > 0
+									 select x).FirstOrDefault().ElementAt(0), tags.Distinct());
+			if (connection != Connection)
+			{
+				connection.Dispose();
+			}
+		}
+
+		protected override void CleanupMissingFiles()
+		{
+			var urls = mMultiLingualFiles.Keys.Where(u => !u.DoesExist()).ToList();
+			foreach (var url in urls)
+			{
+				this.RemoveFile(url);
+				mMultiLingualFiles.Remove(url);
+			}
+		}
+
+
+
+		internal override void RenameBasisProject(IUrl oldSource, IUrl newSource)
+		{
+			var md = this.GetMetadata(oldSource, string.Empty);
+			if (md == null)
+			{
+				return;
+			}
+
+			var oldPath = this.GetRelativePath(oldSource);
+			var newPath = this.GetRelativePath(newSource);
+			if (oldPath.Equals(newPath))
+			{
+				return;
+			}
+
+			const String sql = "UPDATE [File] SET [Path] = @newPath WHERE [Path] = @oldPath";
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+				using (var command = CreateCommand(sql, connection))
+				{
+					AddWithValue(command, "oldPath", oldPath);
+					AddWithValue(command, "newPath", newPath);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			var val = mMultiLingualFiles[oldSource];
+			foreach (var s in val)
+			{
+				s.Url = newSource;
+			}
+
+			mMultiLingualFiles.Add(newSource, val);
+			mMultiLingualFiles.Remove(oldSource);
+		}
+
+		public override void ResetDiffs()
+		{
+			const String sql = "UPDATE [File] SET [diff_status_id] = @equal WHERE [diff_status_id] <> @equal";
+			int equal;
+			lock (SourceUrl)
+			{
+				var connection = CreateConnection();
+
+				equal = FindDiffStatusId(XmlDiffStatus.Equal, connection);
+
+				using (var command = CreateCommand(sql, connection))
+				{
+					AddWithValue(command, "equal", equal);
+					command.ExecuteNonQuery();
+				}
+				if (connection != Connection)
+				{
+					connection.Dispose();
+				}
+			}
+
+			var ls = from s in mMultiLingualFiles.Values
+					 from md in s
+					 where md.DiffStatus != XmlDiffStatus.Equal
+					 select md;
+			foreach (LingoFileMetadata md in ls)
+			{
+				md.DiffStatus = XmlDiffStatus.Equal;
+			}
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,8 @@
+namespace TELTATRO.LingoProjectKit
+{
+	public enum BundleType
+	{
+		XlfBundle,
+		LingoBundle
+	}
+}

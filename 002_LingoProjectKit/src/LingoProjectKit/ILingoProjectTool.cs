@@ -1,0 +1,7 @@
+namespace TELTATRO.LingoProjectKit
+{
+	public interface ILingoProjectTool
+	{
+		void Open(LingoProject proj);
+	}
+}
