@@ -298,7 +298,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 			var url = new Url("resources:Templates/Template.tmx");
 			Load(url);
 			CreationTool = GlobalVariables.ProgramTitle;
-			CreationToolVersion = Application.ProductVersion;
+			CreationToolVersion = System.Windows.Forms.Application.ProductVersion;
 			CreationDate = DateTime.UtcNow;
 
 		}

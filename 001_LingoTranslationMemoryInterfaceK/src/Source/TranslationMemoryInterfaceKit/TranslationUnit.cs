@@ -397,7 +397,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 			
 				foreach (TranslationUnitVariant tuv in mVariants) {
 					XmlNode xn = tuv.ToXml();
-					Root.AppendChild(xn);
+					Root.AppendChildWithClone(xn);
 				}
 			
 			return Root;
@@ -410,7 +410,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 			TELTATRO.XmlKit.XmlNodeCreator creator = new XmlNodeCreator("prop");
 			creator.SetAttribute("type", type);
 			creator.Node.InnerText = value;
-			Root.AppendChild(creator.Node);
+			Root.AppendChildWithClone(creator.Node);
 		}
 
 		private string ParseProp(XmlNode n, string type) {

@@ -1,0 +1,41 @@
+// A stand-in for the maker's kit TELTATRO.CoreKit: file system access through URLs.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace TELTATRO.CoreKit {
+	public enum FileTreeOperation {
+		None,
+		Shallow,
+		Deep
+	}
+
+	public class FileSystem {
+		static readonly FileSystem sShared = new FileSystem();
+
+		public static FileSystem Shared { get { return sShared; } }
+
+		/// <summary>Writes the stream to the file, making its folder; the stream is closed.</summary>
+		public void WriteToDisk(MemoryStream stream, IUrl url) {
+			using (stream) {
+				string path = url.ToFileSystemPath();
+				string folder = Path.GetDirectoryName(path);
+				if (!string.IsNullOrEmpty(folder))
+					Directory.CreateDirectory(folder);
+				File.WriteAllBytes(path, stream.ToArray());
+			}
+		}
+
+		public bool TryWriteToDisk(MemoryStream stream, IUrl url) {
+			try {
+				WriteToDisk(stream, url);
+				return true;
+			} catch (IOException) {
+				return false;
+			} catch (UnauthorizedAccessException) {
+				return false;
+			}
+		}
+	}
+}
