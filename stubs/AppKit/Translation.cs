@@ -4,7 +4,7 @@ using TELTATRO.CoreKit;
 
 namespace TELTATRO.AppKit {
 	/// <summary>A segment: text in which each inline tag stands as one marker character.</summary>
-	public interface ITokenizedString : IComparable<ITokenizedString> {
+	public partial interface ITokenizedString : IComparable<ITokenizedString> {
 		bool IsEmpty { get; }
 		int Length { get; }
 		/// <summary>The text without tags.</summary>
@@ -19,7 +19,7 @@ namespace TELTATRO.AppKit {
 		ITokenizedString ReplaceText(string oldText, string newText);
 	}
 
-	public interface ITranslationSuggestion {
+	public partial interface ITranslationSuggestion {
 		ITokenizedString SourceSegment { get; }
 		ITokenizedString TargetSegment { get; }
 		string PreContext { get; }
@@ -61,7 +61,7 @@ namespace TELTATRO.AppKit {
 	}
 
 	/// <summary>The host's global settings and keys.</summary>
-	public static class GlobalVariables {
+	public static partial class GlobalVariables {
 		public static string ProgramTitle { get { return "Lingo"; } }
 	}
 }

@@ -13,7 +13,7 @@ namespace TELTATRO.CoreKit {
 		void SetStatus2(string status);
 	}
 
-	public class ExecContext {
+	public partial class ExecContext {
 		int mProgress, mMaximum, mProgress2, mMaximum2;
 
 		public ExecContext() { }
@@ -82,7 +82,7 @@ namespace TELTATRO.CoreKit {
 	}
 
 	/// <summary>The base of a job: it runs DoThreadedJob, reporting through its ExecContext.</summary>
-	public class Controller {
+	public partial class Controller {
 		ExecContext mExecContext;
 
 		public ExecContext ExecContext {

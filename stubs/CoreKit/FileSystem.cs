@@ -11,7 +11,7 @@ namespace TELTATRO.CoreKit {
 		Deep
 	}
 
-	public class FileSystem {
+	public partial class FileSystem {
 		static readonly FileSystem sShared = new FileSystem();
 
 		public static FileSystem Shared { get { return sShared; } }

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 
 namespace TELTATRO.CoreKit {
-	public class Registry {
+	public partial class Registry {
 		static Registry sShared = new Registry();
 		static Registry sSharedTorbeTra = new Registry();
 		readonly Dictionary<string, object> mValues = new Dictionary<string, object>();

@@ -3,7 +3,7 @@ using System;
 using System.Globalization;
 
 namespace TELTATRO.CoreKit {
-	public static class StringExtensions {
+	public static partial class StringExtensions {
 		const string Tmx8601 = "yyyyMMdd'T'HHmmss'Z'";
 
 		/// <summary>"en-US" becomes "en".</summary>

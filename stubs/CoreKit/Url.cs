@@ -8,7 +8,7 @@ using System.Linq;
 using System.Text;
 
 namespace TELTATRO.CoreKit {
-	public interface IUrl {
+	public partial interface IUrl {
 		string PlainPath { get; }
 		string Name { get; }
 		string NameWithoutExtension { get; }
@@ -33,7 +33,7 @@ namespace TELTATRO.CoreKit {
 		IUrl ToRelative(IUrl baseUrl);
 	}
 
-	public class Url : IUrl {
+	public partial class Url : IUrl {
 		string mScheme;   // "" for a relative name
 		string mPath;     // '/' separated
 		List<KeyValuePair<string, string>> mArguments = new List<KeyValuePair<string, string>>();

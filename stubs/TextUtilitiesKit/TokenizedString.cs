@@ -10,7 +10,7 @@ using System.Xml;
 using TELTATRO.AppKit;
 
 namespace TELTATRO.TextUtilitiesKit {
-	public class TokenizedString : ITokenizedString {
+	public partial class TokenizedString : ITokenizedString {
 		readonly string mText;
 		readonly List<ITagToken> mTags;
 

@@ -8,7 +8,7 @@ using System.Xml;
 using TELTATRO.CoreKit;
 
 namespace TELTATRO.XmlKit {
-	public static class XmlExtensions {
+	public static partial class XmlExtensions {
 		public static XmlNode LookupChild(this XmlNode node, string name) {
 			return node == null ? null : node.ChildNodes.Cast<XmlNode>().FirstOrDefault(c => c is XmlElement && c.Name == name);
 		}
