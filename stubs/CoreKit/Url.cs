@@ -93,8 +93,8 @@ namespace TELTATRO.CoreKit {
 		}
 
 		/// <summary>"db", "tmx" become the file patterns "*.db", "*.tmx".</summary>
-		public static List<string> ExtensionListToPatternList(params string[] extensions) {
-			return extensions.SelectMany(e => e.Split(';')).Where(e => e.Length > 0).Select(e => "*." + e.TrimStart('*', '.')).ToList();
+		public static StringList ExtensionListToPatternList(params string[] extensions) {
+			return new StringList(extensions.SelectMany(e => e.Split(';')).Where(e => e.Length > 0).Select(e => "*." + e.TrimStart('*', '.')));
 		}
 		#endregion
 

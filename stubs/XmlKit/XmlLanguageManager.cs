@@ -25,13 +25,13 @@ namespace TELTATRO.XmlKit {
 	}
 
 	public class XmlLanguageManager : IEnumerable<XmlLanguage> {
-		static readonly XmlLanguageManager sShared = new XmlLanguageManager();
 		static readonly string[] sCodes = {
 			"ar", "bg", "cs", "da", "de", "de-at", "de-ch", "de-de", "el", "en", "en-au", "en-ca", "en-gb", "en-us",
 			"es", "es-es", "es-mx", "et", "fi", "fr", "fr-ca", "fr-ch", "fr-fr", "he", "hi", "hr", "hu", "id", "it",
 			"it-it", "ja", "ja-jp", "ko", "ko-kr", "lt", "lv", "nl", "nl-nl", "nb", "pl", "pt", "pt-br", "pt-pt",
 			"ro", "ru", "sk", "sl", "sr", "sv", "sv-se", "th", "tr", "uk", "vi", "zh-cn", "zh-tw"
 		};
+		static readonly XmlLanguageManager sShared = new XmlLanguageManager();
 		readonly List<XmlLanguage> mLanguages;
 
 		XmlLanguageManager() {

@@ -356,7 +356,6 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 
 			// these two should come in pairs
 			GC.WaitForPendingFinalizers();
-			GC.WaitForFullGCComplete();
 
 			GC.Collect();
 		}

@@ -281,7 +281,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				foreach (TranslationMemoryConnection tmConn in this.TMConnections)
 				{
-					if (tmConn.ConnectionUrl == conURL && tmConn.AssureConnection(this.ExecContext))
+					if (tmConn.ConnectionUrl.Equals(conURL) && tmConn.AssureConnection(this.ExecContext))
 					{
 						return tmConn;
 					}
@@ -691,7 +691,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 			foreach (TranslationMemoryConnection conn in this.TMConnections)
 			{
-				if (connection == null || conn.ConnectionUrl == connection)
+				if (connection == null || conn.ConnectionUrl.Equals(connection))
 				{
 					if (conn.AssureConnection(this.ExecContext))
 					{
@@ -778,7 +778,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			foreach (TranslationMemoryConnection conn in TMConnections)
 			{
-				if (conn.ConnectionUrl == con && conn.AssureConnection(ExecContext))
+				if (conn.ConnectionUrl.Equals(con) && conn.AssureConnection(ExecContext))
 				{
 					return conn.LingoDatabaseWrapper.GetLanguagePairs();
 				}
@@ -789,9 +789,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		private UploadStatus UpdateSegment(int translationID, int sourceID, int newTargetID, IUrl connection)
 		{
 			int success = -1;
-			foreach (LingoTranslationMemoryConnection conn in TMConnections)
+			foreach (TranslationMemoryConnection conn in TMConnections)
 			{
-				if (conn == connection)
+				if (conn.ConnectionUrl.Equals(connection))
 				{
 					if (0 >= translationID)
 					{

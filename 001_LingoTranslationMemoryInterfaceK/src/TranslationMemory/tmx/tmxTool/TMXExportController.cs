@@ -119,7 +119,6 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			ExecContext.SetStatus("");
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
-			GC.WaitForFullGCComplete();			
 			GC.Collect();
 			// Now save the file.
 			TMXFile.SaveTo(Output, true);
