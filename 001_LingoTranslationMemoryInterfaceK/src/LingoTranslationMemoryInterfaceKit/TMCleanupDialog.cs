@@ -59,7 +59,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			
 			switch(mCleanupType)
 			{
-				case CleanupType.Duplicates:
+				case CleanupType.RemoveDuplicates:
 					mStatus.Text = "Removing duplicates...";
 					break;
 				case CleanupType.FindReplace:
@@ -99,7 +99,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			
 			switch (mCleanupType)
 			{
-				case CleanupType.Duplicates:
+				case CleanupType.RemoveDuplicates:
 					mDatabaseWrapper.PerformCleanupRemoveDuplicates();
 					break;
 				case CleanupType.FindReplace:
