@@ -5,10 +5,23 @@ using System.IO;
 using System.Linq;
 
 namespace TELTATRO.CoreKit {
+	[Flags]
 	public enum FileTreeOperation {
-		None,
-		Shallow,
-		Deep
+		None = 0,
+		File = 1,
+		FilesOnly = 1,
+		DirectoriesWithFiles = 2 | 8,
+		RecurseTree = 8,
+		Recursive = 8,
+		Recursion = 8,
+		AllDirectories = 8,
+		Deep = 8,
+		OnlyTopFiles = 16,
+		OnlyTopFolder = 16,
+		ThisFolderOnly = 16,
+		TopDirectoryOnly = 16,
+		Shallow = 16,
+		DepthFirst = 32
 	}
 
 	public partial class FileSystem {

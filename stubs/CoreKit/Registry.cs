@@ -72,7 +72,7 @@ namespace TELTATRO.CoreKit {
 	}
 
 	/// <summary>A list of strings.</summary>
-	public class StringList : List<string> {
+	public partial class StringList : List<string> {
 		public StringList() { }
 		public StringList(IEnumerable<string> items) : base(items) { }
 

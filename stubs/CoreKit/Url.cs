@@ -243,7 +243,7 @@ namespace TELTATRO.CoreKit {
 	}
 
 	/// <summary>A list of URLs.</summary>
-	public class UrlList : List<IUrl> {
+	public partial class UrlList : List<IUrl> {
 		public UrlList() { }
 		public UrlList(IEnumerable<IUrl> urls) : base(urls) { }
 	}

@@ -110,7 +110,7 @@ namespace TELTATRO.XmlKit {
 	}
 
 	/// <summary>Makes elements in one shared scratch document.</summary>
-	public class XmlNodeCreator {
+	public partial class XmlNodeCreator {
 		static readonly XmlDocument sScratch = new XmlDocument();
 
 		public XmlNodeCreator(string name) {
@@ -137,7 +137,7 @@ namespace TELTATRO.XmlKit {
 		}
 	}
 
-	public static class XmlNodeWrapper {
+	public static partial class XmlNodeWrapper {
 		public static string GetAttributeString(XmlNode node, string name, string defaultValue) {
 			return node.GetAttributeString(name, defaultValue);
 		}

@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Linq;
 
 namespace TELTATRO.XmlKit {
-	public class XmlLanguage {
+	public partial class XmlLanguage {
 		public string Code { get; set; }
 		public string Language { get; set; }
 
