@@ -1,0 +1,95 @@
+// A stand-in for the maker's kit TELTATRO.FilePackageKit: file packages (Lingo bundles, Flare project packages) as
+// zip archives, written and read with DotNetZip. Each file is stored under its path relative to the reference folder.
+using System;
+using System.IO;
+using System.Linq;
+using Ionic.Zip;
+using TELTATRO.CoreKit;
+
+namespace TELTATRO.FilePackageKit {
+	/// <summary>A zip package: Create, AddFile..., Close writes it; Open, Unpack reads it.</summary>
+	public class FilePackage : IFilePackage {
+		ZipFile mZip;
+		IUrl mArchive;
+		bool mWritable;
+
+		/// <summary>The folder that the stored paths are relative to.</summary>
+		public IUrl ReferenceFolder { get; set; }
+
+		public void Create(IUrl archive) {
+			mArchive = archive;
+			mWritable = true;
+			mZip = new ZipFile();
+		}
+
+		public void Open(IUrl archive) {
+			mArchive = archive;
+			mWritable = false;
+			mZip = ZipFile.Read(archive.ToFileSystemPath());
+		}
+
+		/// <summary>Adds a file under its path relative to ReferenceFolder (or its name when it lies elsewhere).</summary>
+		public void AddFile(IUrl url) {
+			if (mZip == null || !url.DoesFileExist())
+				return;
+			string path = url.ToFileSystemPath();
+			string entry = ReferenceFolder != null && ReferenceFolder.IsPrefixOf(url)
+				? path.Substring(ReferenceFolder.ToFolder().ToFileSystemPath().TrimEnd('/').Length).TrimStart('/')
+				: url.Name;
+			if (mZip.ContainsEntry(entry) || mArchive != null && url.EqualsPlain(mArchive))
+				return;
+			mZip.AddEntry(entry, File.ReadAllBytes(path));
+		}
+
+		/// <summary>Unpacks every entry under the folder; returns the files written.</summary>
+		public UrlList Unpack(IUrl folder) {
+			var files = new UrlList();
+			foreach (ZipEntry entry in mZip.Entries.Where(e => !e.IsDirectory)) {
+				IUrl target = folder.ToFolder().AddFile(entry.FileName.Replace('\\', '/'));
+				Directory.CreateDirectory(target.ToFolder().ToFileSystemPath());
+				FileSystem.Shared.TryDeleteFile(target, true);
+				using (Stream stream = File.Create(target.ToFileSystemPath()))
+					entry.Extract(stream);
+				files.Add(target);
+			}
+			return files;
+		}
+
+		public void Close() {
+			if (mZip == null)
+				return;
+			if (mWritable) {
+				Directory.CreateDirectory(mArchive.ToFolder().ToFileSystemPath());
+				mZip.Save(mArchive.ToFileSystemPath());
+			}
+			mZip.Dispose();
+			mZip = null;
+		}
+
+		public void Dispose() {
+			Close();
+		}
+	}
+
+	/// <summary>Packs a project (the folder of SourceUrl, the project file) into one package.</summary>
+	public class FilePackageCreator {
+		public IUrl SourceUrl { get; set; }
+
+		public void CreatePackage(IUrl archive, ExecContext exec) {
+			IUrl folder = SourceUrl.ToFolder();
+			using (var package = new FilePackage()) {
+				// entries keep the project's folder name: <project>/<files>
+				package.ReferenceFolder = new Url(folder.ToFileSystemPath().TrimEnd('/')).ToFolder();
+				package.Create(archive);
+				UrlList files = FileSystem.Shared.CollectFiles(folder, FileTreeOperation.Recursive);
+				if (exec != null)
+					exec.SetProgress(0, files.Count);
+				foreach (IUrl file in files) {
+					package.AddFile(file);
+					if (exec != null)
+						exec.IncProgress(1);
+				}
+			}
+		}
+	}
+}
