@@ -263,17 +263,6 @@ namespace TELTATRO.CoreKit {
 		public const string ExtensionList = "log;lilog";
 	}
 
-	public static class GrepHelper {
-		/// <summary>True when the file's text holds the string.</summary>
-		public static bool FileContainsString(IUrl url, string text) {
-			try {
-				return url.DoesFileExist() && File.ReadAllText(url.ToFileSystemPath()).Contains(text);
-			} catch (IOException) {
-				return false;
-			}
-		}
-	}
-
 	public static class StringHelpers {
 		/// <summary>"Name12" gives "Name" and 12 in <paramref name="number"/>; without a number suffix the text is kept
 		/// and the number is left as it is.</summary>
@@ -400,6 +389,11 @@ namespace TELTATRO.CoreKit {
 			Sort((a, b) => string.Compare(a.ToFileSystemPath(), b.ToFileSystemPath(), StringComparison.OrdinalIgnoreCase));
 		}
 
+		/// <summary>The files with one of the extensions.</summary>
+		public UrlList FindFilesWithExtensionIn(string extensionList) {
+			return new UrlList(this.Where(u => u.HasExtensionIn(extensionList)));
+		}
+
 		public UrlList ToRelative(IUrl baseUrl) {
 			return new UrlList(this.Select(u => u.ToRelative(baseUrl)));
 		}
@@ -414,6 +408,15 @@ namespace TELTATRO.CoreKit {
 			foreach (IUrl url in urls.ToList())
 				list.Add(url);
 		}
+
+		/// <summary>The items, each once, with equality decided by the function.</summary>
+		public static IEnumerable<T> Distinct<T>(this IEnumerable<T> items, Func<T, T, bool> equals) {
+			var kept = new List<T>();
+			foreach (T item in items)
+				if (!kept.Any(k => equals(k, item)))
+					kept.Add(item);
+			return kept;
+		}
 	}
 
 	public partial class ExecContext {
@@ -425,6 +428,10 @@ namespace TELTATRO.CoreKit {
 
 		public void LogStandard(string format, params object[] args) {
 			LogStandard(args == null || args.Length == 0 ? format : string.Format(format, args));
+		}
+
+		public void SetStatus2(string format, params object[] args) {
+			SetStatus2(args == null || args.Length == 0 ? format : string.Format(format, args));
 		}
 
 		public void LogException(LogEntry entry) {

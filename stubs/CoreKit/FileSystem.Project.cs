@@ -161,6 +161,11 @@ namespace TELTATRO.CoreKit {
 			return CollectFiles(folder, patterns, FileTreeOperation.Recursive);
 		}
 
+		/// <summary>The files below the folder (recursively) that match the patterns.</summary>
+		public UrlList CollectFiles(IUrl folder, string patterns = "*") {
+			return CollectFiles(folder, patterns, FileTreeOperation.Recursive);
+		}
+
 		public void CollectFiles(IUrl folder, UrlList list, IEnumerable<string> patterns, FileTreeOperation operation) {
 			CollectFiles(folder, list, string.Join(";", patterns ?? new string[0]), operation);
 		}
@@ -220,7 +225,7 @@ namespace TELTATRO.CoreKit {
 			return list;
 		}
 
-		public UrlList CollectFolders(IUrl folder, FileTreeOperation operation) {
+		public UrlList CollectFolders(IUrl folder, FileTreeOperation operation = FileTreeOperation.Recursive) {
 			return CollectFolders(folder, "*", operation);
 		}
 
@@ -255,21 +260,22 @@ namespace TELTATRO.CoreKit {
 			CopyFile(source, target);
 		}
 
-		public void CopyFile(IUrl source, IUrl target) {
-			CopyFile(source, target, DeleteOldAction.Overwrite, ReadOnlyAction.ForceNormal, PostCopyAction.None);
+		public bool CopyFile(IUrl source, IUrl target) {
+			return CopyFile(source, target, DeleteOldAction.Overwrite, ReadOnlyAction.ForceNormal, PostCopyAction.None);
 		}
 
-		public void CopyFile(IUrl source, IUrl target, DeleteOldAction deleteOld, ReadOnlyAction readOnly) {
-			CopyFile(source, target, deleteOld, readOnly, PostCopyAction.None);
+		public bool CopyFile(IUrl source, IUrl target, DeleteOldAction deleteOld, ReadOnlyAction readOnly) {
+			return CopyFile(source, target, deleteOld, readOnly, PostCopyAction.None);
 		}
 
 		/// <summary>Copies a file, making the target's folder. An existing target is kept with DeleteOldAction.Keep;
-		/// a read-only target is made writable unless ReadOnlyAction.CancelOperation says to give up (an IOException).</summary>
-		public void CopyFile(IUrl source, IUrl target, DeleteOldAction deleteOld, ReadOnlyAction readOnly, PostCopyAction post) {
+		/// a read-only target is made writable unless ReadOnlyAction.CancelOperation says to give up (an IOException).
+		/// True when the file was copied.</summary>
+		public bool CopyFile(IUrl source, IUrl target, DeleteOldAction deleteOld, ReadOnlyAction readOnly, PostCopyAction post) {
 			string from = source.ToFileSystemPath(), to = target.ToFileSystemPath();
 			if (File.Exists(to)) {
 				if (deleteOld == DeleteOldAction.Keep)
-					return;
+					return false;
 				if (IsReadOnly(target)) {
 					if (readOnly == ReadOnlyAction.CancelOperation)
 						throw new IOException("The file " + to + " is read-only.");
@@ -284,6 +290,7 @@ namespace TELTATRO.CoreKit {
 			if (post == PostCopyAction.SetRecent)
 				File.SetLastWriteTime(to, DateTime.Now);
 			mCopiedFiles.AddUnique(target);
+			return true;
 		}
 
 		/// <summary>Copies a file into a folder under its name; returns the copy.</summary>
@@ -301,7 +308,7 @@ namespace TELTATRO.CoreKit {
 		/// and not the exclude patterns into another folder, keeping their relative paths. FolderCopy.IncludeFoldersOnly
 		/// makes the folders only; FileCopy.OverwriteIfNewer and FileCopyTime keep a target that is not older.</summary>
 		public void CopyContents(FileCopy copy, IUrl source, IUrl target, string include, string exclude, FileTreeOperation operation,
-			FolderCopy folders, ReadOnlyAction readOnly, PostCopyAction post) {
+			FolderCopy folders, ReadOnlyAction readOnly = ReadOnlyAction.ForceNormal, PostCopyAction post = PostCopyAction.None) {
 			string root = source.ToFolder().ToFileSystemPath().TrimEnd('/');
 			if (!Directory.Exists(root))
 				throw new DirectoryNotFoundException(root);
@@ -356,18 +363,19 @@ namespace TELTATRO.CoreKit {
 			}
 		}
 
-		public void DeleteFile(IUrl url) {
-			DeleteFile(url, false);
+		public bool DeleteFile(IUrl url) {
+			return DeleteFile(url, false);
 		}
 
-		/// <summary>Deletes a file; <paramref name="force"/> deletes a read-only one too. A missing file is no error.</summary>
-		public void DeleteFile(IUrl url, bool force) {
+		/// <summary>Deletes a file; <paramref name="force"/> deletes a read-only one too. False when there was none.</summary>
+		public bool DeleteFile(IUrl url, bool force) {
 			string path = url.ToFileSystemPath();
 			if (!File.Exists(path))
-				return;
+				return false;
 			if (force)
 				MakeWritable(path);
 			File.Delete(path);
+			return true;
 		}
 
 		public bool TryDeleteFile(IUrl url) {
@@ -384,6 +392,10 @@ namespace TELTATRO.CoreKit {
 		}
 
 		/// <summary>Deletes a folder and everything in it (read-only files too).</summary>
+		public void DeleteFolder(IUrl folder, bool force) {
+			DeleteFolder(folder);
+		}
+
 		public void DeleteFolder(IUrl folder) {
 			string path = folder.ToFileSystemPath();
 			if (!Directory.Exists(path))
@@ -477,6 +489,15 @@ namespace TELTATRO.CoreKit {
 				return;
 			FileAttributes attributes = File.GetAttributes(path);
 			File.SetAttributes(path, hidden ? attributes | FileAttributes.Hidden : attributes & ~FileAttributes.Hidden);
+		}
+
+		public void WriteToDisk(byte[] data, IUrl url) {
+			WriteToDisk(new MemoryStream(data), url);
+		}
+
+		/// <summary>Writes text as UTF-8.</summary>
+		public void WriteToDisk(string text, IUrl url) {
+			WriteToDisk(new UTF8Encoding(false).GetBytes(text ?? string.Empty), url);
 		}
 
 		public Stream OpenFile(IUrl url) {

@@ -10,7 +10,8 @@ using System.Text;
 
 namespace TELTATRO.CoreKit {
 	public partial interface IUrl {
-		string NameWithoutAnyExtensions { get; }
+		string NameWithoutAnyExtensions();
+		bool IsRelative { get; }
 		string HashedUrlName { get; }
 		bool IsEmpty { get; }
 		bool IsFolderPath { get; }
@@ -45,6 +46,12 @@ namespace TELTATRO.CoreKit {
 
 		public Url() : this(string.Empty) { }
 
+		/// <summary>A copy of a URL.</summary>
+		public Url(IUrl url) : this(url.ToString()) { }
+
+		/// <summary>A relative URL made absolute against a base folder.</summary>
+		public Url(IUrl baseUrl, IUrl relative) : this(baseUrl, relative.PlainPath) { }
+
 		/// <summary>A URL relative to a base folder (an absolute one is taken as it is).</summary>
 		public Url(IUrl baseUrl, string relative) : this(Combine(baseUrl, relative)) { }
 
@@ -71,14 +78,14 @@ namespace TELTATRO.CoreKit {
 			get { return new Url(Path.GetTempPath().Replace('\\', '/').TrimEnd('/') + "/"); }
 		}
 
-		/// <summary>A new, unused file name in the temporary folder.</summary>
-		public static IUrl GenerateTemporary(string extension) {
-			return UserTempPath.AddFile("lingo" + Guid.NewGuid().ToString("N") + "." + (extension ?? "tmp").TrimStart('.'));
+		/// <summary>A new, unused file name in the folder: prefix, a unique part, extension.</summary>
+		public static IUrl GenerateTemporary(IUrl folder, string prefix, string extension) {
+			return folder.ToFolder().AddFile(prefix + Guid.NewGuid().ToString("N") + "." + (extension ?? "tmp").TrimStart('.'));
 		}
 
-		/// <summary>A new, empty folder in the temporary folder.</summary>
-		public static IUrl GenerateTemporaryDirectory() {
-			IUrl folder = UserTempPath.AddFolder("lingo" + Guid.NewGuid().ToString("N"));
+		/// <summary>A new, empty folder in the temporary folder, its name starting with the prefix.</summary>
+		public static Url GenerateTemporaryDirectory(string prefix) {
+			var folder = (Url)UserTempPath.AddFolder(prefix + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder.ToFileSystemPath());
 			return folder;
 		}
@@ -105,13 +112,14 @@ namespace TELTATRO.CoreKit {
 			}
 		}
 
-		public string NameWithoutAnyExtensions {
-			get {
-				string name = Name;
-				int dot = name.IndexOf('.');
-				return dot <= 0 ? name : name.Substring(0, dot);
-			}
+		public string NameWithoutAnyExtensions() {
+			string name = Name;
+			int dot = name.IndexOf('.');
+			return dot <= 0 ? name : name.Substring(0, dot);
 		}
+
+		/// <summary>True for a URL without scheme (a path relative to some folder).</summary>
+		public bool IsRelative { get { return mScheme.Length == 0; } }
 
 		/// <summary>A file name that stands for the whole URL: its name with a short hash of the path.</summary>
 		public string HashedUrlName {

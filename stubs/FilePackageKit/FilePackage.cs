@@ -41,6 +41,15 @@ namespace TELTATRO.FilePackageKit {
 			mZip.AddEntry(entry, File.ReadAllBytes(path));
 		}
 
+		/// <summary>Adds a file's contents from a stream under the file's name.</summary>
+		public void AddFile(IUrl url, Stream contents, string mimeType) {
+			if (mZip == null || mZip.ContainsEntry(url.Name))
+				return;
+			var data = new MemoryStream();
+			contents.CopyTo(data);
+			mZip.AddEntry(url.Name, data.ToArray());
+		}
+
 		/// <summary>Unpacks every entry under the folder; returns the files written.</summary>
 		public UrlList Unpack(IUrl folder) {
 			var files = new UrlList();

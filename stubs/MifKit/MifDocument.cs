@@ -112,9 +112,19 @@ namespace TELTATRO.MifKit {
 		}
 
 		/// <summary>The string value of the first child with the tag.</summary>
-		public string GetChildStringValue(string tag, string defaultValue) {
+		public string GetChildStringValue(string tag, string defaultValue = null) {
 			MifNode child = Children.FirstOrDefault(c => c.Tag == tag);
 			return child == null ? defaultValue : child.ValueInUnicode;
+		}
+
+		/// <summary>Sets the string value of the first child with the tag, making the child when there is none.</summary>
+		public void SetChildStringValue(string tag, string value) {
+			MifNode child = Children.FirstOrDefault(c => c.Tag == tag);
+			if (child == null) {
+				child = new MifNode(tag) { Parent = this };
+				Children.Add(child);
+			}
+			child.Value = "`" + MifCharCodeConverter.ToMifString(value) + "'";
 		}
 
 		internal IEnumerable<MifNode> All() {
@@ -221,8 +231,8 @@ namespace TELTATRO.MifKit {
 
 		/// <summary>Points the file links (book components, imported graphics) at the folder; returns each linked file's
 		/// old place and new place.</summary>
-		public IEnumerable<KeyValuePair<IUrl, IUrl>> UpdateLinks(IUrl folder, bool derivedFilesToo) {
-			var moved = new List<KeyValuePair<IUrl, IUrl>>();
+		public IDictionary<IUrl, IUrl> UpdateLinks(IUrl folder, bool derivedFilesToo) {
+			var moved = new Dictionary<IUrl, IUrl>();
 			IUrl from = SourceUrl == null ? folder : SourceUrl.ToFolder();
 			foreach (MifNode node in RootNode.All().Where(n => n.Tag == "FileName" || n.Tag == "ImportObFileDI").ToList()) {
 				string relative = new MifDIPath2UrlConverter(node.ValueInUnicode).UrlSource;
@@ -230,13 +240,13 @@ namespace TELTATRO.MifKit {
 					continue;
 				IUrl old = new Url(from, relative);
 				IUrl target = new Url(folder, relative);
-				moved.Add(new KeyValuePair<IUrl, IUrl>(old, target));
+				moved[old] = target;
 				node.ValueInUnicode = MifDIPathBuilder.Format(target.ToRelative(folder));
 			}
 			return moved;
 		}
 
-		public IEnumerable<KeyValuePair<IUrl, IUrl>> UpdateLinks(IUrl folder) {
+		public IDictionary<IUrl, IUrl> UpdateLinks(IUrl folder) {
 			return UpdateLinks(folder, false);
 		}
 

@@ -36,12 +36,17 @@ namespace TELTATRO.XliffKit {
 		public IUrl Original { get; private set; }
 		/// <summary>The skeleton: the original with the units' places marked.</summary>
 		public IUrl Skeleton { get { return Original.AddExtension(SkeletonExtension); } }
-		public string SourceLanguage { get; private set; }
-		public string TargetLanguage { get; private set; }
+		public string SourceLanguage { get; set; }
+		public string TargetLanguage { get; set; }
 		/// <summary>The kind of original: "xml", "mif" or "plaintext".</summary>
 		public string DataType { get; private set; }
+		/// <summary>The name of the filter the file was made with (its file-filter); null when none.</summary>
+		public string Filter {
+			get { return FilterDocument == null || FilterDocument.DocumentElement == null ? null : FilterDocument.DocumentElement.GetMadCapAttributeString("file-filter", null); }
+		}
+
 		/// <summary>The filter document the file was made with; null when none.</summary>
-		public XmlDocument Filter { get; private set; }
+		public XmlDocument FilterDocument { get; private set; }
 		public bool IsDocToHelpFile { get; set; }
 
 		/// <summary>The units to translate.</summary>
@@ -108,12 +113,17 @@ namespace TELTATRO.XliffKit {
 			return GetXliff(file, string.Empty);
 		}
 
+		public static XliffFile GetXliff(IUrl file, string sourceLanguage, string targetLanguage) {
+			return GetXliff(file, sourceLanguage, targetLanguage, null, false, null);
+		}
+
 		/// <summary>The XLIFF of a file, made (with its skeleton) when there is none or the file is newer.</summary>
 		public static XliffFile GetXliff(IUrl file, string sourceLanguage, string targetLanguage, XmlDocument filter) {
 			return GetXliff(file, sourceLanguage, targetLanguage, filter, false, null);
 		}
 
-		public static XliffFile GetXliff(IUrl file, string sourceLanguage, string targetLanguage, XmlDocument filter, bool isDocToHelp, string docToHelpLinksText) {
+		/// <param name="docToHelpLinksText">Doc-To-Help link texts (not used by this stand-in's filters).</param>
+		public static XliffFile GetXliff(IUrl file, string sourceLanguage, string targetLanguage, XmlDocument filter, bool isDocToHelp, IEnumerable<string> docToHelpLinksText) {
 			if (file.HasExtensionIn(ExtensionList))
 				return GetXliff(file, targetLanguage);
 			IUrl xliffUrl = GetXliffUrl(file, targetLanguage, true);
@@ -124,7 +134,7 @@ namespace TELTATRO.XliffKit {
 			}
 			var xliff = new XliffFile {
 				SourceUrl = xliffUrl, Original = file, SourceLanguage = sourceLanguage, TargetLanguage = targetLanguage ?? string.Empty,
-				Filter = filter, IsDocToHelpFile = isDocToHelp
+				FilterDocument = filter, IsDocToHelpFile = isDocToHelp
 			};
 			XliffFilters.Extract(xliff, file);
 			if (BilingualXliff)
@@ -162,8 +172,8 @@ namespace TELTATRO.XliffKit {
 			xliff.Original = string.IsNullOrEmpty(original) ? OriginalOf(url, xliff.TargetLanguage) : url.ToFolder().AddFile(original);
 			var filter = file.SelectSingleNode("x:header/x:filter", ns) as XmlElement;
 			if (filter != null && filter.FirstChild is XmlElement) {
-				xliff.Filter = new XmlDocument();
-				xliff.Filter.AppendChild(xliff.Filter.ImportNode(filter.FirstChild, true));
+				xliff.FilterDocument = new XmlDocument();
+				xliff.FilterDocument.AppendChild(xliff.FilterDocument.ImportNode(filter.FirstChild, true));
 			}
 			foreach (XmlElement tu in file.SelectNodes("x:body/x:trans-unit", ns)) {
 				var unit = new TranslationUnit {
@@ -238,8 +248,8 @@ namespace TELTATRO.XliffKit {
 			file.SetAttribute("datatype", DataType ?? "xml");
 			XmlElement header = Add(file, "header");
 			Add(Add(header, "skl"), "external-file").SetAttribute("href", Skeleton.Name);
-			if (Filter != null && Filter.DocumentElement != null)
-				Add(header, "filter").AppendChild(doc.ImportNode(Filter.DocumentElement, true));
+			if (FilterDocument != null && FilterDocument.DocumentElement != null)
+				Add(header, "filter").AppendChild(doc.ImportNode(FilterDocument.DocumentElement, true));
 			XmlElement body = Add(file, "body");
 			foreach (TranslationUnit unit in mUnits) {
 				XmlElement tu = Add(body, "trans-unit");
@@ -418,6 +428,16 @@ namespace TELTATRO.XliffKit {
 		#endregion
 	}
 
+	public static class XliffFileListExtensions {
+		/// <summary>Adds the XLIFF unless one of the same file is in the list.</summary>
+		public static bool AddUnique(this IList<XliffFile> list, XliffFile xliff) {
+			if (xliff == null || list.Any(x => x.SourceUrl.EqualsPlain(xliff.SourceUrl)))
+				return false;
+			list.Add(xliff);
+			return true;
+		}
+	}
+
 	/// <summary>Filter documents of XLIFF files.</summary>
 	public static class FilterController {
 		public const string FilterExtension = "lifilter";
@@ -425,7 +445,7 @@ namespace TELTATRO.XliffKit {
 		/// <summary>The filter an existing XLIFF was made with; null when there is none.</summary>
 		public static XmlDocument GetFilterForExistingXliff(IUrl file, string language) {
 			XliffFile xliff = XliffFile.GetXliff(file, language);
-			return xliff == null ? null : xliff.Filter;
+			return xliff == null ? null : xliff.FilterDocument;
 		}
 	}
 }

@@ -237,6 +237,7 @@ namespace TELTATRO.XmlKit {
 		public static string GetTorbeTraAttributeString(XmlNode node, string name, string defaultValue) { return node.GetTorbeTraAttributeString(name, defaultValue); }
 		public static void SetTorbeTraAttribute(XmlNode node, string name, object value) { node.SetTorbeTraAttribute(name, value); }
 		public static void SetAttribute(XmlNode node, string name, object value) { node.SetAttribute(name, value); }
+		public static void SetAttribute(XmlNode node, string name, IUrl baseUrl, IUrl url) { node.SetAttribute(name, baseUrl, url); }
 		public static void SetAttributeString(XmlNode node, string name, string value) { node.SetAttributeString(name, value); }
 		public static void RemoveAttribute(XmlNode node, string name) { node.RemoveAttribute(name); }
 		public static void AddUrlList(XmlNode node, IEnumerable<IUrl> urls, string name, IUrl baseUrl) { node.AddUrlList(urls, name, baseUrl); }
