@@ -92,9 +92,9 @@ namespace TELTATRO.CoreKit {
 			get { return AppDomain.CurrentDomain.BaseDirectory; }
 		}
 
-		/// <summary>"db", "tmx" become the file patterns "*.db", "*.tmx".</summary>
-		public static StringList ExtensionListToPatternList(params string[] extensions) {
-			return new StringList(extensions.SelectMany(e => e.Split(';')).Where(e => e.Length > 0).Select(e => "*." + e.TrimStart('*', '.')));
+		/// <summary>"db", "tmx;xml" become the file patterns "*.db;*.tmx;*.xml".</summary>
+		public static string ExtensionListToPatternList(params string[] extensions) {
+			return string.Join(";", extensions.SelectMany(e => e.Split(';')).Where(e => e.Length > 0).Select(e => "*." + e.TrimStart('*', '.')));
 		}
 		#endregion
 
