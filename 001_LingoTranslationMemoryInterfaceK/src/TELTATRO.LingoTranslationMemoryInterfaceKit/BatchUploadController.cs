@@ -9,7 +9,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 	/// <summary>
 	/// Uploads a list of translations into a translation memory. In the Prompt mode the user confirms the
 	/// upload (ConfirmUploadDialog, whose "don't ask again" is remembered) and decides each conflict with a
-	/// translation the memory already holds (UploadConflictDialog, once for all when asked to).
+	/// translation the memory already holds (UploadConflictDialog, once for all when asked to): the local
+	/// translation replaces the memory's one, or the memory keeps its own.
 	/// </summary>
 	public class BatchUploadController : Controller
 	{
@@ -66,7 +67,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					OverwriteMode choice = mConflictChoiceForAll ?? AskConflict(translation, info);
 					if (choice == OverwriteMode.WithLocal)
-						mTranslationMemory.Upload(mSourceLanguage, mTargetLanguage, translation, OverwriteMode.Sync);
+						((TranslationMemoryController)mTranslationMemory).Replace(mTargetLanguage, info.TranslationMemorySegment, translation.TargetSegment);
 				}
 				ExecContext.IncProgress(1);
 			}
