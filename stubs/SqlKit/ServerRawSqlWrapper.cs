@@ -1,6 +1,6 @@
 // A stand-in for the maker's kit TELTATRO.SqlKit: plain SQL on a SQL Server's master database (create, drop,
 // attach, run scripts), through System.Data.SqlClient. SQL Server does not run on these machines: there,
-// TryConnect answers false.
+// TryConnect answers false, after a short connect timeout (SqlClient tries again until the timeout is up).
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -10,6 +10,9 @@ using TELTATRO.CoreKit;
 
 namespace TELTATRO.SqlKit {
 	public class ServerRawSqlWrapper : IDisposable {
+		/// <summary>Seconds a connection to the server may take: a server that does not answer is known at once.</summary>
+		const int ConnectTimeoutSeconds = 1;
+
 		SqlConnection mConnection;
 
 		public ServerRawSqlWrapper(string server) {
@@ -25,7 +28,7 @@ namespace TELTATRO.SqlKit {
 
 		string ConnectionString {
 			get {
-				var builder = new SqlConnectionStringBuilder { DataSource = Server, InitialCatalog = "master", ConnectTimeout = 5 };
+				var builder = new SqlConnectionStringBuilder { DataSource = Server, InitialCatalog = "master", ConnectTimeout = ConnectTimeoutSeconds };
 				if (IntegratedSecurity)
 					builder.IntegratedSecurity = true;
 				else {
