@@ -30,7 +30,7 @@ namespace TELTATRO.CoreKit {
 		IUrl ToExtension(string extension);
 		IUrl ToNoScheme();
 		IUrl ToFolder();
-		IUrl ToRelative(IUrl baseUrl);
+		Url ToRelative(IUrl baseUrl);
 	}
 
 	public partial class Url : IUrl {
@@ -212,7 +212,7 @@ namespace TELTATRO.CoreKit {
 		}
 
 		/// <summary>This URL relative to a base: without scheme, base path taken off the front.</summary>
-		public IUrl ToRelative(IUrl baseUrl) {
+		public Url ToRelative(IUrl baseUrl) {
 			string basePath = ((Url)baseUrl).mPath;
 			string path = mPath;
 			if (basePath.Length > 0 && path.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))

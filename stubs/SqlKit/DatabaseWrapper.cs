@@ -72,7 +72,7 @@ namespace TELTATRO.SqlKit {
 			}
 		}
 
-		public void Connect() {
+		public virtual void Connect() {
 			if (!TryConnect())
 				throw LastException;
 		}
@@ -135,7 +135,7 @@ namespace TELTATRO.SqlKit {
 		}
 
 		/// <summary>Adds the parameter @name; null is stored as NULL and an enum as its number.</summary>
-		public void AddWithValue(DbCommand command, string name, object value) {
+		public virtual void AddWithValue(DbCommand command, string name, object value) {
 			DbParameter parameter = command.CreateParameter();
 			parameter.ParameterName = "@" + name;
 			if (value != null && value.GetType().IsEnum)

@@ -22,7 +22,7 @@ namespace TELTATRO.TextUtilitiesKit {
 	/// An inline tag: where it stands in the segment's text (the index of its marker), its native code, its kind
 	/// and its id (the TMX i/x attribute, the XLIFF id).
 	/// </summary>
-	public class TagToken : ITagToken {
+	public partial class TagToken : ITagToken {
 		public TagToken(int location, string content, TagType type, int id) {
 			Location = location;
 			Content = content ?? string.Empty;

@@ -12,7 +12,7 @@ using TELTATRO.CoreKit;
 
 namespace TELTATRO.XmlKit {
 	/// <summary>A node list made of chosen nodes.</summary>
-	public class XmlNodeArrayList : XmlNodeList {
+	public class XmlNodeArrayList : XmlNodeList, IEnumerable<XmlNode> {
 		readonly List<XmlNode> mNodes;
 
 		public XmlNodeArrayList(IEnumerable<XmlNode> nodes) {
@@ -22,6 +22,7 @@ namespace TELTATRO.XmlKit {
 		public override int Count { get { return mNodes.Count; } }
 		public override XmlNode Item(int index) { return index >= 0 && index < mNodes.Count ? mNodes[index] : null; }
 		public override System.Collections.IEnumerator GetEnumerator() { return mNodes.GetEnumerator(); }
+		IEnumerator<XmlNode> IEnumerable<XmlNode>.GetEnumerator() { return mNodes.GetEnumerator(); }
 	}
 
 	public static partial class XmlExtensions {

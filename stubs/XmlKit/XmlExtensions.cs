@@ -13,8 +13,9 @@ namespace TELTATRO.XmlKit {
 			return node == null ? null : node.ChildNodes.Cast<XmlNode>().FirstOrDefault(c => c is XmlElement && c.Name == name);
 		}
 
-		public static List<XmlNode> LookupChildren(this XmlNode node, string name) {
-			return node == null ? new List<XmlNode>() : node.ChildNodes.Cast<XmlNode>().Where(c => c is XmlElement && c.Name == name).ToList();
+		/// <summary>The child elements of that name, as an XmlNodeList (that LINQ can also read as XmlNodes).</summary>
+		public static XmlNodeArrayList LookupChildren(this XmlNode node, string name) {
+			return new XmlNodeArrayList(node == null ? Enumerable.Empty<XmlNode>() : node.ChildNodes.Cast<XmlNode>().Where(c => c is XmlElement && c.Name == name));
 		}
 
 		public static XmlNode LookupChildWithAttribute(this XmlNode node, string name, string attribute, string value) {

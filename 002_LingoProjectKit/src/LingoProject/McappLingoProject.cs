@@ -6,9 +6,9 @@ using TELTATRO.AppKit;
 using System.ComponentModel;
 using TELTATRO.XmlKit;
 using TELTATRO.CatapultProjectKit;
-using TELTATRO.CoreKit.FileSystem;
+using static TELTATRO.CoreKit.FileSystem;
 using TELTATRO.LingoProjectUserInterfaceKit;
-using Category = TELTATRO.LingoProjectKit.LingoSetting.Category;
+// using Category = TELTATRO.LingoProjectKit.LingoSetting.Category; (no kit holds LingoSetting; nothing uses Category)
 using TELTATRO.XliffKit;
 
 namespace TELTATRO.LingoProjectKit

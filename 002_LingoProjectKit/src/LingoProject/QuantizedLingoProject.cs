@@ -9,9 +9,9 @@ using TELTATRO.XmlKit;
 using TELTATRO.MifKit;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.AppKit;
-using TELTATRO.CoreKit.FileSystem;
+using static TELTATRO.CoreKit.FileSystem;
 using TELTATRO.LingoProjectUserInterfaceKit;
-using Category = TELTATRO.LingoProjectKit.LingoSetting.Category;
+// using Category = TELTATRO.LingoProjectKit.LingoSetting.Category; (no kit holds LingoSetting; nothing uses Category)
 using TELTATRO.XliffKit;
 using TELTATRO.XmlConditionsKit;
 

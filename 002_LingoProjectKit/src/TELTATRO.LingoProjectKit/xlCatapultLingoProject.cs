@@ -325,7 +325,7 @@ namespace TELTATRO.LingoProjectKit {
       if (toc == null)
         return true;
 
-      ExportProjectController exportProject = new ExportProjectController(CatapultProject, null, null, null, null);
+      CatapultProjectKit.ExportProjectController exportProject = new CatapultProjectKit.ExportProjectController(CatapultProject, null, null, null, null);
 
       ConditionApplyer hcXmlCondition = new ConditionApplyer(tFile.LookupAttribute("ConditionTagExpression"), CatapultProject.GetConditionTags());
       hcXmlCondition.ExecContext = ExecContext;

@@ -438,14 +438,14 @@ namespace TELTATRO.LingoProjectKit
 											" (@path, @fileType, @title, @created)";
 			lock (SourceUrl)
 			{
-				IDbConnection connection = this.CreateConnection();
+				DbConnection connection = this.CreateConnection();
 
 				var id = this.FindFileId(url, connection);
 				var type = this.FindFileTypeId(url, connection);
 				var newEntry = false;
 				if (id == 0)
 				{
-					using (IDbCommand fileCommand = this.CreateCommand(sqlFile, connection))
+					using (DbCommand fileCommand = this.CreateCommand(sqlFile, connection))
 					{
 						String relativePathName = this.GetRelativePath(url).ToString();
 						AddWithValue(fileCommand, "path", relativePathName);
@@ -470,7 +470,7 @@ namespace TELTATRO.LingoProjectKit
 
 				// get the file type
 				const String sq = @"SELECT [DisplayName] FROM [FileType] WHERE [id] = @typeID";
-				using (IDbCommand command = this.CreateCommand(sq, connection))
+				using (DbCommand command = this.CreateCommand(sq, connection))
 				{
 					AddWithValue(command, "typeID", type);
 					using (IDataReader rdr = command.ExecuteReader())
@@ -485,7 +485,7 @@ namespace TELTATRO.LingoProjectKit
 				const String sqlXliff = "INSERT INTO [File_Xliff] ([file_id], [SegmentCount], [Created], " +
 										"[LastUpdated], [translation_status_id], [TargetLanguage]) VALUES (@fileid, " +
 										"@count, @created, @modified, @translationStatus, @language)";
-				using (IDbCommand command = this.CreateCommand(sqlXliff, connection))
+				using (DbCommand command = this.CreateCommand(sqlXliff, connection))
 				{
 					AddWithValue(command, "fileid", md2.Id);
 					AddWithValue(command, "count", segmentCount);
@@ -671,10 +671,10 @@ namespace TELTATRO.LingoProjectKit
 
 		public override void SetTags(IUrl url, StringList tags)
 		{
-			IDbConnection connection = this.CreateConnection();
+			DbConnection connection = this.CreateConnection();
 			var fileId = base.FindFileId(url, connection);
 			const String sql = @"DELETE FROM [File_Tag] WHERE [file_id] = @fileId";
-			using (IDbCommand command = this.CreateCommand(sql, connection))
+			using (DbCommand command = this.CreateCommand(sql, connection))
 			{
 				AddWithValue(command, "fileId", fileId);
 				command.ExecuteNonQuery();

@@ -218,6 +218,18 @@ namespace TELTATRO.LingoProjectKit
             }
         }
 
+        /// <summary>
+        /// Gets the value of the <paramref name="longname"/> variable.
+        /// <para>A DITA map keeps no variable sets of the kind Flare has,
+        /// so there is no value to give.</para>
+        /// </summary>
+        /// <param name="longname">The variable's name, set and name.</param>
+        /// <returns>Always null.</returns>
+        public override string GetVariableValue(string longname)
+        {
+            return null;
+        }
+
         public override void RenameBasisProject(string updatedName)
         {
             if (ProjectFiles.Count > 1)

@@ -26,7 +26,7 @@ namespace TELTATRO.LingoProjectKit {
 	using TELTATRO.CatapultD2HImportKit;
 	using TELTATRO.CatapultProjectKit;
 	using TELTATRO.CoreKit;
-	using TELTATRO.CoreKit.FileSystem;
+	using static TELTATRO.CoreKit.FileSystem;
 	using TELTATRO.DiffKit;
 	using TELTATRO.DitaKit;
 	using TELTATRO.FilePackageKit;
@@ -1191,7 +1191,7 @@ namespace TELTATRO.LingoProjectKit {
 					// Start the new language with empty targets.
 					XliffFile copy = XliffFile.GetXliff(file, language);
 					copy.UpdateLanguagePair(SourceLanguage, language);
-					foreach (TranslationUnit unit in copy.TranslationUnits) {
+					foreach (XliffKit.TranslationUnit unit in copy.TranslationUnits) {
 						foreach (Segment segment in unit.Target) {
 							segment.TokenizedString = TokenizedString.Empty;
 							segment.Status = default(SegmentStatus);
@@ -2029,6 +2029,17 @@ namespace TELTATRO.LingoProjectKit {
 		/// <param name="set">The name of the variable set.</param>
 		/// <returns>The value of the variable, if known.</returns>
 		public virtual string GetVariableValue(string name, string set) {
+			return null;
+		}
+
+		/// <summary>
+		/// Gets the url of the file holding the given variable set.
+		/// <para>Only sources that keep their variables in files of their own
+		/// (Flare projects) know one; the others answer null.</para>
+		/// </summary>
+		/// <param name="set">The name of the variable set.</param>
+		/// <returns>The url of the variable set file, or null.</returns>
+		public virtual Url GetVariableSetUrl(string set) {
 			return null;
 		}
 

@@ -1,8 +1,0 @@
-namespace TELTATRO.LingoProjectKit
-{
-	public enum BundleType
-	{
-		XlfBundle,
-		LingoBundle
-	}
-}
