@@ -118,6 +118,16 @@ namespace TELTATRO.LingoTermbaseKit {
 		/// <summary>Where local termbase files are kept: Termbases/ in the user's documents.</summary>
 		public static IUrl LocalDatabaseFolder { get { return Url.UserDocumentsPath.AddFolder("Lingo").AddFolder("Termbases"); } }
 
+		/// <summary>Knows the user's local termbases: those of the registry's provider list whose files exist, inactive
+		/// until a project makes them active.</summary>
+		public TermbaseManager() {
+			foreach (string provider in Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey)) {
+				var url = new Url(provider);
+				if (url.DoesFileExist() && !Termbases.Any(t => t.SourceUrl.EqualsPlain(url)))
+					Termbases.Add(new Termbase(url, true) { IsActive = false });
+			}
+		}
+
 		public List<ITermbase> Termbases { get; } = new List<ITermbase>();
 
 		/// <summary>The local termbases.</summary>
