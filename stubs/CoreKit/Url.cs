@@ -128,7 +128,8 @@ namespace TELTATRO.CoreKit {
 			return extensions.SelectMany(e => e.Split(';')).Any(e => e.TrimStart('*', '.').Equals(ext, StringComparison.OrdinalIgnoreCase));
 		}
 
-		public string GetFileName() { return Name; }
+		/// <summary>The file name without its extension ("topic" of "topic.htm"; GetFileNameAndExtension has it).</summary>
+		public string GetFileName() { return NameWithoutExtension; }
 
 		public string GetFileNameAndExtension() { return Name; }
 

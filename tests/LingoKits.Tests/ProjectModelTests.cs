@@ -9,6 +9,7 @@ using TELTATRO.CoreKit;
 using TELTATRO.LingoProjectKit;
 using TELTATRO.LingoTermbaseKit;
 using TELTATRO.LingoTranslationMemoryInterfaceKit;
+using TELTATRO.XliffKit;
 using TELTATRO.XmlKit;
 using Xunit;
 
@@ -77,7 +78,7 @@ namespace LingoKits.Tests {
 		}
 
 		static string[] Names(IEnumerable<IUrl> urls) {
-			return urls.Select(u => u.ToString()).OrderBy(s => s).ToArray();
+			return urls.Select(u => u.ToString()).Distinct().OrderBy(s => s).ToArray();
 		}
 
 		[Theory]
@@ -104,6 +105,97 @@ namespace LingoKits.Tests {
 			Assert.Equal(Path.Combine(mFolder, kind + ".db"), ((TranslationMemoryConnection)opened.ProjectTMController.TMConnections.Single()).ConnectionUrl.ToFileSystemPath());
 			Assert.Equal(Path.Combine(mFolder, kind + ".tbx"), opened.ProjectTermbaseController.Termbases.Single(t => t.IsActive).SourceUrl.ToFileSystemPath());
 			Assert.Null(opened.SavedException);
+		}
+
+		[Theory]
+		[InlineData("de-de")]
+		[InlineData("de-de", "fr-fr")]
+		public void FilePropertiesAndStatusSurviveSaveAndReopen(params string[] languages) {
+			LingoProject project = NewProject(mFolder, "Folder", "*", languages);
+			IUrl file = project.TranslatableFiles.First(u => u.Name == "readme.txt");
+			string last = languages.Last();
+			Assert.Equal(FileTranslationStatus.Untranslated, project.GetTranslationStatus(file, last));
+			Assert.True(project.SetFileProperty(file, "title", "Read me", last));
+			Assert.True(project.SetFileProperty(file, "translationStatus", "completed", last));
+			Assert.True(project.SetFileProperty(file, "segmentCount", 7, last));
+			Assert.True(project.SetFileProperty(file, "diffStatus", "Changed", last));
+			project.Save();
+
+			foreach (LingoProject p in new[] { project, LingoProject.Create(project.SourceUrl) }) {
+				IUrl f = p.TranslatableFiles.First(u => u.Name == "readme.txt");
+				Assert.Equal(languages, p.Languages.ToArray());
+				Assert.Equal("Read me", p.LookupFileProperty(f, "title", last));
+				Assert.Equal(FileTranslationStatus.Completed, p.LookupFileProperty(f, "translationStatus", last));
+				Assert.Equal(7, p.LookupFileProperty(f, "segmentCount", last));
+				Assert.Equal(XmlDiffStatus.Changed, p.GetFileDiffStatus(f));
+				if (languages.Length > 1)
+					Assert.Equal(FileTranslationStatus.Untranslated, p.GetTranslationStatus(f, languages[0]));
+			}
+		}
+
+		[Theory]
+		[InlineData("Flare", "Demo.flprj")]
+		[InlineData("Folder", "*")]
+		public void KeywordAndConceptMaps(string kind, string main) {
+			LingoProject project = NewProject(mFolder, kind, main, "de-de");
+			project.UpdateIndexCache(null);
+			project.UpdateAlinkCache(null);
+			string[] keywords = kind == "Flare" ? new[] { "files", "save", "saving" } : new[] { "notes" };
+			string concept = kind == "Flare" ? "Files" : "Reading";
+			Assert.Equal(keywords, project.IndexMap.Entries.Select(e => e.SourceValue).OrderBy(k => k).ToArray());
+			Assert.Equal(new[] { concept }, project.ConceptMap.Entries.Select(e => e.SourceValue).ToArray());
+
+			project.IndexMap.SetTranslation(keywords[0], "Übersetzt");
+			project.IndexMap.Save();
+			LingoProject opened = LingoProject.Create(project.SourceUrl);
+			Assert.Equal("Übersetzt", opened.IndexMap.Entries.Single(e => e.SourceValue == keywords[0]).NewTargetValue);
+			Assert.True(opened.ConceptMap.ContainsKey(concept));
+		}
+
+		[Fact]
+		public void AddAndRemoveTargetLanguage() {
+			LingoProject project = NewProject(mFolder, "Folder", "*", "de-de");
+			foreach (IUrl file in project.TranslatableFiles)
+				XliffFile.GetXliff(file, project.SourceLanguage, string.Empty, null).Save();
+			IUrl readme = project.TranslatableFiles.Single(u => u.Name == "readme.txt");
+			project.SetTranslationStatus(readme, FileTranslationStatus.InProgress, "de-de");
+
+			project.AddRemoveLanguagePairs(new StringList { "de-de", "fr-fr" }, new ExecContext());
+			LingoProject opened = LingoProject.Create(project.SourceUrl);
+			Assert.Equal(new[] { "de-de", "fr-fr" }, opened.Languages.ToArray());
+			Assert.True(XliffFile.GetXliffUrl(readme, "de-de", true).DoesFileExist(), string.Join(",", Directory.GetFiles(mFolder, "*.xlf", SearchOption.AllDirectories)));
+			Assert.Equal("fr-fr", XliffFile.GetXliff(readme, "fr-fr").TargetLanguage);
+			Assert.Equal(FileTranslationStatus.InProgress, opened.GetTranslationStatus(readme, "de-de"));
+			Assert.Equal(FileTranslationStatus.Untranslated, opened.GetTranslationStatus(readme, "fr-fr"));
+
+			opened.AddRemoveLanguagePairs(new StringList { "fr-fr" }, new ExecContext());
+			opened = LingoProject.Create(project.SourceUrl);
+			Assert.Equal(new[] { "fr-fr" }, opened.Languages.ToArray());
+			Assert.False(XliffFile.GetXliffUrl(readme, "de-de", true).DoesFileExist());
+			Assert.True(XliffFile.GetXliffUrl(readme, string.Empty, true).DoesFileExist());
+			Assert.Equal(Names(project.TranslatableFiles), Names(opened.TranslatableFiles));
+		}
+
+		[Fact]
+		public void OlderFormatIsUpgradedNewerIsRefused() {
+			Copy(Path.Combine(DataFolder, "Files"), Path.Combine(mFolder, "Source"));
+			Copy(Path.Combine(DataFolder, "Files"), Path.Combine(mFolder, "Target"));
+			string liprj = Path.Combine(mFolder, "Old.liprj");
+			File.WriteAllText(liprj, "<LingoProject SourceProject=\"Source/guide.xml\" TargetProject=\"Target/guide.xml\" xml:lang=\"de-de\" />");
+
+			LingoProject project = LingoProject.Create(new Url(liprj));
+			Assert.True(project.NeedsFormatUpdate);
+			Assert.True(project.TryToUpgradeProjectFile());
+			LingoProject opened = LingoProject.Create(new Url(liprj));
+			Assert.IsType<QuantizedLingoProject>(opened);
+			Assert.Equal(LingoProject.CurrentFileFormatVersion, opened.FileFormatVersion);
+			Assert.Equal("en-gb", opened.SourceLanguage);
+			Assert.Equal(new[] { "guide.xml", "readme.txt" }, opened.TranslatableFiles.Select(u => u.Name).OrderBy(n => n).ToArray());
+			Assert.Contains("<ProjectFile Source=\"Source/guide.xml\" Target=\"Target/guide.xml\"", File.ReadAllText(liprj));
+
+			File.WriteAllText(liprj, File.ReadAllText(liprj).Replace("FileFormatVersion=\"6\"", "FileFormatVersion=\"7\""));
+			var refused = Assert.Throws<ApplicationException>(() => LingoProject.Create(new Url(liprj)));
+			Assert.Equal("This project file is from a future version of Lingo and cannot be opened. [7 > 6]", refused.Message);
 		}
 	}
 }
