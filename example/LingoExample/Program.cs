@@ -4,8 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TELTATRO.CoreKit;
+using TELTATRO.LingoProjectKit;
 using TELTATRO.LingoTranslationMemoryInterfaceKit;
 using TELTATRO.TextUtilitiesKit;
+using TELTATRO.XmlKit;
 
 namespace LingoExample {
 	static class Program {
@@ -48,6 +50,30 @@ namespace LingoExample {
 				new TMXExportController(tm, tmUrl, exported).Export();
 				Console.WriteLine("Exported the TM to {0}", exported.ToFileSystemPath());
 			}
+
+			// 3. Make a Lingo project of a folder of files (as the host's new-project step does), then open it and list its files.
+			string projectFolder = Path.Combine(work, "Project");
+			if (Directory.Exists(projectFolder))
+				Directory.Delete(projectFolder, true);
+			foreach (string file in Directory.GetFiles(Path.Combine(data, "Project"), "*", SearchOption.AllDirectories))
+				foreach (string side in new[] { "Source", "Target" }) {
+					string copy = Path.Combine(projectFolder, side, file.Substring(Path.Combine(data, "Project").Length + 1));
+					Directory.CreateDirectory(Path.GetDirectoryName(copy));
+					File.Copy(file, copy);
+				}
+			var liprj = new Url(Path.Combine(projectFolder, "Example.liprj"));
+			LingoProject project = LingoProject.Create(new Url(Path.Combine(projectFolder, "Source", "*")));
+			project.SourceUrl = liprj;
+			project.LoadXml("<LingoProject FileFormatVersion=\"6\" SourceLanguage=\"en-us\" TargetLanguage=\"de-de\"><ProjectFile Source=\"Source/*\" Target=\"Target/*\" /></LingoProject>");
+			XmlDocumentWrapper.Save(project.Document, liprj);
+			project.Load(liprj);
+			var files = Directory.GetFiles(Path.Combine(projectFolder, "Target"), "*", SearchOption.AllDirectories).Select(f => (IUrl)new Url(f)).Where(LingoProject.CanCreateFrom);
+			project.AddFiles(new Url(Path.Combine(projectFolder, "Source") + "/"), files.Select(u => new KeyValuePair<IUrl, int>(u, 1)), null, "de-de");
+			project.SaveAs(liprj);
+			LingoProject opened = LingoProject.Create(liprj);
+			Console.WriteLine("Opened {0} ({1}, {2} to {3}) with {4} file(s):", liprj.Name, opened.GetType().Name, opened.SourceLanguage, opened.Languages.ToString(';'), opened.TranslatableFiles.Count);
+			foreach (IUrl file in opened.TranslatableFiles)
+				Console.WriteLine("  {0}  [{1}] \"{2}\" {3}", file.ToRelative(opened.TargetFolder), opened.GetFileType(file), opened.LookupFileProperty(file, "title", "de-de"), opened.GetTranslationStatus(file, "de-de").Code);
 			return 0;
 		}
 	}
