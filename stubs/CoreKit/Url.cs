@@ -30,7 +30,7 @@ namespace TELTATRO.CoreKit {
 		IUrl ToExtension(string extension);
 		IUrl ToNoScheme();
 		IUrl ToFolder();
-		IUrl ToRelative(IUrl baseUrl);
+		Url ToRelative(IUrl baseUrl);
 	}
 
 	public partial class Url : IUrl {
@@ -128,7 +128,8 @@ namespace TELTATRO.CoreKit {
 			return extensions.SelectMany(e => e.Split(';')).Any(e => e.TrimStart('*', '.').Equals(ext, StringComparison.OrdinalIgnoreCase));
 		}
 
-		public string GetFileName() { return Name; }
+		/// <summary>The file name without its extension ("topic" of "topic.htm"; GetFileNameAndExtension has it).</summary>
+		public string GetFileName() { return NameWithoutExtension; }
 
 		public string GetFileNameAndExtension() { return Name; }
 
@@ -212,7 +213,7 @@ namespace TELTATRO.CoreKit {
 		}
 
 		/// <summary>This URL relative to a base: without scheme, base path taken off the front.</summary>
-		public IUrl ToRelative(IUrl baseUrl) {
+		public Url ToRelative(IUrl baseUrl) {
 			string basePath = ((Url)baseUrl).mPath;
 			string path = mPath;
 			if (basePath.Length > 0 && path.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
