@@ -363,10 +363,11 @@ namespace TELTATRO.XliffKit {
 
 		/// <summary>Carries the translations of an older XLIFF into this one: a segment whose source is in the older file
 		/// takes its target; one at least <paramref name="threshold"/>% alike takes it as a fuzzy match. Returns the
-		/// number of segments that were not found unchanged.</summary>
+		/// number of segments whose source the older file does not hold (translated there or not).</summary>
 		public int ApplyOldXliff(XliffFile older, int threshold, bool overwrite) {
-			var old = older.TranslationUnits.SelectMany(u => u.SourceSegments.Select((s, i) => new { Source = s.TokenizedString, Target = i < u.Target.Count ? u.Target[i] : null }))
-				.Where(p => p.Target != null).ToList();
+			var all = older.TranslationUnits.SelectMany(u => u.SourceSegments.Select((s, i) => new { Source = s.TokenizedString, Target = i < u.Target.Count ? u.Target[i] : null })).ToList();
+			var known = new HashSet<string>(all.Select(p => p.Source.ComparisonString));
+			var old = all.Where(p => p.Target != null).ToList();
 			var exact = new Dictionary<string, Segment>();
 			foreach (var pair in old)
 				if (!exact.ContainsKey(pair.Source.ComparisonString))
@@ -386,6 +387,8 @@ namespace TELTATRO.XliffKit {
 						unit.Target.Segments[i] = found.Clone();
 						continue;
 					}
+					if (known.Contains(source[i].TokenizedString.ComparisonString))
+						continue;   // unchanged, and untranslated before
 					changed++;
 					string text = source[i].TokenizedString.ComparisonString;
 					var best = old.Select(p => new { p, Score = Similarity(distance, text, p.Source.ComparisonString) }).OrderByDescending(x => x.Score).FirstOrDefault();

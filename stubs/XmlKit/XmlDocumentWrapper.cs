@@ -13,7 +13,8 @@ namespace TELTATRO.XmlKit {
 	/// <summary>What a diff found for a node, file or entry.</summary>
 	public enum XmlDiffStatus {
 		None,
-		Equal,
+		/// <summary>The same as None ("no difference"): the differ compares with None, the property caches with Equal.</summary>
+		Equal = None,
 		New,
 		NewItem,
 		Added,

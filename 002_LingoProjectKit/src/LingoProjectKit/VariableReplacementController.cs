@@ -72,7 +72,7 @@ namespace TELTATRO.LingoProjectKit
 						foreach (string variable in cf.Variables)
 						{
 							string folder = null, var = null;
-							FileTagSetFile.SplitLongFileTag(variable, ref folder, ref var);
+							FileTagSetFile.SplitLongFileTag(variable, out folder, out var);
 
 							// system variables are not replaced
 							if (folder.Equals(system))

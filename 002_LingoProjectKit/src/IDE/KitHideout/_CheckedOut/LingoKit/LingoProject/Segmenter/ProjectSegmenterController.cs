@@ -202,7 +202,7 @@ namespace TELTATRO.LingoProjectKit
 							ExecContext.LogException(entry);
 							continue;
 						}
-						int segmentCount = XmlNodeWrapper.GetAttributeInt(document.DocumentElement, "MadCap:segmentCount", 0);
+						int segmentCount = XmlNodeWrapper.GetAttributeInt(document.DocumentElement, "TorbeTra:segmentCount", 0);
 						SegmentedFiles[url] = segmentCount;
 					}
 				}
@@ -225,7 +225,7 @@ namespace TELTATRO.LingoProjectKit
 		// Unwrap segment tags that hold no text
 		private XmlDocument RemoveEmptySegmentTags(XmlDocument doc)
 		{
-			XmlNodeList segments = XmlNodeWrapper.LookupDecendants(doc.DocumentElement, "MadCap:segment");
+			XmlNodeList segments = XmlNodeWrapper.LookupDecendants(doc.DocumentElement, "TorbeTra:segment");
 			foreach (XmlNode segment in segments)
 			{
 				if (String.IsNullOrEmpty(segment.InnerText.Trim()))

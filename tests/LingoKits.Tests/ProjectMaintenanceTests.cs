@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using TELTATRO.CoreKit;
+using TELTATRO.LingoProjectKit;
+using TELTATRO.TextUtilitiesKit;
+using TELTATRO.XliffKit;
+using TELTATRO.XmlKit;
+using Xunit;
+
+namespace LingoKits.Tests {
+	/// <summary>Part 002's update and maintenance jobs, each run as the host runs a Controller: ExecContext set, then
+	/// DoThreadedJob.</summary>
+	public class ProjectMaintenanceTests {
+		readonly string mFolder = Path.Combine(Path.GetTempPath(), "lingo-tests", Guid.NewGuid().ToString());
+
+		static T Run<T>(T controller, object argument = null) where T : Controller {
+			controller.ExecContext = new ExecContext();
+			controller.DoThreadedJob(argument);
+			Assert.Null(controller.ExecContext.LastException);
+			return controller;
+		}
+
+		string Dir(string name) { return Path.Combine(mFolder, name); }
+
+		static void Write(string path, string text) {
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			File.WriteAllText(path, text);
+		}
+
+		/// <summary>Makes the target XLIFF of every translatable file, as the project's XLIFF step leaves it.</summary>
+		static void MakeXliff(LingoProject project) {
+			foreach (IUrl file in project.TranslatableFiles)
+				XliffFile.GetXliff(file, project.SourceLanguage, string.Empty, null).Save();
+		}
+
+		static void Translate(IUrl file, string language, params string[] targets) {
+			XliffFile xliff = XliffFile.GetXliff(file, language);
+			var segments = xliff.TranslationUnits.SelectMany(u => {
+				while (u.Target.Count < u.SourceSegments.Count)
+					u.Target.Segments.Add(new Segment());
+				return u.Target.Segments;
+			}).ToList();
+			for (int i = 0; i < targets.Length; i++) {
+				segments[i].TokenizedString = new TokenizedString(targets[i]);
+				segments[i].Status = SegmentStatus.Translated;
+			}
+			xliff.Save();
+		}
+
+		static string[] Targets(XliffFile xliff) {
+			return xliff.TranslationUnits.SelectMany(u => u.Target.Segments).Select(s => s.Content).ToArray();
+		}
+
+		#region The jobs
+		[Fact]
+		public void UpdateFromNewerSource() {
+			LingoProject older = ProjectModelTests.NewProject(Dir("old"), "Folder", "*", "de-de");
+			MakeXliff(older);
+			IUrl oldReadme = older.TranslatableFiles.Single(u => u.Name == "readme.txt");
+			Translate(oldReadme, "de-de", "Lies mich zuerst.");
+
+			LingoProject newer = ProjectModelTests.NewProject(Dir("new"), "Folder", "*", "de-de");
+			Write(Path.Combine(Dir("new"), "Source", "readme.txt"), "Read me first. Then install.");
+			IUrl newReadme = newer.SourceFolder.AddFile("readme.txt");
+
+			var differ = Run(new ProjectDifferController(older, newer));
+			XliffFile carried = XliffFile.GetXliff(newReadme, string.Empty);
+			Assert.Equal(new[] { "Lies mich zuerst.", "" }, Targets(carried));
+			Assert.Equal(XmlDiffStatus.Changed, newer.GetFileDiffStatus(newReadme));
+			Assert.NotEqual(XmlDiffStatus.Changed, newer.GetFileDiffStatus(newer.SourceFolder.AddFolder("Docs").AddFile("notes.htm")));
+			Assert.Equal(1, (int)differ.DoThreadedJob(null));
+
+			var applier = Run(new ProjectDiffApplierController(newer));
+			IUrl target = newer.GetTargetUrl(newReadme);
+			Assert.Equal("Read me first. Then install.", File.ReadAllText(target.ToFileSystemPath()));
+			Assert.Equal(new[] { "Lies mich zuerst.", "" }, Targets(XliffFile.GetXliff(target, "de-de")));
+			Assert.Equal(2, newer.LookupFileProperty(target, "segmentCount", "de-de"));
+		}
+		#endregion
+	}
+}
