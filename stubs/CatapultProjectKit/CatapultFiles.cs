@@ -77,7 +77,7 @@ namespace TELTATRO.CatapultProjectKit {
 		#region Links
 		public List<XmlNode> KeywordLinkNodes { get; private set; } = new List<XmlNode>();
 		public List<XmlNode> ConceptLinkNodes { get; private set; } = new List<XmlNode>();
-		/// <summary>The variables the file uses ("Set.Name").</summary>
+		/// <summary>The variables the file uses ("Set.Name"): MadCap:variable elements and [%=Set.Name%] references.</summary>
 		public StringList Variables { get; private set; } = new StringList();
 
 		/// <summary>Finds the file's keyword, concept and variable elements.</summary>
@@ -95,6 +95,9 @@ namespace TELTATRO.CatapultProjectKit {
 				else if (e.LocalName == "variable" && e.Prefix == "MadCap")
 					Variables.AddUnique(e.GetAttribute("name"));
 			}
+			// a TOC, a target or an attribute names a variable as [%=Set.Name%]
+			foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(Document.OuterXml, @"\[%=([^%\]]+)%\]"))
+				Variables.AddUnique(m.Groups[1].Value);
 		}
 
 		/// <summary>Renames keyword (or concept) terms below the node; returns how many terms changed.</summary>

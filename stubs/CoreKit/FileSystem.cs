@@ -16,7 +16,8 @@ namespace TELTATRO.CoreKit {
 		Recursion = 8,
 		AllDirectories = 8,
 		OnlyTopFiles = 16,
-		OnlyTopFolder = 16,
+		/// <summary>The whole tree (its callers skip Output/ and Users/ below the folder, and look for TOCs in Project/TOCs).</summary>
+		OnlyTopFolder = 8 | 64,
 		ThisFolderOnly = 16,
 		TopDirectoryOnly = 16,
 		Shallow = 16,

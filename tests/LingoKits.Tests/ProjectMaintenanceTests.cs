@@ -79,6 +79,57 @@ namespace LingoKits.Tests {
 			Assert.Equal(new[] { "Lies mich zuerst.", "" }, Targets(XliffFile.GetXliff(target, "de-de")));
 			Assert.Equal(2, newer.LookupFileProperty(target, "segmentCount", "de-de"));
 		}
+
+		const string MadCap = "xmlns:MadCap=\"http://www.madcapsoftware.com/Schemas/MadCap.xsd\"";
+
+		[Fact]
+		public void SegmentFlareTopicsInPlace() {
+			Write(Path.Combine(Dir("flare"), "Demo.flprj"), "<CatapultProject />");
+			string topic = Path.Combine(Dir("flare"), "Content", "Topic.htm");
+			Write(topic, "<html><body><h1>Saving</h1><p>Click Save. Then close.</p></body></html>");
+			Write(Path.Combine(Dir("flare"), "Project", "TOCs", "Main.fltoc"), "<CatapultToc><TocEntry Title=\"Saving\" /></CatapultToc>");
+
+			var segmenter = Run(new ProjectSegmenterController(new Url(Dir("flare") + "/"), "en-us"));
+			Assert.Equal(3, segmenter.SegmentedFiles[new Url(topic)]);
+			Assert.Single(segmenter.SegmentedFiles);
+			var doc = new XmlDocument();
+			doc.Load(topic);
+			Assert.Equal(new[] { "Saving", "Click Save.", "Then close." }, doc.SelectNodes("//*[local-name()='segment']").Cast<XmlNode>().Select(n => n.InnerText).ToArray());
+		}
+
+		[Fact]
+		public void ReplaceFlareVariablesAndRemoveTheSets() {
+			Write(Path.Combine(Dir("flare"), "Demo.flprj"), "<CatapultProject />");
+			string topic = Path.Combine(Dir("flare"), "Content", "Topic.htm"), toc = Path.Combine(Dir("flare"), "Project", "TOCs", "Main.fltoc");
+			string set = Path.Combine(Dir("flare"), "Project", "VariableSets", "General.flvar"), target = Path.Combine(Dir("flare"), "Project", "Targets", "Web.fltar");
+			Write(topic, "<html " + MadCap + "><body><p>Welcome to <MadCap:variable name=\"General.Product\" />.</p></body></html>");
+			Write(toc, "<CatapultToc><TocEntry Title=\"[%=General.Product%] help\" /></CatapultToc>");
+			Write(set, "<CatapultVariableSet><Variable Name=\"Product\">Lingo</Variable></CatapultVariableSet>");
+			Write(target, "<CatapultTarget Type=\"WebHelp\"><Variables><Variable Name=\"General.Product\">Lingo Web</Variable></Variables></CatapultTarget>");
+
+			var replacer = Run(new VariableReplacementController(new Url(target), new Url(Dir("flare") + "/")));
+			var doc = new XmlDocument();
+			doc.Load(topic);
+			Assert.Equal("Welcome to Lingo Web.", doc.SelectSingleNode("//p").InnerText);
+			Assert.Empty(doc.SelectNodes("//*[local-name()='variable']"));
+			Assert.Contains("Title=\"Lingo Web help\"", File.ReadAllText(toc));
+			Assert.False(File.Exists(set));
+			Assert.Equal(new[] { set }, replacer.DeletedFiles.Select(u => u.ToFileSystemPath()).ToArray());
+			Assert.DoesNotContain("Variables", File.ReadAllText(target));
+		}
+
+		[Fact]
+		public void ReadAndWriteFlareFileTags() {
+			var project = (CatapultLingoProject)ProjectModelTests.NewProject(mFolder, "Flare", "Demo.flprj", "de-de");
+			IUrl topic = project.TranslatableFiles.Single(u => u.Name == "Topic.htm");
+			Assert.Empty(Run(new FileTagScannerController(new[] { topic })).TaggedFiles);
+
+			var tags = new Dictionary<IUrl, StringList> { { topic, new StringList { "Status.Draft", "Owner.Docs" } } };
+			Run(new FileTagUpdaterController(project, tags));
+			var scanner = Run(new FileTagScannerController(project.TranslatableFiles));
+			Assert.Equal(new[] { "Status.Draft", "Owner.Docs" }, scanner.TaggedFiles.Single().Value.ToArray());
+			Assert.Equal(topic, scanner.TaggedFiles.Single().Key);
+		}
 		#endregion
 	}
 }

@@ -93,7 +93,7 @@ namespace TELTATRO.LingoProjectKit
 						{
 							// Just rip the new values into the file.
 							var doc = XDocument.Parse(cf.Document.OuterXml);
-							XNamespace mc = XmlDocumentWrapper.TorbeTraURI;
+							XNamespace mc = XmlDocumentWrapper.MadCapURI;
 							XName var = mc + "variable";
 
 							// Query for all variable instances where the name does not start with 'System'
