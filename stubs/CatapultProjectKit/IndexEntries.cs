@@ -188,6 +188,14 @@ namespace TELTATRO.CatapultProjectKit {
 				if (entries.Count > 0)
 					mIndex.FilesWithKeywords[file.SourceUrl] = entries.ToString();
 			}
+			// index link files (Project/Advanced/*.flixl: <IndexLink Term="..."/>) hold keywords too
+			foreach (IUrl url in new FileSystem().CollectFiles(mIndex.Project.ProjectDataFolder, "*." + CatapultIndexLinkFile.ExtensionList, FileTreeOperation.Recursive)) {
+				var links = new CatapultIndexLinkFile(mIndex.Project);
+				links.Load(url);
+				var terms = links.XmlRoot == null ? new List<string>() : links.XmlRoot.SelectNodes("//*[@Term]").Cast<XmlElement>().Select(e => e.GetAttribute("Term")).ToList();
+				if (terms.Count > 0)
+					mIndex.FilesWithKeywords[url] = string.Join(";", terms);
+			}
 			mIndex.Computed = true;
 		}
 	}

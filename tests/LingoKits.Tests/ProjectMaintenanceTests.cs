@@ -130,6 +130,57 @@ namespace LingoKits.Tests {
 			Assert.Equal(new[] { "Status.Draft", "Owner.Docs" }, scanner.TaggedFiles.Single().Value.ToArray());
 			Assert.Equal(topic, scanner.TaggedFiles.Single().Key);
 		}
+
+		[Fact]
+		public void WriteTranslatedKeywordsAndConceptsThenResetThem() {
+			LingoProject made = ProjectModelTests.NewProject(mFolder, "Flare", "Demo.flprj", "de-de");
+			foreach (string side in new[] { "Source", "Target" }) {
+				Write(Path.Combine(mFolder, side, "Project", "Advanced", "Links.flixl"), "<IndexLinks><IndexLink Term=\"save\" /></IndexLinks>");
+				Write(Path.Combine(mFolder, side, "Project", "Search.flsfs"), "<SearchFilterSet><Filter Concepts=\"Files;Other\" /></SearchFilterSet>");
+			}
+			IUrl links = new Url(Path.Combine(mFolder, "Target", "Project", "Advanced", "Links.flixl"));
+			XliffFile.GetXliff(links, "en-us", string.Empty, null).Save();
+			string topic = Path.Combine(mFolder, "Target", "Content", "Topic.htm"), skeleton = links.ToFileSystemPath() + ".skl";
+			string search = Path.Combine(mFolder, "Target", "Project", "Search.flsfs");
+
+			LingoProject project = LingoProject.Create(made.SourceUrl);
+			project.UpdateIndexCache(null);
+			project.UpdateAlinkCache(null);
+			project.IndexMap.SetTranslation("save", "speichern");
+			project.ConceptMap.SetTranslation("Files", "Dateien");
+			project.IndexMap.Save();
+			project.ConceptMap.Save();
+
+			var update = Run(new UpdateKeywordsConceptsController(project, "de-de"));
+			Assert.Equal(4, update.ChangeCount);
+			Assert.Contains("term=\"speichern;files:saving\"", File.ReadAllText(topic));
+			Assert.Contains("<MadCap:concept term=\"Dateien\"", File.ReadAllText(topic));
+			Assert.Contains("Term=\"speichern\"", File.ReadAllText(skeleton));
+			Assert.Contains("Concepts=\"Dateien;Other\"", File.ReadAllText(search));
+
+			var reset = new UpdateKeywordsConceptsController(LingoProject.Create(made.SourceUrl), "de-de") { ExecContext = new ExecContext() };
+			Assert.Equal(4, reset.Reset());
+			Assert.Contains("term=\"save;files:saving\"", File.ReadAllText(topic));
+			Assert.Contains("<MadCap:concept term=\"Files\"", File.ReadAllText(topic));
+			Assert.Contains("Term=\"save\"", File.ReadAllText(skeleton));
+			Assert.Contains("Concepts=\"Files;Other\"", File.ReadAllText(search));
+		}
+
+		[Fact]
+		public void WriteTranslatedKeywordsIntoFrameMarkers() {
+			LingoProject made = ProjectModelTests.NewProject(mFolder, "Frame", "Guide.mif", "de-de");
+			IUrl chapter = made.TargetFolder.AddFile("Chapter.mif");
+			XliffFile.GetXliff(chapter, "en-us", string.Empty, null).Save();
+			LingoProject project = LingoProject.Create(made.SourceUrl);
+			project.UpdateIndexCache(null);
+			string term = project.IndexMap.Entries.Single().SourceValue;
+			project.IndexMap.SetTranslation(term, "Drucken:Einrichtung");
+			project.IndexMap.Save();
+
+			var update = Run(new UpdateKeywordsConceptsController(project, "de-de"));
+			Assert.True(update.ChangeCount > 0);
+			Assert.Contains("<MText `Drucken:Einrichtung'>", File.ReadAllText(chapter.ToFileSystemPath() + ".skl"));
+		}
 		#endregion
 	}
 }
