@@ -182,5 +182,33 @@ namespace LingoKits.Tests {
 			Assert.Contains("<MText `Drucken:Einrichtung'>", File.ReadAllText(chapter.ToFileSystemPath() + ".skl"));
 		}
 		#endregion
+
+		#region Rules the jobs rest on
+		[Fact]
+		public void AnUnchangedFileIsNoChangeTranslatedOrNot() {
+			LingoProject older = ProjectModelTests.NewProject(Dir("old"), "Files", "readme.txt", "de-de");
+			MakeXliff(older);
+			Translate(older.TranslatableFiles.Single(u => u.Name == "readme.txt"), "de-de", "Lies mich zuerst.");
+			LingoProject newer = ProjectModelTests.NewProject(Dir("new"), "Files", "readme.txt", "de-de");
+			Write(Path.Combine(Dir("new"), "Source", "guide.xml"), "<guide xml:lang=\"en-gb\"><para>Open the new guide.</para></guide>");
+
+			Assert.Equal(1, (int)Run(new ProjectDifferController(older, newer)).DoThreadedJob(null));
+			IUrl readme = newer.SourceFolder.AddFile("readme.txt");
+			Assert.NotEqual(XmlDiffStatus.Changed, newer.GetFileDiffStatus(readme));
+			Assert.Equal(XmlDiffStatus.Changed, newer.GetFileDiffStatus(newer.SourceFolder.AddFile("guide.xml")));
+			Assert.Equal(new[] { "Lies mich zuerst." }, Targets(XliffFile.GetXliff(readme, string.Empty)));
+		}
+
+		[Fact]
+		public void ResegmentingUnwrapsEmptySegmentsAndCountsAgain() {
+			string topic = Path.Combine(Dir("flare"), "Content", "Topic.htm");
+			Write(topic, "<html xmlns:TorbeTra=\"" + XmlDocumentWrapper.TorbeTraURI + "\"><body><p><TorbeTra:segment> </TorbeTra:segment>Hello. Bye.</p></body></html>");
+			var segmenter = Run(new ProjectSegmenterController(new Url(Dir("flare") + "/"), "en-us"));
+			Assert.Equal(2, segmenter.SegmentedFiles[new Url(topic)]);
+			var doc = new XmlDocument();
+			doc.Load(topic);
+			Assert.Equal(new[] { "Hello.", "Bye." }, doc.SelectNodes("//*[local-name()='segment']").Cast<XmlNode>().Select(n => n.InnerText.Trim()).ToArray());
+		}
+		#endregion
 	}
 }

@@ -158,7 +158,7 @@ namespace TELTATRO.LingoProjectKit
 				tgtGenCtrl.BilingualXliff = true;
 				tgtGenCtrl.Generate(true);
 
-				this.UpdateLanguageAndStatus(tgtGenCtrl.XliffsWithCounts.Select(x => x.Key.AddExtension("skl")).ToList(), false);
+				this.UpdateLanguageAndStatus(tgtGenCtrl.XliffsWithCounts.Select(x => x.Key.AddExtension("skl")).ToList<IUrl>(), false);
 
 				var srcXliffs = (from srcX in srcGenCtrl.XliffsWithCounts select new { subpath = srcX.Key.ToRelative(this.Project.SourceFolder).ToString(), srcX });
 				var pairs1 = srcXliffs.Join(tgtGenCtrl.XliffsWithCounts, a => a.subpath, tgtX => tgtX.Key.ToRelative(this.Project.TargetFolder).ToString(), (a, tgtX) => new { a, tgtX })
