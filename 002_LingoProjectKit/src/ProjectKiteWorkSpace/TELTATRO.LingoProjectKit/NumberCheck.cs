@@ -55,7 +55,7 @@ namespace TELTATRO.LingoProjectKit
 			mNumberMismatches = new List<Tuple<string,string,string>>();
 		}
 
-		public bool PerformQA(TranslationUnit tu,ITokenizedString source,ITokenizedString target,int segmentIndex,int tuID,IUrl sourceFile,string sourceLang,string targetLang)
+		public bool PerformQA(XliffKit.TranslationUnit tu,ITokenizedString source,ITokenizedString target,int segmentIndex,int tuID,IUrl sourceFile,string sourceLang,string targetLang)
 		{
 			mSourceRTL = XmlLanguageManager.Shared[sourceLang].IsRightToLeft;
 			mTargetRTL = XmlLanguageManager.Shared[targetLang].IsRightToLeft;

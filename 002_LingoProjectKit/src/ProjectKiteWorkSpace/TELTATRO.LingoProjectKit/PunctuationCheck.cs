@@ -122,7 +122,7 @@ namespace TELTATRO.LingoProjectKit
 			return String.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td></tr>", sourceString, targetString, location);
 		}
 
-		public bool PerformQA(TranslationUnit tu,ITokenizedString source,ITokenizedString target,int segmentIndex,int tuID,IUrl sourceFile,string sourceLang,string targetLang)
+		public bool PerformQA(XliffKit.TranslationUnit tu,ITokenizedString source,ITokenizedString target,int segmentIndex,int tuID,IUrl sourceFile,string sourceLang,string targetLang)
 		{
 			if (String.IsNullOrEmpty(target.ComparisonString))
 			{

@@ -53,7 +53,7 @@ namespace TELTATRO.LingoProjectKit
 			mPercentUntranslated = Int32.Parse(percentUntranslated.Substring(0, percentUntranslated.IndexOf("%")));
 		}
 
-		public bool PerformQA(TranslationUnit tu, ITokenizedString source, ITokenizedString target, int index,int tuID, IUrl sourceFile, string sourceLang, string targetLang)
+		public bool PerformQA(XliffKit.TranslationUnit tu, ITokenizedString source, ITokenizedString target, int index,int tuID, IUrl sourceFile, string sourceLang, string targetLang)
 		{
 			mSourceRTL = XmlLanguageManager.Shared[sourceLang].IsRightToLeft;
 			mTargetRTL = XmlLanguageManager.Shared[targetLang].IsRightToLeft;

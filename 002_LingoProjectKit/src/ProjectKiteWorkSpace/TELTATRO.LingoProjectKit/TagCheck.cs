@@ -120,7 +120,7 @@ namespace TELTATRO.LingoProjectKit
 			return String.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>", sourceString, targetString, XmlNodeCreator.ToXmlText(errors), location);
 		}
 
-		public bool PerformQA(TranslationUnit tu,ITokenizedString source,ITokenizedString target,int segmentIndex,int tuID,IUrl sourceFile,string sourceLang,string targetLang)
+		public bool PerformQA(XliffKit.TranslationUnit tu,ITokenizedString source,ITokenizedString target,int segmentIndex,int tuID,IUrl sourceFile,string sourceLang,string targetLang)
 		{
 			mSourceRTL = XmlLanguageManager.Shared[sourceLang].IsRightToLeft;
 			mTargetRTL = XmlLanguageManager.Shared[targetLang].IsRightToLeft;
@@ -161,19 +161,19 @@ namespace TELTATRO.LingoProjectKit
 			return true;
 		}
 
-		private List<String> ReportTagProblems(TranslationUnit tu,ITokenizedString s,ITokenizedString t)
+		private List<String> ReportTagProblems(XliffKit.TranslationUnit tu,ITokenizedString s,ITokenizedString t)
 		{
 			StringBuilder sourceBuilder = new StringBuilder();
-			foreach (Segment item in tu.SegSource.Segments)
+			foreach (Segment item in tu?.SegSource.Segments ?? new List<Segment>())
 			{
-				sourceBuilder.Append(item.TokenizedString.ComparisonString);
+				sourceBuilder.Append(item.TokenizedString.XliffString);
 			}
 			ITokenizedString source = TokenizedString.Create(sourceBuilder.ToString());
 
 			StringBuilder targetBuilder = new StringBuilder();
-			foreach(Segment item in tu.Target.Segments)
+			foreach(Segment item in tu?.Target.Segments ?? new List<Segment>())
 			{
-				targetBuilder.Append(item.TokenizedString.ComparisonString);
+				targetBuilder.Append(item.TokenizedString.XliffString);
 			}
 			ITokenizedString target = TokenizedString.Create(targetBuilder.ToString());
 
