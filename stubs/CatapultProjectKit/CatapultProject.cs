@@ -339,7 +339,7 @@ namespace TELTATRO.CatapultProjectKit {
 
 		#region File tags
 		IEnumerable<XmlDocument> FileTagSets(out List<IUrl> urls) {
-			urls = new FileSystem().CollectFiles(FileTagSetFolder, "*." + FileTagSetFile.ExtensionList, FileTreeOperation.Recursive).ToList();
+			urls = new FileSystem().CollectFiles(FileTagSetFolder, "*." + FileTagSetFile.ExtensionList, FileTreeOperation.Recursive).ToList<IUrl>();
 			return urls.Select(u => {
 				var doc = new XmlDocument();
 				XmlDocumentWrapper.Load(doc, u);

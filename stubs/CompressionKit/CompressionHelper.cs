@@ -1,5 +1,6 @@
 // A stand-in for the maker's kit TELTATRO.CompressionKit: zip a folder, unzip files, with DotNetZip.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
@@ -20,8 +21,8 @@ namespace TELTATRO.CompressionKit {
 
 		/// <summary>Unzips the entries whose names match the patterns (';'-separated; all when empty) into the folder;
 		/// returns the files written.</summary>
-		public static UrlList DecompressAllFiles(IUrl archive, IUrl folder, string patterns) {
-			var files = new UrlList();
+		public static IList<IUrl> DecompressAllFiles(IUrl archive, IUrl folder, string patterns) {
+			var files = new List<IUrl>();
 			using (ZipFile zip = ZipFile.Read(archive.ToFileSystemPath())) {
 				foreach (ZipEntry entry in zip.Entries.Where(e => !e.IsDirectory)) {
 					string name = Path.GetFileName(entry.FileName);

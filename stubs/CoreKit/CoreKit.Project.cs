@@ -359,7 +359,7 @@ namespace TELTATRO.CoreKit {
 		public bool AddUnique(IUrl url) {
 			if (url == null || this.Any(u => u.EqualsPlain(url)))
 				return false;
-			Add(url);
+			Add(AsUrl(url));
 			return true;
 		}
 

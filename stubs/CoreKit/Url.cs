@@ -244,8 +244,16 @@ namespace TELTATRO.CoreKit {
 	}
 
 	/// <summary>A list of URLs.</summary>
-	public partial class UrlList : List<IUrl> {
+	public partial class UrlList : List<Url> {
 		public UrlList() { }
-		public UrlList(IEnumerable<IUrl> urls) : base(urls) { }
+		public UrlList(IEnumerable<IUrl> urls) : base(urls.Select(AsUrl)) { }
+
+		internal static Url AsUrl(IUrl url) {
+			return url as Url ?? url?.ToUrl();
+		}
+
+		public void Add(IUrl url) {
+			base.Add(AsUrl(url));
+		}
 	}
 }

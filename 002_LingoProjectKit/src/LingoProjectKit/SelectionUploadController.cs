@@ -53,7 +53,7 @@ namespace TELTATRO.LingoProjectKit
 			Segment prevSrcSegment = null;
 			Segment nextSrcSegment = null;
 
-			foreach (TranslationUnit transUnit in xlf.TranslationUnits)
+			foreach (XliffKit.TranslationUnit transUnit in xlf.TranslationUnits)
 			{
 				ThrowOnAborted();
 
@@ -70,7 +70,7 @@ namespace TELTATRO.LingoProjectKit
 					}
 					else if ((transUnitIndex + 1) < xlf.TranslationUnits.Count)
 					{
-						TranslationUnit nextUnit = xlf.TranslationUnits[transUnitIndex + 1];
+						XliffKit.TranslationUnit nextUnit = xlf.TranslationUnits[transUnitIndex + 1];
 						var bunch = nextUnit.SegSource ?? nextUnit.Source;
 						nextSrcSegment = (bunch != null && bunch.Count > 0) ? bunch[0] : null;
 					}

@@ -417,7 +417,7 @@ namespace TELTATRO.LingoProjectKit
           {
             if (file.HasExtensionIn(extensions) || file.HasExtensionIn("skl") && file.RemoveExtension().HasExtensionIn(extensions))
             {
-              HtmlDocument htmlDoc = new HtmlDocument();
+              HtmlKit.HtmlDocument htmlDoc = new HtmlKit.HtmlDocument();
 
               try
               {
