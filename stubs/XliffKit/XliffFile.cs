@@ -140,6 +140,7 @@ namespace TELTATRO.XliffKit {
 			if (BilingualXliff)
 				foreach (TranslationUnit unit in xliff.mUnits)
 					unit.Target = new TranslatableContent(unit.SourceSegments.Select(s => new Segment(s.TokenizedString))) { State = TargetState.New };
+			xliff.AlignTargets();
 			return xliff;
 		}
 
@@ -200,6 +201,7 @@ namespace TELTATRO.XliffKit {
 				}
 				xliff.mUnits.Add(unit);
 			}
+			xliff.AlignTargets();
 			return xliff;
 		}
 

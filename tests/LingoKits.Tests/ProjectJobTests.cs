@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using TELTATRO.AppKit;
+using TELTATRO.CoreKit;
+using TELTATRO.LingoProjectKit;
+using TELTATRO.XliffKit;
+using Xunit;
+
+namespace LingoKits.Tests {
+	/// <summary>Part 002's project jobs, each run as the host runs a controller: built, given an ExecContext, its
+	/// DoThreadedJob run on a worker thread.</summary>
+	public class ProjectJobTests {
+		static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Projects");
+		readonly string mFolder = Path.Combine(Path.GetTempPath(), "lingo-tests", Guid.NewGuid().ToString());
+
+		/// <summary>Runs the job on a worker thread; an exception of the job is thrown here.</summary>
+		internal static T Run<T>(T job, object argument = null) where T : Controller {
+			job.ExecContext = new ExecContext();
+			Exception failure = null;
+			var worker = new Thread(() => {
+				try {
+					job.DoThreadedJob(argument);
+				} catch (Exception e) {
+					failure = e;
+				}
+			});
+			worker.Start();
+			worker.Join();
+			if (failure != null)
+				throw new Exception(job.GetType().Name + " failed: " + (job.ExecContext.LastException ?? failure), failure);
+			return job;
+		}
+
+		/// <summary>The host's copy step for a source (a Flare project file, or "*" for a folder), a read-only file among them.</summary>
+		CopyProjectController Import(string kind, string main) {
+			string original = Path.Combine(mFolder, "in", kind);
+			foreach (string file in Directory.GetFiles(Path.Combine(DataFolder, kind), "*", SearchOption.AllDirectories)) {
+				string copy = Path.Combine(original, file.Substring(DataFolder.Length + kind.Length + 2));
+				Directory.CreateDirectory(Path.GetDirectoryName(copy));
+				File.Copy(file, copy);
+				File.SetAttributes(copy, FileAttributes.ReadOnly);
+			}
+			IUrl target = new Url(Path.Combine(mFolder, kind, "Source") + "/");
+			return Run(new CopyProjectController(new Url(original + "/"), new[] { new Url(Path.Combine(original, main)) }, target, new StringList { "de-de" }, true));
+		}
+
+		[Theory]
+		[InlineData("Flare", "Demo.flprj", "Content/Topic.htm")]
+		[InlineData("Folder", "*", "Docs/notes.htm")]
+		public void ImportCopiesTheSourceIntoSourceWritable(string kind, string main, string file) {
+			CopyProjectController copy = Import(kind, main);
+			string copied = Path.Combine(mFolder, kind, "Source", file);
+			Assert.True(File.Exists(copied), string.Join(", ", Directory.GetFiles(mFolder, "*", SearchOption.AllDirectories)));
+			Assert.False(File.GetAttributes(copied).HasFlag(FileAttributes.ReadOnly));
+			Assert.Contains(copy.CopiedFiles, u => u.ToFileSystemPath() == copied);
+		}
+
+		[Theory]
+		[InlineData("Flare", "Demo.flprj", "Topic.htm")]
+		[InlineData("Folder", "*", "notes.htm")]
+		public void XliffIsGeneratedPerFileAndLanguageACorruptFileRecorded(string kind, string main, string file) {
+			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, "de-de", "fr-fr");
+			File.WriteAllText(Path.Combine(project.TargetFolder.ToFileSystemPath(), "broken.xml"), "<topic><p>Not closed</topic>");
+			var generator = Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
+
+			Assert.Equal(new[] { "broken.xml" }, generator.PreviouslyCorruptFiles.Keys.Select(u => u.GetFileNameAndExtension()).ToArray());
+			foreach (string language in project.Languages) {
+				XliffFile xlf = generator.GeneratedXliffs.Single(x => x.Original.GetFileNameAndExtension() == file && x.TargetLanguage == language);
+				Assert.True(xlf.SourceUrl.DoesFileExist());
+				Assert.True(xlf.Count > 0);
+				Assert.Equal(xlf.Count, XliffFile.GetXliff(xlf.Original, language).Count);
+			}
+		}
+
+		/// <summary>A project of the kind with its XLIFF generated for de-de, and its TM holding an exact match for
+		/// one segment ("Click Save." or "Read me first.") and a fuzzy one for another.</summary>
+		LingoProject Prepared(string kind, string main, params string[] languages) {
+			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, languages.Length == 0 ? new[] { "de-de" } : languages);
+			Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
+			foreach (var pair in new[] { LocalTmTests.Pair("Click Save.", "Klicken Sie auf Speichern."), LocalTmTests.Pair("Read me first.", "Zuerst lesen."),
+				LocalTmTests.Pair("Saving the files", "Die Dateien speichern"), LocalTmTests.Pair("Some notes.", "Einige Notizen.") })
+				project.ProjectTMController.Upload("en-us", "de-de", pair, OverwriteMode.Allow);
+			return project;
+		}
+
+		/// <summary>The target segments of a file's XLIFF, by source text.</summary>
+		static Dictionary<string, Segment> Targets(LingoProject project, string name, string language = "de-de") {
+			IUrl file = project.TranslatableFiles.Single(u => u.GetFileNameAndExtension() == name);
+			XliffFile xlf = XliffFile.GetXliff(project.GetTargetUrl(file), language);
+			var targets = new Dictionary<string, Segment>();
+			foreach (TranslationUnit unit in xlf.TranslationUnits)
+				for (int i = 0; i < unit.SourceSegments.Count; i++)
+					targets[unit.SourceSegments[i].TokenizedString.DisplayString.Trim()] = unit.Target[i];
+			return targets;
+		}
+
+		static FileTranslationStatus Status(LingoProject project, string name, string language = "de-de") {
+			return project.GetTranslationStatus(project.TranslatableFiles.Single(u => u.GetFileNameAndExtension() == name), language);
+		}
+
+		[Theory]
+		[InlineData("Flare", "Demo.flprj", 3, 6, 3, "<exact_Match characters=\"10\" words=\"2\" segments=\"1\" />")]
+		[InlineData("Folder", "*", 3, 5, 1, "<context_Match characters=\"12\" words=\"3\" segments=\"1\" />")]
+		public void StatisticsCountWordsSegmentsAndLeverage(string kind, string main, int segments, int words, int leveraged, string row) {
+			LingoProject project = Prepared(kind, main);
+			var stats = Run(new GatherStatisticsController(project, project.ProjectTMController));
+			Assert.Equal(segments, stats.SegmentCount);
+			Assert.Equal(words, stats.WordCount);
+			Assert.Equal(segments - leveraged, stats.NoMatchSegments);
+			Assert.Contains(row, stats.XMLReport.SelectSingleNode("/project/summary").InnerXml);
+			Assert.Equal(segments.ToString(), stats.XMLReport.SelectSingleNode("/project/summary/totals/@segments").Value);
+			Assert.Equal(kind, stats.XMLReport.SelectSingleNode("/project/translationMemory/@name").Value);
+			Assert.Equal("Statistics for " + kind + ".liprj", stats.Report.SelectSingleNode("/html/body/div[@id='summary']/h1").InnerText);
+			Assert.Equal(segments.ToString(), stats.Report.SelectSingleNode("//div[@id='summary']//tr[@id='Total']/td").InnerText);
+			Assert.Equal(FileTranslationStatus.Untranslated, Status(project, kind == "Flare" ? "Topic.htm" : "readme.txt"));
+		}
+
+		[Fact]
+		public void PreTranslateExactThenFuzzyFromTheTm() {
+			LingoProject project = Prepared("Flare", "Demo.flprj");
+			var exact = Run(new ProjectSuggestionController(project, project.ProjectTMController, true));
+			var targets = Targets(project, "Topic.htm");
+			Assert.Equal("Klicken Sie auf Speichern.", targets["Click Save."].TokenizedString.DisplayString);
+			Assert.Equal(SegmentStatus.AutomaticallyTranslated, targets["Click Save."].Status);
+			Assert.Equal(100, targets["Click Save."].MatchPercent);
+			Assert.True(targets["Saving files"].TokenizedString.IsEmpty);
+			Assert.Equal(1, exact.ReplacedSegmentCount);
+			Assert.Equal(FileTranslationStatus.InProgress, Status(project, "Topic.htm"));
+
+			Registry.Shared.Set("TM/AcceptFuzzyThreshold", 50);
+			try {
+				var fuzzy = Run(new ProjectSuggestionController(project, project.ProjectTMController, false));
+				targets = Targets(project, "Topic.htm");
+				Assert.Equal("Die Dateien speichern", targets["Saving files"].TokenizedString.DisplayString);
+				Assert.Equal(SegmentStatus.MediocrelyTranslated, targets["Saving files"].Status);
+				Assert.InRange(targets["Saving files"].MatchPercent, 50, 99);
+				Assert.Equal("Klicken Sie auf Speichern.", targets["Click Save."].TokenizedString.DisplayString);
+			} finally {
+				Registry.Shared.Set("TM/AcceptFuzzyThreshold", 100);
+			}
+		}
+
+		[Fact]
+		public void PreTranslateOneFileOnly() {
+			LingoProject project = Prepared("Folder", "*");
+			project.ProjectTMController.Upload("en-us", "de-de", LocalTmTests.Pair("Notes.", "Notizen."), OverwriteMode.Allow);
+			IUrl readme = project.TranslatableFiles.Single(u => u.Name == "readme.txt");
+			Run(new FileSuggestionController(project, project.ProjectTMController, true, project.GetSourceUrl(readme)));
+			Assert.Equal("Zuerst lesen.", Targets(project, "readme.txt")["Read me first."].TokenizedString.DisplayString);
+			Assert.True(Targets(project, "notes.htm")["Notes."].TokenizedString.IsEmpty);
+			Assert.Equal(FileTranslationStatus.Untranslated, Status(project, "notes.htm"));
+		}
+
+		[Fact]
+		public void PreTranslateChangedFilesOnly() {
+			LingoProject project = Prepared("Folder", "*");
+			project.ProjectTMController.Upload("en-us", "de-de", LocalTmTests.Pair("Notes.", "Notizen."), OverwriteMode.Allow);
+			IUrl readme = project.TranslatableFiles.Single(u => u.Name == "readme.txt");
+			Assert.True(project.SetFileProperty(readme, "diffStatus", "Changed", "de-de"));
+			Run(new DiffSuggestionController(project, project.ProjectTMController));
+			Assert.Equal("Zuerst lesen.", Targets(project, "readme.txt")["Read me first."].TokenizedString.DisplayString);
+			Assert.True(Targets(project, "notes.htm")["Notes."].TokenizedString.IsEmpty);
+		}
+	}
+}
