@@ -5,7 +5,11 @@ using System.Linq;
 using System.Threading;
 using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
+using TELTATRO.LingoMachineTranslationKit;
 using TELTATRO.LingoProjectKit;
+using TELTATRO.LingoTranslationMemoryInterfaceKit;
+using TELTATRO.TextUtilitiesKit;
+using TranslationUnit = TELTATRO.XliffKit.TranslationUnit;
 using TELTATRO.XliffKit;
 using Xunit;
 
@@ -163,6 +167,41 @@ namespace LingoKits.Tests {
 			Run(new DiffSuggestionController(project, project.ProjectTMController));
 			Assert.Equal("Zuerst lesen.", Targets(project, "readme.txt")["Read me first."].TokenizedString.DisplayString);
 			Assert.True(Targets(project, "notes.htm")["Notes."].TokenizedString.IsEmpty);
+		}
+		[Fact]
+		public void MachineTranslateTheUntranslatedSegments() {
+			LingoProject project = Prepared("Flare", "Demo.flprj");
+			Run(new ProjectSuggestionController(project, project.ProjectTMController, true));
+			var mt = new LingoMTController(project.SourceLanguage);
+			mt.AddWrapper(MTProviders.StandIn);
+			var job = Run(new ProjectMTController(project, mt));
+			var targets = Targets(project, "Topic.htm");
+			Assert.Equal("[de-de] Saving files", targets["Saving files"].TokenizedString.DisplayString);
+			Assert.Equal(SegmentStatus.TranslationComplete, targets["Saving files"].Status);
+			Assert.Equal("Klicken Sie auf Speichern.", targets["Click Save."].TokenizedString.DisplayString);
+			Assert.Equal(SegmentStatus.AutomaticallyTranslated, targets["Click Save."].Status);
+			Assert.Equal(2, job.ReplacedSegmentCount);
+			Assert.Equal(FileTranslationStatus.InProgress, Status(project, "Topic.htm"));
+		}
+
+		[Fact]
+		public void UploadTheSelectedFilesTranslations() {
+			LingoProject project = Prepared("Folder", "*");
+			Run(new ProjectSuggestionController(project, project.ProjectTMController, true));
+			var mt = new LingoMTController(project.SourceLanguage);
+			mt.AddWrapper(MTProviders.StandIn);
+			Run(new ProjectMTController(project, mt));
+			using (TranslationMemoryController tm = LocalTmTests.CreateTm(Path.Combine(mFolder, "upload.db"))) {
+				IUrl notes = project.TranslatableFiles.Single(u => u.Name == "notes.htm");
+				var upload = Run(new SelectionUploadController(project, tm, new[] { project.GetSourceUrl(notes) }, "de-de"));
+				Assert.Equal(2, upload.UploadedTranslations);
+				XliffFile xlf = XliffFile.GetXliff(project.GetTargetUrl(notes), "de-de");
+				foreach (TranslationUnit unit in xlf.TranslationUnits) {
+					var found = tm.Suggest("en-us", unit.SourceSegments[0].TokenizedString, TokenizedString.Empty, TokenizedString.Empty, "de-de");
+					Assert.Contains(found, f => f.Rank >= 100 && f.TargetSegment.TmxString == unit.Target[0].TokenizedString.TmxString);
+				}
+				Assert.Empty(tm.Suggest("en-us", new TokenizedString("Read me first."), TokenizedString.Empty, TokenizedString.Empty, "de-de"));
+			}
 		}
 	}
 }
