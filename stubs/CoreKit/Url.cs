@@ -169,8 +169,9 @@ namespace TELTATRO.CoreKit {
 			return new Url(mScheme, ((Url)ToFolder()).mPath + name.Replace('\\', '/').Trim('/') + "/", null);
 		}
 
+		/// <summary>The name with the extension added; a folder's URL gives the file beside it ("a/b/" + "zip": "a/b.zip").</summary>
 		public IUrl AddExtension(string extension) {
-			return new Url(mScheme, mPath + "." + extension.TrimStart('.'), mArguments);
+			return new Url(mScheme, mPath.TrimEnd('/') + "." + extension.TrimStart('.'), mArguments);
 		}
 
 		public bool DoesExist() { return DoesFileExist() || DoesDirectoryExist(); }

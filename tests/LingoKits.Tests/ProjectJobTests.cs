@@ -203,5 +203,36 @@ namespace LingoKits.Tests {
 				Assert.Empty(tm.Suggest("en-us", new TokenizedString("Read me first."), TokenizedString.Empty, TokenizedString.Empty, "de-de"));
 			}
 		}
+		static string[] Entries(IUrl zip) {
+			using (var file = Ionic.Zip.ZipFile.Read(zip.ToFileSystemPath()))
+				return file.Entries.Where(e => !e.IsDirectory).Select(e => e.FileName).OrderBy(n => n).ToArray();
+		}
+
+		[Fact]
+		public void SendForTranslationAsAnXliffBundleWithTmxAndTbx() {
+			LingoProject project = Prepared("Folder", "*");
+			var bundler = Run(new BundleCreatorController(project, project.ProjectTMController, BundleType.XlfBundle, true, true, new StringList { "de-de" }));
+			string[] entries = Entries(bundler.GeneratedBundle);
+			Assert.Contains(entries, e => e.EndsWith("/readme.txt.xlf"));
+			Assert.Contains(entries, e => e.EndsWith("/Docs/notes.htm.xlf"));
+			Assert.Equal("Zuerst lesen.", Targets(project, "readme.txt")["Read me first."].TokenizedString.DisplayString);
+			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "readme.txt"));
+			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "notes.htm"));
+			string[] resources = Entries(new Url(bundler.GeneratedBundle.ToFileSystemPath().Replace(".zip", "") + "_Resources.zip"));
+			Assert.Contains("Folder.tmx", resources);
+			Assert.Contains("Folder.tbx", resources);
+		}
+
+		[Fact]
+		public void SendForTranslationAsALingoBundleWithTmAndTermbase() {
+			LingoProject project = Prepared("Flare", "Demo.flprj");
+			var bundler = Run(new BundleCreatorController(project, project.ProjectTMController, BundleType.LingoBundle, true, true, new StringList { "de-de" }));
+			string[] entries = Entries(bundler.GeneratedBundle);
+			Assert.Contains(entries, e => e.EndsWith("Topic.htm.xlf"));
+			Assert.Contains("Flare.db", entries);
+			Assert.Contains("Flare.tbx", entries);
+			Assert.Contains("Flare.liprj", entries);
+			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "Topic.htm"));
+		}
 	}
 }
