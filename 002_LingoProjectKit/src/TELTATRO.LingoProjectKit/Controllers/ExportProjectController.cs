@@ -145,7 +145,7 @@ namespace TELTATRO.LingoProjectKit
 
 		public void Export()
 		{
-			ExecContext.LogStandard("Checking the received files...");
+			DisplayMessageIfTrial(); ExecContext.LogStandard("Checking the received files...");
 			ExecContext.SetProgress(0, 1);
 
 			mCopiedFiles = new UrlList();
