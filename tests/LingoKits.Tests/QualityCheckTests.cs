@@ -79,6 +79,67 @@ namespace LingoKits.Tests {
 			return rows;
 		}
 
+		/// <summary>A translation of the try project's two files (readme.txt "Read me first.", Docs/notes.htm "Notes."
+		/// after a keyword and a concept tag) per language: German is clean but leaves notes empty; French drops the full
+		/// stop, keeps "Notes." untranslated and drops its tags, and its
+		/// "Remarques" is 80% longer than "Notes".</summary>
+		static readonly Dictionary<string, string> Translations = new Dictionary<string, string> {
+			{ "de-de Read me first.", "Zuerst lesen." }, { "de-de Notes", "Notizen" }, { "de-de Notes.", "" },
+			{ "fr-fr Read me first.", "Lisez d'abord" }, { "fr-fr Notes", "Remarques" }, { "fr-fr Notes.", "Notes." }
+		};
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void QAReportListsEachFindingUnderItsCheckPerLanguage(bool allOn) {
+			LingoProject project = ProjectModelTests.NewProject(mFolder, "Folder", "*", "de-de", "fr-fr");
+			foreach (string language in project.Languages)
+				foreach (IUrl file in project.TranslatableFiles) {
+					XliffFile xlf = XliffFile.GetXliff(project.GetTargetUrl(file), project.SourceLanguage, language, null);
+					foreach (var unit in xlf.TranslationUnits)
+						unit.Target = new TranslatableContent(unit.SegSource.Select(s => new Segment(new TokenizedString(Translations[language + " " + s.TokenizedString.DisplayString]))));
+					xlf.Save();
+				}
+			// the keyword map is a project file too; its one translation stands for both languages
+			project.UpdateIndexCache(null);
+			project.IndexMap.SetTranslation("notes", "Notizen");
+			project.IndexMap.Save();
+			foreach (string language in project.Languages)
+				project.AddFiles(project.TargetFolder, new[] { new KeyValuePair<IUrl, int>(project.IndexMapUrl, 1) }, null, language);
+			foreach (string key in new[] { "Numbers", "Duplicate", "Punctuation", "Terminology", "Whitespace", "BackwardDuplicate", "Empty", "Source", "Tag", "TranslationLength" })
+				if (allOn)
+					Registry.Shared.Set("QA/" + key, true);
+				else
+					Registry.Shared.Remove("QA/" + key);
+			Registry.Shared.Set("QA/TranslationLengthOption", "+/- 40%");
+
+			var qa = new ProjectQAController(project, project.Languages) { ExecContext = new ExecContext() };
+			Assert.Equal(true, qa.DoThreadedJob(null));
+			string path = Path.Combine(mFolder, "Folder_QAReport.htm");
+			Assert.Equal(path, qa.ReportUrl.ToFileSystemPath());
+			var report = new XmlDocument();
+			report.LoadXml(File.ReadAllText(path, System.Text.Encoding.Unicode));
+			Assert.Equal("QA Reports for Folder.liprj", report.SelectSingleNode("//div[@id='QAsummary']/h1").InnerText);
+			var found = report.SelectNodes("//div[@id='QAReport']/div").Cast<XmlNode>().ToDictionary(
+				d => d.Attributes["id"].Value, d => d.SelectNodes("table/tbody/tr").Cast<XmlNode>().Select(r => r.InnerText).ToList());
+
+			var expected = new Dictionary<string, string[]> {
+				{ "NumberCheck", new string[0] }, { "DuplicateCheck", new string[0] },
+				{ "TagCheck", new[] { "Notes.Notes.Source/Target tags do not matchnotes.htm - French (France) Segment #2" } }
+			};
+			if (allOn) {
+				expected["PunctuationCheck"] = new[] { "Read me first.Lisez d'abordreadme.txt - French (France) Segment #1" };
+				expected["TerminologyCheck"] = expected["WhitespaceCheck"] = new string[0];
+				expected["TargetDuplicateCheck"] = new[] { "NotizenNotesnotes.htm - German (Germany) Segment #1", "notesIndex - German (Germany) Segment #1\tIndex - French (France) Segment #1" };
+				expected["TranslationSizeCheck"] = new[] { "NotesRemarques+80%notes.htm - French (France) Segment #1" };
+				expected["EmptyCheck"] = new[] { "Notes.notes.htm - German (Germany) Segment #2" };
+				expected["SourceCheck"] = new[] { "Notes.Notes.notes.htm - French (France) Segment #2" };
+			}
+			Assert.Equal(expected.Keys.OrderBy(k => k), found.Keys.OrderBy(k => k));
+			foreach (var check in expected)
+				Assert.Equal(check.Value, found[check.Key].Select(r => Regex.Replace(r, "<ph[^>]*>.*?</ph>", "")).ToArray());
+		}
+
 		[Theory]
 		[InlineData("Numbers", null, "Press 3 keys within 10 s.", "Drücken Sie 3 Tasten innerhalb von 10 s.", false)]
 		[InlineData("Numbers", null, "Press 3 keys within 10 s.", "Drücken Sie 3 Tasten innerhalb von 20 s.", true)]
