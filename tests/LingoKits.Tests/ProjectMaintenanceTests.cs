@@ -181,9 +181,61 @@ namespace LingoKits.Tests {
 			Assert.True(update.ChangeCount > 0);
 			Assert.Contains("<MText `Drucken:Einrichtung'>", File.ReadAllText(chapter.ToFileSystemPath() + ".skl"));
 		}
+
+		[Fact]
+		public void UpgradeAnOlderProjectAndItsXliff() {
+			LingoProject made = ProjectModelTests.NewProject(mFolder, "Files", "guide.xml", "de-de");
+			string liprj = made.SourceUrl.ToFileSystemPath(), target = Dir("Target");
+			File.WriteAllText(liprj, File.ReadAllText(liprj).Replace("FileFormatVersion=\"6\"", "FileFormatVersion=\"4\""));
+			// Format 4: targets translated in place (XML with segment tags), XLIFF without a namespace, extra files in Data/.
+			Write(Path.Combine(target, "guide.xml"), "<guide xml:lang=\"de-de\" xmlns:TorbeTra=\"" + XmlDocumentWrapper.TorbeTraURI + "\"><para><TorbeTra:segment>Öffnen Sie die Anleitung.</TorbeTra:segment></para></guide>");
+			Write(Path.Combine(target, "readme.txt"), "Lies mich zuerst.");
+			string oldXliff = Path.Combine(target, "readme.txt.xlf");
+			XliffFile.GetXliff(new Url(Path.Combine(target, "readme.txt")), "en-us", string.Empty, null).Save();
+			File.WriteAllText(oldXliff, File.ReadAllText(oldXliff).Replace(" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\"", string.Empty));
+			Write(Dir("Data/notes.txt"), "Notizen.");
+
+			LingoProject project = LingoProject.Create(made.SourceUrl);
+			Assert.True(project.NeedsFormatUpdate);
+			ProjectJobTests.Run(new ProjectFormatUpgradeController(project, project.ProjectTMController));
+
+			Assert.Contains("FileFormatVersion=\"6\"", File.ReadAllText(liprj));
+			Assert.False(LingoProject.Create(made.SourceUrl).NeedsFormatUpdate);
+			Assert.DoesNotContain("segment", File.ReadAllText(Path.Combine(target, "guide.xml")));
+			Assert.True(File.Exists(Path.Combine(target, "notes.txt")) && !Directory.Exists(Dir("Data")));
+			foreach (var pair in new[] { new[] { "guide.xml", "Open the guide.", "Öffnen Sie die Anleitung." }, new[] { "readme.txt", "Read me first.", "Lies mich zuerst." } }) {
+				XliffFile xliff = XliffFile.GetXliff(new Url(Path.Combine(target, pair[0])), "de-de");
+				Assert.Contains("xmlns=\"urn:oasis:names:tc:xliff:document:1.2\"", File.ReadAllText(xliff.SourceUrl.ToFileSystemPath()));
+				Assert.Equal(new[] { pair[1] }, xliff.TranslationUnits.SelectMany(u => u.SourceSegments.Segments).Select(s => s.Content).ToArray());
+				Assert.Equal(new[] { pair[2] }, Targets(xliff));
+				Assert.True(xliff.Skeleton.DoesFileExist());
+			}
+		}
 		#endregion
 
 		#region Rules the jobs rest on
+		[Theory]
+		[InlineData(5)]
+		[InlineData(6)]
+		public void UpgradeLeavesXliffOfFormat5OnAsItIs(int version) {
+			LingoProject made = ProjectModelTests.NewProject(mFolder, "Files", "guide.xml", "de-de");
+			string liprj = made.SourceUrl.ToFileSystemPath();
+			MakeXliff(made);
+			IUrl readme = made.TranslatableFiles.Single(u => u.Name == "readme.txt");
+			Translate(readme, "de-de", "Lies mich zuerst.");
+			string xliff = XliffFile.GetXliffUrl(readme, string.Empty, true).ToFileSystemPath();
+			File.WriteAllText(xliff, File.ReadAllText(xliff).Replace(" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\"", string.Empty));
+			File.WriteAllText(liprj, File.ReadAllText(liprj).Replace("FileFormatVersion=\"6\"", "FileFormatVersion=\"" + version + "\""));
+
+			LingoProject project = LingoProject.Create(made.SourceUrl);
+			ProjectJobTests.Run(new ProjectFormatUpgradeController(project, project.ProjectTMController));
+			Assert.Contains("FileFormatVersion=\"6\"", File.ReadAllText(liprj));
+			Assert.Contains("xmlns=\"urn:oasis:names:tc:xliff:document:1.2\"", File.ReadAllText(xliff));
+			Segment target = XliffFile.GetXliff(readme, "de-de").TranslationUnits.Single().Target.Segments.Single();
+			Assert.Equal("Lies mich zuerst.", target.Content);
+			Assert.Equal(SegmentStatus.Translated, target.Status);
+		}
+
 		[Fact]
 		public void AnUnchangedFileIsNoChangeTranslatedOrNot() {
 			LingoProject older = ProjectModelTests.NewProject(Dir("old"), "Files", "readme.txt", "de-de");

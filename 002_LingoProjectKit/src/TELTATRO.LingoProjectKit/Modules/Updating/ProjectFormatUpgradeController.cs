@@ -71,7 +71,7 @@ namespace TELTATRO.LingoProjectKit
 
 			this.Project.RestoreProjectCache(this.ExecContext);
 
-			if (currentVersion != 5)
+			if (currentVersion < 5)
 			{
 				this.ChangeOldLanguageCodes();
 
