@@ -315,15 +315,19 @@ namespace TELTATRO.CoreKit {
 			IUrl targetRoot = target.ToFolder();
 			if (folders == FolderCopy.MakeSubFolder)
 				targetRoot = targetRoot.AddFolder(source.ToFolder().Name);
-			Directory.CreateDirectory(targetRoot.ToFileSystemPath());
 			var saved = mExclude.ToList();
 			try {
 				AddExcludeFilter(exclude);
-				foreach (string dir in Folders(root, operation).Skip(1))
+				// what the source holds before anything is written: a target inside the source is not copied into itself
+				List<string> dirs = Folders(root, operation).Skip(1).ToList();
+				bool foldersOnly = folders == FolderCopy.IncludeFoldersOnly && string.IsNullOrEmpty(include);
+				IList<Url> files = foldersOnly ? new List<Url>() : CollectFiles(source.ToFolder(), string.IsNullOrEmpty(include) ? "*" : include, operation);
+				Directory.CreateDirectory(targetRoot.ToFileSystemPath());
+				foreach (string dir in dirs)
 					Directory.CreateDirectory(targetRoot.AddFolder(dir.Substring(root.Length).Replace('\\', '/').Trim('/')).ToFileSystemPath());
-				if (folders == FolderCopy.IncludeFoldersOnly && string.IsNullOrEmpty(include))
+				if (foldersOnly)
 					return;
-				foreach (IUrl file in CollectFiles(source.ToFolder(), string.IsNullOrEmpty(include) ? "*" : include, operation)) {
+				foreach (IUrl file in files) {
 					string relative = file.ToFileSystemPath().Substring(root.Length).TrimStart('/');
 					IUrl to = targetRoot.AddFile(relative);
 					if ((copy == FileCopy.OverwriteIfNewer || copy == FileCopy.FileCopyTime) && to.DoesFileExist()

@@ -229,19 +229,20 @@ namespace TELTATRO.MifKit {
 			File.WriteAllText(url.ToFileSystemPath(), sb.ToString(), new UTF8Encoding(false));
 		}
 
-		/// <summary>Points the file links (book components, imported graphics) at the folder; returns each linked file's
-		/// old place and new place.</summary>
+		/// <summary>The file links (book components, imported graphics) are read against the folder, where the linked files
+		/// are, and pointed at their places beside this document (a file outside the folder by its name); returns each linked
+		/// file's place in the folder and its place beside the document.</summary>
 		public IDictionary<IUrl, IUrl> UpdateLinks(IUrl folder, bool derivedFilesToo) {
 			var moved = new Dictionary<IUrl, IUrl>();
-			IUrl from = SourceUrl == null ? folder : SourceUrl.ToFolder();
+			IUrl here = SourceUrl == null ? folder : SourceUrl.ToFolder();
 			foreach (MifNode node in RootNode.All().Where(n => n.Tag == "FileName" || n.Tag == "ImportObFileDI").ToList()) {
 				string relative = new MifDIPath2UrlConverter(node.ValueInUnicode).UrlSource;
 				if (string.IsNullOrEmpty(relative))
 					continue;
-				IUrl old = new Url(from, relative);
-				IUrl target = new Url(folder, relative);
+				IUrl old = new Url(folder, relative);
+				IUrl target = folder.IsPrefixOf(old) ? new Url(here, old.ToRelative(folder).PlainPath) : here.AddFile(old.Name);
 				moved[old] = target;
-				node.ValueInUnicode = MifDIPathBuilder.Format(target.ToRelative(folder));
+				node.ValueInUnicode = MifDIPathBuilder.Format(target.ToRelative(here));
 			}
 			return moved;
 		}
@@ -260,33 +261,34 @@ namespace TELTATRO.MifKit {
 		}
 	}
 
-	/// <summary>Writes a path as a MIF device-independent path: "img/a.png" is "&lt;c\&gt;img&lt;c\&gt;a.png".</summary>
+	/// <summary>Writes a path as a MIF device-independent path, as a string value holds it (unescaped): "img/a.png" is
+	/// "&lt;c&gt;img&lt;c&gt;a.png", written in the file as "&lt;c\&gt;img&lt;c\&gt;a.png".</summary>
 	public static class MifDIPathBuilder {
 		public static string Format(IUrl url) {
 			string path = url.PlainPath.Replace('\\', '/');
 			var parts = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-			string prefix = path.StartsWith("/") ? "<r\\>" : string.Empty;
-			return prefix + string.Concat(parts.Select(p => p == ".." ? "<u\\>" : "<c\\>" + p));
+			string prefix = path.StartsWith("/") ? "<r>" : string.Empty;
+			return prefix + string.Concat(parts.Select(p => p == ".." ? "<u>" : "<c>" + p));
 		}
 	}
 
-	/// <summary>Reads a MIF device-independent path.</summary>
+	/// <summary>Reads a MIF device-independent path as a string value holds it (unescaped: "&lt;c&gt;img&lt;c&gt;a.png").</summary>
 	public class MifDIPath2UrlConverter {
 		public MifDIPath2UrlConverter(string diPath) {
 			var parts = new List<string>();
 			string rest = diPath ?? string.Empty;
 			bool absolute = false;
 			while (rest.Length > 0) {
-				if (rest.StartsWith("<r\\>")) { absolute = true; rest = rest.Substring(4); continue; }
-				if (rest.StartsWith("<u\\>")) { parts.Add(".."); rest = rest.Substring(4); continue; }
-				if (rest.StartsWith("<c\\>")) {
-					rest = rest.Substring(4);
+				if (rest.StartsWith("<r>")) { absolute = true; rest = rest.Substring(3); continue; }
+				if (rest.StartsWith("<u>")) { parts.Add(".."); rest = rest.Substring(3); continue; }
+				if (rest.StartsWith("<c>")) {
+					rest = rest.Substring(3);
 					int next = rest.IndexOf("<", StringComparison.Ordinal);
 					parts.Add(next < 0 ? rest : rest.Substring(0, next));
 					rest = next < 0 ? string.Empty : rest.Substring(next);
 					continue;
 				}
-				if (rest.StartsWith("<v\\>")) { rest = rest.Substring(4); int n = rest.IndexOf('<'); rest = n < 0 ? string.Empty : rest.Substring(n); continue; }
+				if (rest.StartsWith("<v>")) { rest = rest.Substring(3); int n = rest.IndexOf('<'); rest = n < 0 ? string.Empty : rest.Substring(n); continue; }
 				parts.Add(rest);
 				break;
 			}

@@ -117,7 +117,8 @@ namespace TELTATRO.XliffKit {
 			return GetXliff(file, sourceLanguage, targetLanguage, null, false, null);
 		}
 
-		/// <summary>The XLIFF of a file, made (with its skeleton) when there is none or the file is newer.</summary>
+		/// <summary>The XLIFF of a file, made (with its skeleton) when there is none or the file is newer. For a language
+		/// with no XLIFF of its own name, the XLIFF without a language is the one when it is of that language.</summary>
 		public static XliffFile GetXliff(IUrl file, string sourceLanguage, string targetLanguage, XmlDocument filter) {
 			return GetXliff(file, sourceLanguage, targetLanguage, filter, false, null);
 		}
@@ -126,7 +127,11 @@ namespace TELTATRO.XliffKit {
 		public static XliffFile GetXliff(IUrl file, string sourceLanguage, string targetLanguage, XmlDocument filter, bool isDocToHelp, IEnumerable<string> docToHelpLinksText) {
 			if (file.HasExtensionIn(ExtensionList))
 				return GetXliff(file, targetLanguage);
-			IUrl xliffUrl = GetXliffUrl(file, targetLanguage, true);
+			IUrl xliffUrl = GetXliffUrl(file, targetLanguage, true), single = GetXliffUrl(file, string.Empty, true);
+			// a project of one target language names its XLIFF without the language
+			if (!xliffUrl.DoesFileExist() && !string.IsNullOrEmpty(targetLanguage) && single.DoesFileExist()
+				&& string.Equals(Load(single).TargetLanguage, targetLanguage, StringComparison.OrdinalIgnoreCase))
+				xliffUrl = single;
 			if (xliffUrl.DoesFileExist() && File.GetLastWriteTimeUtc(xliffUrl.ToFileSystemPath()) >= File.GetLastWriteTimeUtc(file.ToFileSystemPath())) {
 				XliffFile existing = Load(xliffUrl);
 				existing.IsDocToHelpFile = isDocToHelp;

@@ -1,22 +1,35 @@
 using System;
 using System.IO;
 using System.Linq;
+using Ionic.Zip;
 using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
 using TELTATRO.LingoProjectKit;
 using Xunit;
 
 namespace LingoKits.Tests {
-	/// <summary>Export of a translated project to its original format (ExportProjectController: built when issue 9's
-	/// UpdateKeywordsConceptsController is in the build, see the test project).</summary>
+	/// <summary>Export of a translated project to its original format (ExportProjectController).</summary>
 	public class ProjectExportTests {
 		readonly string mFolder = Path.Combine(Path.GetTempPath(), "lingo-tests", Guid.NewGuid().ToString());
 
+		/// <summary>
+		/// A project of each source type, translated by the stand-in MT provider, exported to <paramref name="to"/> (a
+		/// folder, or the package file for a Flare package) and zipped. The exported <paramref name="file"/> (where the
+		/// type's export code writes it; an archive's <paramref name="entry"/>) holds the translated text. A project type
+		/// whose export names its main file after the export target (Frame, Mimic) gives "Out.mif", "Out.miprj".
+		/// </summary>
 		[Theory]
-		[InlineData("Flare", "Demo.flprj", "Content/Topic.htm")]
-		[InlineData("Folder", "*", "Docs/notes.htm")]
-		[InlineData("Files", "readme.txt", "readme.txt")]
-		public void ExportATranslatedProjectWarnsInTrialAndZips(string kind, string main, string file) {
+		[InlineData("Flare", "Demo.flprj", "Out/", "Out/Out/Content/Topic.htm", null)]
+		[InlineData("Folder", "*", "Out/", "Out/Out/Docs/notes.htm", null)]
+		[InlineData("Files", "readme.txt", "Out/", "Out/Out/readme.txt", null)]
+		[InlineData("Dita", "guide.ditamap", "Out/", "Out/install.dita", null)]
+		[InlineData("InDesign", "Story.idml", "Out/", "Out/Story.idml", "Stories/Story_u1.xml")]
+		[InlineData("Mimic", "Demo.miprj", "Out/", "Out/Out/Start.mimov", null)]
+		[InlineData("Frame", "Guide.mif", "Out/", "Out/Out/Chapter.mif", null)]
+		[InlineData("DocToHelp", "Manual.d2h", "Out/", "Out/Out/Target/Intro.htm", null)]
+		[InlineData("Mcapp", "App.mcapp", "Out/", "Out/Resources/Strings/Strings.mcstrings", null)]
+		[InlineData("Flare", "Demo.flprjzip", "Out/Demo.flprjzip", "Out/Demo.flprjzip", "Content/Topic.htm")]
+		public void ExportATranslatedProjectWarnsInTrialAndZips(string kind, string main, string to, string file, string entry) {
 			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, "de-de");
 			ProjectJobTests.Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
 			var mt = new TELTATRO.LingoMachineTranslationKit.LingoMTController(project.SourceLanguage);
@@ -24,14 +37,19 @@ namespace LingoKits.Tests {
 			ProjectJobTests.Run(new ProjectMTController(project, mt));
 			UserAssistent.ClearReports();
 
-			IUrl output = new Url(Path.Combine(mFolder, "Out") + "/");
-			ProjectJobTests.Run(new ExportProjectController(project, output, true, "de-de"));
+			ProjectJobTests.Run(new ExportProjectController(project, new Url(Path.Combine(mFolder, to)), true, "de-de"));
 			Assert.True(GlobalVariables.InTrial);
 			Assert.Contains(UserAssistent.Reports, r => r.Caption == "Trial Mode" && r.Message.Contains("trial mode"));
-			string[] written = Directory.GetFiles(Path.Combine(mFolder, "Out"), "*", SearchOption.AllDirectories);
-			string exported = written.Single(f => f.Replace('\\', '/').EndsWith(file));
-			Assert.Contains("[de-de] ", File.ReadAllText(exported));
-			Assert.Contains(written, f => f.EndsWith(".zip"));
+			string exported = Path.Combine(mFolder, file);
+			Assert.True(File.Exists(exported), string.Join("\n", Directory.GetFiles(Path.Combine(mFolder, "Out"), "*", SearchOption.AllDirectories)));
+			Assert.Contains("[de-de] ", entry == null ? File.ReadAllText(exported) : Read(exported, entry));
+			Assert.True(File.Exists(Path.Combine(mFolder, "Out.zip")) || File.Exists(Path.Combine(mFolder, "Out", "Out.zip")));
+		}
+
+		static string Read(string zip, string entry) {
+			using (ZipFile file = ZipFile.Read(zip))
+			using (var reader = new StreamReader(file.Entries.Single(e => e.FileName.TrimStart('/') == entry).OpenReader()))
+				return reader.ReadToEnd();
 		}
 	}
 }

@@ -219,8 +219,7 @@ namespace LingoKits.Tests {
 			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "readme.txt"));
 			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "notes.htm"));
 			string[] resources = Entries(new Url(bundler.GeneratedBundle.ToFileSystemPath().Replace(".zip", "") + "_Resources.zip"));
-			Assert.Contains("Folder.tmx", resources);
-			Assert.Contains("Folder.tbx", resources);
+			Assert.Equal(new[] { "Folder.tbx", "Folder.tmx" }, resources); // its own TM and termbase, no other test's
 		}
 
 		[Fact]

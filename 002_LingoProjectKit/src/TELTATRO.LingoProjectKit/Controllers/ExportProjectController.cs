@@ -955,7 +955,7 @@ namespace TELTATRO.LingoProjectKit
 				// Clean up old folders
 				foreach (var urlFolders in filesUpdated)
 				{
-					if (urlFolders.DoesExist())
+					if (urlFolders.DoesExist() && !urlFolders.Equals(destFolder))
 					{
 						//Delete old folders to prevent overwrite issues.
 						FileSystem.Shared.TryDeleteFolder(urlFolders);

@@ -1517,7 +1517,7 @@ namespace TELTATRO.LingoProjectKit {
 		/// <summary>
 		/// All the extensions that can be in a translation candidate file.
 		/// </summary>
-		public static string TranslationCandidateExtensions => string.Join(";", LingoProject.FlareProjectFileExtensionList, LingoIndexStringMap.ExtensionList, LingoConceptStringMap.ExtensionList, LingoProject.OfficeDocumentExtensionList, MimicLingoProject.TranslationCandidateExtensions, "resx", "xml", "txt", "strings", "rtf", "txml", "ttx", "sdlxliff", "properties", "sql", FrameLingoProject.TranslationCandidateExtensions, DocToHelpLingoProject.TranslationCandidateExtensions, DitaLingoProject.TranslationCandidateExtensions, XliffFile.ExtensionList);
+		public static string TranslationCandidateExtensions => string.Join(";", LingoProject.FlareProjectFileExtensionList, LingoIndexStringMap.ExtensionList, LingoConceptStringMap.ExtensionList, LingoProject.OfficeDocumentExtensionList, MimicLingoProject.TranslationCandidateExtensions, "resx", "xml", "txt", "strings", "rtf", "mcstrings", "txml", "ttx", "sdlxliff", "properties", "sql", FrameLingoProject.TranslationCandidateExtensions, DocToHelpLingoProject.TranslationCandidateExtensions, DitaLingoProject.TranslationCandidateExtensions, XliffFile.ExtensionList);
 
 		/// <summary>
 		/// Gets a list of extensions for all project file types in Flare.
