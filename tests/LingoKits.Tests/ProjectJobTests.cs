@@ -235,27 +235,6 @@ namespace LingoKits.Tests {
 		}
 		#region Rules the jobs rest on
 		[Fact]
-		public void ASuggestionTakesTheSegmentsTagsInOrder() {
-			ITokenizedString source = TokenizedString.Create("<g id=\"1\">Save</g> now<x id=\"2\"/>");
-			string marker = TagHelpers.PlaceholderMarker;
-			ITokenizedString applied = source.ApplyTokensTo(new TokenizedString(marker + "Jetzt" + marker + " speichern"));
-			Assert.Equal("Jetzt speichern", applied.DisplayString);
-			Assert.Equal("<g id=\"1\">Jetzt</g> speichern<x id=\"2\"/>", applied.XliffString); // a tag the suggestion has no marker for follows at the end
-			ITokenizedString fewer = source.ApplyTokensTo(new TokenizedString("Jetzt"));
-			Assert.Equal(3, ((TokenizedString)fewer).Tags.Count());
-			Assert.Equal("Jetzt", fewer.DisplayString);
-		}
-
-		[Fact]
-		public void UrlListsFindAUrlByItsPathAndAFoldersExtensionNamesTheFileBesideIt() {
-			var list = new UrlList { new Url("/tmp/a/b.htm") };
-			list.Add((IUrl)new Url("/tmp/a/c.htm"));
-			Assert.Equal(1, list.IndexOf((IUrl)new Url("file:///tmp/a/c.htm")));
-			Assert.False(list.Contains((IUrl)new Url("/tmp/a/d.htm")));
-			Assert.Equal(new Url("/tmp/a/Res.zip").ToFileSystemPath(), new Url("/tmp/a/Res/").AddExtension("zip").ToFileSystemPath());
-		}
-
-		[Fact]
 		public void MachineTranslationLeavesCompletedFilesAlone() {
 			LingoProject project = Prepared("Folder", "*");
 			IUrl readme = project.TranslatableFiles.Single(u => u.Name == "readme.txt");

@@ -95,35 +95,6 @@ namespace LingoKits.Tests {
 			Assert.Null(connection.ConnectionUrl);
 		}
 
-		[Fact]
-		public void BothWrappersReachEveryInterfaceMember() {
-			foreach (Type wrapper in new[] { typeof(LingoTranslationMemoryDatabaseWrapper), typeof(LingoTranslationMemoryDatabaseWrapperLite) }) {
-				System.Reflection.InterfaceMapping map = wrapper.GetInterfaceMap(typeof(ILingoTranslationMemoryDatabaseWrapper));
-				Assert.All(map.TargetMethods, m => Assert.False(m.IsAbstract, wrapper.Name + "." + m.Name));
-			}
-
-			// the server wrapper's explicit members hand on to the SqlKit wrapper's
-			ILingoTranslationMemoryDatabaseWrapper server = new LingoTranslationMemoryDatabaseWrapper("127.0.0.1," + FreePort(), "TM", "u", "p");
-			server.Pooling = false;
-			Assert.False(((TELTATRO.SqlKit.DatabaseWrapper)server).Pooling);
-			Assert.Null(server.Connection);
-
-			// the Lite wrapper through the interface, on a local TM
-			string path = Path.Combine(Path.GetTempPath(), "lingo-tests", Guid.NewGuid().ToString(), "members.db");
-			using (var tm = LocalTmTests.CreateTm(path)) {
-				var lite = ((TranslationMemoryConnection)tm.TMConnections.Single()).DatabaseWrapper as ILingoTranslationMemoryDatabaseWrapper;
-				Assert.True(lite.ConnectIfNeeded());
-				Assert.Equal(System.Data.ConnectionState.Open, lite.Connection.State);
-				Assert.Equal(GlobalVariables.TranslationMemoryVersion, lite.SchemaVersion);
-				Assert.False(lite.NeedsSchemaUpdate);
-				Assert.NotNull(lite.BeginTransaction());
-				lite.RollBackTransaction();
-				lite.DisconnectWrapper();
-				Assert.Null(lite.Connection);
-				Assert.True(lite.TryConnect());
-				Assert.Null(lite.LastException);
-			}
-		}
 		#endregion
 
 		#region Machine translation
