@@ -1,6 +1,8 @@
 // A stand-in for the maker's kit TELTATRO.TextUtilitiesKit: inline tags of a segment.
 using System;
+using System.Security;
 using System.Text;
+using System.Xml;
 
 namespace TELTATRO.TextUtilitiesKit {
 	public enum TagType : short {
@@ -42,6 +44,15 @@ namespace TELTATRO.TextUtilitiesKit {
 	}
 
 	public static class TagHelpers {
+		/// <summary>The start tag of an inline element as native code (namespace declarations left out).</summary>
+		public static string StartTag(XmlElement element, bool empty) {
+			var sb = new StringBuilder("<").Append(element.Name);
+			foreach (XmlAttribute a in element.Attributes)
+				if (a.Name != "xmlns" && a.Prefix != "xmlns")
+					sb.Append(' ').Append(a.Name).Append("=\"").Append(SecurityElement.Escape(a.Value)).Append('"');
+			return sb.Append(empty ? "/>" : ">").ToString();
+		}
+
 		/// <summary>The marker of a tag in a segment's text.</summary>
 		public const string PlaceholderMarker = "\uE000";
 		/// <summary>The marker of an atomic (non-core) tag, which a TM matches as a placeholder too.</summary>

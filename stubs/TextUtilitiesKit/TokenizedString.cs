@@ -77,16 +77,16 @@ namespace TELTATRO.TextUtilitiesKit {
 						AddTag(text, tags, element.InnerText, TagType.Placeholder, id);
 						break;
 					case "x":
-						AddTag(text, tags, StartTag(element, true), TagType.Placeholder, id);
+						AddTag(text, tags, TagHelpers.StartTag(element, true), TagType.Placeholder, id);
 						break;
 					case "bx":
-						AddTag(text, tags, StartTag(element, true), TagType.Open, id);
+						AddTag(text, tags, TagHelpers.StartTag(element, true), TagType.Open, id);
 						break;
 					case "ex":
-						AddTag(text, tags, StartTag(element, true), TagType.Close, id);
+						AddTag(text, tags, TagHelpers.StartTag(element, true), TagType.Close, id);
 						break;
 					default: // g, mrk, hi and other paired elements: their start and end tags around the content
-						AddTag(text, tags, StartTag(element, false), TagType.Open, id);
+						AddTag(text, tags, TagHelpers.StartTag(element, false), TagType.Open, id);
 						ParseChildren(element, text, tags, idAttribute, ref nextId);
 						AddTag(text, tags, "</" + element.Name + ">", TagType.Close, id);
 						break;
@@ -103,14 +103,6 @@ namespace TELTATRO.TextUtilitiesKit {
 				}
 			}
 			return nextId++;
-		}
-
-		static string StartTag(XmlElement element, bool empty) {
-			var sb = new StringBuilder("<").Append(element.Name);
-			foreach (XmlAttribute a in element.Attributes)
-				if (a.Name != "xmlns" && a.Prefix != "xmlns")
-					sb.Append(' ').Append(a.Name).Append("=\"").Append(SecurityElement.Escape(a.Value)).Append('"');
-			return sb.Append(empty ? "/>" : ">").ToString();
 		}
 
 		static void AddTag(StringBuilder text, List<ITagToken> tags, string content, TagType type, int id) {

@@ -126,21 +126,13 @@ namespace TELTATRO.XliffKit {
 				}
 				int id = nextId++;
 				if (!element.HasChildNodes) {
-					pieces.Add(new Piece { Native = StartTag(element, true), Type = TagType.Placeholder, Id = id });
+					pieces.Add(new Piece { Native = TagHelpers.StartTag(element, true), Type = TagType.Placeholder, Id = id });
 					continue;
 				}
-				pieces.Add(new Piece { Native = StartTag(element, false), Type = TagType.Open, Id = id });
+				pieces.Add(new Piece { Native = TagHelpers.StartTag(element, false), Type = TagType.Open, Id = id });
 				ReadPieces(element, pieces, ref nextId);
 				pieces.Add(new Piece { Native = "</" + element.Name + ">", Type = TagType.Close, Id = id });
 			}
-		}
-
-		static string StartTag(XmlElement element, bool empty) {
-			var sb = new StringBuilder("<").Append(element.Name);
-			foreach (XmlAttribute attribute in element.Attributes)
-				if (attribute.Name != "xmlns" && attribute.Prefix != "xmlns")
-					sb.Append(' ').Append(attribute.Name).Append("=\"").Append(SecurityElement.Escape(attribute.Value)).Append('"');
-			return sb.Append(empty ? "/>" : ">").ToString();
 		}
 
 		/// <summary>A unit of the pieces: its source, and its seg-source cut at sentence ends outside inline elements.</summary>
