@@ -51,16 +51,16 @@ namespace LingoExample {
 				Console.WriteLine("Exported the TM to {0}", exported.ToFileSystemPath());
 			}
 
-			// 3. Make a Lingo project of a folder of files (as the host's new-project step does), then open it and list its files.
+			// 3. Make a Lingo project of a folder of files (as the host's new-project step does: CopyProjectController copies
+			// the folder into Source/ and Target/), then open it and list its files.
 			string projectFolder = Path.Combine(work, "Project");
 			if (Directory.Exists(projectFolder))
 				Directory.Delete(projectFolder, true);
-			foreach (string file in Directory.GetFiles(Path.Combine(data, "Project"), "*", SearchOption.AllDirectories))
-				foreach (string side in new[] { "Source", "Target" }) {
-					string copy = Path.Combine(projectFolder, side, file.Substring(Path.Combine(data, "Project").Length + 1));
-					Directory.CreateDirectory(Path.GetDirectoryName(copy));
-					File.Copy(file, copy);
-				}
+			foreach (string side in new[] { "Source", "Target" }) {
+				var copy = new CopyProjectController(new Url(Path.Combine(data, "Project") + "/"), new[] { new Url(Path.Combine(data, "Project", "*")) },
+					new Url(Path.Combine(projectFolder, side) + "/"), new StringList { "de-de" }, true) { ExecContext = new ExecContext() };
+				copy.DoThreadedJob(null);
+			}
 			var liprj = new Url(Path.Combine(projectFolder, "Example.liprj"));
 			LingoProject project = LingoProject.Create(new Url(Path.Combine(projectFolder, "Source", "*")));
 			project.SourceUrl = liprj;

@@ -90,10 +90,12 @@ namespace LingoKits.Tests {
 			Assert.Equal(UploadStatus.Changed, Tm.Upload("en-us", "de-de", Pair("Save the file before closing.", "Vor dem Schließen speichern."), OverwriteMode.Allow).Status);
 			Assert.Equal(UploadStatus.Synchronized, Tm.Upload("en-us", "de-de", Pair("The file could not be opened.", "Konnte die Datei nicht öffnen."), OverwriteMode.Sync).Status);
 			Assert.Equal("Konnte die Datei nicht öffnen.", Best("The file could not be opened."));
-			Assert.Equal(UploadStatus.Changed, Tm.Upload("en-us", "de-de", Pair("The file could not be opened.", "Öffnen fehlgeschlagen."), OverwriteMode.Force).Status);
-			Assert.Equal("Öffnen fehlgeschlagen.", Best("The file could not be opened."));
+			// the translation the user was asked about (Prompt) is forced in: it replaces the TM's one
+			Assert.Equal(UploadStatus.Changed, Tm.Upload("en-us", "de-de", Pair("The file could not be opened.", "Die Datei ließ sich nicht öffnen."), OverwriteMode.Force).Status);
+			Assert.Equal(new[] { "Die Datei ließ sich nicht öffnen." }, Tm.Suggest("en-us", new TokenizedString("The file could not be opened."), TokenizedString.Empty,
+				TokenizedString.Empty, "de-de").Where(s => s.Rank >= 100).Select(s => s.TargetSegment.DisplayString).ToArray());
 
-			IUploadInfo replaced = Tm.Replace("de-de", new TokenizedString("Öffnen fehlgeschlagen."), new TokenizedString("Das Öffnen ist fehlgeschlagen."));
+			IUploadInfo replaced = Tm.Replace("de-de", new TokenizedString("Die Datei ließ sich nicht öffnen."), new TokenizedString("Das Öffnen ist fehlgeschlagen."));
 			Assert.Equal(UploadStatus.Changed, replaced.Status);
 			Assert.Equal("Das Öffnen ist fehlgeschlagen.", Best("The file could not be opened."));
 		}

@@ -102,15 +102,15 @@ namespace LingoKits.Tests {
 			Write(Path.Combine(Dir("flare"), "Demo.flprj"), "<CatapultProject />");
 			string topic = Path.Combine(Dir("flare"), "Content", "Topic.htm"), toc = Path.Combine(Dir("flare"), "Project", "TOCs", "Main.fltoc");
 			string set = Path.Combine(Dir("flare"), "Project", "VariableSets", "General.flvar"), target = Path.Combine(Dir("flare"), "Project", "Targets", "Web.fltar");
-			Write(topic, "<html " + MadCap + "><body><p>Welcome to <MadCap:variable name=\"General.Product\" />.</p></body></html>");
+			Write(topic, "<html " + MadCap + "><body><p>Welcome to <MadCap:variable name=\"General.Product\" /> <MadCap:variable name=\"General.Version\" />.</p></body></html>");
 			Write(toc, "<CatapultToc><TocEntry Title=\"[%=General.Product%] help\" /></CatapultToc>");
 			Write(set, "<CatapultVariableSet><Variable Name=\"Product\">Lingo</Variable></CatapultVariableSet>");
-			Write(target, "<CatapultTarget Type=\"WebHelp\"><Variables><Variable Name=\"General.Product\">Lingo Web</Variable></Variables></CatapultTarget>");
+			Write(target, "<CatapultTarget Type=\"WebHelp\"><Variables><Variable Name=\"General.Product\">Lingo Web</Variable><Variable Name=\"General.Version\">8.6</Variable></Variables></CatapultTarget>");
 
 			var replacer = Run(new VariableReplacementController(new Url(target), new Url(Dir("flare") + "/")));
 			var doc = new XmlDocument();
 			doc.Load(topic);
-			Assert.Equal("Welcome to Lingo Web.", doc.SelectSingleNode("//p").InnerText);
+			Assert.Equal("Welcome to Lingo Web 8.6.", doc.SelectSingleNode("//p").InnerText);
 			Assert.Empty(doc.SelectNodes("//*[local-name()='variable']"));
 			Assert.Contains("Title=\"Lingo Web help\"", File.ReadAllText(toc));
 			Assert.False(File.Exists(set));

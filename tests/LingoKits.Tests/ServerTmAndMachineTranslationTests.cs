@@ -118,8 +118,8 @@ namespace LingoKits.Tests {
 				+ "<textarea cols=\"60\" rows=\"8\" wrap=\"virtual\">\n" + new string(form["text"].Reverse().ToArray()) + "\n</textarea></body></html>"))
 			using (Proxy(service.Port)) {
 				var systran = new SystranTranslator("en", "fr");
-				systran.Translate("Open the file");
-				Assert.Equal("elif eht nepO", systran.Result);
+				systran.Translate("Save & close, then press Ctrl+S");
+				Assert.Equal("S+lrtC sserp neht ,esolc & evaS", systran.Result);
 				Assert.Equal("POST http://www.systranet.com/systran/net HTTP/1.1", service.Requests.Single().Key);
 				Assert.Equal("en_fr", service.Requests.Single().Value["lp"]);
 			}

@@ -92,7 +92,7 @@ namespace TELTATRO.LingoProjectKit
 						else
 						{
 							// Just rip the new values into the file.
-							var doc = XDocument.Parse(cf.Document.OuterXml);
+							var doc = XDocument.Parse(cf.Document.OuterXml, LoadOptions.PreserveWhitespace);
 							XNamespace mc = XmlDocumentWrapper.MadCapURI;
 							XName var = mc + "variable";
 

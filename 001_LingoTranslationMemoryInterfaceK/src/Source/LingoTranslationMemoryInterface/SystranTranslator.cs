@@ -51,7 +51,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
             StringBuilder sb = new StringBuilder(96);
             sb.Append("lp=" + lp);
-            sb.Append("&text=" + src.Replace(" ", "+"));
+            sb.Append("&text=" + WebUtility.UrlEncode(src));
             sb.Append("&s=TrResult");
             sb.Append("&email=translator@mail.example");
             sb.Append("&code=YOUR_SYSTRAN_CODE");

@@ -564,9 +564,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					}
 					else  // source segment is in DB, target does not exist
 					{
-						targetID = connection.LingoDatabaseWrapper.InsertSegment(targetLanguage, targetSegment, preContext, postContext, document, project, domain, client, creator, modifier, created, modified, otherProps);
-
 						IList<ITranslationSuggestion> sugs = new List<ITranslationSuggestion>(connection.LingoDatabaseWrapper.FindMatchesBySegmentID(sourceID, targetLanguage));
+
+						if (sugs.Count == 0 || overwrite == OverwriteMode.Allow || overwrite == OverwriteMode.Sync)
+							targetID = connection.LingoDatabaseWrapper.InsertSegment(targetLanguage, targetSegment, preContext, postContext, document, project, domain, client, creator, modifier, created, modified, otherProps);
 
 						if (sugs == null || sugs.Count == 0) // this is actually impossible, but let's leave it here
 						{
