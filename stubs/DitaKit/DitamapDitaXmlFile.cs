@@ -36,7 +36,8 @@ namespace TELTATRO.DitaKit {
 				.Where(a => a.OwnerElement.GetAttribute("scope") != "external" && !a.Value.Contains("://") && a.Value.Split('#')[0].Length > 0);
 		}
 
-		/// <summary>The map's submaps and topics and what they link to, each once (the map itself not among them).</summary>
+		/// <summary>The map's submaps and topics and what they link to, each once (the map itself not among them). A link
+		/// to a file that does not exist is among them, for its caller to report; it is not followed.</summary>
 		public IEnumerable<IUrl> ReachableFiles {
 			get {
 				var found = new UrlDictionary();
@@ -48,10 +49,10 @@ namespace TELTATRO.DitaKit {
 					var current = todo.Dequeue();
 					foreach (XmlAttribute link in Links(current.Item2)) {
 						IUrl target = new Url(current.Item1, link.Value.Split('#')[0]);
-						if (!target.DoesFileExist() || !found.AddUnique(target))
+						if (!found.AddUnique(target))
 							continue;
 						result.Add(target);
-						if (target.HasExtensionIn("ditamap;dita;xml") && XmlDocumentWrapper.IsXmlFile(target)) {
+						if (target.DoesFileExist() && target.HasExtensionIn("ditamap;dita;xml") && XmlDocumentWrapper.IsXmlFile(target)) {
 							var doc = new XmlDocument();
 							XmlDocumentWrapper.Load(doc, target);
 							todo.Enqueue(Tuple.Create(target, doc));

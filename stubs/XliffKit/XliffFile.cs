@@ -124,9 +124,12 @@ namespace TELTATRO.XliffKit {
 		}
 
 		/// <param name="docToHelpLinksText">Doc-To-Help link texts (not used by this stand-in's filters).</param>
+		/// <returns>null for a file that is no source: a skeleton, or an IDML package (its unpacked folder is the source).</returns>
 		public static XliffFile GetXliff(IUrl file, string sourceLanguage, string targetLanguage, XmlDocument filter, bool isDocToHelp, IEnumerable<string> docToHelpLinksText) {
 			if (file.HasExtensionIn(ExtensionList))
 				return GetXliff(file, targetLanguage);
+			if (file.HasExtensionIn(SkeletonExtension + ";idml"))
+				return null;
 			IUrl xliffUrl = GetXliffUrl(file, targetLanguage, true), single = GetXliffUrl(file, string.Empty, true);
 			// a project of one target language names its XLIFF without the language
 			if (!xliffUrl.DoesFileExist() && !string.IsNullOrEmpty(targetLanguage) && single.DoesFileExist()
@@ -142,9 +145,12 @@ namespace TELTATRO.XliffKit {
 				FilterDocument = filter, IsDocToHelpFile = isDocToHelp
 			};
 			XliffFilters.Extract(xliff, file);
+			// a bilingual target carries the file's text as its translation
 			if (BilingualXliff)
 				foreach (TranslationUnit unit in xliff.mUnits)
-					unit.Target = new TranslatableContent(unit.SourceSegments.Select(s => new Segment(s.TokenizedString))) { State = TargetState.New };
+					unit.Target = new TranslatableContent(unit.SourceSegments.Select(s => new Segment(s.TokenizedString))) {
+						State = unit.SourceSegments.Any(s => !s.TokenizedString.IsEmpty) ? TargetState.Translated : TargetState.New
+					};
 			xliff.AlignTargets();
 			return xliff;
 		}

@@ -1,7 +1,8 @@
 // A stand-in for the maker's kit TELTATRO.XliffKit: the filters between original files and XLIFF units.
 // XML/XHTML: each text block becomes a unit; its inline elements become bpt/ept (paired) and ph (empty) codes that
 // carry their markup; the skeleton holds the document with <TorbeTra:tu id="N"/> in each block. Index keywords and
-// concepts (MadCap:keyword/concept term attributes, DITA indexterm) become untranslatable units.
+// concepts (MadCap:keyword/concept term attributes, DITA indexterm) become untranslatable units, restored into the
+// terms; a Flare TOC entry's Title becomes a unit, marked {TorbeTra:tu:N} in the skeleton's attribute.
 // MIF: each <String `...'> becomes a unit; the skeleton has `TorbeTra:tu:N' in its place.
 // Plain text: each paragraph becomes a unit; the skeleton has {TorbeTra:tu:N} in its place.
 using System;
@@ -50,14 +51,21 @@ namespace TELTATRO.XliffKit {
 			var doc = new XmlDocument();
 			XmlDocumentWrapper.Load(doc, file);
 			bool xhtml = XmlDocumentWrapper.IsXhtml(doc);
-			// reference units: index keywords and concepts
+			// reference units: index keywords and concepts (a term attribute holds several, separated by ';')
 			foreach (XmlElement element in doc.SelectNodes("//*").Cast<XmlElement>()) {
-				string restype = element.LocalName == "keyword" ? "x-keyword" : element.LocalName == "concept" ? "x-concept" : element.LocalName == "indexterm" ? "x-index" : null;
+				string restype = ReferenceType(element);
 				if (restype == null)
 					continue;
 				string term = element.LocalName == "indexterm" ? element.InnerText.Trim() : element.GetAttribute("term");
-				if (term.Length > 0)
-					xliff.AddUnit(Reference(term, restype));
+				foreach (string part in element.LocalName == "indexterm" ? new[] { term } : term.Split(';'))
+					if (part.Trim().Length > 0)
+						xliff.AddUnit(Reference(part.Trim(), restype));
+			}
+			// Flare TOC entries: each title is a unit, marked in the skeleton's attribute
+			foreach (XmlElement entry in doc.SelectNodes("//TocEntry[normalize-space(@Title)!='']").Cast<XmlElement>()) {
+				TranslationUnit unit = MakeUnit(new List<Piece> { new Piece { Text = entry.GetAttribute("Title") } });
+				xliff.AddUnit(unit);
+				entry.SetAttribute("Title", "{TorbeTra:tu:" + unit.ID + "}");
 			}
 			var blocks = FindBlocks(doc.DocumentElement, xhtml);
 			foreach (XmlElement block in blocks) {
@@ -73,6 +81,11 @@ namespace TELTATRO.XliffKit {
 				block.AppendChild(mark);
 			}
 			XmlDocumentWrapper.Save(doc, xliff.Skeleton);
+		}
+
+		/// <summary>The restype of the reference units an element's terms become; null for other elements.</summary>
+		static string ReferenceType(XmlElement element) {
+			return element.LocalName == "keyword" ? "x-keyword" : element.LocalName == "concept" ? "x-concept" : element.LocalName == "indexterm" ? "x-index" : null;
 		}
 
 		static TranslationUnit Reference(string term, string restype) {
@@ -317,6 +330,16 @@ namespace TELTATRO.XliffKit {
 					}
 					parent.RemoveChild(mark);
 				}
+				// keyword and concept terms take their reference units' targets; marked attributes their units' text
+				var terms = new Dictionary<string, string>();
+				foreach (TranslationUnit unit in xliff.AllUnits.Where(u => u.IsExcluded && u.Translation.Length > 0))
+					terms[unit.Restype + ":" + unit.Original] = unit.Translation;
+				foreach (XmlElement element in doc.SelectNodes("//*[@term]").Cast<XmlElement>())
+					if (ReferenceType(element) != null)
+						element.SetAttribute("term", string.Join(";", element.GetAttribute("term").Split(';')
+							.Select(t => terms.TryGetValue(ReferenceType(element) + ":" + t.Trim(), out string translated) ? translated : t)));
+				foreach (XmlAttribute attribute in doc.SelectNodes("//@*").Cast<XmlAttribute>())
+					attribute.Value = sTextPlaceholder.Replace(attribute.Value, m => units.TryGetValue(m.Groups[1].Value, out TranslationUnit unit) ? Translated(unit, false) : string.Empty);
 				XmlDocumentWrapper.Save(doc, destination);
 			} else {
 				string skeleton = File.ReadAllText(xliff.Skeleton.ToFileSystemPath());

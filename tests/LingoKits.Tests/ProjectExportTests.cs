@@ -30,11 +30,7 @@ namespace LingoKits.Tests {
 		[InlineData("Mcapp", "App.mcapp", "Out/", "Out/Resources/Strings/Strings.mcstrings", null)]
 		[InlineData("Flare", "Demo.flprjzip", "Out/Demo.flprjzip", "Out/Demo.flprjzip", "Content/Topic.htm")]
 		public void ExportATranslatedProjectWarnsInTrialAndZips(string kind, string main, string to, string file, string entry) {
-			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, "de-de");
-			ProjectJobTests.Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
-			var mt = new TELTATRO.LingoMachineTranslationKit.LingoMTController(project.SourceLanguage);
-			mt.AddWrapper(TELTATRO.LingoMachineTranslationKit.MTProviders.StandIn);
-			ProjectJobTests.Run(new ProjectMTController(project, mt));
+			LingoProject project = Translated(kind, main);
 			UserAssistent.ClearReports();
 
 			ProjectJobTests.Run(new ExportProjectController(project, new Url(Path.Combine(mFolder, to)), true, "de-de"));
@@ -44,6 +40,31 @@ namespace LingoKits.Tests {
 			Assert.True(File.Exists(exported), string.Join("\n", Directory.GetFiles(Path.Combine(mFolder, "Out"), "*", SearchOption.AllDirectories)));
 			Assert.Contains("[de-de] ", entry == null ? File.ReadAllText(exported) : Read(exported, entry));
 			Assert.True(File.Exists(Path.Combine(mFolder, "Out.zip")) || File.Exists(Path.Combine(mFolder, "Out", "Out.zip")));
+		}
+
+		/// <summary>A Flare project's TOC title (machine translated) and a keyword translated in the keyword map (written
+		/// into the topic's XLIFF) reach the exported TOC and topic.</summary>
+		[Fact]
+		public void ExportWritesTocTitlesAndTranslatedKeywords() {
+			LingoProject project = Translated("Flare", "Demo.flprj");
+			project.UpdateIndexCache(null);
+			project.IndexMap.SetTranslation("save", "speichern");
+			project.IndexMap.Save();
+			ProjectJobTests.Run(new UpdateKeywordsConceptsController(project, "de-de"));
+
+			ProjectJobTests.Run(new ExportProjectController(project, new Url(Path.Combine(mFolder, "Out/")), false, "de-de"));
+			Assert.Contains("term=\"speichern;files:saving\"", File.ReadAllText(Path.Combine(mFolder, "Out/Out/Content/Topic.htm")));
+			Assert.Contains("Title=\"[de-de] Saving files\"", File.ReadAllText(Path.Combine(mFolder, "Out/Out/Project/TOCs/Main.fltoc")));
+		}
+
+		/// <summary>A project of the kind with its XLIFF made and translated by the stand-in MT provider.</summary>
+		LingoProject Translated(string kind, string main) {
+			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, "de-de");
+			ProjectJobTests.Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
+			var mt = new TELTATRO.LingoMachineTranslationKit.LingoMTController(project.SourceLanguage);
+			mt.AddWrapper(TELTATRO.LingoMachineTranslationKit.MTProviders.StandIn);
+			ProjectJobTests.Run(new ProjectMTController(project, mt));
+			return project;
 		}
 
 		static string Read(string zip, string entry) {

@@ -62,12 +62,25 @@ namespace LingoKits.Tests {
 			Assert.Contains(copy.CopiedFiles, u => u.ToFileSystemPath() == copied);
 		}
 
+		[Fact]
+		public void ImportReportsATopicADitaMapLacks() {
+			string dita = Path.Combine(mFolder, "in", "Dita");
+			Directory.CreateDirectory(dita);
+			File.WriteAllText(Path.Combine(dita, "map.ditamap"), "<map><topicref href=\"a.dita\" /><topicref href=\"missing.dita\" /></map>");
+			File.WriteAllText(Path.Combine(dita, "a.dita"), "<topic id=\"a\"><title>A</title></topic>");
+			var copy = Run(new CopyProjectController(new Url(dita + "/"), new[] { new Url(Path.Combine(dita, "map.ditamap")) }, new Url(Path.Combine(mFolder, "Source") + "/"), new StringList { "de-de" }, true));
+			Assert.IsType<FileNotFoundException>(copy.BadXmlFiles.Single(p => p.Key.Name == "missing.dita").Value);
+			Assert.True(File.Exists(Path.Combine(mFolder, "Source", "a.dita")));
+		}
+
 		[Theory]
 		[InlineData("Flare", "Demo.flprj", "Topic.htm")]
 		[InlineData("Folder", "*", "notes.htm")]
 		public void XliffIsGeneratedPerFileAndLanguageACorruptFileRecorded(string kind, string main, string file) {
 			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, "de-de", "fr-fr");
 			File.WriteAllText(Path.Combine(project.TargetFolder.ToFileSystemPath(), "broken.xml"), "<topic><p>Not closed</topic>");
+			// a second run passes over the skeletons the first made
+			Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
 			var generator = Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
 
 			Assert.Equal(new[] { "broken.xml" }, generator.PreviouslyCorruptFiles.Keys.Select(u => u.GetFileNameAndExtension()).ToArray());
@@ -106,7 +119,7 @@ namespace LingoKits.Tests {
 		}
 
 		[Theory]
-		[InlineData("Flare", "Demo.flprj", 3, 6, 3, "<exact_Match characters=\"10\" words=\"2\" segments=\"1\" />")]
+		[InlineData("Flare", "Demo.flprj", 4, 8, 4, "<exact_Match characters=\"10\" words=\"2\" segments=\"1\" />")]
 		[InlineData("Folder", "*", 3, 5, 1, "<context_Match characters=\"12\" words=\"3\" segments=\"1\" />")]
 		public void StatisticsCountWordsSegmentsAndLeverage(string kind, string main, int segments, int words, int leveraged, string row) {
 			LingoProject project = Prepared(kind, main);
@@ -180,7 +193,7 @@ namespace LingoKits.Tests {
 			Assert.Equal(SegmentStatus.TranslationComplete, targets["Saving files"].Status);
 			Assert.Equal("Klicken Sie auf Speichern.", targets["Click Save."].TokenizedString.DisplayString);
 			Assert.Equal(SegmentStatus.AutomaticallyTranslated, targets["Click Save."].Status);
-			Assert.Equal(2, job.ReplacedSegmentCount);
+			Assert.Equal(3, job.ReplacedSegmentCount);
 			Assert.Equal(FileTranslationStatus.InProgress, Status(project, "Topic.htm"));
 		}
 

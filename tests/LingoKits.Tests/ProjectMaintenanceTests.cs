@@ -209,6 +209,7 @@ namespace LingoKits.Tests {
 				Assert.Equal(new[] { pair[1] }, xliff.TranslationUnits.SelectMany(u => u.SourceSegments.Segments).Select(s => s.Content).ToArray());
 				Assert.Equal(new[] { pair[2] }, Targets(xliff));
 				Assert.True(xliff.Skeleton.DoesFileExist());
+				Assert.Equal(pair[0] == "guide.xml" ? SegmentStatus.MatchExcellent : SegmentStatus.Untranslated, xliff.TranslationUnits.Single().Target[0].Status);
 			}
 		}
 		#endregion

@@ -102,13 +102,13 @@ namespace TELTATRO.LingoProjectKit {
 		}
 
 		public void Generate() {
-			XliffFile.BilingualXliff = BilingualXliff;
 			Generate(false);
-			XliffFile.BilingualXliff = false;
 		}
 
 		public void Generate(bool releaseFiles) {
+			XliffFile.BilingualXliff = BilingualXliff;
 			Generate(releaseFiles, false);
+			XliffFile.BilingualXliff = false;
 		}
 
 		public void Generate(bool releaseFiles, bool usingHiddenTempFolders) {
