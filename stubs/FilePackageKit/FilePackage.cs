@@ -1,5 +1,6 @@
 // A stand-in for the maker's kit TELTATRO.FilePackageKit: file packages (Lingo bundles, Flare project packages) as
-// zip archives, written and read with DotNetZip. Each file is stored under its path relative to the reference folder.
+// zip archives, written and read with DotNetZip. Each file is stored under its path relative to the reference folder
+// (outside it, relative to the nearest folder that holds both).
 using System;
 using System.IO;
 using System.Linq;
@@ -28,14 +29,20 @@ namespace TELTATRO.FilePackageKit {
 			mZip = ZipFile.Read(archive.ToFileSystemPath());
 		}
 
-		/// <summary>Adds a file under its path relative to ReferenceFolder (or its name when it lies elsewhere).</summary>
+		/// <summary>Adds a file under its path relative to ReferenceFolder; a file outside it keeps its path relative to the
+		/// nearest folder that holds both (a Lingo bundle's Source/ and Target/ files beside its Exporting/ folder). With no
+		/// ReferenceFolder, under its name.</summary>
 		public void AddFile(IUrl url) {
 			if (mZip == null || !url.DoesFileExist())
 				return;
 			string path = url.ToFileSystemPath();
-			string entry = ReferenceFolder != null && ReferenceFolder.IsPrefixOf(url)
-				? path.Substring(ReferenceFolder.ToFolder().ToFileSystemPath().TrimEnd('/').Length).TrimStart('/')
-				: url.Name;
+			string entry = url.Name;
+			if (ReferenceFolder != null) {
+				string folder = ReferenceFolder.ToFolder().ToFileSystemPath().TrimEnd('/');
+				while (folder.Length > 0 && !path.StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase))
+					folder = folder.Substring(0, Math.Max(0, folder.LastIndexOf('/')));
+				entry = path.Substring(folder.Length).TrimStart('/');
+			}
 			if (mZip.ContainsEntry(entry) || mArchive != null && url.EqualsPlain(mArchive))
 				return;
 			mZip.AddEntry(entry, File.ReadAllBytes(path));

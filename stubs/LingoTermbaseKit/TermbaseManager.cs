@@ -118,20 +118,24 @@ namespace TELTATRO.LingoTermbaseKit {
 		/// <summary>Where local termbase files are kept: Termbases/ in the user's documents.</summary>
 		public static IUrl LocalDatabaseFolder { get { return Url.UserDocumentsPath.AddFolder("Lingo").AddFolder("Termbases"); } }
 
-		/// <summary>Knows the user's local termbases: those of the registry's provider list whose files exist, inactive
-		/// until a project makes them active.</summary>
-		public TermbaseManager() {
-			foreach (string provider in Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey)) {
-				var url = new Url(provider);
-				if (url.DoesFileExist() && !Termbases.Any(t => t.SourceUrl.EqualsPlain(url)))
-					Termbases.Add(new Termbase(url, true) { IsActive = false });
+		readonly List<ITermbase> mTermbases = new List<ITermbase>();
+
+		/// <summary>The termbases known: those added, and the user's local termbases, the registry's provider list's files
+		/// that exist (read again on each call, so a termbase registered later is known), inactive until a project makes them
+		/// active.</summary>
+		public List<ITermbase> Termbases {
+			get {
+				foreach (string provider in Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey)) {
+					var url = new Url(provider);
+					if (url.DoesFileExist() && !mTermbases.Any(t => t.SourceUrl.EqualsPlain(url)))
+						mTermbases.Add(new Termbase(url, true) { IsActive = false });
+				}
+				return mTermbases;
 			}
 		}
 
-		public List<ITermbase> Termbases { get; } = new List<ITermbase>();
-
-		/// <summary>The local termbases.</summary>
-		public IEnumerable<Termbase> ReferenceTermbases { get { return Termbases.OfType<Termbase>(); } }
+		/// <summary>The termbases the project uses: those it made active.</summary>
+		public IEnumerable<Termbase> ReferenceTermbases { get { return Termbases.OfType<Termbase>().Where(t => t.IsActive); } }
 
 		/// <summary>Adds a local termbase file, made empty when it does not exist.</summary>
 		public Termbase AddTermbaseWithName(string path) {
@@ -150,7 +154,7 @@ namespace TELTATRO.LingoTermbaseKit {
 		}
 
 		public IEnumerable<KeyValuePair<string, ITermbaseEntry>> SearchInTermbases(string text, string sourceLanguage, string targetLanguage) {
-			return ReferenceTermbases.Where(t => t.IsActive).OrderByDescending(t => t.Rank).SelectMany(t => t.Search(text, sourceLanguage, targetLanguage)).ToList();
+			return ReferenceTermbases.OrderByDescending(t => t.Rank).SelectMany(t => t.Search(text, sourceLanguage, targetLanguage)).ToList();
 		}
 
 		public void Dispose() { }

@@ -210,6 +210,7 @@ namespace LingoKits.Tests {
 
 		[Fact]
 		public void SendForTranslationAsAnXliffBundleWithTmxAndTbx() {
+			ProjectModelTests.NewProject(Path.Combine(mFolder, "Other"), "Folder", "*", "de-de"); // another project, its termbase registered
 			LingoProject project = Prepared("Folder", "*");
 			var bundler = Run(new BundleCreatorController(project, project.ProjectTMController, BundleType.XlfBundle, true, true, new StringList { "de-de" }));
 			string[] entries = Entries(bundler.GeneratedBundle);
@@ -219,19 +220,28 @@ namespace LingoKits.Tests {
 			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "readme.txt"));
 			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "notes.htm"));
 			string[] resources = Entries(new Url(bundler.GeneratedBundle.ToFileSystemPath().Replace(".zip", "") + "_Resources.zip"));
-			Assert.Equal(new[] { "Folder.tbx", "Folder.tmx" }, resources); // its own TM and termbase, no other test's
+			Assert.Equal(new[] { "Folder.tbx", "Folder.tmx" }, resources); // its own TM and termbase, not the other project's
 		}
 
 		[Fact]
-		public void SendForTranslationAsALingoBundleWithTmAndTermbase() {
+		public void SendForTranslationAsALingoBundleWithTmAndTermbaseUnpacksToAProject() {
+			ProjectModelTests.NewProject(Path.Combine(mFolder, "Other"), "Folder", "*", "de-de");
 			LingoProject project = Prepared("Flare", "Demo.flprj");
 			var bundler = Run(new BundleCreatorController(project, project.ProjectTMController, BundleType.LingoBundle, true, true, new StringList { "de-de" }));
 			string[] entries = Entries(bundler.GeneratedBundle);
-			Assert.Contains(entries, e => e.EndsWith("Topic.htm.xlf"));
+			Assert.Contains("Target/Content/Topic.htm.xlf", entries);
 			Assert.Contains("Flare.db", entries);
-			Assert.Contains("Flare.tbx", entries);
-			Assert.Contains("Flare.liprj", entries);
+			Assert.Equal("Flare.tbx", entries.Single(e => e.EndsWith(".tbx")));
 			Assert.Equal(FileTranslationStatus.SentForTranslation, Status(project, "Topic.htm"));
+			IUrl unpacked = new Url(Path.Combine(mFolder, "Unpacked") + "/");
+			using (IFilePackage bundle = FileSystem.Shared.OpenReadOnlyPackage(bundler.GeneratedBundle))
+				bundle.Unpack(unpacked);
+			LingoProject opened = LingoProject.Create(unpacked.AddFile("Flare.liprj"));
+			Assert.True(opened.IsLingoBundle);
+			IUrl topic = opened.TranslatableFiles.Single(u => u.ToRelative(unpacked).ToString() == "Target/Content/Topic.htm");
+			Assert.True(topic.DoesFileExist());
+			Assert.Equal(unpacked.AddFile("Source/Content/Topic.htm"), opened.GetSourceUrl(topic));
+			Assert.True(opened.GetSourceUrl(topic).DoesFileExist());
 		}
 		#region Rules the jobs rest on
 		[Fact]

@@ -19,22 +19,14 @@ namespace LingoKits.Tests {
 		static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Projects");
 		readonly string mFolder = Path.Combine(Path.GetTempPath(), "lingo-tests", Guid.NewGuid().ToString());
 
-		/// <summary>The termbases of the projects NewProject made. Each is in the registry's shared provider list (NewProject
-		/// puts it there, and the project puts it back whenever it is opened); each call takes the earlier ones out, so that a
-		/// project knows no other test's termbase.</summary>
-		static readonly List<string> sRegistered = new List<string>();
-
 		/// <summary>
 		/// Makes a project as the host does. Its copy step puts the source into Source/ and Target/ of the project folder
 		/// (an archive is copied, and unpacked into Target/: an IDML file into Target/name/ beside its copy, a package with
 		/// a manifest); LingoProject.Create on the source gives the project's type; the project file names the source and
-		/// the languages; the project's TM and termbase are added (the termbase registered, those of earlier calls taken
-		/// out first); the target files are added with their segment counts; SaveAs writes the .liprj.
+		/// the languages; the project's TM and termbase are added (the termbase registered); the target files are added with
+		/// their segment counts; SaveAs writes the .liprj.
 		/// </summary>
 		internal static LingoProject NewProject(string folder, string kind, string main, params string[] languages) {
-			StringList registered = Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey);
-			registered.RemoveAll(t => sRegistered.Contains(t, StringComparer.OrdinalIgnoreCase));
-			Registry.SharedTorbeTra.SetProtectedList(GlobalVariables.TermbaseProvidersKey, registered);
 			string source = Path.Combine(folder, "Source"), target = Path.Combine(folder, "Target");
 			if (main.EndsWith("zip") || main.EndsWith("idml")) {
 				// CopyIDML: the IDML file copied and unpacked beside it into a folder of its name; CopyPackage: the package
@@ -75,7 +67,6 @@ namespace LingoKits.Tests {
 			project.ProjectTMController.TMConnections.Add(new LingoTranslationMemoryConnectionLite(new Url(tm), false));
 			Termbase termbase = ((TermbaseManager)project.ProjectTermbaseController).AddTermbaseWithName(Path.Combine(folder, kind + ".tbx"));
 			StringList termbases = Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey);
-			sRegistered.Add(termbase.SourceUrl.ToString());
 			termbases.Insert(0, termbase.SourceUrl.ToString());
 			Registry.SharedTorbeTra.SetProtectedList(GlobalVariables.TermbaseProvidersKey, termbases);
 
@@ -116,6 +107,7 @@ namespace LingoKits.Tests {
 			Assert.IsType(type, made);
 			Assert.NotEmpty(made.TranslatableFiles);
 
+			Registry.SharedTorbeTra.SetProtectedList(GlobalVariables.TermbaseProvidersKey, new StringList()); // a fresh process
 			LingoProject opened = LingoProject.Create(made.SourceUrl);
 			Assert.IsType(type, opened);
 			Assert.Equal(new[] { "de-de" }, opened.Languages.ToArray());
