@@ -127,7 +127,7 @@ namespace TELTATRO.LingoTermbaseKit {
 			get {
 				foreach (string provider in Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey)) {
 					var url = new Url(provider);
-					if (url.DoesFileExist() && !mTermbases.Any(t => t.SourceUrl.EqualsPlain(url)))
+					if (!mTermbases.Any(t => t.SourceUrl.EqualsPlain(url)) && url.DoesFileExist())
 						mTermbases.Add(new Termbase(url, true) { IsActive = false });
 				}
 				return mTermbases;

@@ -334,10 +334,12 @@ namespace TELTATRO.XliffKit {
 				var terms = new Dictionary<string, string>();
 				foreach (TranslationUnit unit in xliff.AllUnits.Where(u => u.IsExcluded && u.Translation.Length > 0))
 					terms[unit.Restype + ":" + unit.Original] = unit.Translation;
-				foreach (XmlElement element in doc.SelectNodes("//*[@term]").Cast<XmlElement>())
-					if (ReferenceType(element) != null)
+				foreach (XmlElement element in doc.SelectNodes("//*[@term]").Cast<XmlElement>()) {
+					string restype = ReferenceType(element);
+					if (restype != null)
 						element.SetAttribute("term", string.Join(";", element.GetAttribute("term").Split(';')
-							.Select(t => terms.TryGetValue(ReferenceType(element) + ":" + t.Trim(), out string translated) ? translated : t)));
+							.Select(t => terms.TryGetValue(restype + ":" + t.Trim(), out string translated) ? translated : t)));
+				}
 				foreach (XmlAttribute attribute in doc.SelectNodes("//@*").Cast<XmlAttribute>())
 					attribute.Value = sTextPlaceholder.Replace(attribute.Value, m => units.TryGetValue(m.Groups[1].Value, out TranslationUnit unit) ? Translated(unit, false) : string.Empty);
 				XmlDocumentWrapper.Save(doc, destination);
