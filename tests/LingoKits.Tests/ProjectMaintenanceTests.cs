@@ -80,6 +80,25 @@ namespace LingoKits.Tests {
 			Assert.Equal(2, newer.LookupFileProperty(target, "segmentCount", "de-de"));
 		}
 
+		[Fact]
+		public void UpdateAFileNotYetAddedForEveryLanguage() {
+			LingoProject older = ProjectModelTests.NewProject(Dir("old"), "Folder", "*", "de-de", "fr-fr");
+			Write(Path.Combine(Dir("old"), "Target", "extra.txt"), "Read this too.");
+			foreach (string language in older.Languages)
+				XliffFile.GetXliff(older.TargetFolder.AddFile("extra.txt"), older.SourceLanguage, language, null).Save();
+			LingoProject newer = ProjectModelTests.NewProject(Dir("new"), "Folder", "*", "de-de", "fr-fr");
+			Write(Path.Combine(Dir("new"), "Target", "extra.txt"), "Read this too.");
+			Write(Path.Combine(Dir("new"), "Source", "extra.txt"), "Read this too. Then install.");
+			IUrl target = newer.TargetFolder.AddFile("extra.txt");
+			newer.AddFile(null, target, 1, null, "de-de");
+			Assert.Null(newer.GetTranslationStatus(target, "fr-fr"));
+
+			Run(new ProjectDifferController(older, newer));
+			Run(new ProjectDiffApplierController(newer));
+			Assert.Equal("Read this too. Then install.", File.ReadAllText(target.ToFileSystemPath()));
+			Assert.Equal(FileTranslationStatus.Untranslated, newer.GetTranslationStatus(target, "fr-fr"));
+		}
+
 		const string MadCap = "xmlns:MadCap=\"http://www.madcapsoftware.com/Schemas/MadCap.xsd\"";
 
 		[Fact]
@@ -116,6 +135,22 @@ namespace LingoKits.Tests {
 			Assert.False(File.Exists(set));
 			Assert.Equal(new[] { set }, replacer.DeletedFiles.Select(u => u.ToFileSystemPath()).ToArray());
 			Assert.DoesNotContain("Variables", File.ReadAllText(target));
+		}
+
+		[Fact]
+		public void ReplaceFlareVariablesWithTheirTextAndSkipAFileThatDoesNotLoad() {
+			Write(Path.Combine(Dir("flare"), "Demo.flprj"), "<CatapultProject />");
+			string broken = Path.Combine(Dir("flare"), "Content", "Draft.htm");
+			string toc = Path.Combine(Dir("flare"), "Project", "TOCs", "Main.fltoc"), target = Path.Combine(Dir("flare"), "Project", "Targets", "Web.fltar");
+			Write(broken, "<html><body><p>Draft</body></html>");
+			Write(toc, "<CatapultToc><TocEntry Title=\"[%=General.Company%] at [%=General.Price%]\" /><TocEntry Title=\"[%=General.Edition%]\" /></CatapultToc>");
+			Write(target, "<CatapultTarget Type=\"WebHelp\"><Variables><Variable Name=\"General.Company\">Smith &amp; Sons</Variable><Variable Name=\"General.Price\">$20</Variable></Variables></CatapultTarget>");
+
+			Run(new VariableReplacementController(new Url(target), new Url(Dir("flare") + "/")));
+			var doc = new XmlDocument();
+			doc.Load(toc);
+			Assert.Equal(new[] { "Smith & Sons at $20", "[%=General.Edition%]" }, doc.SelectNodes("//TocEntry/@Title").Cast<XmlNode>().Select(a => a.Value).ToArray());
+			Assert.Equal("<html><body><p>Draft</body></html>", File.ReadAllText(broken));
 		}
 
 		[Fact]
@@ -166,20 +201,24 @@ namespace LingoKits.Tests {
 			Assert.Contains("Concepts=\"Files;Other\"", File.ReadAllText(search));
 		}
 
-		[Fact]
-		public void WriteTranslatedKeywordsIntoFrameMarkers() {
+		/// <summary>A marker of several terms: only the translated term changes, also where it is part of another.</summary>
+		[Theory]
+		[InlineData("printing:setup", "printing:setup", "Drucken:Einrichtung", "Drucken:Einrichtung")]
+		[InlineData("printing:setup;printing", "printing", "Drucken", "printing:setup;Drucken")]
+		public void WriteTranslatedKeywordsIntoFrameMarkers(string marker, string term, string translation, string written) {
 			LingoProject made = ProjectModelTests.NewProject(mFolder, "Frame", "Guide.mif", "de-de");
 			IUrl chapter = made.TargetFolder.AddFile("Chapter.mif");
+			foreach (string side in new[] { "Source", "Target" })
+				File.WriteAllText(Path.Combine(mFolder, side, "Chapter.mif"), File.ReadAllText(Path.Combine(mFolder, side, "Chapter.mif")).Replace("`printing:setup'", "`" + marker + "'"));
 			XliffFile.GetXliff(chapter, "en-us", string.Empty, null).Save();
 			LingoProject project = LingoProject.Create(made.SourceUrl);
 			project.UpdateIndexCache(null);
-			string term = project.IndexMap.Entries.Single().SourceValue;
-			project.IndexMap.SetTranslation(term, "Drucken:Einrichtung");
+			project.IndexMap.SetTranslation(term, translation);
 			project.IndexMap.Save();
 
 			var update = Run(new UpdateKeywordsConceptsController(project, "de-de"));
 			Assert.True(update.ChangeCount > 0);
-			Assert.Contains("<MText `Drucken:Einrichtung'>", File.ReadAllText(chapter.ToFileSystemPath() + ".skl"));
+			Assert.Contains("<MText `" + written + "'>", File.ReadAllText(chapter.ToFileSystemPath() + ".skl"));
 		}
 
 		[Fact]

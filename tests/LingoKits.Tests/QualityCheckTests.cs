@@ -118,7 +118,7 @@ namespace LingoKits.Tests {
 			string path = Path.Combine(mFolder, "Folder_QAReport.htm");
 			Assert.Equal(path, qa.ReportUrl.ToFileSystemPath());
 			var report = new XmlDocument();
-			report.LoadXml(File.ReadAllText(path, System.Text.Encoding.Unicode));
+			report.LoadXml(File.ReadAllText(path, System.Text.Encoding.UTF8));
 			Assert.Equal("QA Reports for Folder.liprj", report.SelectSingleNode("//div[@id='QAsummary']/h1").InnerText);
 			var found = report.SelectNodes("//div[@id='QAReport']/div").Cast<XmlNode>().ToDictionary(
 				d => d.Attributes["id"].Value, d => d.SelectNodes("table/tbody/tr").Cast<XmlNode>().Select(r => r.InnerText).ToList());
@@ -150,6 +150,7 @@ namespace LingoKits.Tests {
 		[InlineData("Whitespace", null, "Save it now.", "Jetzt speichern.", false)]
 		[InlineData("Whitespace", null, "Save it now.", "Jetzt speichern. ", true)]
 		[InlineData("Whitespace", null, "Save it now.", "Jetzt  speichern.", true)]
+		[InlineData("Whitespace", null, "", "Jetzt speichern.", false)]
 		[InlineData("Empty", null, "Save it.", "Speichern.", false)]
 		[InlineData("Empty", null, "Save it.", "", true)]
 		[InlineData("Source", "100%", "Open the file.", "Öffnen Sie the file.", false)]
@@ -231,6 +232,7 @@ namespace LingoKits.Tests {
 		[InlineData(true, "Save the file.", "Das Dokument speichern.")]
 		[InlineData(true, "Copy the file to the file server.", "Die Datei auf den Server kopieren.")]
 		[InlineData(false, "Save the page.", "Die Seite speichern.")]
+		[InlineData(false, "", "Die Datei speichern.")]
 		public void TerminologyCheckFindsATermbaseTermMissingFromTheTarget(bool found, string source, string target) {
 			Directory.CreateDirectory(mFolder);
 			string tbx = Path.Combine(mFolder, "Demo.tbx");

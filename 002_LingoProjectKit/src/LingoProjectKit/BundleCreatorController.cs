@@ -542,7 +542,7 @@ namespace TELTATRO.LingoProjectKit
 			foreach (KeyValuePair<IUrl, string> missing in MissingNodes)
 			{
 				XmlNodeCreator tr = new XmlNodeCreator("tr");
-				tr.AppendInnerXml(string.Format("<td>{0}</td><td>{1}</td>", missing.Key.ToFileSystemPath(), missing.Value));
+				tr.AppendInnerXml(string.Format("<td>{0}</td><td>{1}</td>", XmlNodeCreator.ToXmlText(missing.Key.ToFileSystemPath()), missing.Value));
 				display.AppendChild(tr.Node);
 			}
 

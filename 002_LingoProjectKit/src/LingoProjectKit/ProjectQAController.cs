@@ -152,7 +152,7 @@ namespace TELTATRO.LingoProjectKit
 			foreach (ILingoProjectQA check in QAChecks)
 				check.GenerateReport(Report);
 
-			byte[] bytes = Encoding.Unicode.GetBytes(Report.OuterXml);
+			byte[] bytes = Encoding.UTF8.GetBytes(Report.OuterXml);
 
 			FileSystem.Shared.WriteToDisk(bytes, ReportUrl);
 		}

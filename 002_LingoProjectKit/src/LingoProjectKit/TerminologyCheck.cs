@@ -56,7 +56,7 @@ namespace TELTATRO.LingoProjectKit
 			{
 				return true;
 			}
-			SourceTermsFoundInTermbase = null;
+			SourceTermsFoundInTermbase = Enumerable.Empty<KeyValuePair<ITermbaseTerm, ITermbaseTerm>>();
 			GetSourceSideTermsFromTermbase(source, sourceLang, targetLang);
 			if (SourceSideHasTermFromTermbase(SourceTermsFoundInTermbase))
 			{

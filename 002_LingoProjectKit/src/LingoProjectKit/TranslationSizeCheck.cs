@@ -101,7 +101,7 @@ namespace TELTATRO.LingoProjectKit
 		
 			double sourceLength = source.Length;
 			double targetLength = target.Length;
-			var percent = sourceLength > targetLength ? (int)((sourceLength / targetLength * 100) - 100) : (int)((targetLength / sourceLength * 100) - 100);
+			var percent = sourceLength > targetLength ? (int)((sourceLength / Math.Max(targetLength, 1) * 100) - 100) : (int)((targetLength / Math.Max(sourceLength, 1) * 100) - 100);
 			if (percent > mParameter)
 			{
 				var sourceString = source.TaggedString;

@@ -64,6 +64,8 @@ namespace TELTATRO.LingoProjectKit
 					var cf = proj.TryLoadFile(u, false);
 					try
 					{
+						if (cf == null)
+							continue;
 						cf.CacheLinkSet();
 						if (cf.Variables.Count == 0)
 							continue;
@@ -86,7 +88,8 @@ namespace TELTATRO.LingoProjectKit
 							// Do a text-based replacement - only deals with variables
 							string data = File.ReadAllText(cf.SourceUrl.ToFileSystemPath());
 							foreach (string key in relevantvars.Keys)
-								data = Regex.Replace(data, string.Format(@"\[%={0}%\]", Regex.Escape(key)), relevantvars[key], RegexOptions.IgnoreCase);
+								if (relevantvars[key] != null)
+									data = Regex.Replace(data, string.Format(@"\[%={0}%\]", Regex.Escape(key)), m => System.Security.SecurityElement.Escape(relevantvars[key]), RegexOptions.IgnoreCase);
 							File.WriteAllText(cf.SourceUrl.ToFileSystemPath(), data);
 						}
 						else

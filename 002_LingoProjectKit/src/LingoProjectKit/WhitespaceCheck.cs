@@ -57,9 +57,9 @@ namespace TELTATRO.LingoProjectKit
 			{
 				sourceRelative += " - " + XmlLanguageManager.Shared[targetLang].Language;
 			}
-			if ((String.IsNullOrWhiteSpace(source.DisplayString.First().ToString()) 
+			if ((String.IsNullOrWhiteSpace(source.DisplayString.FirstOrDefault().ToString()) 
 				== String.IsNullOrWhiteSpace(target.DisplayString.First().ToString())
-				&& String.IsNullOrWhiteSpace(source.DisplayString.Last().ToString()) 
+				&& String.IsNullOrWhiteSpace(source.DisplayString.LastOrDefault().ToString()) 
 				== String.IsNullOrWhiteSpace(target.DisplayString.Last().ToString())))
 			{
 				var spacePatternSource = ListMoreThanOneSpacesInSegment(source.DisplayString);

@@ -122,7 +122,7 @@ namespace TELTATRO.LingoProjectKit
                         XliffFile xliff = XliffFile.GetXliff(fileUrl, (mLingoProject.Languages.Count > 1 ? l : null));
                         if (xliff != null)
                         {
-                            if (diffStatus != XmlDiffStatus.None && beforeStatus.Code == "bundled") {
+                            if (diffStatus != XmlDiffStatus.None && beforeStatus?.Code == "bundled") {
                                 BundledUpdatedFiles.Add(tgtUrl);
                             }
                             xliff.UseAlternatesWithThreshold(100);
@@ -172,7 +172,7 @@ namespace TELTATRO.LingoProjectKit
                             {
                                 continue;
                             }
-                            if (beforeStatus.Code == "bundled")
+                            if (beforeStatus?.Code == "bundled")
                             {
                                 BundledUpdatedFiles.Add(tgtUrl);
                             }
@@ -202,7 +202,8 @@ namespace TELTATRO.LingoProjectKit
                             XmlDocument originalDoc = new XmlDocument();
                             XmlDocumentWrapper.Load(originalDoc, tgtUrl);
                             originalDoc.RemoveDiffStatus();
-                            segmenter.Segment(originalDoc);
+                            if (segmenter != null)
+                                originalDoc = segmenter.Segment(originalDoc);
 
                             bool ok = XmlDiffController.TryApply(revisedDoc, originalDoc, ShouldRemoveDeleted(tgtUrl));
                             int changeCount = XmlDiffController.ChangeCount;

@@ -70,7 +70,7 @@ namespace TELTATRO.LingoProjectKit
 				{
 					foreach (String wordTarget in targetWords)
 					{
-						if (wordSource == wordTarget)
+						if (Regex.Match(wordSource, @"[0-9]{1,}([A-z/]{1,2}|[0-9]+|[\.,][0-9]+)*").Value == Regex.Match(wordTarget, @"[0-9]{1,}([A-z/]{1,2}|[0-9]+|[\.,][0-9]+)*").Value)
 						{
 							match = true;
 							break;

@@ -395,7 +395,7 @@ namespace TELTATRO.LingoProjectKit
                            SelectMany(a => entries, (a, entry) => new { a, entry }).
                            Where(a => mostlyMatches(a.a.maseg, a.entry.CurrentTargetValue)).
                            OrderByDescending(a => a.entry.CurrentTargetValue.Length).
-                           OrderBy(a => a.entry.CurrentTargetValue).
+                           ThenBy(a => a.entry.CurrentTargetValue).
                            Select(a => new { Segment = a.a.a.tu.Target, SourceSeg = a.a.a.tu.SegSource, OldValue = a.entry.CurrentTargetValue, NewValue = a.entry.NewTargetValue });
 
             foreach (var match in matching)
@@ -470,7 +470,7 @@ namespace TELTATRO.LingoProjectKit
                     var match = list.Where(e => MostlyMatchesMif(term, e.CurrentTargetValue)).FirstOrDefault();
                     if (match != null)
                     {
-                        newVal = newVal.Replace(match.CurrentTargetValue, match.NewTargetValue);
+                        newVal = string.Join(";", newVal.Split(';').Select(t => t.Trim() == term.Trim() ? t.Replace(match.CurrentTargetValue, match.NewTargetValue) : t));
                         ++changesInKeyword;
                     }
                 }
