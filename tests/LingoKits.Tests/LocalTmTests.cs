@@ -44,6 +44,13 @@ namespace LingoKits.Tests {
 			Assert.NotNull(connection.DatabaseWrapper);
 			Assert.Equal(GlobalVariables.TranslationMemoryVersion, connection.SchemaVersion);
 			Assert.Equal("test", connection.DatabaseName);
+
+			// a file of the TM's kind that is no database does not open
+			string notes = Path.Combine(mFolder, "notes.db");
+			File.WriteAllText(notes, "Not a translation memory.");
+			var other = new LingoTranslationMemoryConnectionLite(new Url(notes), false);
+			Assert.False(other.TryConnect(new ExecContext()));
+			Assert.Null(other.DatabaseWrapper);
 		}
 
 		[Fact]

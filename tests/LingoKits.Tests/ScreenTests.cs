@@ -127,6 +127,49 @@ namespace LingoKits.Tests {
 		}
 
 		[Fact]
+		public void ExportScreenListsThePairsOfTheTmPickedInItAndTakesACancelAsACancel() {
+			TranslationMemoryController first = NewTm("first.db");
+			new TMXImportController(new Url(TestTmx), first.TMConnections[0].ConnectionUrl, first, true).DoThreadedJob(null);
+			TranslationMemoryController second = NewTm("second.db");
+			second.Upload("en-us", "de-de", LocalTmTests.Pair("Open the file.", "Öffnen Sie die Datei."), OverwriteMode.Allow);
+			IUrl firstUrl = first.TMConnections[0].ConnectionUrl;
+			Registry.SharedTorbeTra.SetProtectedList(GlobalVariables.TranslationMemoryProvidersKey,
+				new StringList { firstUrl.ToString(), second.TMConnections[0].ConnectionUrl.ToString() });
+			string[] listed = null;
+			using (var export = new TMXExportDialog(firstUrl, LingoTranslationMemoryController.Create(new List<IUrl> { firstUrl }, new List<bool> { false }))) {
+				Drive<TMXExportDialog>(() => export.Run(null), d => {
+					// the user picks the second TM, then a source language
+					Find<ComboBox>(d, "mProviders").SelectedIndex = 1;
+					var source = Find<ComboBox>(d, "sync_attribute_SourceLanguage");
+					source.SelectedIndex = source.Items.Cast<DialogItem>().ToList().FindIndex(i => i.Value is TELTATRO.XmlKit.XmlLanguage && ((TELTATRO.XmlKit.XmlLanguage)i.Value).Code == "en-us");
+					listed = Find<CheckedListBox>(d, "sync_attribute_LanguagePairs").Items.Cast<LanguagePair>().Select(p => p.TargetLanguage.Code).ToArray();
+					Click(d, "mCancel");
+				});
+				mDisposables.Add(export.TranslationMemory);
+			}
+			Assert.Equal(new[] { "de-de" }, listed);
+
+			// a cancel while the export's job runs is a cancel, not a corrupt file
+			var running = new System.Threading.ManualResetEventSlim();
+			using (var progress = new TMXThreadProgressDialog()) {
+				progress.BackgroundJob += (s, e) => {
+					running.Set();
+					while (!progress.ExecContext.Abort)
+						System.Threading.Thread.Sleep(10);
+					throw new ThreadUserAbortedException();
+				};
+				DialogResult result = DialogResult.None;
+				Drive<TMXThreadProgressDialog>(() => result = progress.Run(null), d => {
+					running.Wait();
+					Click(d, "mCancel");
+				});
+				Assert.Equal(DialogResult.Cancel, result);
+				Assert.False(progress.Failed);
+			}
+			Assert.False(Reported("Corrupt TMX file"));
+		}
+
+		[Fact]
 		public void SearchByMetadataAndCleanUpThroughTheirScreens() {
 			TranslationMemoryController tm = NewTm("browse.db");
 			new TMXImportController(new Url(TestTmx), tm.TMConnections[0].ConnectionUrl, tm, true).DoThreadedJob(null);

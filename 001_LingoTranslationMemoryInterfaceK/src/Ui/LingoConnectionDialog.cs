@@ -48,7 +48,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		public bool UseWindowsCredentials
 		{
 			get { return mUseWindowsLogin.Checked; }
-			set { mUseWindowsLogin.Checked = value; sync_prop_Username.Enabled = !value; sync_prop_Password.Enabled = !value; }
+			set { mUseWindowsLogin.Checked = value; mUseDatabaseLogin.Checked = !value; sync_prop_Username.Enabled = !value; sync_prop_Password.Enabled = !value; }
 		}
 
 		public IUrl ConnectionUrl

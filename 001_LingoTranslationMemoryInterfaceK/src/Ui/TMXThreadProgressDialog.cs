@@ -131,7 +131,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				if (BackgroundJob != null)
 				{
-					BackgroundJob.DynamicInvoke(this, new EventArgs());
+					BackgroundJob(this, new EventArgs());
 				}
 				else if (BackgroundWorker != null)
 				{

@@ -291,8 +291,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				mServerWrapper.ExecuteSqlNonQuery(sqlUrl, DatabaseName);
 			}
-			catch (Exception)
+			catch (SqlException ex)
 			{
+				// 2714: there is already an object of that name, the database has its tables
+				if (ex.Number != 2714)
+					throw;
 			}
 		}
 		#endregion Methods

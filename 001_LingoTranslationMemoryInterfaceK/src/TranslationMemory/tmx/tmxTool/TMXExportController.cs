@@ -70,7 +70,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				LanguagePairs = languagePairs;
 			}
 			
-			if (!String.IsNullOrEmpty(sourceLanguage))
+			if (!String.IsNullOrEmpty(sourceLanguage) && LanguagePairs != null)
 			{
 				if (TELTATRO.XmlKit.XmlLanguageManager.Shared.Select(c => c.Code).Contains(sourceLanguage))
 					LanguagePairs = LanguagePairs.Where(p => p.SourceLanguage.Code.Equals(sourceLanguage, StringComparison.InvariantCultureIgnoreCase));

@@ -482,6 +482,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					bool bidirectional = String.IsNullOrEmpty(selectedSourceLanguage);
 
                     ClearList(sync_attribute_LanguagePairs);
+                    mLanguagePairCache.Clear();
                     ClearList(sync_attribute_SourceLanguage);
                     AddList(sync_attribute_SourceLanguage, "multiple", "(Multiple)"); // Multiple
                     AddList(sync_attribute_SourceLanguage, null, "Any"); // Any

@@ -100,7 +100,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
             }
             catch (Exception) { return false; }
 
-            return true;
+            return this.DatabaseWrapper != null;
         }
 
         public virtual DialogResult RunConnectionDialog(Control refw) {
