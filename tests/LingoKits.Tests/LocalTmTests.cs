@@ -126,9 +126,10 @@ namespace LingoKits.Tests {
 			get { return (ILingoTranslationMemoryDatabaseWrapper)Tm.TMConnections[0].DatabaseWrapper; }
 		}
 
-		static ITranslationSuggestion Authored(string source, string target, string creator, string project) {
+		static ITranslationSuggestion Authored(string source, string target, string creator, string project, DateTime? on = null) {
+			DateTime date = on ?? DateTime.Now;
 			return new TranslationSuggestion(new TokenizedString(source), new TokenizedString(target), "", "", 0, 100, null,
-				DateTime.Now, creator, DateTime.Now, DateTime.Now, project, "IT", "ACME", "manual.htm", creator, creator);
+				date, creator, date, date, project, "IT", "ACME", "manual.htm", creator, creator);
 		}
 
 		[Fact]
@@ -153,6 +154,56 @@ namespace LingoKits.Tests {
 			Assert.Equal(2, first.TranslationUnitCount);
 			Assert.Equal(1, second.TranslationUnitCount);
 			Assert.Equal(3, sources(first).Concat(sources(second)).Distinct().Count());
+		}
+
+		[Fact]
+		public void PagedMetadataSearchSortsAndFiltersTheWholeResult() {
+			Tm.Upload("en-us", "de-de", Authored("Open the file.", "Öffnen Sie die Datei.", "cy", "Manual", new DateTime(2001, 1, 1)), OverwriteMode.Allow);
+			Tm.Upload("en-us", "de-de", Authored("Close the file.", "Schließen Sie die Datei.", "bo", "Manual", new DateTime(2010, 1, 1)), OverwriteMode.Allow);
+			Tm.Upload("en-us", "de-de", Authored("Print the page.", "Drucken Sie die Seite.", "al", "Manual", new DateTime(2020, 1, 1)), OverwriteMode.Allow);
+
+			TMXFile sorted = Wrapper.MetadataSearch(null, null, null, null, null, null, null, null, null, null, "creatorIncreasing", null, "en-us", "de-de", 0, 2);
+			Assert.Equal(new[] { "al", "bo" }, sorted.TranslationUnits.Select(u => u.CreationId).ToArray());
+			TMXFile since2005 = Wrapper.MetadataSearch(null, null, null, null, null, null, new DateTime(2005, 1, 1).ToString(), null, null, null, null, null, "en-us", "de-de", 0, 2);
+			Assert.Equal(new[] { "bo", "al" }, since2005.TranslationUnits.Select(u => u.CreationId).ToArray());
+			Assert.Equal(2, ((TELTATRO.SqlKit.DatabaseWrapper)Wrapper).LastFullCount);
+		}
+
+		[Fact]
+		public void RolledBackBulkInsertLeavesNoMarkupAndBulkSegmentsTakeUploads() {
+			Action<string, string, bool> bulkInsert = (source, target, commit) => {
+				var unit = new TranslationUnit();
+				unit.Add(new TranslationUnitVariant("en-us", TokenizedString.CreateFromTmx(source)));
+				unit.Add(new TranslationUnitVariant("de-de", TokenizedString.CreateFromTmx(target)));
+				Wrapper.BeginTransaction();
+				int[] ids = unit.ToList().Select(v => Wrapper.BulkSegmentInsert(v, unit, false)).ToArray();
+				Wrapper.BulkTranslationInsert(ids[0], ids[1], null, "ann", false);
+				if (commit) {
+					Wrapper.DoBulkInserts(new ExecContext());
+					Wrapper.CommitTransaction();
+				} else
+					Wrapper.RollBackTransaction();
+			};
+			bulkInsert("Click <bpt i=\"1\">&lt;b&gt;</bpt>Save<ept i=\"1\">&lt;/b&gt;</ept>.", "Klicken Sie auf <bpt i=\"1\">&lt;b&gt;</bpt>Speichern<ept i=\"1\">&lt;/b&gt;</ept>.", false);
+			bulkInsert("The file could not be opened.", "Die Datei konnte nicht geöffnet werden.", true);
+			Assert.Equal("Die Datei konnte nicht geöffnet werden.", Tm.Suggest("en-us", new TokenizedString("The file could not be opened."),
+				TokenizedString.Empty, TokenizedString.Empty, "de-de")[0].TargetSegment.TmxString);
+			// a unit made in code has no context: an upload of a new translation finds its source segment
+			Assert.Equal(UploadStatus.Changed, Tm.Upload("en-us", "de-de", Pair("The file could not be opened.", "Datei nicht geöffnet."), OverwriteMode.Allow).Status);
+		}
+
+		[Fact]
+		public void ExactSegmentPairsAndTranslationCountsAnswerForTheRightSegments() {
+			UploadSample();
+			var context = new SegmentContext();
+			int sourceID = Wrapper.FindSegmentID("en-us", new TokenizedString("Save the file before closing."), true, ref context, out _);
+			TranslationUnit pair = Wrapper.FindExactSegmentPairs("en-us", "de-de", false).Single(u => u["en-us"].Single().ID == sourceID);
+			Assert.Equal("Speichern Sie die Datei vor dem Schließen.", pair["de-de"].Single().TokenizedString.DisplayString);
+
+			Assert.Equal(1, Wrapper.GetTranslationCountForSegmentWithID(sourceID));
+			Wrapper.DisconnectWrapper();
+			// a count that cannot be made is no count of zero: cleanup would delete the segment
+			Assert.ThrowsAny<Exception>(() => Wrapper.GetTranslationCountForSegmentWithID(sourceID));
 		}
 
 		[Fact]

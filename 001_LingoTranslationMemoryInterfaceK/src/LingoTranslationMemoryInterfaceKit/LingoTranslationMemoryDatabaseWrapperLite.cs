@@ -167,6 +167,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				!string.IsNullOrEmpty( dateModifiedEnd );
 			bool searchOnSourceLanguage = !string.IsNullOrEmpty( sourceLanguage );
 			bool searchOnTargetLanguage = !string.IsNullOrEmpty( targetLanguage );
+			// Sorting and the date range apply to the whole result, so such a search takes its page after them.
+			bool pageAfterSorting = !string.IsNullOrEmpty( sortSelection ) || searchOnDateCreated || searchOnDateModified;
             
 			if ( filter == null ) { filter = "*"; }
 
@@ -283,7 +285,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			sbCommand.Append( coreQuery );
 			sbCommand.AppendLine( ") AS sub " );
 
-			if ( rowsPerPage > 0 )
+			if ( rowsPerPage > 0 && !pageAfterSorting )
 			{
 				sbCommand.AppendFormat( "LIMIT {0} OFFSET {1} ", rowsPerPage, offset );
 			}
@@ -374,6 +376,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 
 			SortSearchedData( translations, sortSelection );
+			if ( searchOnDateCreated || searchOnDateModified )
+			{
+				this.LastFullCount = translations.Count;
+			}
+			if ( rowsPerPage > 0 && pageAfterSorting )
+			{
+				translations = translations.Skip( offset ).Take( rowsPerPage ).ToList();
+			}
 
 			int i = 1;
 
@@ -786,6 +796,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			// Bulk store should be reverted, since we've rolled back.
 			this.BulkInsertSegments = null;
 			this.BulkInsertTranslations = null;
+			this.BulkInsertMarkup = null;
+			this.BulkInsertSegmentsHashAndLanguage.Clear();
 			base.RollBackTransaction();
 		}
 
@@ -1658,7 +1670,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						{
 							if ( !reader.IsDBNull( 0 ) )
 							{
-								SegmentContext tempContext = new SegmentContext(reader.GetString(1));
+								SegmentContext tempContext = new SegmentContext(reader.IsDBNull(1) ? string.Empty : reader.GetString(1));
 								foundContext = tempContext.ContainsSegmentContext ( context );
 								if(!foundContext)
 								{
@@ -1696,7 +1708,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					bool foundAll = true;
 					for (int i = 0; i < segments.Length; i++)
 					{
-						if (this.BulkInsertSegmentsHashAndLanguage.Contains(segments[i].Trim().GetHashCode() + this.FindLanguage(languages[i]).ToString()))// If this returns false then we definitely do not have a segment with
+						if (null != segments[i] && this.BulkInsertSegmentsHashAndLanguage.Contains(segments[i].Trim().GetHashCode() + this.FindLanguage(languages[i]).ToString()))// If this returns false then we definitely do not have a segment with
 						{                                                                                                                           // a matching hash and language.
 							DataRow[] clashes = this.BulkInsertSegments.Select("Hash = " + segments[i].Trim().GetHashCode() + " AND Language_ID = " + this.FindLanguage(languages[i]));
 							if (clashes.Length > 0)
@@ -2483,8 +2495,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				tuv_1.Language = targetLanguage;
 				tuv_2.Language = sourceLanguage;
 
-				tuv_1.ID = sourceID;
-				tuv_2.ID = targetID;
+				tuv_1.ID = targetID;
+				tuv_2.ID = sourceID;
 				tuv_1.TokenizedString = target;
 
 				tuv_2.TokenizedString = realSource;
@@ -2746,7 +2758,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				}
 				catch
 				{
-					result = 0;
+					throw;
 				}
 			}
 			if ( connection != this.Connection )

@@ -340,6 +340,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			bool flag8 = !string.IsNullOrEmpty(dateModifiedStart) || !string.IsNullOrEmpty(dateModifiedEnd);
 			bool flag9 = !string.IsNullOrEmpty(sourceLanguage);
 			bool flag10 = !string.IsNullOrEmpty(targetLanguage);
+			// Sorting and the date range apply to the whole result, so such a search takes its page after them.
+			bool pageAfterSorting = !string.IsNullOrEmpty(sortSelection) || flag7 || flag8;
 			if (filter == null)
 			{
 				filter = "*";
@@ -374,7 +376,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			TMXFile tmxfile = new TMXFile();
 			tmxfile.LoadTemplate();
 			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.AppendFormat("SELECT TOP {0} sub.SuggestionID, sub.SuggestionCreatedOn, sub.SuggestionCreator, ", rowsPerPage);
+			stringBuilder.AppendFormat("SELECT {0}sub.SuggestionID, sub.SuggestionCreatedOn, sub.SuggestionCreator, ", (rowsPerPage > 0 && !pageAfterSorting) ? string.Format("TOP {0} ", rowsPerPage) : "");
 			stringBuilder.AppendLine("sub.SourceSegment, sub.SourceID, sub.SourceCreated, sub.SourceModified, sub.SourceLastModifier, ");
 			stringBuilder.AppendLine("sub.SourceDocument, sub.SourceProject, sub.SourceDomain, sub.SourceClient, sub.SourceCreator, sub.SourceLanguage, ");
 			stringBuilder.AppendLine("sub.TargetSegment, sub.TargetID, sub.TargetCreated, sub.TargetModified, sub.TargetLastModifier, ");
@@ -440,7 +442,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 			stringBuilder.Append(stringBuilder2);
 			stringBuilder.AppendLine(") AS sub ");
-			if (rowsPerPage > 0)
+			if (rowsPerPage > 0 && !pageAfterSorting)
 			{
 				stringBuilder.AppendFormat("WHERE sub.rownum BETWEEN {0} AND {1} ", offset + 1, rowsPerPage + offset);
 			}
@@ -524,6 +526,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 
 			SortSearchedData(list, sortSelection);
+			if (flag7 || flag8)
+			{
+				base.LastFullCount = list.Count;
+			}
+			if (rowsPerPage > 0 && pageAfterSorting)
+			{
+				list = list.Skip(offset).Take(rowsPerPage).ToList();
+			}
 			int num = 1;
 			foreach (TranslationUnit translationUnit in list)
 			{
@@ -898,6 +908,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			this.BulkInsertSegments = null;
 			this.BulkInsertTranslations = null;
+			this.BulkInsertMarkup = null;
 			base.RollBackTransaction();
 		}
 		
@@ -1818,9 +1829,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					AddWithValue(dbCommand, "hash", trimmedSegment.GetHashCode());
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
-						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0) && !dbDataReader.IsDBNull(1))
+						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
 						{
-							SegmentContext ctx = new SegmentContext(dbDataReader.GetString(1));
+							SegmentContext ctx = new SegmentContext(dbDataReader.IsDBNull(1) ? string.Empty : dbDataReader.GetString(1));
 							foundContext = ctx.ContainsSegmentContext(context);
 							if (!foundContext)
 							{
@@ -1855,7 +1866,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					bool flag = true;
 					for (int i = 0; i < segments.Length; i++)
 					{
-						var foundSegs = this.BulkInsertSegments.Select("Hash = " + segments[i].Trim().GetHashCode() + " AND Language_ID = " + this.FindLanguage(languages[i]));
+						var foundSegs = (segments[i] == null) ? new DataRow[0] : this.BulkInsertSegments.Select("Hash = " + segments[i].Trim().GetHashCode() + " AND Language_ID = " + this.FindLanguage(languages[i]));
 						if (foundSegs.Length > 0)
 						{
 							array[i] = (int)foundSegs[0]["id"];
@@ -1911,7 +1922,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							int num = -1;
 							for (int k = 0; k < segments.Length; k++)
 							{
-								if (segments[k].Trim().GetHashCode() == (int)dbDataReader.GetInt32(1) && languages[k].ToLowerInvariant() == dbDataReader.GetString(2))
+								if (segments[k] != null && segments[k].Trim().GetHashCode() == (int)dbDataReader.GetInt32(1) && languages[k].ToLowerInvariant() == dbDataReader.GetString(2))
 								{
 									num = k;
 								}
@@ -2056,7 +2067,6 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 									(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
 								}
 							};
-							list.Add(item);
 							Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
 							{
 								{
@@ -2080,7 +2090,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 									new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17) )
 								}
 							};
-							list2.Add(item2);
+							if (num == 100)
+							{
+								list.Add(item);
+								list2.Add(item2);
+							}
 						}
 					}
 				}
@@ -2262,7 +2276,6 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
 							}
 						};
-						list5.Add(item);
 						Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
 						{
 							{
@@ -2286,10 +2299,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17))
 							}
 						};
-						list6.Add(item2);
 						num5++;
 						if (num7 >= num4)
 						{
+							list5.Add(item);
+							list6.Add(item2);
 							int num8 = dbDataReader.GetInt32(15);
 							string text2 = dbDataReader.GetString(14).Trim();
 							list2.Add(new KeyValuePair<int, string>(num6, text));
@@ -2581,8 +2595,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				TranslationUnitVariant item4 = new TranslationUnitVariant();
 				item3.Language = targetLanguage;
 				item4.Language = sourceLanguage;
-				item3.ID = key3;
-				item4.ID = key4;
+				item3.ID = key4;
+				item4.ID = key3;
 				item3.TokenizedString = tokenizedString2;
 				item4.TokenizedString = tokenizedString;
 				item3.ChangeDate = dictionary2["targetDateModified"];
@@ -2666,8 +2680,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				TranslationUnitVariant item2 = new TranslationUnitVariant();
 				item.Language = targetLanguage;
 				item2.Language = sourceLanguage;
-				item.ID = key3;
-				item2.ID = key4;
+				item.ID = key4;
+				item2.ID = key3;
 				item.TokenizedString = tokenizedString2;
 				item2.TokenizedString = tokenizedString;
 				translationUnit.Add(item2);
@@ -2851,7 +2865,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				}
 				catch
 				{
-					num = 0;
+					throw;
 				}
 			}
 			if (dbConnection != this.Connection)
