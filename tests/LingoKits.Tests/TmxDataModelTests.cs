@@ -46,6 +46,28 @@ namespace LingoKits.Tests {
 		}
 
 		[Fact]
+		public void SortByDateModifiedTakesEachUnitsLatestChangeAndPutsUndatedLast() {
+			TranslationUnit Unit(params DateTime?[] changes) {
+				var unit = new TranslationUnit();
+				foreach (DateTime? change in changes)
+					unit.Add(new TranslationUnitVariant("en-us", new TokenizedString("x")) { ChangeDate = change });
+				return unit;
+			}
+			TranslationUnit early = Unit(new DateTime(2026, 1, 1), new DateTime(2026, 3, 1)), single = Unit(new DateTime(2026, 2, 1)), undated = Unit(null, null);
+			var units = new List<TranslationUnit> { undated, early, single };
+			units.Sort(TranslationUnit.CompareByDateModified);
+			Assert.Equal(new[] { single, early, undated }, units);
+		}
+
+		[Fact]
+		public void VariantWrittenTwiceKeepsItsSegment() {
+			var variant = new TranslationUnitVariant { Language = "en-us", SegmentText = "Open the file.", Document = "manual.htm", Project = "Manual" };
+			variant.ToXml();
+			Assert.Equal("Open the file.", variant.ToXml()["seg"].InnerText);
+			Assert.Equal("Open the file.", variant.SegmentText);
+		}
+
+		[Fact]
 		public void FuzzyMatcherRanksBySimilarityDropsWeakOnesAndRewardsContext() {
 			var matcher = new FuzzyMatcher();
 			var segment = new TokenizedString("The file could not be opened.");

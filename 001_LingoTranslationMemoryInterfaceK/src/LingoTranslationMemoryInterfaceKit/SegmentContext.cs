@@ -40,7 +40,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		public void AddContexts(string dbContext)
 		{
-			this.contexts.AddRange(dbContext.Split(new char[] { '/' }).ToList());			
+			this.contexts.AddRange(dbContext.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList());			
 		}
 
 		public bool ContainsContext(string preContext, string postContext)

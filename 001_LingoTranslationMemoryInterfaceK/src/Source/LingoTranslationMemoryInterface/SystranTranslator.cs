@@ -86,9 +86,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				const string textareaStart = "<textarea cols=\"60\" rows=\"8\" wrap=\"virtual\">";
 				const string textareaEnd = "</textarea>";
 				int findStartPos = resultHTML.IndexOf(findStart, StringComparison.InvariantCultureIgnoreCase);
-				findStartPos += findStart.Length;
+				// a missing marker leaves nothing to search after it
+				findStartPos = findStartPos < 0 ? resultHTML.Length : findStartPos + findStart.Length;
 				int textareaStartPos = resultHTML.IndexOf(textareaStart, findStartPos, StringComparison.InvariantCultureIgnoreCase);
-				textareaStartPos += textareaStart.Length;
+				textareaStartPos = textareaStartPos < 0 ? resultHTML.Length : textareaStartPos + textareaStart.Length;
 				int textareaEndPos = srcResult.IndexOf(textareaEnd, textareaStartPos, StringComparison.InvariantCultureIgnoreCase);
 
 				if ((textareaStartPos > 0) && (textareaEndPos > 0))

@@ -343,7 +343,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 			foreach (TranslationUnit item in this.mTranslationUnits) {
 				Body.AppendChildWithClone(item.ToXml());
 			}
-			NumUnits += mTranslationUnits.Count;
+			NumUnits = mTranslationUnits.Count;
 		}
 
 		public virtual void PartialUncache() {

@@ -123,20 +123,30 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 		}
 
 		public static int CompareByDateModified(TranslationUnit firstUnit, TranslationUnit secondUnit) {
-			DateTime firstdate;
-			if (DateTime.Compare((DateTime)firstUnit.FirstVariant.ChangeDate, (DateTime)firstUnit.SecondVariant.ChangeDate) > 0) {
-				firstdate = (DateTime)firstUnit.FirstVariant.ChangeDate;
+			// the later change date of the first two variants; a missing variant or date counts as none
+			DateTime? firstdate;
+			if (Nullable.Compare(firstUnit[0].ChangeDate, firstUnit[1].ChangeDate) > 0) {
+				firstdate = firstUnit[0].ChangeDate;
 			} else {
-				firstdate = (DateTime)firstUnit.SecondVariant.ChangeDate;
+				firstdate = firstUnit[1].ChangeDate;
 			}
 
-			DateTime seconddate;
-			if (DateTime.Compare((DateTime)secondUnit.FirstVariant.ChangeDate, (DateTime)secondUnit.SecondVariant.ChangeDate) > 0) {
-				seconddate = (DateTime)secondUnit.FirstVariant.ChangeDate;
+			DateTime? seconddate;
+			if (Nullable.Compare(secondUnit[0].ChangeDate, secondUnit[1].ChangeDate) > 0) {
+				seconddate = secondUnit[0].ChangeDate;
 			} else {
-				seconddate = (DateTime)secondUnit.SecondVariant.ChangeDate;
+				seconddate = secondUnit[1].ChangeDate;
 			}
-			return DateTime.Compare(firstdate, seconddate);
+			if (firstdate == null) {
+				if (seconddate == null) {
+					return 0;
+				}
+				return 1;
+			}
+			if (seconddate == null) {
+				return -1;
+			}
+			return DateTime.Compare((DateTime)firstdate, (DateTime)seconddate);
 		}
 
 		#region Instance fields

@@ -117,7 +117,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 		/// Writes the variant into its root node as a TMX &lt;tuv&gt; and returns it.
 		/// </summary>
 		public XmlNode ToXml() {
-			string tmx = mTokenizedString != null ? mTokenizedString.TmxString : new TELTATRO.TextUtilitiesKit.TokenizedString(Root.InnerText).TmxString;
+			// the segment is kept as a tokenized string: after this call the root's text holds the metadata as well
+			if (mTokenizedString == null)
+				mTokenizedString = new TELTATRO.TextUtilitiesKit.TokenizedString(Root.InnerText);
+			string tmx = mTokenizedString.TmxString;
 			Root.RemoveAll();
 			Root.SetAttributeString("xml:lang", Language);
 			Root.SetAttributeString("creationdate", CreationDate.HasValue ? CreationDate.Value.ToTmx8601() : null);

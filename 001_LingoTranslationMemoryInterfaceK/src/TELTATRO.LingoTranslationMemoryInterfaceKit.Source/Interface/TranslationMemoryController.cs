@@ -720,8 +720,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						int srcID = conn.LingoDatabaseWrapper.FindSegmentID(this.SourceLanguage, sug.SourceSegment, true, ref context, out _);
 						int tarID = conn.LingoDatabaseWrapper.FindSegmentID(this.TargetLanguage, sug.TargetSegment, true, ref context, out _);
 						int transID = conn.LingoDatabaseWrapper.FindTranslationID(srcID, tarID);
-						conn.LingoDatabaseWrapper.DeleteTranslation(transID);
-						++deleted;
+						if (conn.LingoDatabaseWrapper.DeleteTranslation(transID).Key != -1)
+							++deleted;
 					}
 
 					conn.LingoDatabaseWrapper.CommitTransaction();

@@ -95,7 +95,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			
 			if(this.IsBidirectional)
 			{
-				return GetHashCode() == aPair.GetHashCode();
+				return (this.SourceLanguage.Code == aPair.SourceLanguage.Code && this.TargetLanguage.Code == aPair.TargetLanguage.Code) ||
+				       (this.SourceLanguage.Code == aPair.TargetLanguage.Code && this.TargetLanguage.Code == aPair.SourceLanguage.Code);
 			}
 			else
 			{
