@@ -79,17 +79,28 @@ namespace LingoKits.Tests {
 		public void XliffIsGeneratedPerFileAndLanguageACorruptFileRecorded(string kind, string main, string file) {
 			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, "de-de", "fr-fr");
 			File.WriteAllText(Path.Combine(project.TargetFolder.ToFileSystemPath(), "broken.xml"), "<topic><p>Not closed</topic>");
+			// a page break, which XML cannot hold: the XLIFF fails to save
+			File.WriteAllText(Path.Combine(project.TargetFolder.ToFileSystemPath(), "pages.txt"), "Page one.\fPage two.");
 			// a second run passes over the skeletons the first made
 			Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
 			var generator = Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, null));
 
-			Assert.Equal(new[] { "broken.xml" }, generator.PreviouslyCorruptFiles.Keys.Select(u => u.GetFileNameAndExtension()).ToArray());
+			Assert.Equal(new[] { "broken.xml", "pages.txt" }, generator.PreviouslyCorruptFiles.Keys.Select(u => u.GetFileNameAndExtension()).ToArray());
 			foreach (string language in project.Languages) {
 				XliffFile xlf = generator.GeneratedXliffs.Single(x => x.Original.GetFileNameAndExtension() == file && x.TargetLanguage == language);
 				Assert.True(xlf.SourceUrl.DoesFileExist());
 				Assert.True(xlf.Count > 0);
 				Assert.Equal(xlf.Count, XliffFile.GetXliff(xlf.Original, language).Count);
 			}
+		}
+
+		[Fact]
+		public void XliffIsGeneratedForTheFilesOfEachWildcardTarget() {
+			LingoProject project = ProjectModelTests.NewProject(mFolder, "Folder", "*", "de-de");
+			var wildcards = new[] { new Url(project.TargetFolder.ToFileSystemPath() + "/*.txt"), new Url(project.TargetFolder.ToFileSystemPath() + "/*.htm") };
+			var generator = Run(new XliffGeneratorController(project.TargetFolder, project.SourceLanguage, project.Languages, string.Empty, null,
+				new Dictionary<IUrl, System.Xml.XmlDocument>(), wildcards, false, null));
+			Assert.Equal(new[] { "notes.htm", "readme.txt" }, generator.GeneratedXliffs.Select(x => x.Original.GetFileNameAndExtension()).OrderBy(n => n).ToArray());
 		}
 
 		/// <summary>A project of the kind with its XLIFF generated for de-de, and its TM holding an exact match for
@@ -160,6 +171,64 @@ namespace LingoKits.Tests {
 			}
 		}
 
+		/// <summary>A Flare project as <see cref="Prepared"/>, its keyword map ("files", "saving", "save") a file of the project.</summary>
+		LingoProject PreparedWithKeywords(Action<LingoStringMap> edit) {
+			LingoProject project = Prepared("Flare", "Demo.flprj");
+			project.UpdateIndexCache(null);
+			edit(project.IndexMap);
+			project.IndexMap.Save();
+			project.AddFiles(project.SourceFolder, new[] { new KeyValuePair<IUrl, int>(project.IndexMapUrl, 3) }, null, "de-de");
+			return project;
+		}
+
+		[Fact]
+		public void KeywordMapStatisticsPreTranslationAndMachineTranslation() {
+			LingoProject project = PreparedWithKeywords(map => {
+				map.SetTranslation("files", "Dateien");
+				map.SetTranslation("save", "");
+			});
+			// "saving" in its context: after "files", before "save"
+			project.ProjectTMController.Upload("en-us", "de-de", LocalTmTests.Pair("saving", "speichernd", "files", "save"), OverwriteMode.Allow);
+			Registry.Shared.Set("TM/Accept", true);
+			Registry.Shared.Set("TM/CopySource", true);
+			try {
+				var stats = Run(new GatherStatisticsController(project, project.ProjectTMController));
+				string row = stats.XMLReport.SelectSingleNode("/project/file[@location='Target/Index.liindexmap']").InnerXml;
+				Assert.Contains("<translated characters=\"5\" words=\"1\" segments=\"1\" />", row); // not the emptied "save"
+				Assert.Contains("<context_Match characters=\"6\" words=\"1\" segments=\"1\" />", row);
+
+				Run(new ProjectSuggestionController(project, project.ProjectTMController, true));
+				Assert.Equal(new[] { "Dateien", "speichernd", "save" }, project.IndexMap.Entries.Select(e => e.NewTargetValue).ToArray());
+			} finally {
+				Registry.Shared.Set("TM/Accept", false);
+				Registry.Shared.Set("TM/CopySource", false);
+			}
+			var mt = new LingoMTController(project.SourceLanguage);
+			mt.AddWrapper(MTProviders.StandIn);
+			Run(new ProjectMTController(project, mt));
+			Assert.Equal("[de-de] save", project.IndexMap.Entries[2].NewTargetValue);
+		}
+
+		[Fact]
+		public void StatisticsCountDuplicatesOfEarlierFiles() {
+			LingoProject project = PreparedWithKeywords(map => map.Entries.Single(e => e.SourceValue == "saving").Status = SegmentStatus.Duplicate);
+			project.UpdateAlinkCache(null);
+			project.ConceptMap.AddKey("saving", "saving");
+			project.ConceptMap.Entries.Single(e => e.SourceValue == "saving").Status = SegmentStatus.Duplicate;
+			project.ConceptMap.Save();
+			project.AddFiles(project.SourceFolder, new[] { new KeyValuePair<IUrl, int>(project.ConceptMapUrl, 2) }, null, "de-de");
+			foreach (string name in new[] { "Topic.htm", "Main.fltoc" }) {
+				XliffFile xlf = XliffFile.GetXliff(project.GetTargetUrl(project.TranslatableFiles.Single(u => u.GetFileNameAndExtension() == name)), "de-de");
+				foreach (TranslationUnit unit in xlf.TranslationUnits)
+					for (int i = 0; i < unit.SourceSegments.Count; i++)
+						if (unit.SourceSegments[i].TokenizedString.DisplayString.Trim() == "Saving files")
+							unit.Target[i].Status = SegmentStatus.Duplicate;
+				xlf.Save();
+			}
+			var stats = Run(new GatherStatisticsController(project, project.ProjectTMController));
+			Assert.Equal(5, stats.DuplicateSegments); // "Saving files" twice in the topic and once in the TOC, "saving" in both maps
+		}
+
 		[Fact]
 		public void PreTranslateOneFileOnly() {
 			LingoProject project = Prepared("Folder", "*");
@@ -169,6 +238,17 @@ namespace LingoKits.Tests {
 			Assert.Equal("Zuerst lesen.", Targets(project, "readme.txt")["Read me first."].TokenizedString.DisplayString);
 			Assert.True(Targets(project, "notes.htm")["Notes."].TokenizedString.IsEmpty);
 			Assert.Equal(FileTranslationStatus.Untranslated, Status(project, "notes.htm"));
+		}
+
+		[Fact]
+		public void PreTranslateAnXliffWithoutSegmentedSource() {
+			LingoProject project = Prepared("Folder", "*");
+			XliffFile xlf = XliffFile.GetXliff(project.GetTargetUrl(project.TranslatableFiles.Single(u => u.Name == "readme.txt")), "de-de");
+			foreach (TranslationUnit unit in xlf.TranslationUnits)
+				unit.SegSource = null;
+			xlf.Save();
+			Run(new ProjectSuggestionController(project, project.ProjectTMController, true));
+			Assert.Equal("Zuerst lesen.", Targets(project, "readme.txt")["Read me first."].TokenizedString.DisplayString);
 		}
 
 		[Fact]

@@ -164,6 +164,13 @@ namespace LingoKits.Tests {
 		}
 
 		[Fact]
+		public void ANewFileLoadsGivenXml() {
+			var file = new LingoFile();
+			file.LoadXml("<StringMap><Entry /></StringMap>");
+			Assert.Equal("<StringMap><Entry /></StringMap>", file.Root.OuterXml);
+		}
+
+		[Fact]
 		public void AddAndRemoveTargetLanguage() {
 			LingoProject project = NewProject(mFolder, "Folder", "*", "de-de");
 			foreach (IUrl file in project.TranslatableFiles)

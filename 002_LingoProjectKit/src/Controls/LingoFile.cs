@@ -219,7 +219,8 @@ namespace TELTATRO.LingoProjectKit
 		public void LoadXml(string xml)
 		{
 			XmlDocument d = new XmlDocument();
-			d.InnerXml = this.Root.CloneNode(false).OuterXml;
+			if (this.Root != null)
+				d.InnerXml = this.Root.CloneNode(false).OuterXml;
 			if (xml != null)
 				d.InnerXml = xml;
 			LoadDocument(d);

@@ -27,9 +27,9 @@ namespace TELTATRO.LingoProjectKit
 
 			foreach(var fileToScan in FilesToScan)
 			{
+				ExecContext.IncProgress2(1);
 				if (fileToScan.DoesFileExist())
 				{
-					ExecContext.IncProgress2(1);
 					using (var loadedFile = LingoProject.GetCatapultFile(fileToScan, null))
 					{
 						if (loadedFile != null && loadedFile.SourceUrl != null && loadedFile.FileTags != null && loadedFile.FileTags.Count > 0)

@@ -649,7 +649,7 @@ namespace TELTATRO.LingoProjectKit
 
                 string currentTranslation = localentry.NewTargetValue;
 
-                if( str != currentTranslation && TranslationMemory.AcceptSegments )
+                if( str != currentTranslation && currentTranslation != "" && TranslationMemory != null && TranslationMemory.AcceptSegments )
                 {
                     localentry.Status = SegmentStatus.AcceptedTranslation;
                 }
@@ -682,7 +682,7 @@ namespace TELTATRO.LingoProjectKit
                         else
                         {
                             dupcounter[ str ] = 1;
-                            projectDup[ str ] = 1;
+                            projectDup[ str ] = projectDup.ContainsKey( str ) ? projectDup[ str ] + 1 : 1;
                         }
                     }
                     else if( localentry.Status == SegmentStatus.AcceptedContext )
@@ -701,11 +701,11 @@ namespace TELTATRO.LingoProjectKit
                 }
                 else
                 {
-                    nextSeg = index + 1 < lingoStringMap.Entries.Count ? new TokenizedString( lingoStringMap.Entries[ index ].SourceValue ) : TokenizedString.Empty;
+                    nextSeg = index + 1 < lingoStringMap.Entries.Count ? new TokenizedString( lingoStringMap.Entries[ index + 1 ].SourceValue ) : TokenizedString.Empty;
                     var sug = ProcessWord( new TokenizedString( str ), prevSeg, nextSeg, dupcounter, projectDup, targetLanguage );
                     ProcessSuggestion( new TokenizedString( str ), sug, status =>
                     {
-                        if( status != SegmentStatus.Untranslated )
+                        if( status != SegmentStatus.NotTranslated )
                             lingoStringMap.SetTranslation( str, sug.TargetSegment.DisplayString );
                         else if( TranslationMemory.CopySource )
                             lingoStringMap.SetTranslation( str, lingoStringMap.Entries[ index ].SourceValue );
@@ -713,10 +713,10 @@ namespace TELTATRO.LingoProjectKit
                         localentry.Status = status;
                         changed++;
                     } );
-
-                    prevSeg = new TokenizedString( str );
-                    index++;
                 }
+
+                prevSeg = new TokenizedString( str );
+                index++;
             }
 
             if( changed > 0 )
@@ -833,7 +833,7 @@ namespace TELTATRO.LingoProjectKit
                             else
                             {
                                 dupcounter[ str.ComparisonString ] = 1;
-                                projectDup[ str.ComparisonString ] = 1;
+                                projectDup[ str.ComparisonString ] = projectDup.ContainsKey( str.ComparisonString ) ? projectDup[ str.ComparisonString ] + 1 : 1;
                             }
                         }
                         else if( _tu.Target[ i ].Status == SegmentStatus.AcceptedContext )
@@ -883,9 +883,9 @@ namespace TELTATRO.LingoProjectKit
                         var sug = ProcessWord( str, prevSeg, nextSeg, dupcounter, projectDup, isTranslated, xlf.TargetLanguage );
                         ProcessSuggestion( str, sug, a =>
                         {
-                            if( a != SegmentStatus.Untranslated )
+                            if( a != SegmentStatus.NotTranslated )
                             {
-                                _tu.Target[ i ].TokenizedString = _tu.SegSource[ i ].TokenizedString.ApplyTokensTo( sug.TargetSegment );
+                                _tu.Target[ i ].TokenizedString = ( _tu.SegSource ?? _tu.Source )[ i ].TokenizedString.ApplyTokensTo( sug.TargetSegment );
                                 _tu.Target[ i ].Status = a;
                                 _tu.Target[ i ].MatchPercent = sug.Rank;
                                 localtranssegs++;
@@ -894,7 +894,7 @@ namespace TELTATRO.LingoProjectKit
                             {
                                 segment.Status = a;
                                 if( TranslationMemory.CopySource )
-                                    _tu.Target[ i ].TokenizedString = _tu.SegSource[ i ].TokenizedString;
+                                    _tu.Target[ i ].TokenizedString = ( _tu.SegSource ?? _tu.Source )[ i ].TokenizedString;
                             }
                             changed = true;
                         } );

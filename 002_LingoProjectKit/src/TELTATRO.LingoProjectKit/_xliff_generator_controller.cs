@@ -107,8 +107,11 @@ namespace TELTATRO.LingoProjectKit {
 
 		public void Generate(bool releaseFiles) {
 			XliffFile.BilingualXliff = BilingualXliff;
-			Generate(releaseFiles, false);
-			XliffFile.BilingualXliff = false;
+			try {
+				Generate(releaseFiles, false);
+			} finally {
+				XliffFile.BilingualXliff = false;
+			}
 		}
 
 		public void Generate(bool releaseFiles, bool usingHiddenTempFolders) {
@@ -195,6 +198,9 @@ namespace TELTATRO.LingoProjectKit {
 										existsMatchingFilter = true;
 										break;
 									}
+									if (existsMatchingFilter) {
+										break;
+									}
 								}
 							}
 
@@ -252,17 +258,15 @@ namespace TELTATRO.LingoProjectKit {
 			} catch (Exception e) {
 				if (xliff.SourceUrl.DoesFileExist()) {
 					RecordAsPreviouslyCorrupt(url, xliff);
-					return GenerateXliff(url, targetLanguage, filter);
-				} else {
-					LogEntry logEntry = new LogEntry() {
-						Subsystem = "Xliff Generator",
-						Message = String.Format("Unable to parse {0} into Xliff.", url.Name),
-						File = url.ToFileSystemPath(),
-						LongMessage = e.Message
-					};
-					ExecContext.LogException(logEntry);
-					return null;
 				}
+				LogEntry logEntry = new LogEntry() {
+					Subsystem = "Xliff Generator",
+					Message = String.Format("Unable to parse {0} into Xliff.", url.Name),
+					File = url.ToFileSystemPath(),
+					LongMessage = e.Message
+				};
+				ExecContext.LogException(logEntry);
+				return null;
 			}
 			return xliff;
 		}

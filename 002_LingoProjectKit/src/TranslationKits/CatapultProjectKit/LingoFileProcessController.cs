@@ -139,8 +139,9 @@ namespace TELTATRO.LingoProjectKit
 			GatheredFiles = Project
 				.CollectFiles()
 				.Where(u => !(u.HasExtensionIn("props;skl")) && Project.LookupSegmentCount(u, string.Empty) > 0)
-				.Select(u => Project.GetSourceUrl(u));
-			return GatheredFiles.Distinct(); // in case by a bug the GatheredFiles has duplicates e.g. in books
+				.Select(u => Project.GetSourceUrl(u))
+				.Distinct(); // in case by a bug the GatheredFiles has duplicates e.g. in books
+			return GatheredFiles;
 		}
 
         protected IEnumerable<string> CollectXpathsFromNodes(XmlNodeList nodes, XmlNamespaceManager manager)
