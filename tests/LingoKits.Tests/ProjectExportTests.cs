@@ -57,6 +57,19 @@ namespace LingoKits.Tests {
 			Assert.Contains("Title=\"[de-de] Saving files\"", File.ReadAllText(Path.Combine(mFolder, "Out/Out/Project/TOCs/Main.fltoc")));
 		}
 
+		/// <summary>A graphic that a FrameMaker book links, which has no XLIFF, is copied beside the exported book.</summary>
+		[Fact]
+		public void ExportCopiesAGraphicTheBookLinks() {
+			LingoProject project = Translated("Frame", "Guide.mif");
+			IUrl book = project.TargetFolder.AddFile("Guide.mif");
+			File.WriteAllBytes(project.TargetFolder.AddFile("logo.png").ToFileSystemPath(), new byte[] { 137, 80, 78, 71 });
+			File.AppendAllText(book.ToFileSystemPath(), "<ImportObject <ImportObFileDI `<c\\>logo.png'>>\n");
+			TELTATRO.XliffKit.XliffFile.GetXliff(book, project.SourceLanguage, "de-de", null).Save();
+
+			ProjectJobTests.Run(new ExportProjectController(project, new Url(Path.Combine(mFolder, "Out/")), false, "de-de"));
+			Assert.True(File.Exists(Path.Combine(mFolder, "Out/Out/logo.png")));
+		}
+
 		/// <summary>A project of the kind with its XLIFF made and translated by the stand-in MT provider.</summary>
 		LingoProject Translated(string kind, string main) {
 			LingoProject project = ProjectModelTests.NewProject(mFolder, kind, main, "de-de");

@@ -73,6 +73,33 @@ namespace LingoKits.Tests {
 			Assert.True(File.Exists(Path.Combine(mFolder, "Source", "a.dita")));
 		}
 
+		/// <summary>A MIF book copied with no XLIFF beside it, in its folder or in the destination's: the book is copied.</summary>
+		[Fact]
+		public void ABookWithoutXliffIsCopied() {
+			string book = Path.Combine(mFolder, "Book", "Guide.mif"), copy = Path.Combine(mFolder, "Copy", "Guide.mif");
+			Directory.CreateDirectory(Path.GetDirectoryName(book));
+			Directory.CreateDirectory(Path.GetDirectoryName(copy));
+			File.Copy(Path.Combine(DataFolder, "Frame", "Guide.mif"), book);
+			Assert.True(new Url(book).SafeCopyTo(new Url(copy)));
+			Assert.True(File.Exists(copy));
+		}
+
+		/// <summary>A MIF book with an XLIFF for the language, its chapter in a folder beside the book's: the copy step brings
+		/// the chapter beside the copied book, and the copied XLIFF's skeleton links it there, as the book does.</summary>
+		[Fact]
+		public void ImportOfABookWithXliffLinksItsSkeletonToTheCopiedChapter() {
+			string book = Path.Combine(mFolder, "in", "Book", "Guide.mif"), shared = Path.Combine(mFolder, "in", "Shared"), source = Path.Combine(mFolder, "Source");
+			Directory.CreateDirectory(Path.GetDirectoryName(book));
+			Directory.CreateDirectory(shared);
+			File.WriteAllText(book, "<Book 7.0>\n<BookComponent <FileName `<u\\><c\\>Shared<c\\>Chapter.mif'>>\n");
+			File.Copy(Path.Combine(DataFolder, "Frame", "Chapter.mif"), Path.Combine(shared, "Chapter.mif"));
+			XliffFile.GetXliff(new Url(book), "en-us", "de-de", null).Save();
+			Run(new CopyProjectController(new Url(Path.GetDirectoryName(book) + "/"), new[] { new Url(book) }, new Url(source + "/"), new StringList { "de-de" }, true));
+			Assert.True(File.Exists(Path.Combine(source, "Chapter.mif")));
+			Assert.Contains("<FileName `<c\\>Chapter.mif'>", File.ReadAllText(Path.Combine(source, "Guide.mif")));
+			Assert.Contains("<FileName `<c\\>Chapter.mif'>", File.ReadAllText(XliffFile.GetXliff(new Url(Path.Combine(source, "Guide.mif")), "de-de").Skeleton.ToFileSystemPath()));
+		}
+
 		[Theory]
 		[InlineData("Flare", "Demo.flprj", "Topic.htm")]
 		[InlineData("Folder", "*", "notes.htm")]

@@ -118,6 +118,16 @@ namespace LingoKits.Tests {
 			Assert.Null(opened.SavedException);
 		}
 
+		/// <summary>A project file of two files, the second naming no target: its target is its place in Target/.</summary>
+		[Fact]
+		public void AProjectFileWithoutTargetMapsIntoTheTargetFolder() {
+			LingoProject made = NewProject(mFolder, "Files", "readme.txt", "de-de");
+			string liprj = made.SourceUrl.ToFileSystemPath();
+			File.WriteAllText(liprj, File.ReadAllText(liprj).Replace("</LingoProject>", "<ProjectFile Source=\"Source/guide.xml\" /></LingoProject>"));
+			LingoProject opened = LingoProject.Create(made.SourceUrl);
+			Assert.Equal(Path.Combine(mFolder, "Target", "guide.xml"), opened.GetTargetUrl(new Url(Path.Combine(mFolder, "Source", "guide.xml"))).ToFileSystemPath());
+		}
+
 		[Theory]
 		[InlineData("de-de")]
 		[InlineData("de-de", "fr-fr")]

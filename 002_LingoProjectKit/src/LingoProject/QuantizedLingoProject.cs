@@ -530,11 +530,13 @@ namespace TELTATRO.LingoProjectKit
 				return base.GetTargetUrl(sourceFile);
 
 			IUrl s = ProjectFiles[sourceFile];
-			((Url)s).Tag = sourceFile.Tag;
 			if (s == null)
 				s = GetXmlFile(ProjectFiles[GetXmlFile(sourceFile)]);
 			else
+			{
+				((Url)s).Tag = sourceFile.Tag;
 				return s;
+			}
 
 			s = sourceFile.ToReplacedPrefix(SourceFolder, TargetFolder);
 			((Url)s).Tag = sourceFile.Tag;

@@ -322,7 +322,7 @@ namespace TELTATRO.LingoProjectKit {
         IUrl tocFileUrl = CatapultProject.GetMasterTocUrl();
         toc = CatapultProject.TryLoadToc(tocFileUrl);
       }
-      if (toc == null)
+      if (toc == null || tFile == null)
         return true;
 
       CatapultProjectKit.ExportProjectController exportProject = new CatapultProjectKit.ExportProjectController(CatapultProject, null, null, null, null);

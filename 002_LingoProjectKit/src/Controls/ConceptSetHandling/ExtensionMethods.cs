@@ -146,7 +146,8 @@ namespace TELTATRO.LingoProjectKit
 				if (! u.AddExtension("xlf").DoesExist())	// check for the source document xliff
 				{
 					UrlList Us = FileSystem.Shared.CollectFiles(u.ToFolder(), "*.xlf", FileTreeOperation.FilesOnly);
-					OriginalXliff = Us[0];
+					if (Us.Count > 0)
+						OriginalXliff = Us[0];
 				}
 				xf = XliffFile.GetXliff(OriginalXliff, string.Empty);
 				if (xf == null)
@@ -157,7 +158,8 @@ namespace TELTATRO.LingoProjectKit
 					if (! ChangedXliff.AddExtension("xlf").DoesExist())	// check for the destination document xliff
 					{
 						UrlList Us = FileSystem.Shared.CollectFiles(ChangedXliff.ToFolder(), "*.xlf", FileTreeOperation.FilesOnly);
-						ChangedXliff = Us[0];
+						if (Us.Count > 0)
+							ChangedXliff = Us[0];
 					}
 					xf = XliffFile.GetXliff(ChangedXliff, string.Empty);
 				}
@@ -193,7 +195,8 @@ namespace TELTATRO.LingoProjectKit
 							if (!xlifFile.DoesExist())	// check for the source document xliff
 							{
 								UrlList Us = FileSystem.Shared.CollectFiles(sourceFile.ToFolder(), "*.xlf", FileTreeOperation.FilesOnly);
-								xlifFile = Us[0];
+								if (Us.Count > 0)
+									xlifFile = Us[0];
 							}
 							xf = XliffFile.GetXliff(sourceFile, string.Empty);
 							if (xf != null)

@@ -351,7 +351,7 @@ namespace TELTATRO.LingoProjectKit
 				}
 				else
 				{
-					if (tempGraphicsOuput.DoesFileExist())
+					if (tempGraphicsInput.DoesFileExist())
 						fs.CopyFile(tempGraphicsInput, tempGraphicsOuput, DeleteOldAction.AsConfigured,
 							ReadOnlyAction.AsConfigured);
 				}

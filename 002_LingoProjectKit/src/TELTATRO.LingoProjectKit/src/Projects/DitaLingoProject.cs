@@ -104,7 +104,7 @@ namespace TELTATRO.LingoProjectKit
                         
                         if (andIndexMapUpdatedFromScratch && !found)
                         {
-                            mTargetFilesWithKeywords.Add(url);
+                            mTargetFilesWithKeywords.Add(GetTargetUrl(url));
                             found = true;
                         }
                     }

@@ -23,7 +23,7 @@ namespace TELTATRO.LingoProjectKit
 
                 mSourceFilesWithKeywords = new List<IUrl>();
 
-                UrlList urls = CollectSourceFiles();
+                IEnumerable<IUrl> urls = CollectSourceFiles().Where(u => u.HasExtensionIn(TranslationCandidateExtensions));
                 Parser parser = new Parser();
                 parser.Settings.ExtractImportObjects = false;
                 foreach (Url url in urls)

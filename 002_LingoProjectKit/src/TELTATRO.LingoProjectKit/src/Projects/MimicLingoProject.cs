@@ -103,7 +103,7 @@ namespace TELTATRO.LingoProjectKit
                         string link  = n.GetAttributeString("Link", string.Empty);
                         Url linkUrl  = new Url(TargetFolder, link);
 
-                        mTitles.Add(linkUrl, title);
+                        mTitles[linkUrl] = title;
                     }
                 }
 

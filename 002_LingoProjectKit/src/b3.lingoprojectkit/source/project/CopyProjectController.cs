@@ -713,6 +713,7 @@ namespace TELTATRO.LingoProjectKit
           {
             MifDocument document = xliff.Skeleton.LoadMifDocument();
             document.UpdateLinks(orig.ToFolder());
+            document.Save(xliff.Skeleton);
           }
         }
       }
