@@ -256,8 +256,12 @@ namespace TELTATRO.LingoProjectKit {
 			try {
 				xliff.Save();
 			} catch (Exception e) {
+				// tried once more after the partial output is deleted; a file that fails again is given up
+				bool retried = PreviouslyCorruptFiles.ContainsKey(url);
 				if (xliff.SourceUrl.DoesFileExist()) {
 					RecordAsPreviouslyCorrupt(url, xliff);
+					if (!retried)
+						return GenerateXliff(url, targetLanguage, filter);
 				}
 				LogEntry logEntry = new LogEntry() {
 					Subsystem = "Xliff Generator",
