@@ -208,5 +208,43 @@ namespace LingoKits.Tests {
 			var refused = Assert.Throws<ApplicationException>(() => LingoProject.Create(new Url(liprj)));
 			Assert.Equal("This project file is from a future version of Lingo and cannot be opened. [7 > 6]", refused.Message);
 		}
+
+		[Theory]
+		[InlineData("de-de")]
+		[InlineData("de-de", "fr-fr")]
+		public void AFileOutsideTheProjectHasNoPropertiesAndAFlatNameStays(params string[] languages) {
+			LingoProject project = NewProject(mFolder, "Folder", "*", languages);
+			IUrl readme = project.TranslatableFiles.First(u => u.Name == "readme.txt");
+			IUrl other = new Url(Path.Combine(mFolder, "Source", "other.txt")); // a source file the project does not hold
+			Assert.Null(project.GetTranslationStatus(other, languages[0]));
+			project.SetTranslationStatus(other, FileTranslationStatus.Completed, languages[0]);
+			Assert.Equal(FileTranslationStatus.Untranslated, project.GetTranslationStatus(readme, languages[0]));
+
+			ProjectPropertyCache cache = languages.Length > 1 ? new MultiLingualProjectPropertyCache(project.CacheUrl, project.SourceLanguage, project.Languages)
+				: new ProjectPropertyCache(project.CacheUrl, project.SourceLanguage, project.Languages);
+			IUrl flat = cache.Flatten(readme);
+			Assert.Equal(flat, cache.Flatten(readme));
+		}
+
+		[Fact]
+		public void FilesOfSeveralLanguagesAreListedOnceAndRemovedWhole() {
+			LingoProject project = NewProject(mFolder, "Folder", "*", "de-de", "fr-fr");
+			IUrl readme = project.TranslatableFiles.First(u => u.Name == "readme.txt");
+			foreach (string language in project.Languages)
+				project.SetTranslationStatus(readme, FileTranslationStatus.Completed, language);
+			Assert.Equal(new[] { readme }, LingoProject.Create(project.SourceUrl).RecentlyCompleted.ToArray());
+			project.RemoveFile(readme, false);
+			Assert.DoesNotContain(readme, project.TranslatableFiles);
+
+			// a file added for one of the languages only
+			File.WriteAllText(Path.Combine(mFolder, "Source", "extra.txt"), "Extra");
+			File.WriteAllText(Path.Combine(mFolder, "Target", "extra.txt"), "Extra");
+			IUrl extra = new Url(Path.Combine(mFolder, "Target", "extra.txt"));
+			project.AddFiles(new Url(Path.Combine(mFolder, "Source") + "/"), new[] { new KeyValuePair<IUrl, int>(extra, 1) }, null, "de-de");
+			project.AddRemoveLanguagePairs(new StringList { "de-de", "fr-fr", "it-it" }, new ExecContext());
+			LingoProject opened = LingoProject.Create(project.SourceUrl);
+			Assert.Equal(new[] { "de-de", "fr-fr", "it-it" }, opened.Languages.ToArray());
+			Assert.Equal(FileTranslationStatus.Untranslated, opened.GetTranslationStatus(extra, "it-it"));
+		}
 	}
 }

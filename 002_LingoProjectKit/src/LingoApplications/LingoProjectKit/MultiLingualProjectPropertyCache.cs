@@ -106,7 +106,7 @@ namespace TELTATRO.LingoProjectKit
 						  select md.Url
 					);
 
-				mRecentlyCompletedFiles.AddRange(cf);
+				mRecentlyCompletedFiles.AddRange(cf.Distinct());
 				return mRecentlyCompletedFiles;
 			}
 		}
@@ -116,7 +116,8 @@ namespace TELTATRO.LingoProjectKit
 		internal override Dictionary<IUrl, LingoFileMetadata> GetLingoFileMetaData(String language = null)
 		{
 			return mMultiLingualFiles.Cast<KeyValuePair<IUrl, List<LingoFileMetadata>>>()
-							.Select(kvp => new KeyValuePair<IUrl, LingoFileMetadata>(kvp.Key, kvp.Value.Where(val => val.TargetLanguage == language || language == null).First()))
+							.Select(kvp => new KeyValuePair<IUrl, LingoFileMetadata>(kvp.Key, kvp.Value.Where(val => val.TargetLanguage == language || language == null).FirstOrDefault()))
+							.Where(kvp => kvp.Value != null)
 							.ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
 
@@ -514,7 +515,7 @@ namespace TELTATRO.LingoProjectKit
 								  from lfm in s
 								  where lfm.SegmentCount > 0 || lfm.Url.HasExtensionIn(LingoProject.ImageExtensionList)
 								  select lfm.Url
-									).ToList<IUrl>();
+									).Distinct<IUrl>().ToList<IUrl>();
 
 			return mTranslatableFiles.Distinct<IUrl>();
 		}
@@ -640,7 +641,7 @@ namespace TELTATRO.LingoProjectKit
 				}
 
 				var result = (from kvp in mMultiLingualFiles
-							  where kvp.Key.HasExtensionIn(u.Extension) && TargetFolder.IsPrefixOf(kvp.Key)
+							  where kvp.Key.HasExtensionIn(u.Extension) && TargetFolder.IsPrefixOf(kvp.Key) && kvp.Key.EqualsPlain(u)
 							  select kvp.Value).FirstOrDefault();
 				if (result != null)
 				{

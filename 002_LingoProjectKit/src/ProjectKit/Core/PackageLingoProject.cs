@@ -95,8 +95,7 @@ namespace TELTATRO.LingoProjectKit {
       Int32 formatVersion = CatapultGlobalIndexFile.FileFormatVersion;
       String name = String.Format("Index v.{0}.lingoindex", formatVersion);
       IUrl indexUrl = TemporaryFolder.AddFileEscaped(name);
-      if (indexUrl.DoesFileExist()) {
-        mIndexFile.TryLoad(indexUrl);
+      if (indexUrl.DoesFileExist() && mIndexFile.TryLoad(indexUrl)) {
         return;
       }
       DateTime now = DateTime.MinValue;
@@ -122,8 +121,7 @@ namespace TELTATRO.LingoProjectKit {
       Int32 formatVersion = CatapultGlobalIndexFile.FileFormatVersion;
       String name = String.Format("ConceptSet v.{0}.lingoconceptset", formatVersion);
       IUrl indexUrl = TemporaryFolder.AddFileEscaped(name);
-      if (indexUrl.DoesFileExist()) {
-        mConceptSet.TryLoad(indexUrl);
+      if (indexUrl.DoesFileExist() && mConceptSet.TryLoad(indexUrl)) {
         return;
       }
       DateTime now = DateTime.MinValue;
@@ -322,7 +320,8 @@ namespace TELTATRO.LingoProjectKit {
         }
         FilePropertyCache.CommitTransaction();
       }
-      catch {
+      catch (Exception e) {
+        ExecContext.LastException = e;
         FilePropertyCache.RollBackTransaction();
       }
       finally {

@@ -236,33 +236,38 @@ namespace TELTATRO.LingoProjectKit
             mConnection = CreateConnection();
             BeginTransaction();
 
-            foreach (IUrl u in possiblyUpdatedProjectFiles)
+            try
             {
-                IUrl locationInProject = u.ToReplacedPrefix(root, TargetFolder);
-
-                if (!locationInProject.DoesFileExist())
-                    yield return u; //this file is new to the project
-                else if(u.IsMaplikeProjectFile()) //if we have a Map and an updated project, simply mark the project as updated since we can't really diff this type of file, also, Maps in a project are supposed to be temporary - this should be handled separately sometime in future.
-                    yield return u; 
-                else
+                foreach (IUrl u in possiblyUpdatedProjectFiles)
                 {
-                    DateTime existingUpdateTime = LookupLastUpdated(locationInProject, String.Empty);
-                    DateTime candidateUpdateTime = File.GetLastWriteTimeUtc(u.ToFileSystemPath());
+                    IUrl locationInProject = u.ToReplacedPrefix(root, TargetFolder);
 
-                    if ((candidateUpdateTime - existingUpdateTime).CompareTo(fudgeFactor) == 1)
+                    if (!locationInProject.DoesFileExist())
+                        yield return u; //this file is new to the project
+                    else if(u.IsMaplikeProjectFile()) //if we have a Map and an updated project, simply mark the project as updated since we can't really diff this type of file, also, Maps in a project are supposed to be temporary - this should be handled separately sometime in future.
+                        yield return u; 
+                    else
                     {
-                        yield return u; //file was found to be updated
-                        foreach (var targetLanguage in TargetLanguages)
+                        DateTime existingUpdateTime = LookupLastUpdated(locationInProject, String.Empty);
+                        DateTime candidateUpdateTime = File.GetLastWriteTimeUtc(u.ToFileSystemPath());
+
+                        if ((candidateUpdateTime - existingUpdateTime).CompareTo(fudgeFactor) == 1)
                         {
-                            SetLastUpdated(locationInProject, candidateUpdateTime, targetLanguage);
-                        }
+                            yield return u; //file was found to be updated
+                            foreach (var targetLanguage in TargetLanguages)
+                            {
+                                SetLastUpdated(locationInProject, candidateUpdateTime, targetLanguage);
+                            }
                         
+                        }
                     }
                 }
             }
-
-            CommitTransaction();
-            Connection.Dispose();
+            finally
+            {
+                CommitTransaction();
+                Connection.Dispose();
+            }
         }
 
         public IUrl LookupFlatUrl(IUrl url)
@@ -272,7 +277,7 @@ namespace TELTATRO.LingoProjectKit
                 return null;
             if (String.IsNullOrEmpty(md.FlatName))
                 return null;
-            return url.ToReplacedPrefix(TargetFolder, BundleTemporaryFolder);
+            return BundleTemporaryFolder.AddFileEscaped(md.FlatName);
         }
 
         /// <summary>
@@ -1100,7 +1105,7 @@ namespace TELTATRO.LingoProjectKit
                 if (mFiles.TryGetValue(u, out md))
                     return md;
 
-                var oth = (from kvp in mFiles where kvp.Key.HasExtensionIn(u.Extension) && TargetFolder.IsPrefixOf(kvp.Key) select kvp.Value).FirstOrDefault();
+                var oth = (from kvp in mFiles where kvp.Key.HasExtensionIn(u.Extension) && TargetFolder.IsPrefixOf(kvp.Key) && kvp.Key.EqualsPlain(u) select kvp.Value).FirstOrDefault();
                 return oth;
             }
             else if (TargetFolder.IsPrefixOf(u))
@@ -1353,8 +1358,10 @@ namespace TELTATRO.LingoProjectKit
             catch (Exception x)
             {
                 //because SQLite might get confused in case that the db file was deleted externally and we
-                //have dangling connections
-                if (x.Message.Contains("database") && FileSystem.Shared.DeleteFile(SourceUrl))
+                //have dangling connections: a file that is no database is deleted (the project then makes a new
+                //cache); on any other error (a locked or unreadable database) it is opened once more, and a second
+                //failure goes to the caller
+                if (x.Message.Contains("not a database") && FileSystem.Shared.DeleteFile(SourceUrl))
                     return null;
                 else
                     conn.Open();
