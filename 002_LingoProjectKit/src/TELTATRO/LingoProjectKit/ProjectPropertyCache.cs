@@ -433,7 +433,8 @@ namespace TELTATRO.LingoProjectKit
             foreach (var targetLanguage in TargetLanguages)
             {
                 LingoFileMetadata md = GetMetadata(url, targetLanguage);
-                md.Title = title;
+                if (md != null)
+                    md.Title = title;
             }
         }
 
@@ -557,7 +558,8 @@ namespace TELTATRO.LingoProjectKit
             foreach (var targetLanguage in TargetLanguages)
             {
                 md = GetMetadata(url, targetLanguage);
-                md.DiffStatus = status;
+                if (md != null)
+                    md.DiffStatus = status;
             }
         }
 
