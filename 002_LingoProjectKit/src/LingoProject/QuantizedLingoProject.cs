@@ -148,9 +148,9 @@ namespace TELTATRO.LingoProjectKit
 			var version = CatapultGlobalIndexFile.FileFormatVersion;
 			var filename = String.Format("Index v.{0}.lingoindex", version);
 			IUrl indexUrl = TemporaryFolder.AddFileEscaped(filename);
-			if (indexUrl.DoesFileExist())
+			if (indexUrl.DoesFileExist() && mIndexFile.TryLoad(indexUrl))
 			{
-				mIndexFile.TryLoad(indexUrl);
+				// the index is read from its file; a file that fails to load is made anew
 			}
 			else
 			{
@@ -185,9 +185,9 @@ namespace TELTATRO.LingoProjectKit
 			var version = CatapultGlobalIndexFile.FileFormatVersion;
 			var filename = String.Format("ConceptSet v.{0}.lingoconceptset", version);
 			IUrl indexUrl = TemporaryFolder.AddFileEscaped(filename);
-			if (indexUrl.DoesFileExist())
+			if (indexUrl.DoesFileExist() && mConceptSet.TryLoad(indexUrl))
 			{
-				mConceptSet.TryLoad(indexUrl);
+				// the concept set is read from its file; a file that fails to load is made anew
 			}
 			else
 			{

@@ -870,9 +870,9 @@ namespace TELTATRO.LingoProjectKit
                         {
                             nextSeg = ( _tu.SegSource ?? _tu.Source )[ i + 1 ].TokenizedString;
                         }
-                        else if( ( index + 1 ) < xlf.TranslationUnits.Count )
+                        else if( ( index + 1 ) < list.Count )
                         {
-                            var nextTu = xlf.TranslationUnits[ index + 1 ].SegSource ?? xlf.TranslationUnits[ index + 1 ].Source;
+                            var nextTu = list[ index + 1 ].SegSource ?? list[ index + 1 ].Source;
                             nextSeg = nextTu[ 0 ].TokenizedString;
                         }
                         else
