@@ -22,8 +22,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			get
 			{
-				string s = GetControlString(sync_attribute_TMXFile);
-                return new Url(s).ToExtension("tmx");
+                return new Url(GetControlString(sync_attribute_TMXFile)).ToExtension("tmx");
 			}
 			set
 			{
@@ -88,10 +87,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			get
 			{
-				var a = from lp in sync_attribute_LanguagePairs.CheckedItems.Cast<LanguagePair>() select lp.SourceLanguage;
-				var b = from lp in sync_attribute_LanguagePairs.CheckedItems.Cast<LanguagePair>() where lp.IsBidirectional select lp.TargetLanguage;
-				var c = a.Union(b).Distinct().ToList();
-				return c;
+				var sourceLanguages = from lp in sync_attribute_LanguagePairs.CheckedItems.Cast<LanguagePair>() select lp.SourceLanguage;
+				var bidirectionalTargetLanguages = from lp in sync_attribute_LanguagePairs.CheckedItems.Cast<LanguagePair>() where lp.IsBidirectional select lp.TargetLanguage;
+				return sourceLanguages.Union(bidirectionalTargetLanguages).Distinct().ToList();
 			}
 		}
 
@@ -166,9 +164,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		protected override void OnAcceptInput(EventArgs e)
 		{
-			IUrl providerConnectionString = GetControl(mProviders) as IUrl;
+			IUrl providerUrl = GetControl(mProviders) as IUrl;
 
-			var tmxController = new TMXExportController(TranslationMemory, providerConnectionString, TMXFile, sync_attribute_LanguagePairs.CheckedItems.Cast<LanguagePair>(), SourceLanguage);
+			var tmxController = new TMXExportController(TranslationMemory, providerUrl, TMXFile, sync_attribute_LanguagePairs.CheckedItems.Cast<LanguagePair>(), SourceLanguage);
 
 			// progress and possible abort dialog
 			using (TMXThreadProgressDialog pd = new TMXThreadProgressDialog())
@@ -253,8 +251,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 			else if (c is CheckedListBox)
 			{
-				var where = CheckedSourceLanguages;
-				if (where.Count > 1 && SourceLanguage != null)
+				if (CheckedSourceLanguages.Count > 1 && SourceLanguage != null)
 				{
 					SourceLanguage = "multiple";
 				}
@@ -264,19 +261,19 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				if (TranslationMemory != null)
 				{
-					((IDisposable)TranslationMemory).Dispose();
+					TranslationMemory.Dispose();
 					TranslationMemory = null;
 				}
-				IUrl providerConnectionString = GetControl(mProviders) as IUrl;
-				var urls = new List<IUrl> { providerConnectionString };
-				var imports = new List<bool> { false }; // say import not import
-				if (providerConnectionString == null)
+				IUrl providerUrl = GetControl(mProviders) as IUrl;
+				var urls = new List<IUrl> { providerUrl };
+				var readOnly = new List<bool> { false }; // say import not import
+				if (providerUrl == null)
 				{
 					TranslationMemory = null;
 				}
 				else
 				{
-					TranslationMemory = LingoTranslationMemoryController.Create(urls, imports);
+					TranslationMemory = LingoTranslationMemoryController.Create(urls, readOnly);
 				}
 				LoadSettings();
 			}
@@ -465,17 +462,17 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			base.LoadSettings();
 
-            LingoTranslationMemoryController tmx;
+            LingoTranslationMemoryController controller;
 
 			if (this.TranslationMemory != null)
 			{
-				tmx = this.TranslationMemory as LingoTranslationMemoryController;
+				controller = this.TranslationMemory as LingoTranslationMemoryController;
 				var selectedUrl = GetControl(mProviders) as IUrl;
 				if (selectedUrl != null || TranslationMemory.TMConnections.Count>0 && TranslationMemory.TMConnections[0].ConnectionUrl != null)
 				{
 					var url = TranslationMemory.TMConnections.Count > 0 && TranslationMemory.TMConnections[0].ConnectionUrl != null ? TranslationMemory.TMConnections[0].ConnectionUrl : GetControl(mProviders) as IUrl;
-                    tmx[url].Connect(ExecContext);
-                    ILingoTranslationMemoryDatabaseWrapper wrapper = tmx[url].DatabaseWrapper as ILingoTranslationMemoryDatabaseWrapper;
+                    controller[url].Connect(ExecContext);
+                    ILingoTranslationMemoryDatabaseWrapper wrapper = controller[url].DatabaseWrapper as ILingoTranslationMemoryDatabaseWrapper;
                     IEnumerable<LanguagePair> langPairs = wrapper.GetLanguagePairs();
 
 					string selectedSourceLanguage = GetControlString(sync_attribute_SourceLanguage);
@@ -495,7 +492,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						bool check = savedLanguagePairs.Contains(langpair.ToString());
 
                         if (!sync_attribute_LanguagePairs.Items.Contains(langpair)) // this is my "unique list" implementation
-     						sync_attribute_LanguagePairs.Items.Add(langpair.Clone() as LanguagePair, check);
+     						sync_attribute_LanguagePairs.Items.Add(langpair.Clone(), check);
 						
 						mLanguagePairCache.Add(langpair);
                         AddUniqueList(sync_attribute_SourceLanguage, langpair.SourceLanguage, langpair.SourceLanguage.Language);
