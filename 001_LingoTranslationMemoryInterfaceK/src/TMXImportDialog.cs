@@ -48,8 +48,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
         {
             get
             {
-                string fsstr = GetControlString(sync_attribute_TMXFile);
-                return new Url(fsstr);
+                return new Url(GetControlString(sync_attribute_TMXFile));
             }
             set
             {
@@ -57,7 +56,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
             }
         }
 
-        public TMXImportDialog() : this((ITranslationMemoryController)null) {}
+        public TMXImportDialog() : this(null) {}
         public TMXImportDialog(string tmForImport, ITranslationMemoryController tmc) : this(tmc) { mSelectedTM = tmForImport; }
 
         public TMXImportDialog(ITranslationMemoryController tmc)
@@ -118,19 +117,19 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
             IUrl url = this.GetControl(mProviders) as IUrl;
             if (url != null)
             {
-                TMXImportController ic = new TMXImportController(TMXFile, url, TranslationMemory, cbCheckInternalReps.Checked);
-                ic.ExecContext = ExecContext;
+                TMXImportController tmxController = new TMXImportController(TMXFile, url, TranslationMemory, cbCheckInternalReps.Checked);
+                tmxController.ExecContext = ExecContext;
                 using (TMXThreadProgressDialog progressdialog = new TMXThreadProgressDialog())
                 {
-                    progressdialog.Controller = ic;
+                    progressdialog.Controller = tmxController;
                     progressdialog.Run(this);
 
                     if (progressdialog.CheckAborted())
                     {
-                        if (ic.ExecContext.LastException != null && ic.ExecContext.LastException is System.Xml.XmlException)
+                        if (tmxController.ExecContext.LastException != null && tmxController.ExecContext.LastException is System.Xml.XmlException)
                         {
                             Failed = true;
-                            UA.Message = "The TMX file could not be imported because it contains invalid XML." + Environment.NewLine + ic.ExecContext.LastExceptionString;
+                            UA.Message = "The TMX file could not be imported because it contains invalid XML." + Environment.NewLine + tmxController.ExecContext.LastExceptionString;
                             UA.ReportException();
                         }
                         DialogResult = DialogResult.Cancel;
@@ -139,11 +138,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
                 }
 
                 StringBuilder sb = new StringBuilder();
-                sb.AppendFormat("Imported {0} new translation(s).", ic.NewlyAdded.ToString());
+                sb.AppendFormat("Imported {0} new translation(s).", tmxController.NewlyAdded.ToString());
                 sb.AppendLine();
-                sb.AppendFormat("Found {0} duplicate(s)", ic.AlreadyInDB.ToString());
+                sb.AppendFormat("Found {0} duplicate(s)", tmxController.AlreadyInDB.ToString());
                 sb.AppendLine();
-                sb.AppendFormat("and {0} alternate translation(s).", ic.Conflicts.ToString());
+                sb.AppendFormat("and {0} alternate translation(s).", tmxController.Conflicts.ToString());
 
                 UA.ConfirmOK(sb.ToString());
                 base.OnAcceptInput(e);
@@ -203,8 +202,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
                 List<IUrl> tmProviders = new List<IUrl>();
                 tmProviders.Add(url);
-                List<bool> tmOnlyList = new List<bool>();
-                tmOnlyList.Add(false);
+                List<bool> readOnly = new List<bool>();
+                readOnly.Add(false);
                 if (url == null)
                 {
                     TranslationMemory = null;
@@ -212,7 +211,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
                 }
                 else
                 {
-                    TranslationMemory = TELTATRO.LingoTranslationMemoryInterfaceKit.LingoTranslationMemoryController.Create(tmProviders, tmOnlyList);
+                    TranslationMemory = TELTATRO.LingoTranslationMemoryInterfaceKit.LingoTranslationMemoryController.Create(tmProviders, readOnly);
                 }
             }
             else
@@ -239,11 +238,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
         {
             String value = base.GetControlString( c );
 
-            PathValidator vp = new PathValidator( pretty, false );
-            vp.CheckExistFile = true;
-            vp.Message = String.Format( "{0}: Valid project not found at {1}.", pretty, value);
+            PathValidator validator = new PathValidator( pretty, false );
+            validator.CheckExistFile = true;
+            validator.Message = String.Format( "{0}: Valid project not found at {1}.", pretty, value);
 
-            if ( !vp.TryValidateWithUI( value) ) { ShowValidationError( c ); return false; }
+            if ( !validator.TryValidateWithUI( value) ) { ShowValidationError( c ); return false; }
 
             return true;
         }
@@ -252,11 +251,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
         {
             base.LoadSettings();
 
-            StringList list = Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TranslationMemoryProvidersKey);
+            StringList providers = Registry.SharedTorbeTra.GetProtectedStringList(GlobalVariables.TranslationMemoryProvidersKey);
             DialogItemList items = new DialogItemList();
-            foreach (string str in list)
+            foreach (string urlString in providers)
             {
-                Url url = new Url(str);
+                Url url = new Url(urlString);
                 DialogItem item = new DialogItem(url, TranslationMemoryController.DisplayString(url));
                 items.Add( item );
             }
