@@ -46,7 +46,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		private Registry mMetadataReg;
 		private Registry mSearchReg;
 		private LanguagePair mLangPair;
-		private ILingoTranslationMemoryDatabaseWrapper DatabaseWrapper;
+		private ILingoTranslationMemoryDatabaseWrapper mDatabaseWrapper;
 		private int mOffset;
 		private int mRowsPerPage;
 
@@ -143,7 +143,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			this.mMetadataReg = metadataReg;
 			this.mSearchReg = searchReg;
 			this.mLangPair = langPair;
-			this.DatabaseWrapper = db;
+			this.mDatabaseWrapper = db;
 			this.mOffset = offset;
 			this.mRowsPerPage = rowsPerPage;
 		}
@@ -213,9 +213,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 			
 
-			if (DatabaseWrapper == null) return;
+			if (mDatabaseWrapper == null) return;
 
-			this.mSearchResults = DatabaseWrapper.MetadataSearch(this, creator, project, domain, client, document, lastModifier, dcStart, dcEnd, dmStart, dmEnd, sort, searchString, srcCode, tarCode, this.mOffset, this.mRowsPerPage);
+			this.mSearchResults = mDatabaseWrapper.MetadataSearch(this, creator, project, domain, client, document, lastModifier, dcStart, dcEnd, dmStart, dmEnd, sort, searchString, srcCode, tarCode, this.mOffset, this.mRowsPerPage);
 		}
 	}
 }
