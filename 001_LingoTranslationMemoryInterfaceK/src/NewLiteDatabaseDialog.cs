@@ -163,8 +163,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
             if (!this.IsAdd)
             {
-                FileNameValidator fnv = new FileNameValidator("Filename", false);
-                if (!fnv.TryValidate(this.mName.Text))
+                FileNameValidator validator = new FileNameValidator("Filename", false);
+                if (!validator.TryValidate(this.mName.Text))
                 {
                     UA.ReportException("Invalide database name. Please choose another filename.");
                     e.Cancel = true;
