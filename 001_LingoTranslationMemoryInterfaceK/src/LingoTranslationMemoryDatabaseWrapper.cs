@@ -40,18 +40,18 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			get
 			{
-				string text = "SELECT COUNT(DISTINCT [language_id]) FROM [Segments]";
+				string sql = "SELECT COUNT(DISTINCT [language_id]) FROM [Segments]";
 				DbConnection dbConnection = this.CreateConnection();
 				
 				try
 				{
-					using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+					using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 					{
 						using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 						{
 							if (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
 							{
-								return (int) dbDataReader.GetInt32(0);
+								return dbDataReader.GetInt32(0);
 							}
 						}
 					}
@@ -69,18 +69,18 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		private int GetRowCount(string tableName)
 		{
-			string text = string.Format("SELECT COUNT(*) FROM [{0}]", tableName);
+			string sql = string.Format("SELECT COUNT(*) FROM [{0}]", tableName);
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
 						if (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
 						{
-							return (int) dbDataReader.GetInt32(0);
+							return dbDataReader.GetInt32(0);
 						}
 					}
 				}
@@ -101,29 +101,29 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				return new TokenizedString(segmentText);
 			}
-			string text = "SELECT [TokenId], [Type], [Location], [Text] FROM [Markup] WHERE [segment_id] = @segmentID ORDER BY [Location] ASC";		
-			IList<ITagToken> list = new List<ITagToken>();
+			string sql = "SELECT [TokenId], [Type], [Location], [Text] FROM [Markup] WHERE [segment_id] = @segmentID ORDER BY [Location] ASC";		
+			IList<ITagToken> tags = new List<ITagToken>();
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "segmentID", segmentID);
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
 						while (dbDataReader.Read())
 						{
-							int num = (int)dbDataReader.GetInt32(0);
-							TagType type = (TagType)((int)dbDataReader.GetInt16(1));
-							int num2 = (int)dbDataReader.GetInt32(2);
+							int tokenID = dbDataReader.GetInt32(0);
+							TagType type = (TagType)dbDataReader.GetInt16(1);
+							int location = dbDataReader.GetInt32(2);
 							string content = dbDataReader.GetString(3);
-							TagToken tagToken = new TagToken(num2, content, type, num);
-							if (num2 >= segmentText.Length || (num2 >= 0 && segmentText[num2] != tagToken.Marker[0]))
+							TagToken tagToken = new TagToken(location, content, type, tokenID);
+							if (location >= segmentText.Length || (location >= 0 && segmentText[location] != tagToken.Marker[0]))
 							{
-								tagToken.Location = (num2 = (segmentText.Length - 1));
+								tagToken.Location = (location = (segmentText.Length - 1));
 							}
-							list.Add(tagToken);
+							tags.Add(tagToken);
 						}
 					}
 				}
@@ -135,7 +135,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					dbConnection.Dispose();
 				}
 			}
-			return new TokenizedString(segmentText, list);
+			return new TokenizedString(segmentText, tags);
 		}
 		
 		private void BulkStoreMarkup(int segmentID, TokenizedString segment)
@@ -154,35 +154,35 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		private Dictionary<int, IList<ITagToken>> GetSegmentsMarkup(Dictionary<int, string> segments)
 		{
-			Dictionary<int, IList<ITagToken>> dictionary = new Dictionary<int, IList<ITagToken>>();
+			Dictionary<int, IList<ITagToken>> result = new Dictionary<int, IList<ITagToken>>();
 			if (segments.Count > 0)
 			{
-				string text = "SELECT [Segment_id], [TokenId], [Type], [Location], [Text] FROM [Markup] ORDER BY [segment_ID], [Location] ASC";		
+				string sql = "SELECT [Segment_id], [TokenId], [Type], [Location], [Text] FROM [Markup] ORDER BY [segment_ID], [Location] ASC";		
 				DbConnection dbConnection = this.CreateConnection();
 				
 				try
 				{
-					using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+					using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 					{
 						using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 						{
 							while (dbDataReader.Read())
 							{
-								if (segments.ContainsKey((int)dbDataReader.GetInt32(0)))
+								if (segments.ContainsKey(dbDataReader.GetInt32(0)))
 								{
-									List<ITagToken> list = dictionary.ContainsKey((int)dbDataReader.GetInt32(0)) ? (dictionary[(int)dbDataReader.GetInt32(0)] as List<ITagToken>) : new List<ITagToken>();
-									string text2 = segments[(int)dbDataReader.GetInt32(0)];
-									int num = (int)dbDataReader.GetInt32(1);
-									TagType type = (TagType)((int)dbDataReader.GetInt16(2));
-									int num2 = (int)dbDataReader.GetInt32(3);
+									List<ITagToken> tags = result.ContainsKey(dbDataReader.GetInt32(0)) ? (result[dbDataReader.GetInt32(0)] as List<ITagToken>) : new List<ITagToken>();
+									string segmentText = segments[dbDataReader.GetInt32(0)];
+									int tokenID = dbDataReader.GetInt32(1);
+									TagType type = (TagType)dbDataReader.GetInt16(2);
+									int location = dbDataReader.GetInt32(3);
 									string content = dbDataReader.GetString(4);
-									TagToken tagToken = new TagToken(num2, content, type, num);
-									if (num2 >= text2.Length || (num2 >= 0 && text2[num2] != tagToken.Marker[0]))
+									TagToken tagToken = new TagToken(location, content, type, tokenID);
+									if (location >= segmentText.Length || (location >= 0 && segmentText[location] != tagToken.Marker[0]))
 									{
-										tagToken.Location = (num2 = text2.Length - 1);
+										tagToken.Location = (location = segmentText.Length - 1);
 									}
-									list.Add(tagToken);
-									dictionary[(int)dbDataReader.GetInt32(0)] = list;
+									tags.Add(tagToken);
+									result[dbDataReader.GetInt32(0)] = tags;
 								}
 							}
 						}
@@ -196,7 +196,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					}
 				}
 			}
-			return dictionary;
+			return result;
 		}
 		
 		private void StoreMarkup(int segmentID, TokenizedString segment)
@@ -206,7 +206,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				return;
 			}
 			this.DeleteMarkup(segmentID);
-			string text = "INSERT INTO [Markup] ([segment_id], [TokenId], [Type], [Location], [Text]) VALUES (@segmentID, @tokenID, @type, @location, @text)";
+			string sql = "INSERT INTO [Markup] ([segment_id], [TokenId], [Type], [Location], [Text]) VALUES (@segmentID, @tokenID, @type, @location, @text)";
 			DbConnection dbConnection = this.CreateConnection();
 			segment.UpdateLocationsAfterSplit();
 			try
@@ -214,7 +214,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				DbCommand dbCommand;
 				foreach (TagToken tagToken in segment.Tags)
 				{
-					dbCommand = this.CreateCommand(text, dbConnection);
+					dbCommand = this.CreateCommand(sql, dbConnection);
 					try
 					{
 						AddWithValue(dbCommand, "segmentID", segmentID);
@@ -222,8 +222,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						AddWithValue(dbCommand, "type", tagToken.Type);
 						AddWithValue(dbCommand, "location", tagToken.Location);
 						AddWithValue(dbCommand, "text", tagToken.Content);
-						int num = (int)dbCommand.ExecuteNonQuery();
-						if (num < 0)
+						if (dbCommand.ExecuteNonQuery() < 0)
 						{
 							throw new ApplicationException();
 						}
@@ -232,7 +231,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						if (dbCommand != null)
 						{
-							((IDisposable)dbCommand).Dispose();
+							dbCommand.Dispose();
 						}
 					}
 				}
@@ -248,15 +247,15 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		private void DeleteMarkup(int segmentID)
 		{
-			string text = "DELETE FROM [Markup] WHERE [segment_id] = @segmentID";
+			string sql = "DELETE FROM [Markup] WHERE [segment_id] = @segmentID";
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "segmentID", segmentID);
-					int num = (int)dbCommand.ExecuteNonQuery();
+					dbCommand.ExecuteNonQuery();
 				}
 			}
 			finally
