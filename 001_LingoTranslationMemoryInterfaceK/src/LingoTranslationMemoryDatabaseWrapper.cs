@@ -329,39 +329,39 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				dlg.SetStatus2("");
 			}
 			
-			bool flag = !string.IsNullOrEmpty(creator);
-			bool flag2 = !string.IsNullOrEmpty(project);
-			bool flag3 = !string.IsNullOrEmpty(domain);
-			bool flag4 = !string.IsNullOrEmpty(client);
-			bool flag5 = !string.IsNullOrEmpty(document);
-			bool flag6 = !string.IsNullOrEmpty(lastModifier);
-			bool flag7 = !string.IsNullOrEmpty(dateCreatedStart) || !string.IsNullOrEmpty(dateCreatedEnd);
-			bool flag8 = !string.IsNullOrEmpty(dateModifiedStart) || !string.IsNullOrEmpty(dateModifiedEnd);
-			bool flag9 = !string.IsNullOrEmpty(sourceLanguage);
-			bool flag10 = !string.IsNullOrEmpty(targetLanguage);
+			bool searchOnCreator = !string.IsNullOrEmpty(creator);
+			bool searchOnProject = !string.IsNullOrEmpty(project);
+			bool searchOnDomain = !string.IsNullOrEmpty(domain);
+			bool searchOnClient = !string.IsNullOrEmpty(client);
+			bool searchOnDocument = !string.IsNullOrEmpty(document);
+			bool searchOnLastModifier = !string.IsNullOrEmpty(lastModifier);
+			bool searchOnDateCreated = !string.IsNullOrEmpty(dateCreatedStart) || !string.IsNullOrEmpty(dateCreatedEnd);
+			bool searchOnDateModified = !string.IsNullOrEmpty(dateModifiedStart) || !string.IsNullOrEmpty(dateModifiedEnd);
+			bool searchOnSourceLanguage = !string.IsNullOrEmpty(sourceLanguage);
+			bool searchOnTargetLanguage = !string.IsNullOrEmpty(targetLanguage);
 			// Sorting and the date range apply to the whole result, so such a search takes its page after them.
-			bool pageAfterSorting = !string.IsNullOrEmpty(sortSelection) || flag7 || flag8;
+			bool pageAfterSorting = !string.IsNullOrEmpty(sortSelection) || searchOnDateCreated || searchOnDateModified;
 			if (filter == null)
 			{
 				filter = "*";
 			}
 			string friendlyFilter = MakeFriendlyFilter(filter);
-			DateTime dateTime = new DateTime(1, 1, 1);
-			DateTime t = DateTime.Now.AddYears(1), dateTime2 = new DateTime(1, 1, 1), dateTime3 = DateTime.Now.AddYears(1);
+			DateTime createdStart = new DateTime(1, 1, 1);
+			DateTime createdEnd = DateTime.Now.AddYears(1), modifiedStart = new DateTime(1, 1, 1), modifiedEnd = DateTime.Now.AddYears(1);
 			UserAssistent userAssistent = new UserAssistent();
-			if (!string.IsNullOrEmpty(dateCreatedStart) && !DateTime.TryParse(dateCreatedStart, out dateTime))
+			if (!string.IsNullOrEmpty(dateCreatedStart) && !DateTime.TryParse(dateCreatedStart, out createdStart))
 			{
 				userAssistent.ConfirmOK("The 'Created On' start date was entered incorrectly.");
 			}
-			if (!string.IsNullOrEmpty(dateCreatedEnd) && !DateTime.TryParse(dateCreatedEnd, out t))
+			if (!string.IsNullOrEmpty(dateCreatedEnd) && !DateTime.TryParse(dateCreatedEnd, out createdEnd))
 			{
 				userAssistent.ConfirmOK("The 'Created On' end date was entered incorrectly.");
 			}
-			if (!string.IsNullOrEmpty(dateModifiedStart) && !DateTime.TryParse(dateModifiedStart, out dateTime2))
+			if (!string.IsNullOrEmpty(dateModifiedStart) && !DateTime.TryParse(dateModifiedStart, out modifiedStart))
 			{
 				userAssistent.ConfirmOK("The 'Modified On' start date was entered incorrectly.");
 			}
-			if (!string.IsNullOrEmpty(dateModifiedEnd) && !DateTime.TryParse(dateModifiedEnd, out dateTime3))
+			if (!string.IsNullOrEmpty(dateModifiedEnd) && !DateTime.TryParse(dateModifiedEnd, out modifiedEnd))
 			{
 				userAssistent.ConfirmOK("The 'Modified On' end date was entered incorrectly.");
 			}
@@ -374,76 +374,76 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 			TMXFile tmxfile = new TMXFile();
 			tmxfile.LoadTemplate();
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.AppendFormat("SELECT {0}sub.SuggestionID, sub.SuggestionCreatedOn, sub.SuggestionCreator, ", (rowsPerPage > 0 && !pageAfterSorting) ? string.Format("TOP {0} ", rowsPerPage) : "");
-			stringBuilder.AppendLine("sub.SourceSegment, sub.SourceID, sub.SourceCreated, sub.SourceModified, sub.SourceLastModifier, ");
-			stringBuilder.AppendLine("sub.SourceDocument, sub.SourceProject, sub.SourceDomain, sub.SourceClient, sub.SourceCreator, sub.SourceLanguage, ");
-			stringBuilder.AppendLine("sub.TargetSegment, sub.TargetID, sub.TargetCreated, sub.TargetModified, sub.TargetLastModifier, ");
-			stringBuilder.AppendLine("sub.TargetDocument, sub.TargetProject, sub.TargetDomain, sub.TargetClient, sub.TargetCreator, sub.TargetLanguage FROM (");
-			StringBuilder stringBuilder2 = new StringBuilder();
-			stringBuilder2.AppendLine("SELECT trans.id as 'SuggestionID', trans.CreatedOn as 'SuggestionCreatedOn', trans.Creator as 'SuggestionCreator', ");
-			stringBuilder2.AppendLine("s1.SegmentText as 'SourceSegment', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', ");
-			stringBuilder2.AppendLine("s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', sLang.Code as 'SourceLanguage', ");
-			stringBuilder2.AppendLine("s2.SegmentText as 'TargetSegment', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', ");
-			stringBuilder2.AppendLine("s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', tLang.Code as 'TargetLanguage' ");
+			StringBuilder sbCommand = new StringBuilder();
+			sbCommand.AppendFormat("SELECT {0}sub.SuggestionID, sub.SuggestionCreatedOn, sub.SuggestionCreator, ", (rowsPerPage > 0 && !pageAfterSorting) ? string.Format("TOP {0} ", rowsPerPage) : "");
+			sbCommand.AppendLine("sub.SourceSegment, sub.SourceID, sub.SourceCreated, sub.SourceModified, sub.SourceLastModifier, ");
+			sbCommand.AppendLine("sub.SourceDocument, sub.SourceProject, sub.SourceDomain, sub.SourceClient, sub.SourceCreator, sub.SourceLanguage, ");
+			sbCommand.AppendLine("sub.TargetSegment, sub.TargetID, sub.TargetCreated, sub.TargetModified, sub.TargetLastModifier, ");
+			sbCommand.AppendLine("sub.TargetDocument, sub.TargetProject, sub.TargetDomain, sub.TargetClient, sub.TargetCreator, sub.TargetLanguage FROM (");
+			StringBuilder coreQuery = new StringBuilder();
+			coreQuery.AppendLine("SELECT trans.id as 'SuggestionID', trans.CreatedOn as 'SuggestionCreatedOn', trans.Creator as 'SuggestionCreator', ");
+			coreQuery.AppendLine("s1.SegmentText as 'SourceSegment', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', ");
+			coreQuery.AppendLine("s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', sLang.Code as 'SourceLanguage', ");
+			coreQuery.AppendLine("s2.SegmentText as 'TargetSegment', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', ");
+			coreQuery.AppendLine("s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', tLang.Code as 'TargetLanguage' ");
 			if (rowsPerPage > 0)
 			{
-				stringBuilder2.AppendLine(", ROW_NUMBER() OVER (ORDER BY s1.SegmentText) rownum ");
+				coreQuery.AppendLine(", ROW_NUMBER() OVER (ORDER BY s1.SegmentText) rownum ");
 			}
-			stringBuilder2.AppendLine("FROM Translations trans ");
-			stringBuilder2.AppendLine("INNER JOIN Segments s1 ON s1.id = trans.sourceSegment_id ");
-			stringBuilder2.AppendLine("INNER JOIN Segments s2 ON s2.id = trans.targetSegment_id ");
-			stringBuilder2.AppendLine("INNER JOIN Languages sLang ON s1.language_id = sLang.id ");
-			stringBuilder2.AppendLine("INNER JOIN Languages tLang ON s2.language_id = tLang.id ");
-			stringBuilder2.AppendLine("WHERE (s1.SegmentText LIKE @filter OR s2.SegmentText LIKE @filter) ");
-			if (flag9)
+			coreQuery.AppendLine("FROM Translations trans ");
+			coreQuery.AppendLine("INNER JOIN Segments s1 ON s1.id = trans.sourceSegment_id ");
+			coreQuery.AppendLine("INNER JOIN Segments s2 ON s2.id = trans.targetSegment_id ");
+			coreQuery.AppendLine("INNER JOIN Languages sLang ON s1.language_id = sLang.id ");
+			coreQuery.AppendLine("INNER JOIN Languages tLang ON s2.language_id = tLang.id ");
+			coreQuery.AppendLine("WHERE (s1.SegmentText LIKE @filter OR s2.SegmentText LIKE @filter) ");
+			if (searchOnSourceLanguage)
 			{
-				stringBuilder2.AppendLine("AND sLang.Code = @sourceLanguage ");
+				coreQuery.AppendLine("AND sLang.Code = @sourceLanguage ");
 			}
-			if (flag10)
+			if (searchOnTargetLanguage)
 			{
-				stringBuilder2.AppendLine("AND tLang.Code = @targetLanguage ");
+				coreQuery.AppendLine("AND tLang.Code = @targetLanguage ");
 			}
-			if (flag)
+			if (searchOnCreator)
 			{
-				stringBuilder2.AppendLine("AND (trans.Creator LIKE @creator OR s1.Creator LIKE @creator OR s2.Creator LIKE @creator) ");
+				coreQuery.AppendLine("AND (trans.Creator LIKE @creator OR s1.Creator LIKE @creator OR s2.Creator LIKE @creator) ");
 			}
-			if (flag2)
+			if (searchOnProject)
 			{
-				stringBuilder2.AppendLine("AND (s1.Project LIKE @project OR s2.Project LIKE @project) ");
+				coreQuery.AppendLine("AND (s1.Project LIKE @project OR s2.Project LIKE @project) ");
 			}
-			if (flag3)
+			if (searchOnDomain)
 			{
-				stringBuilder2.AppendLine("AND (s1.Domain LIKE @domain OR s2.Domain LIKE @domain) ");
+				coreQuery.AppendLine("AND (s1.Domain LIKE @domain OR s2.Domain LIKE @domain) ");
 			}
-			if (flag4)
+			if (searchOnClient)
 			{
-				stringBuilder2.AppendLine("AND (s1.Client LIKE @client OR s2.Client LIKE @client) ");
+				coreQuery.AppendLine("AND (s1.Client LIKE @client OR s2.Client LIKE @client) ");
 			}
-			if (flag5)
+			if (searchOnDocument)
 			{
-				stringBuilder2.AppendLine("AND (s1.Document LIKE @document OR S2.Document LIKE @document) ");
+				coreQuery.AppendLine("AND (s1.Document LIKE @document OR S2.Document LIKE @document) ");
 			}
-			if (flag6)
+			if (searchOnLastModifier)
 			{
-				stringBuilder2.AppendLine("AND (s1.LastModifier LIKE @lastModifier OR s2.LastModifier LIKE @lastModifier) ");
+				coreQuery.AppendLine("AND (s1.LastModifier LIKE @lastModifier OR s2.LastModifier LIKE @lastModifier) ");
 			}
 			if (dlg != null)
 			{
 				dlg.IncProgress(1);
 				dlg.SetStatus("Counting queried fields...");
 			}
-			base.LastFullCount = GetCount(stringBuilder2.ToString(), friendlyFilter, creator, project, domain, client, document, lastModifier, sourceLanguage, targetLanguage);
+			base.LastFullCount = GetCount(coreQuery.ToString(), friendlyFilter, creator, project, domain, client, document, lastModifier, sourceLanguage, targetLanguage);
 			if (dlg != null)
 			{
 				dlg.IncProgress(1);
 				dlg.SetStatus("Finalizing TM query...");
 			}
-			stringBuilder.Append(stringBuilder2);
-			stringBuilder.AppendLine(") AS sub ");
+			sbCommand.Append(coreQuery);
+			sbCommand.AppendLine(") AS sub ");
 			if (rowsPerPage > 0 && !pageAfterSorting)
 			{
-				stringBuilder.AppendFormat("WHERE sub.rownum BETWEEN {0} AND {1} ", offset + 1, rowsPerPage + offset);
+				sbCommand.AppendFormat("WHERE sub.rownum BETWEEN {0} AND {1} ", offset + 1, rowsPerPage + offset);
 			}
 			if (dlg != null)
 			{
@@ -452,9 +452,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				dlg.SetProgress2(2, 4);
 				dlg.SetStatus2("Communicating with TM...");
 			}
-			List<TranslationUnit> list = new List<TranslationUnit>();
+			List<TranslationUnit> translations = new List<TranslationUnit>();
 			DbConnection dbConnection = this.CreateConnection();
-			string text = stringBuilder.ToString();
+			string sql = sbCommand.ToString();
 			Dictionary<int, string> dataOfInterest = new Dictionary<int, string>();
 
 			if (dlg != null)
@@ -462,38 +462,38 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				dlg.IncProgress(1);
 				dlg.SetStatus("Applying search terms...");
 			}
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				AddWithValue(dbCommand, "filter", friendlyFilter);
-				if (flag9)
+				if (searchOnSourceLanguage)
 				{
 					AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
 				}
-				if (flag10)
+				if (searchOnTargetLanguage)
 				{
 					AddWithValue(dbCommand, "targetLanguage", targetLanguage);
 				}
-				if (flag)
+				if (searchOnCreator)
 				{
 					AddWithValue(dbCommand, "creator", this.MakeFriendlyFilter(creator));
 				}
-				if (flag2)
+				if (searchOnProject)
 				{
 					AddWithValue(dbCommand, "project", this.MakeFriendlyFilter(project));
 				}
-				if (flag3)
+				if (searchOnDomain)
 				{
 					AddWithValue(dbCommand, "domain", this.MakeFriendlyFilter(domain));
 				}
-				if (flag4)
+				if (searchOnClient)
 				{
 					AddWithValue(dbCommand, "client", this.MakeFriendlyFilter(client));
 				}
-				if (flag5)
+				if (searchOnDocument)
 				{
 					AddWithValue(dbCommand, "document", this.MakeFriendlyFilter(document));
 				}
-				if (flag6)
+				if (searchOnLastModifier)
 				{
 					AddWithValue(dbCommand, "lastModifier", this.MakeFriendlyFilter(lastModifier));
 				}
@@ -509,7 +509,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						dlg.IncProgress(1);
 						dlg.SetStatus("Importing results to Lingo...");
 					}
-					GetTranslationsFromReader(dbDataReader, list, flag7, flag8, dateTime, t, dateTime2, dateTime3);
+					GetTranslationsFromReader(dbDataReader, translations, searchOnDateCreated, searchOnDateModified, createdStart, createdEnd, modifiedStart, modifiedEnd);
 				}
 			}
 			if (base.Connection != dbConnection)
@@ -524,19 +524,19 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				dlg.SetStatus2("Finalizing results...");
 			}
 
-			SortSearchedData(list, sortSelection);
-			if (flag7 || flag8)
+			SortSearchedData(translations, sortSelection);
+			if (searchOnDateCreated || searchOnDateModified)
 			{
-				base.LastFullCount = list.Count;
+				base.LastFullCount = translations.Count;
 			}
 			if (rowsPerPage > 0 && pageAfterSorting)
 			{
-				list = list.Skip(offset).Take(rowsPerPage).ToList();
+				translations = translations.Skip(offset).Take(rowsPerPage).ToList();
 			}
-			int num = 1;
-			foreach (TranslationUnit translationUnit in list)
+			int i = 1;
+			foreach (TranslationUnit translationUnit in translations)
 			{
-				translationUnit.Index = num++ + offset;
+				translationUnit.Index = i++ + offset;
 				foreach (TranslationUnitVariant translationUnitVariant in translationUnit)
 				{
 					if (!dataOfInterest.ContainsKey(translationUnitVariant.ID))
@@ -549,46 +549,46 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			if (dlg != null)
 			{
 				dlg.IncProgress(1);
-				dlg.SetStatus(string.Format("Tagging... (0 of {0})", list.Count));
+				dlg.SetStatus(string.Format("Tagging... (0 of {0})", translations.Count));
 			}
 			
 			Dictionary<int, IList<ITagToken>> segmentsMarkup = GetSegmentsMarkup(dataOfInterest);
 
-			foreach (TranslationUnit item in list)
+			foreach (TranslationUnit translationUnit in translations)
 			{
 				if (dlg != null)
 				{
-					dlg.SetStatus(string.Format("Tagging... ({0} of {1})", item.Index, list.Count));
+					dlg.SetStatus(string.Format("Tagging... ({0} of {1})", translationUnit.Index, translations.Count));
 				}
 				
-				foreach (TranslationUnitVariant item2 in item)
+				foreach (TranslationUnitVariant translationUnitVariant in translationUnit)
 				{
-					if (segmentsMarkup.ContainsKey(item2.ID))
+					if (segmentsMarkup.ContainsKey(translationUnitVariant.ID))
 					{
-						item2.TokenizedString = new TokenizedString(item2.Root.InnerText, segmentsMarkup[(int)item2.ID]);
-						item2.TokenizedString = TokenizedString.CreateFromTmx(item2.TokenizedString.TmxString);
+						translationUnitVariant.TokenizedString = new TokenizedString(translationUnitVariant.Root.InnerText, segmentsMarkup[translationUnitVariant.ID]);
+						translationUnitVariant.TokenizedString = TokenizedString.CreateFromTmx(translationUnitVariant.TokenizedString.TmxString);
 					}
 					else
 					{
-						item2.TokenizedString = new TokenizedString(item2.Root.InnerText);
+						translationUnitVariant.TokenizedString = new TokenizedString(translationUnitVariant.Root.InnerText);
 					}
-					item2.IsUpToDate = true;
-					item2.ID = -1;
+					translationUnitVariant.IsUpToDate = true;
+					translationUnitVariant.ID = -1;
 				}
 			}
 
-			tmxfile.TranslationUnits = list;
+			tmxfile.TranslationUnits = translations;
 			return tmxfile;
 		}
 		
 		private int GetCount(string p, string filter, string creator, string project, string domain, string client, string document, string lastModifier, string sourceLanguage, string targetLanguage)			
 		{
-			string text = string.Format("SELECT COUNT(*) FROM ({0}) AS sub", p);
+			string sql = string.Format("SELECT COUNT(*) FROM ({0}) AS sub", p);
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "filter", filter);
 					if (!string.IsNullOrEmpty(sourceLanguage))
@@ -644,176 +644,176 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			while (reader.Read())
 			{
-				int num = 0;
+				int pos = 0;
 				TranslationUnit translationUnit = new TranslationUnit();
-				translationUnit.ID = (int)reader.GetInt32(num);
-				num++;
-				DateTime t = DateTime.Now;
+				translationUnit.ID = reader.GetInt32(pos);
+				pos++;
+				DateTime created = DateTime.Now;
 				string creationId = null;
-				if (!reader.IsDBNull(num))
+				if (!reader.IsDBNull(pos))
 				{
-					t = reader.GetDateTime(num);
+					created = reader.GetDateTime(pos);
 				}
-				t = DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime();
-				translationUnit.CreationDate = new DateTime?(t);
-				num++;
-				if (!reader.IsDBNull(num))
+				created = DateTime.SpecifyKind(created, DateTimeKind.Utc).ToLocalTime();
+				translationUnit.CreationDate = new DateTime?(created);
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					creationId = reader.GetString(num);
+					creationId = reader.GetString(pos);
 				}
 				translationUnit.CreationId = creationId;
-				num++;
-				string segmentText = reader.GetString(num++);
-				int id = (int)reader.GetInt32(num++);
-				t = DateTime.Now;
-				DateTime dateTime = DateTime.Now;
-				string text = null;
+				pos++;
+				string segmentText = reader.GetString(pos++);
+				int id = reader.GetInt32(pos++);
+				created = DateTime.Now;
+				DateTime sourceModified = DateTime.Now;
+				string creator = null;
 				string project = null;
 				string domain = null;
 				string client = null;
 				string modifier = null;
 				string document = null;
-				if (!reader.IsDBNull(num))
+				if (!reader.IsDBNull(pos))
 				{
-					t = reader.GetDateTime(num);
+					created = reader.GetDateTime(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					dateTime = reader.GetDateTime(num);
+					sourceModified = reader.GetDateTime(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					modifier = reader.GetString(num);
+					modifier = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					document = reader.GetString(num);
+					document = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					project = reader.GetString(num);
+					project = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					domain = reader.GetString(num);
+					domain = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					client = reader.GetString(num);
+					client = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					text = reader.GetString(num);
+					creator = reader.GetString(pos);
 				}
-				num++;
-				string language = reader.GetString(num++);
-				TranslationUnitVariant translationUnitVariant = new TranslationUnitVariant(language, (ITokenizedString)null);
-				translationUnitVariant.ID = id;
-				translationUnitVariant.SegmentText = segmentText;
-				t = DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime();
-				translationUnitVariant.CreationDate = new DateTime?(t);
-				dateTime = DateTime.SpecifyKind(dateTime, DateTimeKind.Utc).ToLocalTime();
-				translationUnitVariant.ChangeDate = new DateTime?(dateTime);
-				translationUnitVariant.LastModifier = modifier;
-				translationUnitVariant.Document = document;
-				translationUnitVariant.Project = project;
-				translationUnitVariant.Domain = domain;
-				translationUnitVariant.Client = client;
-				translationUnitVariant.Creator = text;
-				translationUnitVariant.IsUpToDate = true;
-				translationUnit.Add(translationUnitVariant);
+				pos++;
+				string language = reader.GetString(pos++);
+				TranslationUnitVariant tuvSource = new TranslationUnitVariant(language, (ITokenizedString)null);
+				tuvSource.ID = id;
+				tuvSource.SegmentText = segmentText;
+				created = DateTime.SpecifyKind(created, DateTimeKind.Utc).ToLocalTime();
+				tuvSource.CreationDate = new DateTime?(created);
+				sourceModified = DateTime.SpecifyKind(sourceModified, DateTimeKind.Utc).ToLocalTime();
+				tuvSource.ChangeDate = new DateTime?(sourceModified);
+				tuvSource.LastModifier = modifier;
+				tuvSource.Document = document;
+				tuvSource.Project = project;
+				tuvSource.Domain = domain;
+				tuvSource.Client = client;
+				tuvSource.Creator = creator;
+				tuvSource.IsUpToDate = true;
+				translationUnit.Add(tuvSource);
 				translationUnit.SourceLanguage = language;
-				segmentText = reader.GetString(num++);
-				id = (int)reader.GetInt32(num++);
-				t = DateTime.Now;
-				DateTime dateTime2 = DateTime.Now;
-				text = null;
+				segmentText = reader.GetString(pos++);
+				id = reader.GetInt32(pos++);
+				created = DateTime.Now;
+				DateTime targetModified = DateTime.Now;
+				creator = null;
 				project = null;
 				domain = null;
 				client = null;
 				modifier = null;
 				document = null;
-				if (!reader.IsDBNull(num))
+				if (!reader.IsDBNull(pos))
 				{
-					t = reader.GetDateTime(num);
+					created = reader.GetDateTime(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					dateTime2 = reader.GetDateTime(num);
+					targetModified = reader.GetDateTime(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					modifier = reader.GetString(num);
+					modifier = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					document = reader.GetString(num);
+					document = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					project = reader.GetString(num);
+					project = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					domain = reader.GetString(num);
+					domain = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					client = reader.GetString(num);
+					client = reader.GetString(pos);
 				}
-				num++;
-				if (!reader.IsDBNull(num))
+				pos++;
+				if (!reader.IsDBNull(pos))
 				{
-					text = reader.GetString(num);
+					creator = reader.GetString(pos);
 				}
-				num++;
-				language = reader.GetString(num++);
-				TranslationUnitVariant translationUnitVariant2 = new TranslationUnitVariant(language, (ITokenizedString)null);
-				translationUnitVariant2.ID = id;
-				translationUnitVariant2.SegmentText = segmentText;
-				t = DateTime.SpecifyKind(t, DateTimeKind.Utc).ToLocalTime();
-				translationUnitVariant2.CreationDate = new DateTime?(t);
-				dateTime2 = DateTime.SpecifyKind(dateTime2, DateTimeKind.Utc).ToLocalTime();
-				translationUnitVariant2.ChangeDate = new DateTime?(dateTime2);
-				translationUnitVariant2.LastModifier = modifier;
-				translationUnitVariant2.Document = document;
-				translationUnitVariant2.Project = project;
-				translationUnitVariant2.Domain = domain;
-				translationUnitVariant2.Client = client;
-				translationUnitVariant2.Creator = text;
-				translationUnitVariant2.IsUpToDate = true;
-				translationUnit.Add(translationUnitVariant2);
-				if (DateTime.Compare(dateTime, dateTime2) > 0)
+				pos++;
+				language = reader.GetString(pos++);
+				TranslationUnitVariant tuvTarget = new TranslationUnitVariant(language, (ITokenizedString)null);
+				tuvTarget.ID = id;
+				tuvTarget.SegmentText = segmentText;
+				created = DateTime.SpecifyKind(created, DateTimeKind.Utc).ToLocalTime();
+				tuvTarget.CreationDate = new DateTime?(created);
+				targetModified = DateTime.SpecifyKind(targetModified, DateTimeKind.Utc).ToLocalTime();
+				tuvTarget.ChangeDate = new DateTime?(targetModified);
+				tuvTarget.LastModifier = modifier;
+				tuvTarget.Document = document;
+				tuvTarget.Project = project;
+				tuvTarget.Domain = domain;
+				tuvTarget.Client = client;
+				tuvTarget.Creator = creator;
+				tuvTarget.IsUpToDate = true;
+				translationUnit.Add(tuvTarget);
+				if (DateTime.Compare(sourceModified, targetModified) > 0)
 				{
-					translationUnit.ChangeDate = new DateTime?(dateTime);
+					translationUnit.ChangeDate = new DateTime?(sourceModified);
 				}
 				else
 				{
-					translationUnit.ChangeDate = new DateTime?(dateTime2);
+					translationUnit.ChangeDate = new DateTime?(targetModified);
 				}
-				bool flag = true;
-				if (dateCreatedQueried && (DateTime.Compare(translationUnit.CreationDate.Value, createdStart) < 0 && DateTime.Compare(translationUnitVariant.CreationDate.Value, createdStart) < 0 && DateTime.Compare(translationUnitVariant2.CreationDate.Value, createdStart) < 0 || DateTime.Compare(translationUnit.CreationDate.Value, createdEnd) > 0 && DateTime.Compare(translationUnitVariant.CreationDate.Value, createdEnd) > 0 && DateTime.Compare(translationUnitVariant2.CreationDate.Value, createdEnd) > 0))
+				bool isAdding = true;
+				if (dateCreatedQueried && (DateTime.Compare(translationUnit.CreationDate.Value, createdStart) < 0 && DateTime.Compare(tuvSource.CreationDate.Value, createdStart) < 0 && DateTime.Compare(tuvTarget.CreationDate.Value, createdStart) < 0 || DateTime.Compare(translationUnit.CreationDate.Value, createdEnd) > 0 && DateTime.Compare(tuvSource.CreationDate.Value, createdEnd) > 0 && DateTime.Compare(tuvTarget.CreationDate.Value, createdEnd) > 0))
 				{
-					flag = false;
+					isAdding = false;
 				}
-				if (dateModifiedQueried && (DateTime.Compare(translationUnit.ChangeDate.Value, modifiedStart) < 0 && DateTime.Compare(translationUnitVariant.ChangeDate.Value, modifiedStart) < 0 && DateTime.Compare(translationUnitVariant2.ChangeDate.Value, modifiedStart) < 0 || DateTime.Compare(translationUnit.ChangeDate.Value, modifiedEnd) > 0 && DateTime.Compare(translationUnitVariant.ChangeDate.Value, modifiedEnd) > 0 && DateTime.Compare(translationUnitVariant2.ChangeDate.Value, modifiedEnd) > 0))
+				if (dateModifiedQueried && (DateTime.Compare(translationUnit.ChangeDate.Value, modifiedStart) < 0 && DateTime.Compare(tuvSource.ChangeDate.Value, modifiedStart) < 0 && DateTime.Compare(tuvTarget.ChangeDate.Value, modifiedStart) < 0 || DateTime.Compare(translationUnit.ChangeDate.Value, modifiedEnd) > 0 && DateTime.Compare(tuvSource.ChangeDate.Value, modifiedEnd) > 0 && DateTime.Compare(tuvTarget.ChangeDate.Value, modifiedEnd) > 0))
 				{
-					flag = false;
+					isAdding = false;
 				}
-				if (flag)
+				if (isAdding)
 				{
 					data.Add(translationUnit);
 				}
