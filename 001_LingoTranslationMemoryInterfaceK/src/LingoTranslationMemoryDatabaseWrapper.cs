@@ -1110,10 +1110,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		public int BulkSegmentInsert(TranslationUnitVariant segment, TranslationUnit trans, bool importingExternalTMX)
 		{
 			string language = segment.Language;
-			ITokenizedString item = segment.TokenizedString;
+			ITokenizedString tokenizedSegment = segment.TokenizedString;
 			string context = trans.Context;
 			int langID = FindLanguage(language);
-			ITokenizedString trimmedSegment = item.Trim();
+			ITokenizedString trimmedSegment = tokenizedSegment.Trim();
 			if (this.BulkInsertSegments.Rows.Count == 0)
 			{
 				NewSegmentId = 0;
@@ -1171,13 +1171,13 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 			
 			string dbString = context.GetDbString();
-			string text = "INSERT INTO [Segments]([SegmentText], [Hash], [RawText], [language_id], [Length], [Context], [CreatedOn], [ModifiedOn], [Document], [Project], [Domain], [Client], [LastModifier], [Creator]) VALUES (@segmentText, @hash, @raw, @lang, @length, @context, @createdOn, @modifiedOn, @document, @project, @domain, @client, @lastModifier, @creator)";
+			string sql = "INSERT INTO [Segments]([SegmentText], [Hash], [RawText], [language_id], [Length], [Context], [CreatedOn], [ModifiedOn], [Document], [Project], [Domain], [Client], [LastModifier], [Creator]) VALUES (@segmentText, @hash, @raw, @lang, @length, @context, @createdOn, @modifiedOn, @document, @project, @domain, @client, @lastModifier, @creator)";
 			ITokenizedString trimmedSegment = segment.Trim();
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "segmentText", trimmedSegment.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker));
 					AddWithValue(dbCommand, "hash", trimmedSegment.GetHashCode());
@@ -1193,20 +1193,20 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					AddWithValue(dbCommand, "client", client);
 					AddWithValue(dbCommand, "lastModifier", modifier);
 					AddWithValue(dbCommand, "creator", creator);
-					int num = (int)dbCommand.ExecuteNonQuery();
-					if (num < 0)
+					int lines = dbCommand.ExecuteNonQuery();
+					if (lines < 0)
 					{
-						return num;
+						return lines;
 					}
 				}
-				text = "SELECT @@IDENTITY";
-				int valueInt;
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				sql = "SELECT @@IDENTITY";
+				int id;
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
-					valueInt = SqlHelpers.GetValueInt(dbCommand.ExecuteScalar(), -1);
+					id = SqlHelpers.GetValueInt(dbCommand.ExecuteScalar(), -1);
 				}
-				StoreMarkup(valueInt, trimmedSegment as TELTATRO.TextUtilitiesKit.TokenizedString);
-				return valueInt;
+				StoreMarkup(id, trimmedSegment as TELTATRO.TextUtilitiesKit.TokenizedString);
+				return id;
 			}
 			finally
 			{
@@ -1357,14 +1357,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					AddWithValue(dbCommand, "target", targetID);
 					AddWithValue(dbCommand, "createdOn", creationTime.ToUniversalTime());
 					AddWithValue(dbCommand, "creator", creator);
-					int num = (int)dbCommand.ExecuteNonQuery();
-					if (num < 1)
+					int lines = dbCommand.ExecuteNonQuery();
+					if (lines < 1)
 					{
-						return num;
+						return lines;
 					}
 				}
-				string text = "SELECT @@IDENTITY";
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				string sql = "SELECT @@IDENTITY";
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					return SqlHelpers.GetValueInt(dbCommand.ExecuteScalar(), -1);
 				}
@@ -1403,10 +1403,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			stringBuilder.Append("[ModifiedOn] = @modifiedOn, ");
 			stringBuilder.Append("[LastModifier] = @lastModifier ");
 			stringBuilder.Append("WHERE [id] = @id");
-			string text = stringBuilder.ToString();
-			int num = -1;
+			string sql = stringBuilder.ToString();
+			int lines = -1;
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				dbCommand.Connection = this.Connection;
 				AddWithValue(dbCommand, "hash", newSegment.GetHashCode());
@@ -1419,17 +1419,17 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue(dbCommand, "id", segmentID);
 				AddWithValue(dbCommand, "modifiedOn", modified);
 				AddWithValue(dbCommand, "lastModifier", Environment.UserName);
-				num = (int)dbCommand.ExecuteNonQuery();
+				lines = dbCommand.ExecuteNonQuery();
 			}
 			if (dbConnection != this.Connection)
 			{
 				dbConnection.Dispose();
 			}
-			if (num > 0)
+			if (lines > 0)
 			{
 				StoreMarkup(segmentID, newSegment as TELTATRO.TextUtilitiesKit.TokenizedString);
 			}
-			return num;
+			return lines;
 		}
 		
 		public void UpdateContext( int sourceID, SegmentContext context)
@@ -1507,14 +1507,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						AddWithValue(dbCommand, "statequalifier", FindStateQualifier(stateQualifier));
 					}
-					int num = (int)dbCommand.ExecuteNonQuery();
-					if (num < 1)
+					int lines = dbCommand.ExecuteNonQuery();
+					if (lines < 1)
 					{
-						return num;
+						return lines;
 					}
 				}
-				string text = "SELECT @@IDENTITY";
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				string sql = "SELECT @@IDENTITY";
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					return SqlHelpers.GetValueInt(dbCommand.ExecuteScalar(), -1);
 				}
