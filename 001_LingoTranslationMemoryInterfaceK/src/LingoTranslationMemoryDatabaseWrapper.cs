@@ -1530,7 +1530,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		private int FindLanguage(string language)
 		{
-			string text = language.ToLower();
+			string languageCode = language.ToLower();
 
 			int langId;
 			if (this.CachedLanguages.TryGetValue(language, out langId))
@@ -1538,10 +1538,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				return langId;
 			}
 			
-			langId = FindID("Languages", "Code", text);
+			langId = FindID("Languages", "Code", languageCode);
 			if (langId < 0)
 			{
-				langId = InsertLanguageForCode(text);
+				langId = InsertLanguageForCode(languageCode);
 			}
 
 			this.CachedLanguages[language] = langId;
@@ -1555,19 +1555,18 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				return -1;
 			}
 			string fullName = XmlLanguageManager.Shared.GetFullName(languageCode);
-			string text = fullName;
-			string text2 = "INSERT INTO [Languages] ([Code], [EnglishName], [NativeName]) VALUES (@code, @englishName, @nativeName)";
+			string nativeName = fullName;
+			string sql = "INSERT INTO [Languages] ([Code], [EnglishName], [NativeName]) VALUES (@code, @englishName, @nativeName)";
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text2, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "code", languageCode);
 					AddWithValue(dbCommand, "englishName", fullName);
-					AddWithValue(dbCommand, "nativeName", text);
-					int num = (int)dbCommand.ExecuteNonQuery();
-					if (num < 1)
+					AddWithValue(dbCommand, "nativeName", nativeName);
+					if (dbCommand.ExecuteNonQuery() < 1)
 					{
 						return -1;
 					}
@@ -1585,11 +1584,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		private int LookupSchemaVersion()
 		{
-			string text = "SELECT TOP(1) [SchemaVersion] FROM [Admin]";
+			string sql = "SELECT TOP(1) [SchemaVersion] FROM [Admin]";
 			int? result = null;
 			DbConnection dbConnection = this.CreateConnection();
 			
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				result = (int?)dbCommand.ExecuteScalar();
 			}
@@ -1630,12 +1629,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			string text = string.Format("SELECT MAX(id) FROM [{0}]", tableName);
+			string sql = string.Format("SELECT MAX(id) FROM [{0}]", tableName);
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
@@ -1662,12 +1661,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			string text = string.Format("SELECT [id] FROM [{0}] WHERE [{1}] = @{1}", table, column);
+			string sql = string.Format("SELECT [id] FROM [{0}] WHERE [{1}] = @{1}", table, column);
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, column, value);
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
@@ -1695,12 +1694,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			string text = string.Format("SELECT [id] FROM [{0}] WHERE [{1}] = @{1}", table, column);
+			string sql = string.Format("SELECT [id] FROM [{0}] WHERE [{1}] = @{1}", table, column);
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, column, value);
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
@@ -1724,22 +1723,22 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		public int FindTranslationID(int sourceID, int targetID)
 		{
-			DataRow[] array;
+			DataRow[] clashes;
 			if (this.BulkInsertTranslations.Rows.Count > 0)
 			{
-				array = this.BulkInsertTranslations.Select("sourceSegment_id = " + sourceID + " AND targetSegment_id = " + targetID);
-				if (array.Length > 0)
+				clashes = this.BulkInsertTranslations.Select("sourceSegment_id = " + sourceID + " AND targetSegment_id = " + targetID);
+				if (clashes.Length > 0)
 				{
-					return (int)array[0]["id"];
+					return (int)clashes[0]["id"];
 				}
 			}
 			
-			string text = "SELECT [id] FROM [Translations] WHERE [sourceSegment_id] = @source AND [targetSegment_id] = @target";
+			string sql = "SELECT [id] FROM [Translations] WHERE [sourceSegment_id] = @source AND [targetSegment_id] = @target";
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "source", sourceID);
 					AddWithValue(dbCommand, "target", targetID);
@@ -1763,13 +1762,13 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		public int[] FindSegmentIDsForTranslationID(int translationId)
 		{
-			string text = "SELECT [sourcesegment_id], [targetsegment_id] FROM [Translations] WHERE [id] = @id";
+			string sql = "SELECT [sourcesegment_id], [targetsegment_id] FROM [Translations] WHERE [id] = @id";
 			List<int> ids = new List<int>();
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "id", translationId);
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
@@ -1817,12 +1816,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					}
 				}
 			}
-			string text = "SELECT s.[id], s.[Context] FROM [Segments] AS s INNER JOIN [Languages] AS l ON (s.[language_id] = l.[id]) WHERE (l.[Code] = @lang) AND (s.[Hash] = @hash)";
+			string sql = "SELECT s.[id], s.[Context] FROM [Segments] AS s INNER JOIN [Languages] AS l ON (s.[language_id] = l.[id]) WHERE (l.[Code] = @lang) AND (s.[Hash] = @hash)";
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					AddWithValue(dbCommand, "lang", language.ToLowerInvariant());
 					AddWithValue(dbCommand, "hash", trimmedSegment.GetHashCode());
@@ -1836,7 +1835,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								context.AddContexts(ctx.GetDbString());
 							}
-							return (int)dbDataReader.GetInt32(0);
+							return dbDataReader.GetInt32(0);
 						}
 					}
 				}
@@ -1853,31 +1852,31 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		public int[] FindSegmentIDS(string[] languages, ITokenizedString[] segments, bool checkInternalReps)
 		{
-			int[] array = new int[segments.Length];
+			int[] segmentIDs = new int[segments.Length];
 			if (segments.Length == 0 || languages.Length == 0)
 			{
-				return array;
+				return segmentIDs;
 			}
 			if (this.BulkInsertSegments.Rows.Count > 0)
 			{
 				if (checkInternalReps)
 				{
-					bool flag = true;
+					bool foundAll = true;
 					for (int i = 0; i < segments.Length; i++)
 					{
 						var foundSegs = (segments[i] == null) ? new DataRow[0] : this.BulkInsertSegments.Select("Hash = " + segments[i].Trim().GetHashCode() + " AND Language_ID = " + this.FindLanguage(languages[i]));
 						if (foundSegs.Length > 0)
 						{
-							array[i] = (int)foundSegs[0]["id"];
+							segmentIDs[i] = (int)foundSegs[0]["id"];
 						}
 						else
 						{
-							flag = false;
+							foundAll = false;
 						}
 					}
-					if (flag)
+					if (foundAll)
 					{
-						return array;
+						return segmentIDs;
 					}
 				}
 			}
@@ -1918,17 +1917,17 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						while (dbDataReader.Read() && !dbDataReader.IsDBNull(0))
 						{
-							int num = -1;
+							int found = -1;
 							for (int k = 0; k < segments.Length; k++)
 							{
-								if (segments[k] != null && segments[k].Trim().GetHashCode() == (int)dbDataReader.GetInt32(1) && languages[k].ToLowerInvariant() == dbDataReader.GetString(2))
+								if (segments[k] != null && segments[k].Trim().GetHashCode() == dbDataReader.GetInt32(1) && languages[k].ToLowerInvariant() == dbDataReader.GetString(2))
 								{
-									num = k;
+									found = k;
 								}
 							}
-							if (num != -1 && array[num] == 0)
+							if (found != -1 && segmentIDs[found] == 0)
 							{
-								array[num] = (int)dbDataReader.GetInt32(0);
+								segmentIDs[found] = dbDataReader.GetInt32(0);
 							}
 						}
 					}
@@ -1941,7 +1940,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					dbConnection.Dispose();
 				}
 			}
-			return array;
+			return segmentIDs;
 		}
 
 		private IDictionary<int, ITranslationSuggestion> GetExactTranslations(string sourceLanguage, ITokenizedString segment, string targetLanguage, string preContextSource, string postContextSource, FuzzyMatcher matcher)
