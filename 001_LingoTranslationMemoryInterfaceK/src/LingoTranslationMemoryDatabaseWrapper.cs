@@ -1947,47 +1947,47 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		private IDictionary<int, ITranslationSuggestion> GetExactTranslations(string sourceLanguage, ITokenizedString segment, string targetLanguage, string preContextSource, string postContextSource, FuzzyMatcher matcher)
 		{
-			IDictionary<int, ITranslationSuggestion> dictionary = new Dictionary<int, ITranslationSuggestion>();
-			string text = "SELECT trans.id as 'TransId', trans.CreatedOn as 'TransCreated', trans.Creator as 'TransCreator', s1.Context as 'Context', s1.SegmentText as 'SourceText', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', s2.SegmentText as 'TargetText', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', s2.Context as 'TargetContext' FROM Translations trans, Segments s1, Segments s2 WHERE s1.id = trans.sourceSegment_id AND s2.id = trans.targetSegment_id AND s2.language_id in (SELECT id from Languages WHERE Code LIKE @targetLanguage) AND s1.language_id in (SELECT id from Languages WHERE Code LIKE @sourceLanguage) ";
-			string text2 = "AND s1.SegmentText = @sourceText ORDER BY trans.id ASC";
-			Dictionary<int, KeyValuePair<int, string>> dictionary2 = new Dictionary<int, KeyValuePair<int, string>>();
-			Dictionary<int, KeyValuePair<int, string>> dictionary3 = new Dictionary<int, KeyValuePair<int, string>>();
-			Dictionary<int, KeyValuePair<int, SegmentContext>> dictionary4 = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
-			Dictionary<int, KeyValuePair<int, SegmentContext>> dictionary5 = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
-			List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
-			List<Dictionary<string, DateTime?>> list2 = new List<Dictionary<string, DateTime?>>();
+			IDictionary<int, ITranslationSuggestion> result = new Dictionary<int, ITranslationSuggestion>();
+			string sqlQuery = "SELECT trans.id as 'TransId', trans.CreatedOn as 'TransCreated', trans.Creator as 'TransCreator', s1.Context as 'Context', s1.SegmentText as 'SourceText', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', s2.SegmentText as 'TargetText', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', s2.Context as 'TargetContext' FROM Translations trans, Segments s1, Segments s2 WHERE s1.id = trans.sourceSegment_id AND s2.id = trans.targetSegment_id AND s2.language_id in (SELECT id from Languages WHERE Code LIKE @targetLanguage) AND s1.language_id in (SELECT id from Languages WHERE Code LIKE @sourceLanguage) ";
+			string lastPart = "AND s1.SegmentText = @sourceText ORDER BY trans.id ASC";
+			Dictionary<int, KeyValuePair<int, string>> sourceTranslations = new Dictionary<int, KeyValuePair<int, string>>();
+			Dictionary<int, KeyValuePair<int, string>> targetTranslations = new Dictionary<int, KeyValuePair<int, string>>();
+			Dictionary<int, KeyValuePair<int, SegmentContext>> sourceContexts = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
+			Dictionary<int, KeyValuePair<int, SegmentContext>> targetContexts = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
+			List<Dictionary<string, string>> strings = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> dates = new List<Dictionary<string, DateTime?>>();
 			DbConnection dbConnection = this.CreateConnection();
-			ITokenizedString tokenizedString = segment.Trim();
-			bool flag = tokenizedString.ComparisonString.Contains(TagHelpers.AtomicMarker);
-			bool flag2 = tokenizedString.ComparisonString.Contains(TagHelpers.PlaceholderMarker);
-			string text3 = string.Empty;
-			bool flag3 = flag || flag2;
-			if (flag3)
+			ITokenizedString trimmedSegment = segment.Trim();
+			bool foundNonCoreTag = trimmedSegment.ComparisonString.Contains(TagHelpers.AtomicMarker);
+			bool foundCoreTag = trimmedSegment.ComparisonString.Contains(TagHelpers.PlaceholderMarker);
+			string replacedPlaceholderSource = string.Empty;
+			bool doesContainTags = foundNonCoreTag || foundCoreTag;
+			if (doesContainTags)
 			{
-				text2 = "AND (s1.SegmentText IN (@sourceText, @replacedSourceText)) ORDER BY trans.id ASC";
-				if (flag)
+				lastPart = "AND (s1.SegmentText IN (@sourceText, @replacedSourceText)) ORDER BY trans.id ASC";
+				if (foundNonCoreTag)
 				{
-					text3 = tokenizedString.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker);
+					replacedPlaceholderSource = trimmedSegment.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker);
 				}
 				else
 				{
-					if (flag2)
+					if (foundCoreTag)
 					{
-						text3 = tokenizedString.ComparisonString.Replace(TagHelpers.PlaceholderMarker, TagHelpers.AtomicMarker);
+						replacedPlaceholderSource = trimmedSegment.ComparisonString.Replace(TagHelpers.PlaceholderMarker, TagHelpers.AtomicMarker);
 					}
 				}
 			}
-			text += text2;
+			sqlQuery += lastPart;
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sqlQuery, dbConnection))
 				{
 					AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
 					AddWithValue(dbCommand, "targetLanguage", targetLanguage);
-					AddWithValue(dbCommand, "sourceText", tokenizedString.ComparisonString);
-					if (flag3)
+					AddWithValue(dbCommand, "sourceText", trimmedSegment.ComparisonString);
+					if (doesContainTags)
 					{
-						AddWithValue(dbCommand, "replacedSourceText", text3);
+						AddWithValue(dbCommand, "replacedSourceText", replacedPlaceholderSource);
 					}
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
@@ -1995,24 +1995,24 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						{
 							if (dbDataReader.FieldCount < 5)
 							{
-								return dictionary;
+								return result;
 							}
-							int key = dbDataReader.GetInt32(0);
-							int key2 = dbDataReader.GetInt32(5);
-							string text4 = dbDataReader.GetString(4).Trim();
-							int num = matcher.MatchSegmentToString(segment, text4);
-							if (num == 100)
+							int transId = dbDataReader.GetInt32(0);
+							int sourceID = dbDataReader.GetInt32(5);
+							string realsourceText = dbDataReader.GetString(4).Trim();
+							int sourceFuzzyScore = matcher.MatchSegmentToString(segment, realsourceText);
+							if (sourceFuzzyScore == 100)
 							{
-								string value = (dbDataReader.IsDBNull(3)) ? "" : dbDataReader.GetString(3);
-								string value2 = dbDataReader.IsDBNull(24) ? "" : dbDataReader.GetString(24);
-								int key3 = dbDataReader.GetInt32(15);
-								string text5 = dbDataReader.GetString(14).Trim();
-								dictionary2[key] = new KeyValuePair<int, string>(key2, text4);
-								dictionary3[key] = new KeyValuePair<int, string>(key3, text5);
-								dictionary4[key] = new KeyValuePair<int, SegmentContext>(key2, new SegmentContext(value));
-								dictionary5[key] = new KeyValuePair<int, SegmentContext>(key3, new SegmentContext(value2));
+								string sourceContext = (dbDataReader.IsDBNull(3)) ? "" : dbDataReader.GetString(3);
+								string targetContext = dbDataReader.IsDBNull(24) ? "" : dbDataReader.GetString(24);
+								int targetID = dbDataReader.GetInt32(15);
+								string targetText = dbDataReader.GetString(14).Trim();
+								sourceTranslations[transId] = new KeyValuePair<int, string>(sourceID, realsourceText);
+								targetTranslations[transId] = new KeyValuePair<int, string>(targetID, targetText);
+								sourceContexts[transId] = new KeyValuePair<int, SegmentContext>(sourceID, new SegmentContext(sourceContext));
+								targetContexts[transId] = new KeyValuePair<int, SegmentContext>(targetID, new SegmentContext(targetContext));
 							}
-							Dictionary<string, string> item = new Dictionary<string, string>
+							Dictionary<string, string> tempStrings = new Dictionary<string, string>
 							{
 								{
 									"transCreator",
@@ -2067,7 +2067,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 									(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
 								}
 							};
-							Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+							Dictionary<string, DateTime?> tempDates = new Dictionary<string, DateTime?>
 							{
 								{
 									"transCreated",
@@ -2090,10 +2090,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 									new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17) )
 								}
 							};
-							if (num == 100)
+							if (sourceFuzzyScore == 100)
 							{
-								list.Add(item);
-								list2.Add(item2);
+								strings.Add(tempStrings);
+								dates.Add(tempDates);
 							}
 						}
 					}
@@ -2106,66 +2106,66 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					dbConnection.Dispose();
 				}
 			}
-			int num2 = 0;
-			foreach (int key4 in dictionary2.Keys)
+			int matchIndex = 0;
+			foreach (int key in sourceTranslations.Keys)
 			{
-				int key5 = dictionary2[key4].Key;
-				string value3 = dictionary2[key4].Value;
-				int key6 = dictionary3[key4].Key;
-				string value4 = dictionary3[key4].Value;
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key5, value3);
-				ITokenizedString tags = BuildSegmentWithMarkup(key6, value4);
+				int realSourceID = sourceTranslations[key].Key;
+				string realsourceText = sourceTranslations[key].Value;
+				int targetID = targetTranslations[key].Key;
+				string targetText = targetTranslations[key].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(realSourceID, realsourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
 				int confirmationLevel = 100;
-				if (dictionary4[key4].Value.GetDbString() != "")
+				if (sourceContexts[key].Value.GetDbString() != "")
 				{
 					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
-					if (dictionary4[key4].Value.ContainsSegmentContext(context))
+					if (sourceContexts[key].Value.ContainsSegmentContext(context))
 					{
-						if (dictionary5[key4].Value.ContainsSegmentContext(context))
+						if (targetContexts[key].Value.ContainsSegmentContext(context))
 						{
 							confirmationLevel = 101;
 						}
 					}
 				}
-				Dictionary<string, string> dictionary6 = list[num2];
-				string tIDCreator = dictionary6["transCreator"];
-				string tSrcPrj = dictionary6["sourceProject"];
-				string tSrcDom = dictionary6["sourceDomain"];
-				string tSrcClt = dictionary6["sourceClient"];
-				string tSrcDoc = dictionary6["sourceDocument"];
-				string tSrcMod = dictionary6["sourceModifier"];
-				string tSrcCreator = dictionary6["sourceCreator"];
-				string tTarPrj = dictionary6["targetProject"];
-				string tTarDom = dictionary6["targetDomain"];
-				string tTarClt = dictionary6["targetClient"];
-				string tTarDoc = dictionary6["targetDocument"];
-				string tTarMod = dictionary6["targetModifier"];
-				string tTarCreator = dictionary6["targetCreator"];
-				Dictionary<string, DateTime?> dictionary7 = list2[num2];
-				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(dictionary7["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(dictionary7["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString2, tags, preContextSource, postContextSource, 0, confirmationLevel, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
-				dictionary[key4] = translationSuggestion;
-				num2++;
+				Dictionary<string, string> tempStrings = strings[matchIndex];
+				string tIDCreator = tempStrings["transCreator"];
+				string tSrcPrj = tempStrings["sourceProject"];
+				string tSrcDom = tempStrings["sourceDomain"];
+				string tSrcClt = tempStrings["sourceClient"];
+				string tSrcDoc = tempStrings["sourceDocument"];
+				string tSrcMod = tempStrings["sourceModifier"];
+				string tSrcCreator = tempStrings["sourceCreator"];
+				string tTarPrj = tempStrings["targetProject"];
+				string tTarDom = tempStrings["targetDomain"];
+				string tTarClt = tempStrings["targetClient"];
+				string tTarDoc = tempStrings["targetDocument"];
+				string tTarMod = tempStrings["targetModifier"];
+				string tTarCreator = tempStrings["targetCreator"];
+				Dictionary<string, DateTime?> tempDates = dates[matchIndex];
+				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(tempDates["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(tempDates["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(tempDates["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(tempDates["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(tempDates["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(realSource, target, preContextSource, postContextSource, 0, confirmationLevel, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
+				result[key] = translationSuggestion;
+				matchIndex++;
 			}
-			return dictionary;
+			return result;
 		}
 
 		public IList<ITranslationSuggestion> GetRelevantTranslations(int threshold, string sourceLanguage, ITokenizedString segment, string targetLanguage, string preContextSource, string postContextSource, FuzzyMatcher matcher)
 		{
-			IDictionary<int, ITranslationSuggestion> dictionary = GetExactTranslations(sourceLanguage, segment, targetLanguage, preContextSource, postContextSource, matcher);
-			IList<ITranslationSuggestion> list = new List<ITranslationSuggestion>(dictionary.Values);
-			if (list.Count > 0 || threshold == 100)
+			IDictionary<int, ITranslationSuggestion> exact = GetExactTranslations(sourceLanguage, segment, targetLanguage, preContextSource, postContextSource, matcher);
+			IList<ITranslationSuggestion> result = new List<ITranslationSuggestion>(exact.Values);
+			if (result.Count > 0 || threshold == 100)
 			{
-				return list;
+				return result;
 			}
-			ITokenizedString tokenizedString = segment.Trim();
-			int num = (int)((float)threshold / 100.0 * (float)tokenizedString.Length);
-			int num2 = tokenizedString.Length * 2 - num;
-			int num3 = ((int)((float)tokenizedString.DisplayString.Length * (0.004 * (double) threshold)) > 2)? (int)((float)tokenizedString.DisplayString.Length * (0.004 * (double) threshold)) : 2;
+			ITokenizedString trimmedSegment = segment.Trim();
+			int minLength = (int)((float)threshold / 100.0 * (float)trimmedSegment.Length);
+			int maxLength = trimmedSegment.Length * 2 - minLength;
+			int charsToUse = ((int)((float)trimmedSegment.DisplayString.Length * (0.004 * (double) threshold)) > 2)? (int)((float)trimmedSegment.DisplayString.Length * (0.004 * (double) threshold)) : 2;
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT trans.id, trans.CreatedOn, trans.Creator, ");
 			stringBuilder.Append("s1.Context, s1.SegmentText, s1.id, s1.CreatedOn, s1.ModifiedOn, s1.LastModifier, s1.Document, s1.Project, s1.Domain, s1.Client, s1.Creator, ");
@@ -2179,49 +2179,49 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
             int prepStart = 0;
             int prepInd = 0;
 			stringBuilder.Append("AND (");
-			while (prepStart + num3 < tokenizedString.DisplayString.Length)
+			while (prepStart + charsToUse < trimmedSegment.DisplayString.Length)
 			{
 				stringBuilder.Append("s1.RawText LIKE @preparedRawText" + prepInd + " OR ");
                 prepInd++;
-				prepStart += num3;
+				prepStart += charsToUse;
 			}
             stringBuilder.Append("s1.RawText LIKE @preparedRawText" + prepInd + ") ");
 			stringBuilder.Append("ORDER BY ABS(s1.Length - @segmentLength) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
-			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
-			List<int> list4 = new List<int>();
-			List<Dictionary<string, string>> list5 = new List<Dictionary<string, string>>();
-			List<Dictionary<string, DateTime?>> list6 = new List<Dictionary<string, DateTime?>>();
-			int num4 = threshold;
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> sourceContexts = new List<KeyValuePair<int, SegmentContext>>();
+			List<int> scores = new List<int>();
+			List<Dictionary<string, string>> tempStringDics = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> tempDateDics = new List<Dictionary<string, DateTime?>>();
+			int sortedScore = threshold;
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
 				AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
 				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
-				AddWithValue(dbCommand, "minLength", num);
-				AddWithValue(dbCommand, "maxLength", num2);
+				AddWithValue(dbCommand, "minLength", minLength);
+				AddWithValue(dbCommand, "maxLength", maxLength);
 				AddWithValue(dbCommand, "segmentLength", segment.Length);
                 prepInd = 0;
                 prepStart = 0;
-				while (prepStart + num3 < tokenizedString.DisplayString.Length)
+				while (prepStart + charsToUse < trimmedSegment.DisplayString.Length)
 				{
-					AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + tokenizedString.DisplayString.Substring(prepStart, num3) + "%");
-					prepStart += num3;
+					AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + trimmedSegment.DisplayString.Substring(prepStart, charsToUse) + "%");
+					prepStart += charsToUse;
                     prepInd++;
 				}
-                int pEnd = num3 < tokenizedString.DisplayString.Length
-                    ? num3 - (tokenizedString.DisplayString.Length - prepStart)
+                int terminalLengthFix = charsToUse < trimmedSegment.DisplayString.Length
+                    ? charsToUse - (trimmedSegment.DisplayString.Length - prepStart)
                     : 0;
-				AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + tokenizedString.DisplayString.Substring(prepStart - pEnd) + "%");
+				AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + trimmedSegment.DisplayString.Substring(prepStart - terminalLengthFix) + "%");
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num5 = 0;
+					int foundSegments = 0;
 					while (dbDataReader.Read())
 					{
-						int num6 = dbDataReader.GetInt32(5);
-						string text = dbDataReader.GetString(4).Trim();
-						int num7 = matcher.MatchSegmentToString(tokenizedString, text);
-						Dictionary<string, string> item = new Dictionary<string, string>
+						int sourceID = dbDataReader.GetInt32(5);
+						string sourceText = dbDataReader.GetString(4).Trim();
+						int sourceFuzzyScore = matcher.MatchSegmentToString(trimmedSegment, sourceText);
+						Dictionary<string, string> tempStrings = new Dictionary<string, string>
 						{
 							{
 								"transCreator",
@@ -2276,7 +2276,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
 							}
 						};
-						Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+						Dictionary<string, DateTime?> tempDates = new Dictionary<string, DateTime?>
 						{
 							{
 								"transCreated",
@@ -2299,18 +2299,18 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17))
 							}
 						};
-						num5++;
-						if (num7 >= num4)
+						foundSegments++;
+						if (sourceFuzzyScore >= sortedScore)
 						{
-							list5.Add(item);
-							list6.Add(item2);
-							int num8 = dbDataReader.GetInt32(15);
-							string text2 = dbDataReader.GetString(14).Trim();
-							list2.Add(new KeyValuePair<int, string>(num6, text));
-							list2.Add(new KeyValuePair<int, string>(num8, text2));
-							list3.Add(new KeyValuePair<int, SegmentContext>(num6, (dbDataReader.IsDBNull(3)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(3))));
-							list4.Add(num7);
-							num4 = num7;
+							tempStringDics.Add(tempStrings);
+							tempDateDics.Add(tempDates);
+							int targetID = dbDataReader.GetInt32(15);
+							string targetText = dbDataReader.GetString(14).Trim();
+							sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+							sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
+							sourceContexts.Add(new KeyValuePair<int, SegmentContext>(sourceID, (dbDataReader.IsDBNull(3)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(3))));
+							scores.Add(sourceFuzzyScore);
+							sortedScore = sourceFuzzyScore;
 						}
 					}
 				}
@@ -2319,48 +2319,48 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num9 = i + 1;
-				int key = list2[i].Key;
-				string value = list2[i].Value;
-				int key2 = list2[num9].Key;
-				string value2 = list2[num9].Value;
-				int num10 = list4[(int)i / 2];
-				Dictionary<string, string> dictionary2 = list5[(int)i / 2];
-				string tIDCreator = dictionary2["transCreator"];
-				string tSrcPrj = dictionary2["sourceProject"];
-				string tSrcDom = dictionary2["sourceDomain"];
-				string tSrcClt = dictionary2["sourceClient"];
-				string tSrcDoc = dictionary2["sourceDocument"];
-				string tSrcMod = dictionary2["sourceModifier"];
-				string tSrcCreator = dictionary2["sourceCreator"];
-				string tTarPrj = dictionary2["targetProject"];
-				string tTarDom = dictionary2["targetDomain"];
-				string tTarClt = dictionary2["targetClient"];
-				string tTarDoc = dictionary2["targetDocument"];
-				string tTarMod = dictionary2["targetModifier"];
-				string tTarCreator = dictionary2["targetCreator"];
-				Dictionary<string, DateTime?> dictionary3 = list6[(int)i / 2];
-				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(dictionary3["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(dictionary3["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key, value);
-				ITokenizedString tags = BuildSegmentWithMarkup(key2, value2);
-				if (!string.IsNullOrEmpty(list3[(int)i / 2].Value.GetDbString()))
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				int score = scores[i / 2];
+				Dictionary<string, string> tempStrings = tempStringDics[i / 2];
+				string tIDCreator = tempStrings["transCreator"];
+				string tSrcPrj = tempStrings["sourceProject"];
+				string tSrcDom = tempStrings["sourceDomain"];
+				string tSrcClt = tempStrings["sourceClient"];
+				string tSrcDoc = tempStrings["sourceDocument"];
+				string tSrcMod = tempStrings["sourceModifier"];
+				string tSrcCreator = tempStrings["sourceCreator"];
+				string tTarPrj = tempStrings["targetProject"];
+				string tTarDom = tempStrings["targetDomain"];
+				string tTarClt = tempStrings["targetClient"];
+				string tTarDoc = tempStrings["targetDocument"];
+				string tTarMod = tempStrings["targetModifier"];
+				string tTarCreator = tempStrings["targetCreator"];
+				Dictionary<string, DateTime?> tempDates = tempDateDics[i / 2];
+				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(tempDates["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(tempDates["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(tempDates["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(tempDates["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(tempDates["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
+				if (!string.IsNullOrEmpty(sourceContexts[i / 2].Value.GetDbString()))
 				{
 					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
-					if (list3[(int)i / 2].Value.ContainsSegmentContext(context))
+					if (sourceContexts[i / 2].Value.ContainsSegmentContext(context))
 					{
-						num10++;
+						score++;
 					}
 				}
-				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString2, tags, preContextSource, postContextSource, 0, num10, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
-				list.Add(translationSuggestion);
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(realSource, target, preContextSource, postContextSource, 0, score, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
+				result.Add(translationSuggestion);
 			}
-			return list;
+			return result;
 		}
 
 		public IList<ITranslationSuggestion> GetSubsegmentMatches(string sourceLanguage, string subsegment, string targetLanguage, string preContextSource, string postContextSource, bool searchTarget, bool contains)
