@@ -2365,7 +2365,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		public IList<ITranslationSuggestion> GetSubsegmentMatches(string sourceLanguage, string subsegment, string targetLanguage, string preContextSource, string postContextSource, bool searchTarget, bool contains)
 		{
-			IList<ITranslationSuggestion> list = new List<ITranslationSuggestion>();
+			IList<ITranslationSuggestion> result = new List<ITranslationSuggestion>();
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT TOP 100 trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID', s1.Context ");
 			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
@@ -2402,8 +2402,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				}
 			}
 			stringBuilder.Append("ORDER BY ABS(s1.Length) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
-			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> sourceContexts = new List<KeyValuePair<int, SegmentContext>>();
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
@@ -2412,18 +2412,18 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue(dbCommand, "preparedRawText", "%" + subsegment + "%");
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num = 0;
-					while (dbDataReader.Read() && num < 100)
+					int foundSegments = 0;
+					while (dbDataReader.Read() && foundSegments < 100)
 					{
-						int key = dbDataReader.GetInt32(3);
-						string text = dbDataReader.GetString(1).Trim();
-						num++;
-						int key2 = dbDataReader.GetInt32(4);
-						string text2 = dbDataReader.GetString(2).Trim();
-						string text3 = (dbDataReader.IsDBNull(5)) ? "" : dbDataReader.GetString(5).Trim();
-						list2.Add(new KeyValuePair<int, string>(key, text));
-						list2.Add(new KeyValuePair<int, string>(key2, text2));
-						list3.Add(new KeyValuePair<int, SegmentContext>(key, new SegmentContext(text3)));
+						int sourceID = dbDataReader.GetInt32(3);
+						string sourceText = dbDataReader.GetString(1).Trim();
+						foundSegments++;
+						int targetID = dbDataReader.GetInt32(4);
+						string targetText = dbDataReader.GetString(2).Trim();
+						string sourceContext = (dbDataReader.IsDBNull(5)) ? "" : dbDataReader.GetString(5).Trim();
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
+						sourceContexts.Add(new KeyValuePair<int, SegmentContext>(sourceID, new SegmentContext(sourceContext)));
 					}
 				}
 			}
@@ -2431,25 +2431,24 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num2 = i + 1;
-				int key3 = list2[i].Key;
-				string value = list2[i].Value;
-				int key5 = list2[num2].Key;
-				string value3 = list2[num2].Value;
-				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
-				ITokenizedString tags = BuildSegmentWithMarkup(key5, value3);
-				SegmentContext segmentContext = list3[(int)i / 2].Value;
-				if (!string.IsNullOrEmpty(segmentContext.GetDbString()))
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
+				if (!string.IsNullOrEmpty(sourceContexts[i / 2].Value.GetDbString()))
 				{
 					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
-					list3[(int)i / 2].Value.ContainsSegmentContext(context);
+					sourceContexts[i / 2].Value.ContainsSegmentContext(context);
 				}
-				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString, tags, preContextSource, postContextSource, 0, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
-				list.Add(translationSuggestion);
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(realSource, target, preContextSource, postContextSource, 0, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
+				result.Add(translationSuggestion);
 			}
-			return list;
+			return result;
 		}
 
 		public IList<TranslationUnit> FindExactSegmentPairs(string sourceLanguage, string targetLanguage, bool isDBUpdate)
@@ -2458,7 +2457,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			IList<TranslationUnit> list = new List<TranslationUnit>();
+			IList<TranslationUnit> result = new List<TranslationUnit>();
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID', s1.Context as 'Context', ");
 			stringBuilder.Append("trans.Creator as 'TransCreator', trans.CreatedOn as 'TransDateCreated', s2.Creator as 'TargetCreator', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Document as 'TargetDocument', s2.LastModifier as 'TargetLastModifier', s2.CreatedOn as 'TargetCreatedOn', s2.ModifiedOn as 'TargetDateModified', ");
@@ -2468,10 +2467,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
 			stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
 			stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
-			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
-			List<Dictionary<string, string>> list4 = new List<Dictionary<string, string>>();
-			List<Dictionary<string, DateTime?>> list5 = new List<Dictionary<string, DateTime?>>();
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> contexts = new List<KeyValuePair<int, SegmentContext>>();
+			List<Dictionary<string, string>> preTmxStrings = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> preTmxDates = new List<Dictionary<string, DateTime?>>();
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
@@ -2479,12 +2478,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num = 0;
+					int foundSegments = 0;
 					while (dbDataReader.Read())
 					{
-						int key = dbDataReader.GetInt32(3);
-						string text = dbDataReader.GetString(1).Trim();
-						Dictionary<string, string> item = new Dictionary<string, string>
+						int sourceID = dbDataReader.GetInt32(3);
+						string sourceText = dbDataReader.GetString(1).Trim();
+						Dictionary<string, string> tempStrings = new Dictionary<string, string>
 						{
 							{
 								"transCreator",
@@ -2539,7 +2538,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								(dbDataReader.IsDBNull(21)) ? "" : dbDataReader.GetString(21)
 							}
 						};
-						Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+						Dictionary<string, DateTime?> tempDates = new Dictionary<string, DateTime?>
 						{
 							{
 								"transCreated",
@@ -2562,14 +2561,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								new DateTime?(dbDataReader.GetDateTime(23))
 							}
 						};
-						list5.Add(item2);
-						list4.Add(item);
-						num++;
-						int key2 = dbDataReader.GetInt32(4);
-						string text2 = dbDataReader.GetString(2).Trim();
-						list2.Add(new KeyValuePair<int, string>(key, text));
-						list2.Add(new KeyValuePair<int, string>(key2, text2));
-						list3.Add(new KeyValuePair<int, SegmentContext>(key, (dbDataReader.IsDBNull(5)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(5))));
+						preTmxDates.Add(tempDates);
+						preTmxStrings.Add(tempStrings);
+						foundSegments++;
+						int targetID = dbDataReader.GetInt32(4);
+						string targetText = dbDataReader.GetString(2).Trim();
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
+						contexts.Add(new KeyValuePair<int, SegmentContext>(sourceID, (dbDataReader.IsDBNull(5)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(5))));
 					}
 				}
 			}
@@ -2577,54 +2576,53 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num2 = i + 1;
-				int key3 = list2[i].Key;
-				string value = list2[i].Value;
-				int key4 = list2[num2].Key;
-				string value2 = list2[num2].Value;
-				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key4, value2);
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
 				TranslationUnit translationUnit = new TranslationUnit();
-				Dictionary<string, string> dictionary = list4[(int)i / 2];
-				Dictionary<string, DateTime?> dictionary2 = list5[(int)i / 2];
-				translationUnit.CreationId = dictionary["transCreator"];
-				translationUnit.CreationDate = dictionary2["transCreated"];
-				TranslationUnitVariant item3 = new TranslationUnitVariant();
-				TranslationUnitVariant item4 = new TranslationUnitVariant();
-				item3.Language = targetLanguage;
-				item4.Language = sourceLanguage;
-				item3.ID = key4;
-				item4.ID = key3;
-				item3.TokenizedString = tokenizedString2;
-				item4.TokenizedString = tokenizedString;
-				item3.ChangeDate = dictionary2["targetDateModified"];
-				item4.ChangeDate = dictionary2["sourceDateModified"];
-				item3.Client = dictionary["targetClient"];
-				item4.Client = dictionary["sourceClient"];
-				item3.CreationDate = dictionary2["targetCreatedOn"];
-				item4.CreationDate = dictionary2["sourceCreatedOn"];
-				item3.Creator = dictionary["targetCreator"];
-				item4.Creator = dictionary["sourceCreator"];
-				item3.Document = dictionary["targetDocument"];
-				item4.Document = dictionary["sourceDocument"];
-				item3.Domain = dictionary["targetDomain"];
-				item4.Domain = dictionary["sourceDomain"];
-				item3.LastModifier = dictionary["targetLastModifier"];
-				item4.LastModifier = dictionary["sourceLastModifier"];
-				item3.Project = dictionary["targetProject"];
-				item4.Project = dictionary["sourceProject"];
-				SegmentContext segmentContext = list3[(int)i / 2].Value;
-				if (!string.IsNullOrEmpty(segmentContext.GetDbString()))
+				Dictionary<string, string> preString = preTmxStrings[i / 2];
+				Dictionary<string, DateTime?> preDate = preTmxDates[i / 2];
+				translationUnit.CreationId = preString["transCreator"];
+				translationUnit.CreationDate = preDate["transCreated"];
+				TranslationUnitVariant targetVariant = new TranslationUnitVariant();
+				TranslationUnitVariant sourceVariant = new TranslationUnitVariant();
+				targetVariant.Language = targetLanguage;
+				sourceVariant.Language = sourceLanguage;
+				targetVariant.ID = targetID;
+				sourceVariant.ID = sourceID;
+				targetVariant.TokenizedString = target;
+				sourceVariant.TokenizedString = realSource;
+				targetVariant.ChangeDate = preDate["targetDateModified"];
+				sourceVariant.ChangeDate = preDate["sourceDateModified"];
+				targetVariant.Client = preString["targetClient"];
+				sourceVariant.Client = preString["sourceClient"];
+				targetVariant.CreationDate = preDate["targetCreatedOn"];
+				sourceVariant.CreationDate = preDate["sourceCreatedOn"];
+				targetVariant.Creator = preString["targetCreator"];
+				sourceVariant.Creator = preString["sourceCreator"];
+				targetVariant.Document = preString["targetDocument"];
+				sourceVariant.Document = preString["sourceDocument"];
+				targetVariant.Domain = preString["targetDomain"];
+				sourceVariant.Domain = preString["sourceDomain"];
+				targetVariant.LastModifier = preString["targetLastModifier"];
+				sourceVariant.LastModifier = preString["sourceLastModifier"];
+				targetVariant.Project = preString["targetProject"];
+				sourceVariant.Project = preString["sourceProject"];
+				if (!string.IsNullOrEmpty(contexts[i / 2].Value.GetDbString()))
 				{
-					translationUnit.Context = list3[(int)i / 2].Value.GetDbString();
+					translationUnit.Context = contexts[i / 2].Value.GetDbString();
 				}
-				translationUnit.Add(item4);
-				translationUnit.Add(item3);
-				list.Add(translationUnit);
+				translationUnit.Add(sourceVariant);
+				translationUnit.Add(targetVariant);
+				result.Add(translationUnit);
 			}
-			return list;
+			return result;
 		}
 		
 		public IList<TranslationUnit> FindExactSegmentPairsOld(string sourceLanguage, string targetLanguage, bool isDBUpdate)
@@ -2633,7 +2631,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			IList<TranslationUnit> list = new List<TranslationUnit>();
+			IList<TranslationUnit> result = new List<TranslationUnit>();
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID' ");
 			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
@@ -2641,7 +2639,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
 			stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
 			stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
@@ -2649,16 +2647,16 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num = 0;
+					int foundSegments = 0;
 					while (dbDataReader.Read())
 					{
-						int key = dbDataReader.GetInt32(3);
-						string text = dbDataReader.GetString(1).Trim();
-						num++;
-						int key2 = dbDataReader.GetInt32(4);
-						string text2 = dbDataReader.GetString(2).Trim();
-						list2.Add(new KeyValuePair<int, string>(key, text));
-						list2.Add(new KeyValuePair<int, string>(key2, text2));
+						int sourceID = dbDataReader.GetInt32(3);
+						string sourceText = dbDataReader.GetString(1).Trim();
+						foundSegments++;
+						int targetID = dbDataReader.GetInt32(4);
+						string targetText = dbDataReader.GetString(2).Trim();
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
 					}
 				}
 			}
@@ -2666,29 +2664,29 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num2 = i + 1;
-				int key3 = list2[i].Key;
-				string value = list2[i].Value;
-				int key4 = list2[num2].Key;
-				string value2 = list2[num2].Value;
-				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key4, value2);
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
 				TranslationUnit translationUnit = new TranslationUnit();
-				TranslationUnitVariant item = new TranslationUnitVariant();
-				TranslationUnitVariant item2 = new TranslationUnitVariant();
-				item.Language = targetLanguage;
-				item2.Language = sourceLanguage;
-				item.ID = key4;
-				item2.ID = key3;
-				item.TokenizedString = tokenizedString2;
-				item2.TokenizedString = tokenizedString;
-				translationUnit.Add(item2);
-				translationUnit.Add(item);
-				list.Add(translationUnit);
+				TranslationUnitVariant targetVariant = new TranslationUnitVariant();
+				TranslationUnitVariant sourceVariant = new TranslationUnitVariant();
+				targetVariant.Language = targetLanguage;
+				sourceVariant.Language = sourceLanguage;
+				targetVariant.ID = targetID;
+				sourceVariant.ID = sourceID;
+				targetVariant.TokenizedString = target;
+				sourceVariant.TokenizedString = realSource;
+				translationUnit.Add(sourceVariant);
+				translationUnit.Add(targetVariant);
+				result.Add(translationUnit);
 			}
-			return list;
+			return result;
 		}
 
 		private List<int> GetAllMarkupIDs()
