@@ -2733,16 +2733,16 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		public ICollection<string> UsedLanguageCodes()
 		{
-			string text = "SELECT DISTINCT l.[Code] FROM [Segments] s INNER JOIN [Languages] l ON l.[id] =  s.[language_id]";
-			List<string> list = new List<string>();
+			string sql = "SELECT DISTINCT l.[Code] FROM [Segments] s INNER JOIN [Languages] l ON l.[id] =  s.[language_id]";
+			List<string> languageCodes = new List<string>();
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
 					while (dbDataReader.Read())
 					{
-						list.Add(dbDataReader.GetString(0));
+						languageCodes.Add(dbDataReader.GetString(0));
 					}
 				}
 			}
@@ -2750,34 +2750,34 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return list;
+			return languageCodes;
 		}
 		
 		public IEnumerable<LanguagePair> UsedLanguagePairs()
 		{
-			string text = "SELECT sl.[Code] AS 'Source', tl.[Code] AS 'Target' FROM [Languages] sl, [Languages] tl, (SELECT DISTINCT ss.[language_id] as 'SLang', ts.[language_id] as 'TLang' FROM [Segments] ss, [Segments] ts, [Translations] t WHERE ss.[id] = t.[sourceSegment_id] AND ts.[id] = t.[targetSegment_id]) AS [foo] WHERE sl.[id] = [foo].[SLang] AND tl.[id] = [foo].[TLang]";
-			List<LanguagePair> list = new List<LanguagePair>();
+			string sql = "SELECT sl.[Code] AS 'Source', tl.[Code] AS 'Target' FROM [Languages] sl, [Languages] tl, (SELECT DISTINCT ss.[language_id] as 'SLang', ts.[language_id] as 'TLang' FROM [Segments] ss, [Segments] ts, [Translations] t WHERE ss.[id] = t.[sourceSegment_id] AND ts.[id] = t.[targetSegment_id]) AS [foo] WHERE sl.[id] = [foo].[SLang] AND tl.[id] = [foo].[TLang]";
+			List<LanguagePair> languagePairs = new List<LanguagePair>();
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
 					while (dbDataReader.Read())
 					{
-						string text2 = dbDataReader.GetString(0);
-						string text3 = dbDataReader.GetString(1);
-						LanguagePair item = new LanguagePair(text2, text3);
-						LanguagePair item2 = new LanguagePair(text3, text2);
-						if (item2.SourceLanguage != null && item2.TargetLanguage != null)
+						string source = dbDataReader.GetString(0);
+						string target = dbDataReader.GetString(1);
+						LanguagePair pair = new LanguagePair(source, target);
+						LanguagePair inversePair = new LanguagePair(target, source);
+						if (inversePair.SourceLanguage != null && inversePair.TargetLanguage != null)
 						{
-							int num = list.IndexOf(item2);
-							if (num < 0)
+							int inversePairIndex = languagePairs.IndexOf(inversePair);
+							if (inversePairIndex < 0)
 							{
-								list.Add(item);
+								languagePairs.Add(pair);
 							}
 							else
 							{
-								list[num].IsBidirectional = true;
+								languagePairs[inversePairIndex].IsBidirectional = true;
 							}
 						}
 					}
@@ -2787,32 +2787,32 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return list;
+			return languagePairs;
 		}
 
 		public int ChangeTargetSegment(int translationID, int newTargetID, DateTime updateTime, string creator)
 		{
 			string commandText = "UPDATE [Translations] SET [targetSegment_id] = @newtarg WHERE [id] = @id";
-			int num = -1;
+			int lines = -1;
 			DbConnection myConn = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(commandText, myConn))
 			{
 				AddWithValue(dbCommand, "newtarg", newTargetID);
 				AddWithValue(dbCommand, "id", translationID);
-				num = dbCommand.ExecuteNonQuery();
+				lines = dbCommand.ExecuteNonQuery();
 			}
 			if (myConn != this.Connection)
 			{
 				myConn.Dispose();
 			}
-			return num;
+			return lines;
 		}
 
 		public KeyValuePair<int, int> DeleteTranslation(int translationID)
 		{
 			string commandText = "SELECT [sourceSegment_id] AS 'SourceID', [targetSegment_id] AS 'TargetID' FROM [Translations] WHERE [id] = @id";
-			int key = -1;
-			int value = -1;
+			int sourceID = -1;
+			int targetID = -1;
 
 			DbConnection myConn = this.CreateConnection();
 			try
@@ -2824,8 +2824,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						if (dbReader.Read())
 						{
-							key = dbReader.GetInt32(0);
-							value = dbReader.GetInt32(1);
+							sourceID = dbReader.GetInt32(0);
+							targetID = dbReader.GetInt32(1);
 						}
 					}
 				}
@@ -2833,8 +2833,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				using (DbCommand dbCommand = this.CreateCommand(commandText, myConn))
 				{
 					AddWithValue(dbCommand, "id", translationID);
-					int num = (int)dbCommand.ExecuteNonQuery();
-					if (num == 0){
+					if (dbCommand.ExecuteNonQuery() == 0){
 						return new KeyValuePair<int, int>(-1, -1);
 					}
 				}
@@ -2846,20 +2845,20 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					myConn.Dispose();
 				}
 			}
-			return new KeyValuePair<int, int>(key, value);
+			return new KeyValuePair<int, int>(sourceID, targetID);
 		}
 		
 		public int GetTranslationCountForSegmentWithID(int segid)
 		{
-			string text = "SELECT COUNT(t.[id]) FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
-			int num = -47;
+			string sql = "SELECT COUNT(t.[id]) FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
+			int result = -47;
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				AddWithValue(dbCommand, "id", segid);
 				try
 				{
-					num = (int)dbCommand.ExecuteScalar();
+					result = (int)dbCommand.ExecuteScalar();
 				}
 				catch
 				{
@@ -2870,15 +2869,15 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return num;
+			return result;
 		}
 		
 		public List<int> GetAllTranslationIdForSegmentWithId(int segid)
 		{
 			List<int> result = new List<int>();
-			string text = "SELECT t.[id] FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
+			string sqlQuery = "SELECT t.[id] FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sqlQuery, dbConnection))
 			{
 				dbCommand.Connection = this.Connection;
 				AddWithValue(dbCommand, "id", segid);
@@ -2886,8 +2885,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					while (dbDataReader.Read())
 					{
-						int item = (int)dbDataReader.GetInt32(0);
-						result.Add(item);
+						result.Add(dbDataReader.GetInt32(0));
 					}
 				}
 			}
@@ -2901,12 +2899,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		public void DeleteSegment(int segid)
 		{
 			DeleteMarkup(segid);
-			string text = "DELETE FROM [Segments] WHERE [id] = @id";
+			string sql = "DELETE FROM [Segments] WHERE [id] = @id";
 			DbConnection myConn = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, myConn))
+			using (DbCommand dbCommand = this.CreateCommand(sql, myConn))
 			{
 				AddWithValue(dbCommand, "id", segid);
-				int num = (int)dbCommand.ExecuteNonQuery();
+				dbCommand.ExecuteNonQuery();
 			}
 			if (myConn != this.Connection)
 			{
@@ -2929,10 +2927,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					while (reader.Read())
 					{
-						int key = reader.GetInt32(1);
-						string value = reader.GetString(2);
-						segmentinfo[key] = value;
-						conflictinfo[key] = reader.GetInt32(0);
+						int segid = reader.GetInt32(1);
+						string matchText = reader.GetString(2);
+						segmentinfo[segid] = matchText;
+						conflictinfo[segid] = reader.GetInt32(0);
 					}
 				}
 			}
@@ -2944,9 +2942,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				ITokenizedString segment = BuildSegmentWithMarkup(kvp.Key, kvp.Value);
 				ITokenizedString markupsegment = segment;
-				string source = "";
-				string context = "";
-				ITranslationSuggestion sug = new TranslationSuggestion(null, markupsegment, source, context, conflictinfo[kvp.Key], new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
+				string preContext = "";
+				string postContext = "";
+				ITranslationSuggestion sug = new TranslationSuggestion(null, markupsegment, preContext, postContext, conflictinfo[kvp.Key], new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
 				yield return sug;
 			}
 			yield break;
