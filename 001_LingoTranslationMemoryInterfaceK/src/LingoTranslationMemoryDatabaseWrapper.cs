@@ -2994,7 +2994,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						while (reader.Read())
 						{
-							int max = reader.IsDBNull(0) ? -1 : (int)reader.GetInt32(0);
+							int max = reader.IsDBNull(0) ? -1 : reader.GetInt32(0);
 							maxes.Add(id, max);
 						}
 					}
@@ -3021,8 +3021,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						{
 							while (reader.Read())
 							{
-								int id2 = (int)reader.GetInt32(0);
-								translationTargets.Add(id2);
+								int targetSegmentId = reader.GetInt32(0);
+								translationTargets.Add(targetSegmentId);
 							}
 						}
 					}
@@ -3054,7 +3054,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								while (reader.Read())
 								{
-									int translationId = (int)reader.GetInt32(0);
+									int translationId = reader.GetInt32(0);
 									translationIDs.Add(translationId);
 								}
 							}
@@ -3095,8 +3095,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						{
 							while (reader.Read())
 							{
-								int id2 = (int)reader.GetInt32(0);
-								translationSources.Add(id2);
+								int sourceSegmentId = reader.GetInt32(0);
+								translationSources.Add(sourceSegmentId);
 							}
 						}
 					}
@@ -3128,7 +3128,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								while (reader.Read())
 								{
-									int translationId = (int)reader.GetInt32(0);
+									int translationId = reader.GetInt32(0);
 									translationIDs.Add(translationId);
 								}
 							}
@@ -3393,7 +3393,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					while (reader.Read())
 					{
-						int id = (int)reader.GetInt32(0);
+						int id = reader.GetInt32(0);
 						DateTime? createdDate = reader.GetValue(1) as DateTime?;
 						DateTime? modifiedDate = reader.GetValue(2) as DateTime?;
 						string displayString = reader.GetString(3);
@@ -3423,13 +3423,13 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		public List<LanguagePair> GetLanguagePairs()
 		{
-			List<LanguagePair> list = new List<LanguagePair>();
-			string text = "SELECT DISTINCT sl.[Code] as 'orig', sl.[EnglishName], tl.[Code] as 'trans', tl.[EnglishName] FROM [Translations] as t INNER JOIN [Segments] as ss ON t.[sourceSegment_id] = ss.id INNER JOIN [Segments] as ts ON t.[targetSegment_id] = ts.id INNER JOIN [Languages] as sl ON ss.[language_id] = sl.id INNER JOIN [Languages] as tl ON ts.[language_id] = tl.id ORDER BY 'orig', 'trans'";
+			List<LanguagePair> pairs = new List<LanguagePair>();
+			string sql = "SELECT DISTINCT sl.[Code] as 'orig', sl.[EnglishName], tl.[Code] as 'trans', tl.[EnglishName] FROM [Translations] as t INNER JOIN [Segments] as ss ON t.[sourceSegment_id] = ss.id INNER JOIN [Segments] as ts ON t.[targetSegment_id] = ts.id INNER JOIN [Languages] as sl ON ss.[language_id] = sl.id INNER JOIN [Languages] as tl ON ts.[language_id] = tl.id ORDER BY 'orig', 'trans'";
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
@@ -3449,7 +3449,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								target.Language = target.Code;
 							}
-							list.Add(new LanguagePair(source, target));
+							pairs.Add(new LanguagePair(source, target));
 						}
 					}
 				}
@@ -3464,15 +3464,15 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					dbConnection.Dispose();
 				}
 			}
-			return list;
+			return pairs;
 		}
 
 		public List<string> GetAllValues(string subfield, string container)
 		{
-			string text = "SELECT DISTINCT c.[" + QuoteIdentifier(subfield) + "] FROM [" + QuoteIdentifier(container) + "] c";
-			List<string> list = new List<string>();
+			string cmdText = "SELECT DISTINCT c.[" + QuoteIdentifier(subfield) + "] FROM [" + QuoteIdentifier(container) + "] c";
+			List<string> result = new List<string>();
 			DbConnection dbConnection = this.CreateConnection();
-			DbCommand dbCommand = this.CreateCommand(text, dbConnection);
+			DbCommand dbCommand = this.CreateCommand(cmdText, dbConnection);
 			try
 			{
 				DbDataReader dbDataReader = dbCommand.ExecuteReader();
@@ -3482,7 +3482,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						if (!dbDataReader.IsDBNull(0))
 						{
-							list.Add(dbDataReader.GetString(0));
+							result.Add(dbDataReader.GetString(0));
 						}
 					}
 				}
@@ -3505,7 +3505,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return list;
+			return result;
 		}
 
 		private static string QuoteIdentifier(string name)
