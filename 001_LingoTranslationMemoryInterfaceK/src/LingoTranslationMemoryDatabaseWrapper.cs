@@ -1945,47 +1945,47 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		private IDictionary<int, ITranslationSuggestion> GetExactTranslations(string sourceLanguage, ITokenizedString segment, string targetLanguage, string preContextSource, string postContextSource, FuzzyMatcher matcher)
 		{
-			IDictionary<int, ITranslationSuggestion> dictionary = new Dictionary<int, ITranslationSuggestion>();
-			string text = "SELECT trans.id as 'TransId', trans.CreatedOn as 'TransCreated', trans.Creator as 'TransCreator', s1.Context as 'Context', s1.SegmentText as 'SourceText', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', s2.SegmentText as 'TargetText', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', s2.Context as 'TargetContext' FROM Translations trans, Segments s1, Segments s2 WHERE s1.id = trans.sourceSegment_id AND s2.id = trans.targetSegment_id AND s2.language_id in (SELECT id from Languages WHERE Code LIKE @targetLanguage) AND s1.language_id in (SELECT id from Languages WHERE Code LIKE @sourceLanguage) ";
-			string text2 = "AND s1.SegmentText = @sourceText ORDER BY trans.id ASC";
-			Dictionary<int, KeyValuePair<int, string>> dictionary2 = new Dictionary<int, KeyValuePair<int, string>>();
-			Dictionary<int, KeyValuePair<int, string>> dictionary3 = new Dictionary<int, KeyValuePair<int, string>>();
-			Dictionary<int, KeyValuePair<int, SegmentContext>> dictionary4 = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
-			Dictionary<int, KeyValuePair<int, SegmentContext>> dictionary5 = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
-			List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
-			List<Dictionary<string, DateTime?>> list2 = new List<Dictionary<string, DateTime?>>();
+			IDictionary<int, ITranslationSuggestion> result = new Dictionary<int, ITranslationSuggestion>();
+			string sqlQuery = "SELECT trans.id as 'TransId', trans.CreatedOn as 'TransCreated', trans.Creator as 'TransCreator', s1.Context as 'Context', s1.SegmentText as 'SourceText', s1.id as 'SourceID', s1.CreatedOn as 'SourceCreated', s1.ModifiedOn as 'SourceModified', s1.LastModifier as 'SourceLastModifier', s1.Document as 'SourceDocument', s1.Project as 'SourceProject', s1.Domain as 'SourceDomain', s1.Client as 'SourceClient', s1.Creator as 'SourceCreator', s2.SegmentText as 'TargetText', s2.id as 'TargetID', s2.CreatedOn as 'TargetCreated', s2.ModifiedOn as 'TargetModified', s2.LastModifier as 'TargetLastModifier', s2.Document as 'TargetDocument', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Creator as 'TargetCreator', s2.Context as 'TargetContext' FROM Translations trans, Segments s1, Segments s2 WHERE s1.id = trans.sourceSegment_id AND s2.id = trans.targetSegment_id AND s2.language_id in (SELECT id from Languages WHERE Code LIKE @targetLanguage) AND s1.language_id in (SELECT id from Languages WHERE Code LIKE @sourceLanguage) ";
+			string lastPart = "AND s1.SegmentText = @sourceText ORDER BY trans.id ASC";
+			Dictionary<int, KeyValuePair<int, string>> sourceTranslations = new Dictionary<int, KeyValuePair<int, string>>();
+			Dictionary<int, KeyValuePair<int, string>> targetTranslations = new Dictionary<int, KeyValuePair<int, string>>();
+			Dictionary<int, KeyValuePair<int, SegmentContext>> sourceContexts = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
+			Dictionary<int, KeyValuePair<int, SegmentContext>> targetContexts = new Dictionary<int, KeyValuePair<int, SegmentContext>>();
+			List<Dictionary<string, string>> strings = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> dates = new List<Dictionary<string, DateTime?>>();
 			DbConnection dbConnection = this.CreateConnection();
-			ITokenizedString tokenizedString = segment.Trim();
-			bool flag = tokenizedString.ComparisonString.Contains(TagHelpers.AtomicMarker);
-			bool flag2 = tokenizedString.ComparisonString.Contains(TagHelpers.PlaceholderMarker);
-			string text3 = string.Empty;
-			bool flag3 = flag || flag2;
-			if (flag3)
+			ITokenizedString trimmedSegment = segment.Trim();
+			bool foundNonCoreTag = trimmedSegment.ComparisonString.Contains(TagHelpers.AtomicMarker);
+			bool foundCoreTag = trimmedSegment.ComparisonString.Contains(TagHelpers.PlaceholderMarker);
+			string replacedPlaceholderSource = string.Empty;
+			bool doesContainTags = foundNonCoreTag || foundCoreTag;
+			if (doesContainTags)
 			{
-				text2 = "AND (s1.SegmentText IN (@sourceText, @replacedSourceText)) ORDER BY trans.id ASC";
-				if (flag)
+				lastPart = "AND (s1.SegmentText IN (@sourceText, @replacedSourceText)) ORDER BY trans.id ASC";
+				if (foundNonCoreTag)
 				{
-					text3 = tokenizedString.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker);
+					replacedPlaceholderSource = trimmedSegment.ComparisonString.Replace(TagHelpers.AtomicMarker, TagHelpers.PlaceholderMarker);
 				}
 				else
 				{
-					if (flag2)
+					if (foundCoreTag)
 					{
-						text3 = tokenizedString.ComparisonString.Replace(TagHelpers.PlaceholderMarker, TagHelpers.AtomicMarker);
+						replacedPlaceholderSource = trimmedSegment.ComparisonString.Replace(TagHelpers.PlaceholderMarker, TagHelpers.AtomicMarker);
 					}
 				}
 			}
-			text += text2;
+			sqlQuery += lastPart;
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sqlQuery, dbConnection))
 				{
 					AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
 					AddWithValue(dbCommand, "targetLanguage", targetLanguage);
-					AddWithValue(dbCommand, "sourceText", tokenizedString.ComparisonString);
-					if (flag3)
+					AddWithValue(dbCommand, "sourceText", trimmedSegment.ComparisonString);
+					if (doesContainTags)
 					{
-						AddWithValue(dbCommand, "replacedSourceText", text3);
+						AddWithValue(dbCommand, "replacedSourceText", replacedPlaceholderSource);
 					}
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
@@ -1993,24 +1993,24 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						{
 							if (dbDataReader.FieldCount < 5)
 							{
-								return dictionary;
+								return result;
 							}
-							int key = dbDataReader.GetInt32(0);
-							int key2 = dbDataReader.GetInt32(5);
-							string text4 = dbDataReader.GetString(4).Trim();
-							int num = matcher.MatchSegmentToString(segment, text4);
-							if (num == 100)
+							int transId = dbDataReader.GetInt32(0);
+							int sourceID = dbDataReader.GetInt32(5);
+							string realsourceText = dbDataReader.GetString(4).Trim();
+							int sourceFuzzyScore = matcher.MatchSegmentToString(segment, realsourceText);
+							if (sourceFuzzyScore == 100)
 							{
-								string value = (dbDataReader.IsDBNull(3)) ? "" : dbDataReader.GetString(3);
-								string value2 = dbDataReader.IsDBNull(24) ? "" : dbDataReader.GetString(24);
-								int key3 = dbDataReader.GetInt32(15);
-								string text5 = dbDataReader.GetString(14).Trim();
-								dictionary2[key] = new KeyValuePair<int, string>(key2, text4);
-								dictionary3[key] = new KeyValuePair<int, string>(key3, text5);
-								dictionary4[key] = new KeyValuePair<int, SegmentContext>(key2, new SegmentContext(value));
-								dictionary5[key] = new KeyValuePair<int, SegmentContext>(key3, new SegmentContext(value2));
+								string sourceContext = (dbDataReader.IsDBNull(3)) ? "" : dbDataReader.GetString(3);
+								string targetContext = dbDataReader.IsDBNull(24) ? "" : dbDataReader.GetString(24);
+								int targetID = dbDataReader.GetInt32(15);
+								string targetText = dbDataReader.GetString(14).Trim();
+								sourceTranslations[transId] = new KeyValuePair<int, string>(sourceID, realsourceText);
+								targetTranslations[transId] = new KeyValuePair<int, string>(targetID, targetText);
+								sourceContexts[transId] = new KeyValuePair<int, SegmentContext>(sourceID, new SegmentContext(sourceContext));
+								targetContexts[transId] = new KeyValuePair<int, SegmentContext>(targetID, new SegmentContext(targetContext));
 							}
-							Dictionary<string, string> item = new Dictionary<string, string>
+							Dictionary<string, string> tempStrings = new Dictionary<string, string>
 							{
 								{
 									"transCreator",
@@ -2065,7 +2065,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 									(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
 								}
 							};
-							Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+							Dictionary<string, DateTime?> tempDates = new Dictionary<string, DateTime?>
 							{
 								{
 									"transCreated",
@@ -2088,10 +2088,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 									new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17) )
 								}
 							};
-							if (num == 100)
+							if (sourceFuzzyScore == 100)
 							{
-								list.Add(item);
-								list2.Add(item2);
+								strings.Add(tempStrings);
+								dates.Add(tempDates);
 							}
 						}
 					}
@@ -2104,66 +2104,66 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					dbConnection.Dispose();
 				}
 			}
-			int num2 = 0;
-			foreach (int key4 in dictionary2.Keys)
+			int matchIndex = 0;
+			foreach (int key in sourceTranslations.Keys)
 			{
-				int key5 = dictionary2[key4].Key;
-				string value3 = dictionary2[key4].Value;
-				int key6 = dictionary3[key4].Key;
-				string value4 = dictionary3[key4].Value;
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key5, value3);
-				ITokenizedString tags = BuildSegmentWithMarkup(key6, value4);
+				int realSourceID = sourceTranslations[key].Key;
+				string realsourceText = sourceTranslations[key].Value;
+				int targetID = targetTranslations[key].Key;
+				string targetText = targetTranslations[key].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(realSourceID, realsourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
 				int confirmationLevel = 100;
-				if (dictionary4[key4].Value.GetDbString() != "")
+				if (sourceContexts[key].Value.GetDbString() != "")
 				{
 					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
-					if (dictionary4[key4].Value.ContainsSegmentContext(context))
+					if (sourceContexts[key].Value.ContainsSegmentContext(context))
 					{
-						if (dictionary5[key4].Value.ContainsSegmentContext(context))
+						if (targetContexts[key].Value.ContainsSegmentContext(context))
 						{
 							confirmationLevel = 101;
 						}
 					}
 				}
-				Dictionary<string, string> dictionary6 = list[num2];
-				string tIDCreator = dictionary6["transCreator"];
-				string tSrcPrj = dictionary6["sourceProject"];
-				string tSrcDom = dictionary6["sourceDomain"];
-				string tSrcClt = dictionary6["sourceClient"];
-				string tSrcDoc = dictionary6["sourceDocument"];
-				string tSrcMod = dictionary6["sourceModifier"];
-				string tSrcCreator = dictionary6["sourceCreator"];
-				string tTarPrj = dictionary6["targetProject"];
-				string tTarDom = dictionary6["targetDomain"];
-				string tTarClt = dictionary6["targetClient"];
-				string tTarDoc = dictionary6["targetDocument"];
-				string tTarMod = dictionary6["targetModifier"];
-				string tTarCreator = dictionary6["targetCreator"];
-				Dictionary<string, DateTime?> dictionary7 = list2[num2];
-				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(dictionary7["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(dictionary7["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(dictionary7["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString2, tags, preContextSource, postContextSource, 0, confirmationLevel, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
-				dictionary[key4] = translationSuggestion;
-				num2++;
+				Dictionary<string, string> tempStrings = strings[matchIndex];
+				string tIDCreator = tempStrings["transCreator"];
+				string tSrcPrj = tempStrings["sourceProject"];
+				string tSrcDom = tempStrings["sourceDomain"];
+				string tSrcClt = tempStrings["sourceClient"];
+				string tSrcDoc = tempStrings["sourceDocument"];
+				string tSrcMod = tempStrings["sourceModifier"];
+				string tSrcCreator = tempStrings["sourceCreator"];
+				string tTarPrj = tempStrings["targetProject"];
+				string tTarDom = tempStrings["targetDomain"];
+				string tTarClt = tempStrings["targetClient"];
+				string tTarDoc = tempStrings["targetDocument"];
+				string tTarMod = tempStrings["targetModifier"];
+				string tTarCreator = tempStrings["targetCreator"];
+				Dictionary<string, DateTime?> tempDates = dates[matchIndex];
+				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(tempDates["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(tempDates["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(tempDates["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(tempDates["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(tempDates["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(realSource, target, preContextSource, postContextSource, 0, confirmationLevel, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
+				result[key] = translationSuggestion;
+				matchIndex++;
 			}
-			return dictionary;
+			return result;
 		}
 
 		public IList<ITranslationSuggestion> GetRelevantTranslations(int threshold, string sourceLanguage, ITokenizedString segment, string targetLanguage, string preContextSource, string postContextSource, FuzzyMatcher matcher)
 		{
-			IDictionary<int, ITranslationSuggestion> dictionary = GetExactTranslations(sourceLanguage, segment, targetLanguage, preContextSource, postContextSource, matcher);
-			IList<ITranslationSuggestion> list = new List<ITranslationSuggestion>(dictionary.Values);
-			if (list.Count > 0 || threshold == 100)
+			IDictionary<int, ITranslationSuggestion> exact = GetExactTranslations(sourceLanguage, segment, targetLanguage, preContextSource, postContextSource, matcher);
+			IList<ITranslationSuggestion> result = new List<ITranslationSuggestion>(exact.Values);
+			if (result.Count > 0 || threshold == 100)
 			{
-				return list;
+				return result;
 			}
-			ITokenizedString tokenizedString = segment.Trim();
-			int num = (int)((float)threshold / 100.0 * (float)tokenizedString.Length);
-			int num2 = tokenizedString.Length * 2 - num;
-			int num3 = ((int)((float)tokenizedString.DisplayString.Length * (0.004 * (double) threshold)) > 2)? (int)((float)tokenizedString.DisplayString.Length * (0.004 * (double) threshold)) : 2;
+			ITokenizedString trimmedSegment = segment.Trim();
+			int minLength = (int)((float)threshold / 100.0 * (float)trimmedSegment.Length);
+			int maxLength = trimmedSegment.Length * 2 - minLength;
+			int charsToUse = ((int)((float)trimmedSegment.DisplayString.Length * (0.004 * (double) threshold)) > 2)? (int)((float)trimmedSegment.DisplayString.Length * (0.004 * (double) threshold)) : 2;
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT trans.id, trans.CreatedOn, trans.Creator, ");
 			stringBuilder.Append("s1.Context, s1.SegmentText, s1.id, s1.CreatedOn, s1.ModifiedOn, s1.LastModifier, s1.Document, s1.Project, s1.Domain, s1.Client, s1.Creator, ");
@@ -2177,49 +2177,49 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
             int prepStart = 0;
             int prepInd = 0;
 			stringBuilder.Append("AND (");
-			while (prepStart + num3 < tokenizedString.DisplayString.Length)
+			while (prepStart + charsToUse < trimmedSegment.DisplayString.Length)
 			{
 				stringBuilder.Append("s1.RawText LIKE @preparedRawText" + prepInd + " OR ");
                 prepInd++;
-				prepStart += num3;
+				prepStart += charsToUse;
 			}
             stringBuilder.Append("s1.RawText LIKE @preparedRawText" + prepInd + ") ");
 			stringBuilder.Append("ORDER BY ABS(s1.Length - @segmentLength) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
-			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
-			List<int> list4 = new List<int>();
-			List<Dictionary<string, string>> list5 = new List<Dictionary<string, string>>();
-			List<Dictionary<string, DateTime?>> list6 = new List<Dictionary<string, DateTime?>>();
-			int num4 = threshold;
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> sourceContexts = new List<KeyValuePair<int, SegmentContext>>();
+			List<int> scores = new List<int>();
+			List<Dictionary<string, string>> tempStringDics = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> tempDateDics = new List<Dictionary<string, DateTime?>>();
+			int sortedScore = threshold;
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
 				AddWithValue(dbCommand, "sourceLanguage", sourceLanguage);
 				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
-				AddWithValue(dbCommand, "minLength", num);
-				AddWithValue(dbCommand, "maxLength", num2);
+				AddWithValue(dbCommand, "minLength", minLength);
+				AddWithValue(dbCommand, "maxLength", maxLength);
 				AddWithValue(dbCommand, "segmentLength", segment.Length);
                 prepInd = 0;
                 prepStart = 0;
-				while (prepStart + num3 < tokenizedString.DisplayString.Length)
+				while (prepStart + charsToUse < trimmedSegment.DisplayString.Length)
 				{
-					AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + tokenizedString.DisplayString.Substring(prepStart, num3) + "%");
-					prepStart += num3;
+					AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + trimmedSegment.DisplayString.Substring(prepStart, charsToUse) + "%");
+					prepStart += charsToUse;
                     prepInd++;
 				}
-                int pEnd = num3 < tokenizedString.DisplayString.Length
-                    ? num3 - (tokenizedString.DisplayString.Length - prepStart)
+                int terminalLengthFix = charsToUse < trimmedSegment.DisplayString.Length
+                    ? charsToUse - (trimmedSegment.DisplayString.Length - prepStart)
                     : 0;
-				AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + tokenizedString.DisplayString.Substring(prepStart - pEnd) + "%");
+				AddWithValue(dbCommand, "preparedRawText" + prepInd, "%" + trimmedSegment.DisplayString.Substring(prepStart - terminalLengthFix) + "%");
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num5 = 0;
+					int foundSegments = 0;
 					while (dbDataReader.Read())
 					{
-						int num6 = dbDataReader.GetInt32(5);
-						string text = dbDataReader.GetString(4).Trim();
-						int num7 = matcher.MatchSegmentToString(tokenizedString, text);
-						Dictionary<string, string> item = new Dictionary<string, string>
+						int sourceID = dbDataReader.GetInt32(5);
+						string sourceText = dbDataReader.GetString(4).Trim();
+						int sourceFuzzyScore = matcher.MatchSegmentToString(trimmedSegment, sourceText);
+						Dictionary<string, string> tempStrings = new Dictionary<string, string>
 						{
 							{
 								"transCreator",
@@ -2274,7 +2274,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								(dbDataReader.IsDBNull(23)) ? "" : dbDataReader.GetString(23)
 							}
 						};
-						Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+						Dictionary<string, DateTime?> tempDates = new Dictionary<string, DateTime?>
 						{
 							{
 								"transCreated",
@@ -2297,18 +2297,18 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								new DateTime?((dbDataReader.IsDBNull(17)) ? DateTime.UtcNow : dbDataReader.GetDateTime(17))
 							}
 						};
-						num5++;
-						if (num7 >= num4)
+						foundSegments++;
+						if (sourceFuzzyScore >= sortedScore)
 						{
-							list5.Add(item);
-							list6.Add(item2);
-							int num8 = dbDataReader.GetInt32(15);
-							string text2 = dbDataReader.GetString(14).Trim();
-							list2.Add(new KeyValuePair<int, string>(num6, text));
-							list2.Add(new KeyValuePair<int, string>(num8, text2));
-							list3.Add(new KeyValuePair<int, SegmentContext>(num6, (dbDataReader.IsDBNull(3)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(3))));
-							list4.Add(num7);
-							num4 = num7;
+							tempStringDics.Add(tempStrings);
+							tempDateDics.Add(tempDates);
+							int targetID = dbDataReader.GetInt32(15);
+							string targetText = dbDataReader.GetString(14).Trim();
+							sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+							sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
+							sourceContexts.Add(new KeyValuePair<int, SegmentContext>(sourceID, (dbDataReader.IsDBNull(3)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(3))));
+							scores.Add(sourceFuzzyScore);
+							sortedScore = sourceFuzzyScore;
 						}
 					}
 				}
@@ -2317,53 +2317,53 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num9 = i + 1;
-				int key = list2[i].Key;
-				string value = list2[i].Value;
-				int key2 = list2[num9].Key;
-				string value2 = list2[num9].Value;
-				int num10 = list4[(int)i / 2];
-				Dictionary<string, string> dictionary2 = list5[(int)i / 2];
-				string tIDCreator = dictionary2["transCreator"];
-				string tSrcPrj = dictionary2["sourceProject"];
-				string tSrcDom = dictionary2["sourceDomain"];
-				string tSrcClt = dictionary2["sourceClient"];
-				string tSrcDoc = dictionary2["sourceDocument"];
-				string tSrcMod = dictionary2["sourceModifier"];
-				string tSrcCreator = dictionary2["sourceCreator"];
-				string tTarPrj = dictionary2["targetProject"];
-				string tTarDom = dictionary2["targetDomain"];
-				string tTarClt = dictionary2["targetClient"];
-				string tTarDoc = dictionary2["targetDocument"];
-				string tTarMod = dictionary2["targetModifier"];
-				string tTarCreator = dictionary2["targetCreator"];
-				Dictionary<string, DateTime?> dictionary3 = list6[(int)i / 2];
-				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(dictionary3["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(dictionary3["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
-				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(dictionary3["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key, value);
-				ITokenizedString tags = BuildSegmentWithMarkup(key2, value2);
-				if (!string.IsNullOrEmpty(list3[(int)i / 2].Value.GetDbString()))
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				int score = scores[i / 2];
+				Dictionary<string, string> tempStrings = tempStringDics[i / 2];
+				string tIDCreator = tempStrings["transCreator"];
+				string tSrcPrj = tempStrings["sourceProject"];
+				string tSrcDom = tempStrings["sourceDomain"];
+				string tSrcClt = tempStrings["sourceClient"];
+				string tSrcDoc = tempStrings["sourceDocument"];
+				string tSrcMod = tempStrings["sourceModifier"];
+				string tSrcCreator = tempStrings["sourceCreator"];
+				string tTarPrj = tempStrings["targetProject"];
+				string tTarDom = tempStrings["targetDomain"];
+				string tTarClt = tempStrings["targetClient"];
+				string tTarDoc = tempStrings["targetDocument"];
+				string tTarMod = tempStrings["targetModifier"];
+				string tTarCreator = tempStrings["targetCreator"];
+				Dictionary<string, DateTime?> tempDates = tempDateDics[i / 2];
+				DateTime? tIDCreated = new DateTime?(DateTime.SpecifyKind(tempDates["transCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcCreated = new DateTime?(DateTime.SpecifyKind(tempDates["sourceCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tSrcModified = new DateTime?(DateTime.SpecifyKind(tempDates["sourceModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarCreated = new DateTime?(DateTime.SpecifyKind(tempDates["targetCreated"].Value, DateTimeKind.Utc).ToLocalTime());
+				DateTime? tTarModified = new DateTime?(DateTime.SpecifyKind(tempDates["targetModified"].Value, DateTimeKind.Utc).ToLocalTime());
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
+				if (!string.IsNullOrEmpty(sourceContexts[i / 2].Value.GetDbString()))
 				{
 					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
-					if (list3[(int)i / 2].Value.ContainsSegmentContext(context))
+					if (sourceContexts[i / 2].Value.ContainsSegmentContext(context))
 					{
-						num10++;
+						score++;
 					}
 				}
-				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString2, tags, preContextSource, postContextSource, 0, num10, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
-				list.Add(translationSuggestion);
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(realSource, target, preContextSource, postContextSource, 0, score, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name), tIDCreated, tIDCreator, tSrcCreated, tSrcModified, tSrcPrj, tSrcDom, tSrcClt, tSrcDoc, tSrcMod, tSrcCreator, tTarCreated, tTarModified, tTarPrj, tTarDom, tTarClt, tTarDoc, tTarMod, tTarCreator);
+				result.Add(translationSuggestion);
 			}
-			return list;
+			return result;
 		}
 
 		public IList<ITranslationSuggestion> GetSubsegmentMatches(string sourceLanguage, string subsegment, string targetLanguage, string preContextSource, string postContextSource, bool searchTarget, bool contains)
 		{
-			IList<ITranslationSuggestion> list = new List<ITranslationSuggestion>();
+			IList<ITranslationSuggestion> result = new List<ITranslationSuggestion>();
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT TOP 100 trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID', s1.Context ");
 			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
@@ -2400,8 +2400,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				}
 			}
 			stringBuilder.Append("ORDER BY ABS(s1.Length) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
-			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> sourceContexts = new List<KeyValuePair<int, SegmentContext>>();
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
@@ -2410,18 +2410,18 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue(dbCommand, "preparedRawText", "%" + subsegment + "%");
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num = 0;
-					while (dbDataReader.Read() && num < 100)
+					int foundSegments = 0;
+					while (dbDataReader.Read() && foundSegments < 100)
 					{
-						int key = dbDataReader.GetInt32(3);
-						string text = dbDataReader.GetString(1).Trim();
-						num++;
-						int key2 = dbDataReader.GetInt32(4);
-						string text2 = dbDataReader.GetString(2).Trim();
-						string text3 = (dbDataReader.IsDBNull(5)) ? "" : dbDataReader.GetString(5).Trim();
-						list2.Add(new KeyValuePair<int, string>(key, text));
-						list2.Add(new KeyValuePair<int, string>(key2, text2));
-						list3.Add(new KeyValuePair<int, SegmentContext>(key, new SegmentContext(text3)));
+						int sourceID = dbDataReader.GetInt32(3);
+						string sourceText = dbDataReader.GetString(1).Trim();
+						foundSegments++;
+						int targetID = dbDataReader.GetInt32(4);
+						string targetText = dbDataReader.GetString(2).Trim();
+						string sourceContext = (dbDataReader.IsDBNull(5)) ? "" : dbDataReader.GetString(5).Trim();
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
+						sourceContexts.Add(new KeyValuePair<int, SegmentContext>(sourceID, new SegmentContext(sourceContext)));
 					}
 				}
 			}
@@ -2429,25 +2429,24 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num2 = i + 1;
-				int key3 = list2[i].Key;
-				string value = list2[i].Value;
-				int key5 = list2[num2].Key;
-				string value3 = list2[num2].Value;
-				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
-				ITokenizedString tags = BuildSegmentWithMarkup(key5, value3);
-				SegmentContext segmentContext = list3[(int)i / 2].Value;
-				if (!string.IsNullOrEmpty(segmentContext.GetDbString()))
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
+				if (!string.IsNullOrEmpty(sourceContexts[i / 2].Value.GetDbString()))
 				{
 					SegmentContext context = new SegmentContext(preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant());
-					list3[(int)i / 2].Value.ContainsSegmentContext(context);
+					sourceContexts[i / 2].Value.ContainsSegmentContext(context);
 				}
-				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(tokenizedString, tags, preContextSource, postContextSource, 0, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
-				list.Add(translationSuggestion);
+				ITranslationSuggestion translationSuggestion = new TranslationSuggestion(realSource, target, preContextSource, postContextSource, 0, new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
+				result.Add(translationSuggestion);
 			}
-			return list;
+			return result;
 		}
 
 		public IList<TranslationUnit> FindExactSegmentPairs(string sourceLanguage, string targetLanguage, bool isDBUpdate)
@@ -2456,7 +2455,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			IList<TranslationUnit> list = new List<TranslationUnit>();
+			IList<TranslationUnit> result = new List<TranslationUnit>();
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID', s1.Context as 'Context', ");
 			stringBuilder.Append("trans.Creator as 'TransCreator', trans.CreatedOn as 'TransDateCreated', s2.Creator as 'TargetCreator', s2.Project as 'TargetProject', s2.Domain as 'TargetDomain', s2.Client as 'TargetClient', s2.Document as 'TargetDocument', s2.LastModifier as 'TargetLastModifier', s2.CreatedOn as 'TargetCreatedOn', s2.ModifiedOn as 'TargetDateModified', ");
@@ -2466,10 +2465,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
 			stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
 			stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
-			List<KeyValuePair<int, SegmentContext>> list3 = new List<KeyValuePair<int, SegmentContext>>();
-			List<Dictionary<string, string>> list4 = new List<Dictionary<string, string>>();
-			List<Dictionary<string, DateTime?>> list5 = new List<Dictionary<string, DateTime?>>();
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, SegmentContext>> contexts = new List<KeyValuePair<int, SegmentContext>>();
+			List<Dictionary<string, string>> preTmxStrings = new List<Dictionary<string, string>>();
+			List<Dictionary<string, DateTime?>> preTmxDates = new List<Dictionary<string, DateTime?>>();
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
@@ -2477,12 +2476,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num = 0;
+					int foundSegments = 0;
 					while (dbDataReader.Read())
 					{
-						int key = dbDataReader.GetInt32(3);
-						string text = dbDataReader.GetString(1).Trim();
-						Dictionary<string, string> item = new Dictionary<string, string>
+						int sourceID = dbDataReader.GetInt32(3);
+						string sourceText = dbDataReader.GetString(1).Trim();
+						Dictionary<string, string> tempStrings = new Dictionary<string, string>
 						{
 							{
 								"transCreator",
@@ -2537,7 +2536,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								(dbDataReader.IsDBNull(21)) ? "" : dbDataReader.GetString(21)
 							}
 						};
-						Dictionary<string, DateTime?> item2 = new Dictionary<string, DateTime?>
+						Dictionary<string, DateTime?> tempDates = new Dictionary<string, DateTime?>
 						{
 							{
 								"transCreated",
@@ -2560,14 +2559,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 								new DateTime?(dbDataReader.GetDateTime(23))
 							}
 						};
-						list5.Add(item2);
-						list4.Add(item);
-						num++;
-						int key2 = dbDataReader.GetInt32(4);
-						string text2 = dbDataReader.GetString(2).Trim();
-						list2.Add(new KeyValuePair<int, string>(key, text));
-						list2.Add(new KeyValuePair<int, string>(key2, text2));
-						list3.Add(new KeyValuePair<int, SegmentContext>(key, (dbDataReader.IsDBNull(5)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(5))));
+						preTmxDates.Add(tempDates);
+						preTmxStrings.Add(tempStrings);
+						foundSegments++;
+						int targetID = dbDataReader.GetInt32(4);
+						string targetText = dbDataReader.GetString(2).Trim();
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
+						contexts.Add(new KeyValuePair<int, SegmentContext>(sourceID, (dbDataReader.IsDBNull(5)) ? new SegmentContext() : new SegmentContext(dbDataReader.GetString(5))));
 					}
 				}
 			}
@@ -2575,54 +2574,53 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num2 = i + 1;
-				int key3 = list2[i].Key;
-				string value = list2[i].Value;
-				int key4 = list2[num2].Key;
-				string value2 = list2[num2].Value;
-				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key4, value2);
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
 				TranslationUnit translationUnit = new TranslationUnit();
-				Dictionary<string, string> dictionary = list4[(int)i / 2];
-				Dictionary<string, DateTime?> dictionary2 = list5[(int)i / 2];
-				translationUnit.CreationId = dictionary["transCreator"];
-				translationUnit.CreationDate = dictionary2["transCreated"];
-				TranslationUnitVariant item3 = new TranslationUnitVariant();
-				TranslationUnitVariant item4 = new TranslationUnitVariant();
-				item3.Language = targetLanguage;
-				item4.Language = sourceLanguage;
-				item3.ID = key4;
-				item4.ID = key3;
-				item3.TokenizedString = tokenizedString2;
-				item4.TokenizedString = tokenizedString;
-				item3.ChangeDate = dictionary2["targetDateModified"];
-				item4.ChangeDate = dictionary2["sourceDateModified"];
-				item3.Client = dictionary["targetClient"];
-				item4.Client = dictionary["sourceClient"];
-				item3.CreationDate = dictionary2["targetCreatedOn"];
-				item4.CreationDate = dictionary2["sourceCreatedOn"];
-				item3.Creator = dictionary["targetCreator"];
-				item4.Creator = dictionary["sourceCreator"];
-				item3.Document = dictionary["targetDocument"];
-				item4.Document = dictionary["sourceDocument"];
-				item3.Domain = dictionary["targetDomain"];
-				item4.Domain = dictionary["sourceDomain"];
-				item3.LastModifier = dictionary["targetLastModifier"];
-				item4.LastModifier = dictionary["sourceLastModifier"];
-				item3.Project = dictionary["targetProject"];
-				item4.Project = dictionary["sourceProject"];
-				SegmentContext segmentContext = list3[(int)i / 2].Value;
-				if (!string.IsNullOrEmpty(segmentContext.GetDbString()))
+				Dictionary<string, string> preString = preTmxStrings[i / 2];
+				Dictionary<string, DateTime?> preDate = preTmxDates[i / 2];
+				translationUnit.CreationId = preString["transCreator"];
+				translationUnit.CreationDate = preDate["transCreated"];
+				TranslationUnitVariant targetVariant = new TranslationUnitVariant();
+				TranslationUnitVariant sourceVariant = new TranslationUnitVariant();
+				targetVariant.Language = targetLanguage;
+				sourceVariant.Language = sourceLanguage;
+				targetVariant.ID = targetID;
+				sourceVariant.ID = sourceID;
+				targetVariant.TokenizedString = target;
+				sourceVariant.TokenizedString = realSource;
+				targetVariant.ChangeDate = preDate["targetDateModified"];
+				sourceVariant.ChangeDate = preDate["sourceDateModified"];
+				targetVariant.Client = preString["targetClient"];
+				sourceVariant.Client = preString["sourceClient"];
+				targetVariant.CreationDate = preDate["targetCreatedOn"];
+				sourceVariant.CreationDate = preDate["sourceCreatedOn"];
+				targetVariant.Creator = preString["targetCreator"];
+				sourceVariant.Creator = preString["sourceCreator"];
+				targetVariant.Document = preString["targetDocument"];
+				sourceVariant.Document = preString["sourceDocument"];
+				targetVariant.Domain = preString["targetDomain"];
+				sourceVariant.Domain = preString["sourceDomain"];
+				targetVariant.LastModifier = preString["targetLastModifier"];
+				sourceVariant.LastModifier = preString["sourceLastModifier"];
+				targetVariant.Project = preString["targetProject"];
+				sourceVariant.Project = preString["sourceProject"];
+				if (!string.IsNullOrEmpty(contexts[i / 2].Value.GetDbString()))
 				{
-					translationUnit.Context = list3[(int)i / 2].Value.GetDbString();
+					translationUnit.Context = contexts[i / 2].Value.GetDbString();
 				}
-				translationUnit.Add(item4);
-				translationUnit.Add(item3);
-				list.Add(translationUnit);
+				translationUnit.Add(sourceVariant);
+				translationUnit.Add(targetVariant);
+				result.Add(translationUnit);
 			}
-			return list;
+			return result;
 		}
 		
 		public IList<TranslationUnit> FindExactSegmentPairsOld(string sourceLanguage, string targetLanguage, bool isDBUpdate)
@@ -2631,7 +2629,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			IList<TranslationUnit> list = new List<TranslationUnit>();
+			IList<TranslationUnit> result = new List<TranslationUnit>();
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("SELECT trans.id as 'SuggestionID', s1.SegmentText as 'SourceSegment', s2.SegmentText as 'TargetSegment', s1.id as 'SourceID', s2.id as 'TargetID' ");
 			stringBuilder.Append("FROM Translations trans, Segments s1, Segments s2 ");
@@ -2639,7 +2637,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			stringBuilder.Append("AND s2.id = trans.targetSegment_id ");
 			stringBuilder.Append("AND s1.language_id in (SELECT id from Languages WHERE Code = @sourceLanguage) ");
 			stringBuilder.Append("AND s2.language_id in (SELECT id from Languages WHERE Code = @targetLanguage) ");
-			List<KeyValuePair<int, string>> list2 = new List<KeyValuePair<int, string>>();
+			List<KeyValuePair<int, string>> sourceAndTargetSegments = new List<KeyValuePair<int, string>>();
 			DbConnection dbConnection = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(stringBuilder.ToString(), dbConnection))
 			{
@@ -2647,16 +2645,16 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue(dbCommand, "targetLanguage", targetLanguage);
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
-					int num = 0;
+					int foundSegments = 0;
 					while (dbDataReader.Read())
 					{
-						int key = dbDataReader.GetInt32(3);
-						string text = dbDataReader.GetString(1).Trim();
-						num++;
-						int key2 = dbDataReader.GetInt32(4);
-						string text2 = dbDataReader.GetString(2).Trim();
-						list2.Add(new KeyValuePair<int, string>(key, text));
-						list2.Add(new KeyValuePair<int, string>(key2, text2));
+						int sourceID = dbDataReader.GetInt32(3);
+						string sourceText = dbDataReader.GetString(1).Trim();
+						foundSegments++;
+						int targetID = dbDataReader.GetInt32(4);
+						string targetText = dbDataReader.GetString(2).Trim();
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(sourceID, sourceText));
+						sourceAndTargetSegments.Add(new KeyValuePair<int, string>(targetID, targetText));
 					}
 				}
 			}
@@ -2664,29 +2662,29 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			for (int i = 0; i < list2.Count; i += 2)
+			for (int i = 0; i < sourceAndTargetSegments.Count; i += 2)
 			{
-				int num2 = i + 1;
-				int key3 = list2[i].Key;
-				string value = list2[i].Value;
-				int key4 = list2[num2].Key;
-				string value2 = list2[num2].Value;
-				ITokenizedString tokenizedString = BuildSegmentWithMarkup(key3, value);
-				ITokenizedString tokenizedString2 = BuildSegmentWithMarkup(key4, value2);
+				int offset = i + 1;
+				int sourceID = sourceAndTargetSegments[i].Key;
+				string sourceText = sourceAndTargetSegments[i].Value;
+				int targetID = sourceAndTargetSegments[offset].Key;
+				string targetText = sourceAndTargetSegments[offset].Value;
+				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
+				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
 				TranslationUnit translationUnit = new TranslationUnit();
-				TranslationUnitVariant item = new TranslationUnitVariant();
-				TranslationUnitVariant item2 = new TranslationUnitVariant();
-				item.Language = targetLanguage;
-				item2.Language = sourceLanguage;
-				item.ID = key4;
-				item2.ID = key3;
-				item.TokenizedString = tokenizedString2;
-				item2.TokenizedString = tokenizedString;
-				translationUnit.Add(item2);
-				translationUnit.Add(item);
-				list.Add(translationUnit);
+				TranslationUnitVariant targetVariant = new TranslationUnitVariant();
+				TranslationUnitVariant sourceVariant = new TranslationUnitVariant();
+				targetVariant.Language = targetLanguage;
+				sourceVariant.Language = sourceLanguage;
+				targetVariant.ID = targetID;
+				sourceVariant.ID = sourceID;
+				targetVariant.TokenizedString = target;
+				sourceVariant.TokenizedString = realSource;
+				translationUnit.Add(sourceVariant);
+				translationUnit.Add(targetVariant);
+				result.Add(translationUnit);
 			}
-			return list;
+			return result;
 		}
 
 		private List<int> GetAllMarkupIDs()
@@ -2733,16 +2731,16 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		public ICollection<string> UsedLanguageCodes()
 		{
-			string text = "SELECT DISTINCT l.[Code] FROM [Segments] s INNER JOIN [Languages] l ON l.[id] =  s.[language_id]";
-			List<string> list = new List<string>();
+			string sql = "SELECT DISTINCT l.[Code] FROM [Segments] s INNER JOIN [Languages] l ON l.[id] =  s.[language_id]";
+			List<string> languageCodes = new List<string>();
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
 					while (dbDataReader.Read())
 					{
-						list.Add(dbDataReader.GetString(0));
+						languageCodes.Add(dbDataReader.GetString(0));
 					}
 				}
 			}
@@ -2750,34 +2748,34 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return list;
+			return languageCodes;
 		}
 		
 		public IEnumerable<LanguagePair> UsedLanguagePairs()
 		{
-			string text = "SELECT sl.[Code] AS 'Source', tl.[Code] AS 'Target' FROM [Languages] sl, [Languages] tl, (SELECT DISTINCT ss.[language_id] as 'SLang', ts.[language_id] as 'TLang' FROM [Segments] ss, [Segments] ts, [Translations] t WHERE ss.[id] = t.[sourceSegment_id] AND ts.[id] = t.[targetSegment_id]) AS [foo] WHERE sl.[id] = [foo].[SLang] AND tl.[id] = [foo].[TLang]";
-			List<LanguagePair> list = new List<LanguagePair>();
+			string sql = "SELECT sl.[Code] AS 'Source', tl.[Code] AS 'Target' FROM [Languages] sl, [Languages] tl, (SELECT DISTINCT ss.[language_id] as 'SLang', ts.[language_id] as 'TLang' FROM [Segments] ss, [Segments] ts, [Translations] t WHERE ss.[id] = t.[sourceSegment_id] AND ts.[id] = t.[targetSegment_id]) AS [foo] WHERE sl.[id] = [foo].[SLang] AND tl.[id] = [foo].[TLang]";
+			List<LanguagePair> languagePairs = new List<LanguagePair>();
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 				{
 					while (dbDataReader.Read())
 					{
-						string text2 = dbDataReader.GetString(0);
-						string text3 = dbDataReader.GetString(1);
-						LanguagePair item = new LanguagePair(text2, text3);
-						LanguagePair item2 = new LanguagePair(text3, text2);
-						if (item2.SourceLanguage != null && item2.TargetLanguage != null)
+						string source = dbDataReader.GetString(0);
+						string target = dbDataReader.GetString(1);
+						LanguagePair pair = new LanguagePair(source, target);
+						LanguagePair inversePair = new LanguagePair(target, source);
+						if (inversePair.SourceLanguage != null && inversePair.TargetLanguage != null)
 						{
-							int num = list.IndexOf(item2);
-							if (num < 0)
+							int inversePairIndex = languagePairs.IndexOf(inversePair);
+							if (inversePairIndex < 0)
 							{
-								list.Add(item);
+								languagePairs.Add(pair);
 							}
 							else
 							{
-								list[num].IsBidirectional = true;
+								languagePairs[inversePairIndex].IsBidirectional = true;
 							}
 						}
 					}
@@ -2787,32 +2785,32 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return list;
+			return languagePairs;
 		}
 
 		public int ChangeTargetSegment(int translationID, int newTargetID, DateTime updateTime, string creator)
 		{
 			string commandText = "UPDATE [Translations] SET [targetSegment_id] = @newtarg WHERE [id] = @id";
-			int num = -1;
+			int lines = -1;
 			DbConnection myConn = this.CreateConnection();
 			using (DbCommand dbCommand = this.CreateCommand(commandText, myConn))
 			{
 				AddWithValue(dbCommand, "newtarg", newTargetID);
 				AddWithValue(dbCommand, "id", translationID);
-				num = dbCommand.ExecuteNonQuery();
+				lines = dbCommand.ExecuteNonQuery();
 			}
 			if (myConn != this.Connection)
 			{
 				myConn.Dispose();
 			}
-			return num;
+			return lines;
 		}
 
 		public KeyValuePair<int, int> DeleteTranslation(int translationID)
 		{
 			string commandText = "SELECT [sourceSegment_id] AS 'SourceID', [targetSegment_id] AS 'TargetID' FROM [Translations] WHERE [id] = @id";
-			int key = -1;
-			int value = -1;
+			int sourceID = -1;
+			int targetID = -1;
 
 			DbConnection myConn = this.CreateConnection();
 			try
@@ -2824,8 +2822,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						if (dbReader.Read())
 						{
-							key = dbReader.GetInt32(0);
-							value = dbReader.GetInt32(1);
+							sourceID = dbReader.GetInt32(0);
+							targetID = dbReader.GetInt32(1);
 						}
 					}
 				}
@@ -2833,8 +2831,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				using (DbCommand dbCommand = this.CreateCommand(commandText, myConn))
 				{
 					AddWithValue(dbCommand, "id", translationID);
-					int num = (int)dbCommand.ExecuteNonQuery();
-					if (num == 0){
+					if (dbCommand.ExecuteNonQuery() == 0){
 						return new KeyValuePair<int, int>(-1, -1);
 					}
 				}
@@ -2846,20 +2843,20 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					myConn.Dispose();
 				}
 			}
-			return new KeyValuePair<int, int>(key, value);
+			return new KeyValuePair<int, int>(sourceID, targetID);
 		}
 		
 		public int GetTranslationCountForSegmentWithID(int segid)
 		{
-			string text = "SELECT COUNT(t.[id]) FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
-			int num = -47;
+			string sql = "SELECT COUNT(t.[id]) FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
+			int result = -47;
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				AddWithValue(dbCommand, "id", segid);
 				try
 				{
-					num = (int)dbCommand.ExecuteScalar();
+					result = (int)dbCommand.ExecuteScalar();
 				}
 				catch
 				{
@@ -2870,15 +2867,15 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return num;
+			return result;
 		}
 		
 		public List<int> GetAllTranslationIdForSegmentWithId(int segid)
 		{
 			List<int> result = new List<int>();
-			string text = "SELECT t.[id] FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
+			string sqlQuery = "SELECT t.[id] FROM [Segments] s, [Translations] t WHERE s.id = @id AND (s.id = t.[sourceSegment_id] or s.id = t.[targetSegment_id])";
 			DbConnection dbConnection = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+			using (DbCommand dbCommand = this.CreateCommand(sqlQuery, dbConnection))
 			{
 				dbCommand.Connection = this.Connection;
 				AddWithValue(dbCommand, "id", segid);
@@ -2886,8 +2883,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					while (dbDataReader.Read())
 					{
-						int item = (int)dbDataReader.GetInt32(0);
-						result.Add(item);
+						result.Add(dbDataReader.GetInt32(0));
 					}
 				}
 			}
@@ -2901,12 +2897,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		public void DeleteSegment(int segid)
 		{
 			DeleteMarkup(segid);
-			string text = "DELETE FROM [Segments] WHERE [id] = @id";
+			string sql = "DELETE FROM [Segments] WHERE [id] = @id";
 			DbConnection myConn = this.CreateConnection();
-			using (DbCommand dbCommand = this.CreateCommand(text, myConn))
+			using (DbCommand dbCommand = this.CreateCommand(sql, myConn))
 			{
 				AddWithValue(dbCommand, "id", segid);
-				int num = (int)dbCommand.ExecuteNonQuery();
+				dbCommand.ExecuteNonQuery();
 			}
 			if (myConn != this.Connection)
 			{
@@ -2929,10 +2925,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					while (reader.Read())
 					{
-						int key = reader.GetInt32(1);
-						string value = reader.GetString(2);
-						segmentinfo[key] = value;
-						conflictinfo[key] = reader.GetInt32(0);
+						int segid = reader.GetInt32(1);
+						string matchText = reader.GetString(2);
+						segmentinfo[segid] = matchText;
+						conflictinfo[segid] = reader.GetInt32(0);
 					}
 				}
 			}
@@ -2944,9 +2940,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				ITokenizedString segment = BuildSegmentWithMarkup(kvp.Key, kvp.Value);
 				ITokenizedString markupsegment = segment;
-				string source = "";
-				string context = "";
-				ITranslationSuggestion sug = new TranslationSuggestion(null, markupsegment, source, context, conflictinfo[kvp.Key], new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
+				string preContext = "";
+				string postContext = "";
+				ITranslationSuggestion sug = new TranslationSuggestion(null, markupsegment, preContext, postContext, conflictinfo[kvp.Key], new Url("lingo:" + base.ServerName.Replace("\\", "/") + "/" + base.Name));
 				yield return sug;
 			}
 			yield break;
@@ -2996,7 +2992,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						while (reader.Read())
 						{
-							int max = reader.IsDBNull(0) ? -1 : (int)reader.GetInt32(0);
+							int max = reader.IsDBNull(0) ? -1 : reader.GetInt32(0);
 							maxes.Add(id, max);
 						}
 					}
@@ -3023,8 +3019,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						{
 							while (reader.Read())
 							{
-								int id2 = (int)reader.GetInt32(0);
-								translationTargets.Add(id2);
+								int targetSegmentId = reader.GetInt32(0);
+								translationTargets.Add(targetSegmentId);
 							}
 						}
 					}
@@ -3056,7 +3052,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								while (reader.Read())
 								{
-									int translationId = (int)reader.GetInt32(0);
+									int translationId = reader.GetInt32(0);
 									translationIDs.Add(translationId);
 								}
 							}
@@ -3097,8 +3093,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						{
 							while (reader.Read())
 							{
-								int id2 = (int)reader.GetInt32(0);
-								translationSources.Add(id2);
+								int sourceSegmentId = reader.GetInt32(0);
+								translationSources.Add(sourceSegmentId);
 							}
 						}
 					}
@@ -3130,7 +3126,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								while (reader.Read())
 								{
-									int translationId = (int)reader.GetInt32(0);
+									int translationId = reader.GetInt32(0);
 									translationIDs.Add(translationId);
 								}
 							}
@@ -3395,7 +3391,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					while (reader.Read())
 					{
-						int id = (int)reader.GetInt32(0);
+						int id = reader.GetInt32(0);
 						DateTime? createdDate = reader.GetValue(1) as DateTime?;
 						DateTime? modifiedDate = reader.GetValue(2) as DateTime?;
 						string displayString = reader.GetString(3);
@@ -3425,13 +3421,13 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		
 		public List<LanguagePair> GetLanguagePairs()
 		{
-			List<LanguagePair> list = new List<LanguagePair>();
-			string text = "SELECT DISTINCT sl.[Code] as 'orig', sl.[EnglishName], tl.[Code] as 'trans', tl.[EnglishName] FROM [Translations] as t INNER JOIN [Segments] as ss ON t.[sourceSegment_id] = ss.id INNER JOIN [Segments] as ts ON t.[targetSegment_id] = ts.id INNER JOIN [Languages] as sl ON ss.[language_id] = sl.id INNER JOIN [Languages] as tl ON ts.[language_id] = tl.id ORDER BY 'orig', 'trans'";
+			List<LanguagePair> pairs = new List<LanguagePair>();
+			string sql = "SELECT DISTINCT sl.[Code] as 'orig', sl.[EnglishName], tl.[Code] as 'trans', tl.[EnglishName] FROM [Translations] as t INNER JOIN [Segments] as ss ON t.[sourceSegment_id] = ss.id INNER JOIN [Segments] as ts ON t.[targetSegment_id] = ts.id INNER JOIN [Languages] as sl ON ss.[language_id] = sl.id INNER JOIN [Languages] as tl ON ts.[language_id] = tl.id ORDER BY 'orig', 'trans'";
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
 			{
-				using (DbCommand dbCommand = this.CreateCommand(text, dbConnection))
+				using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 				{
 					using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
 					{
@@ -3451,7 +3447,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								target.Language = target.Code;
 							}
-							list.Add(new LanguagePair(source, target));
+							pairs.Add(new LanguagePair(source, target));
 						}
 					}
 				}
@@ -3466,15 +3462,15 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					dbConnection.Dispose();
 				}
 			}
-			return list;
+			return pairs;
 		}
 
 		public List<string> GetAllValues(string subfield, string container)
 		{
-			string text = "SELECT DISTINCT c.[" + QuoteIdentifier(subfield) + "] FROM [" + QuoteIdentifier(container) + "] c";
-			List<string> list = new List<string>();
+			string cmdText = "SELECT DISTINCT c.[" + QuoteIdentifier(subfield) + "] FROM [" + QuoteIdentifier(container) + "] c";
+			List<string> result = new List<string>();
 			DbConnection dbConnection = this.CreateConnection();
-			DbCommand dbCommand = this.CreateCommand(text, dbConnection);
+			DbCommand dbCommand = this.CreateCommand(cmdText, dbConnection);
 			try
 			{
 				DbDataReader dbDataReader = dbCommand.ExecuteReader();
@@ -3484,7 +3480,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					{
 						if (!dbDataReader.IsDBNull(0))
 						{
-							list.Add(dbDataReader.GetString(0));
+							result.Add(dbDataReader.GetString(0));
 						}
 					}
 				}
@@ -3507,7 +3503,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				dbConnection.Dispose();
 			}
-			return list;
+			return result;
 		}
 
 		private static string QuoteIdentifier(string name)
