@@ -236,10 +236,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 		}
 		public string SourceLanguage {
 			get {
-				string ensure = Root.GetAttributeString("srclang", string.Empty);
-				if (string.IsNullOrEmpty(ensure))
+				string lang = Root.GetAttributeString("srclang", string.Empty);
+				if (string.IsNullOrEmpty(lang))
 					return null;
-				return ensure.ToLowerInvariant();
+				return lang.ToLowerInvariant();
 			}
 			set {
 				if (string.IsNullOrEmpty(value)) {
@@ -256,10 +256,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 
 		public string CreationId {
 			get {
-				string ensure = Root.GetAttributeString("creationid", string.Empty);
-				if (string.IsNullOrEmpty(ensure))
+				string creationId = Root.GetAttributeString("creationid", string.Empty);
+				if (string.IsNullOrEmpty(creationId))
 					return null;
-				return ensure;
+				return creationId;
 			}
 			set {
 				Root.SetAttributeString("creationid", value);
@@ -372,10 +372,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 			XmlNodeCreator xnc = XmlNodeCreator.SafeCreate("tu");
             Root = xnc.Node;
 			mVariants = new List<TranslationUnitVariant>(2);
-			TranslationUnitVariant enVNode = new TranslationUnitVariant(sourceLanguage, translation.SourceSegment);
-			TranslationUnitVariant frVNode = new TranslationUnitVariant(targetLanguage, translation.TargetSegment);
-			mVariants.Add(enVNode);
-			mVariants.Add(frVNode);
+			TranslationUnitVariant sourceVariant = new TranslationUnitVariant(sourceLanguage, translation.SourceSegment);
+			TranslationUnitVariant targetVariant = new TranslationUnitVariant(targetLanguage, translation.TargetSegment);
+			mVariants.Add(sourceVariant);
+			mVariants.Add(targetVariant);
 			mRank = translation.Rank;
 			this.SourceLanguage = sourceLanguage; //we use srclang now, the whole indexing thing was kind of messy.
 		}
@@ -406,8 +406,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 				AddProp("x-context", mContext);
 			
 				foreach (TranslationUnitVariant tuv in mVariants) {
-					XmlNode xn = tuv.ToXml();
-					Root.AppendChildWithClone(xn);
+					Root.AppendChildWithClone(tuv.ToXml());
 				}
 			
 			return Root;
@@ -424,11 +423,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 		}
 
 		private string ParseProp(XmlNode n, string type) {
-			XmlNode pop = n.LookupChildWithAttribute("prop", "type", type);
-			if (pop == null) {
+			XmlNode prop = n.LookupChildWithAttribute("prop", "type", type);
+			if (prop == null) {
 				return "";
 			} else {
-				return pop.InnerText;
+				return prop.InnerText;
 			}
 		}
 
