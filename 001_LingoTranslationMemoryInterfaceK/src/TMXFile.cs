@@ -171,10 +171,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 
 		public string SourceLanguage {
 			get {
-				string ensure = Header.GetAttributeString("srclang", "*all*").ToLowerInvariant();
-				if (ensure == "*all*")
+				string lang = Header.GetAttributeString("srclang", "*all*").ToLowerInvariant();
+				if (lang == "*all*")
 					return null;
-				return ensure;
+				return lang;
 			}
 			set {
 				string lang;
@@ -318,8 +318,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 			SourceUrl = url;
 			MemoryStream stream = uncached ? SaveToMemoryAlreadyUncached(url) : SaveToMemory(url);
 			//stream gets closed in WriteToDisk
-			bool success = FileSystem.Shared.TryWriteToDisk(stream, url);
-			return success;
+			return FileSystem.Shared.TryWriteToDisk(stream, url);
 		}
 
 		public virtual MemoryStream SaveToMemoryAlreadyUncached(IUrl url) {
