@@ -236,7 +236,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		//===============================================================
 		// AddSchemaVersion
-		protected void AddSchemaVersion(DatabaseWrapper dw, int p)
+		protected void AddSchemaVersion(DatabaseWrapper dw, int version)
 		{
 			string sql = "INSERT INTO [Admin] ([SchemaVersion]) VALUES (@version)";
 
@@ -245,7 +245,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			dw.BeginTransaction();
 			using (DbCommand cmd = dw.CreateCommand(sql))
 			{
-				dw.AddWithValue(cmd, "version", p);
+				dw.AddWithValue(cmd, "version", version);
 				cmd.ExecuteNonQuery();
 			}
 			dw.CommitTransaction();
