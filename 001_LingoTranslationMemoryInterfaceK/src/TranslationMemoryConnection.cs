@@ -207,8 +207,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
                 LingoDatabaseWrapper.Connection.State == System.Data.ConnectionState.Open)
                 return;
 
-            bool goodConnect = LingoDatabaseWrapper.TryConnect();
-            if (!goodConnect) LingoDatabaseWrapper = null;
+            if (!LingoDatabaseWrapper.TryConnect()) LingoDatabaseWrapper = null;
         }
 
         internal override bool AssureConnection(ExecContext context)
@@ -354,11 +353,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
                 LingoDatabaseWrapper.Connection.State == System.Data.ConnectionState.Open)
                 return;
 
-            bool goodConnect = LingoDatabaseWrapper.TryConnect();
-            if (!goodConnect) {
+            if (!LingoDatabaseWrapper.TryConnect()) {
                 using (var server = new TELTATRO.SqlKit.ServerRawSqlWrapper(this.ServerName)) {
-                    bool goodServerConnect = server.TryConnect();
-                    if (goodServerConnect)
+                    if (server.TryConnect())
                         throw LingoDatabaseWrapper.LastException;
                     else {
                         context.LastException = LingoDatabaseWrapper.LastException;
@@ -386,14 +383,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 
 
         private bool CheckDatabaseExists(string server, string db) {
-            using (var s = new TELTATRO.SqlKit.ServerRawSqlWrapper(server)) {
+            using (var serverWrapper = new TELTATRO.SqlKit.ServerRawSqlWrapper(server)) {
                 if (!this.UseTrustedAuthentication) {
-                    s.IntegratedSecurity = false;
-                    s.Username = this.Username;
-                    s.Password = this.Password;
+                    serverWrapper.IntegratedSecurity = false;
+                    serverWrapper.Username = this.Username;
+                    serverWrapper.Password = this.Password;
                 }
-                if (!s.TryConnect()) return false;
-                return s.CheckDatabaseExists(db);
+                if (!serverWrapper.TryConnect()) return false;
+                return serverWrapper.CheckDatabaseExists(db);
             }
         }
 
