@@ -150,13 +150,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		public virtual bool TryConnect()
 		{
 			bool success = true;
-			bool result;
 			foreach (TranslationMemoryConnection conn in this.mTMConnections)
 			{
-				 result = conn.TryConnect(this.ExecContext);
-				 if (!result)
+				 if (!conn.TryConnect(this.ExecContext))
 				 {
-					 success = result;
+					 success = false;
 				 }
 			}
 
@@ -769,8 +767,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			using (LingoConnectionDialog dialog = new LingoConnectionDialog())
 			{
-				DialogResult result = dialog.Run(refw);
-				return result;
+				return dialog.Run(refw);
 			}
 		}
 		#endregion
