@@ -433,11 +433,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 		}
 
-		private int GetCount( string p, string filter, string creator,
+		private int GetCount( string coreQuery, string filter, string creator,
 		string project, string domain, string client, string document,
 		string lastModifier, string sourceLanguage, string targetLanguage )
 		{
-			string cmd = string.Format( "SELECT COUNT(*) FROM ({0}) AS sub", p );
+			string cmd = string.Format( "SELECT COUNT(*) FROM ({0}) AS sub", coreQuery );
 
 			DbConnection connection = this.CreateConnection();
 			try
@@ -1177,36 +1177,36 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 		public int ChangeSegmentText( int segmentID, ITokenizedString newSegment, string lang, DateTime modified )
 		{
-			StringBuilder command = new StringBuilder(  );
-			command.Append( "UPDATE [Segments] SET [Hash] = @hash, " );
-			command.Append( "[SegmentText] = @segtext, [RawText] = @rawtext, " );
+			StringBuilder sb = new StringBuilder(  );
+			sb.Append( "UPDATE [Segments] SET [Hash] = @hash, " );
+			sb.Append( "[SegmentText] = @segtext, [RawText] = @rawtext, " );
 			if ( lang != null )
 			{
-				command.Append( "[language_id] = @lang, " );
+				sb.Append( "[language_id] = @lang, " );
 			}
-			command.Append( "[ModifiedOn] = @modifiedOn, " );
-			command.Append( "[LastModifier] = @lastModifier " );
-			command.Append( "WHERE [id] = @id" );
+			sb.Append( "[ModifiedOn] = @modifiedOn, " );
+			sb.Append( "[LastModifier] = @lastModifier " );
+			sb.Append( "WHERE [id] = @id" );
 
-			string sql = command.ToString();
+			string sql = sb.ToString();
 			int lines = -1;
 
 			DbConnection connection = this.CreateConnection();
-			using ( DbCommand command2 = CreateCommand( sql, connection ) )
+			using ( DbCommand command = CreateCommand( sql, connection ) )
 			{
-				command2.Connection = Connection;
-				AddWithValue( command2, "hash", newSegment.GetHashCode() );
-				AddWithValue( command2, "rawtext", newSegment.TaggedString );
-				AddWithValue( command2, "segtext", newSegment.ComparisonString );
+				command.Connection = Connection;
+				AddWithValue( command, "hash", newSegment.GetHashCode() );
+				AddWithValue( command, "rawtext", newSegment.TaggedString );
+				AddWithValue( command, "segtext", newSegment.ComparisonString );
 				if ( lang != null )
 				{
-					AddWithValue( command2, "lang", FindLanguage( lang ) );
+					AddWithValue( command, "lang", FindLanguage( lang ) );
 				}
-				AddWithValue( command2, "id", segmentID );
-				AddWithValue( command2, "modifiedOn", modified );
-				AddWithValue( command2, "lastModifier", Environment.UserName );
+				AddWithValue( command, "id", segmentID );
+				AddWithValue( command, "modifiedOn", modified );
+				AddWithValue( command, "lastModifier", Environment.UserName );
 
-				lines = command2.ExecuteNonQuery();
+				lines = command.ExecuteNonQuery();
 			}
 			if ( connection != this.Connection )
 			{
@@ -1642,11 +1642,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						if (clashes.Length > 0)
 						{
 							//Found something
-							SegmentContext tempConext = new SegmentContext(clashes[0]["Context"].ToString());
-							foundContext = tempConext.ContainsSegmentContext(context);
+							SegmentContext tempContext = new SegmentContext(clashes[0]["Context"].ToString());
+							foundContext = tempContext.ContainsSegmentContext(context);
 							if (!foundContext)
 							{
-								context.AddContexts(tempConext.GetDbString());
+								context.AddContexts(tempContext.GetDbString());
 							}
 							return (int)clashes[0]["id"];
 						}
@@ -1944,7 +1944,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					connection.Dispose();
 				}
 			}
-			int count2 = 0;
+			int matchIndex = 0;
 			foreach( int key in sourceTranslations.Keys )
 			{
 				int realSourceID = sourceTranslations[ key ].Key;
@@ -1971,7 +1971,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					}
 				}
 
-				Dictionary<string,string> tempStrings = strings[count2];
+				Dictionary<string,string> tempStrings = strings[matchIndex];
 
 				string transCreator = tempStrings["transCreator"];
 				string sourceProject = tempStrings["sourceProject"];
@@ -1987,7 +1987,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				string targetModifier = tempStrings["targetModifier"];
 				string targetCreator = tempStrings["targetCreator"];
 
-				Dictionary<string,DateTime?> tempDates = dates[count2];
+				Dictionary<string,DateTime?> tempDates = dates[matchIndex];
 
 				DateTime? transCreated = new DateTime?(DateTime.SpecifyKind(tempDates["transCreated"].Value,DateTimeKind.Local).ToLocalTime());
 				DateTime? sourceCreated = new DateTime?(DateTime.SpecifyKind(tempDates["sourceCreated"].Value,DateTimeKind.Local).ToLocalTime());
@@ -2025,7 +2025,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				);
 
 				result[key] = sugg;
-				count2++;
+				matchIndex++;
 			}
 			return result;
 		}
@@ -2093,7 +2093,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 			List<KeyValuePair<int,string>> sourceTranslations = new List<KeyValuePair<int, string>>();
 
-			List<KeyValuePair<int,SegmentContext>> targetContexts = new List<KeyValuePair<int, SegmentContext>>();
+			List<KeyValuePair<int,SegmentContext>> sourceContexts = new List<KeyValuePair<int, SegmentContext>>();
 
 			List<int> scores = new List<int>();
 
@@ -2164,7 +2164,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							string targetText = reader.GetString( 14 ).Trim();
 							sourceTranslations.Add( new KeyValuePair<int, string>( sourceID, sourceText ) );
 							sourceTranslations.Add( new KeyValuePair<int, string>( targetID, targetText ) );
-							targetContexts.Add( new KeyValuePair<int, SegmentContext>( sourceID, new SegmentContext( sourceContext ) ) );
+							sourceContexts.Add( new KeyValuePair<int, SegmentContext>( sourceID, new SegmentContext( sourceContext ) ) );
 							scores.Add(sourceFuzzyScore);
 
 							sortedScore = sourceFuzzyScore;
@@ -2220,12 +2220,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				ITokenizedString target = this.BuildSegmentWithMarkup( targetID, targetText );
 
 				// Only need to check single context.
-				if ( !string.IsNullOrEmpty( targetContexts [ i / 2 ].Value.GetDbString() ) )
+				if ( !string.IsNullOrEmpty( sourceContexts [ i / 2 ].Value.GetDbString() ) )
 				{
 					SegmentContext context = new SegmentContext(
 						preContextSource.ToLowerInvariant(),
 						postContextSource.ToLowerInvariant() );
-					if ( targetContexts[ i / 2 ].Value.ContainsSegmentContext ( context ) )
+					if ( sourceContexts[ i / 2 ].Value.ContainsSegmentContext ( context ) )
 					{
 						score++;
 					}
@@ -2309,7 +2309,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 			List<KeyValuePair<int,string>> sourceTranslations = new List<KeyValuePair<int, string>>();
 
-			List<KeyValuePair<int,SegmentContext>> targetContexts = new List<KeyValuePair<int, SegmentContext>>();
+			List<KeyValuePair<int,SegmentContext>> sourceContexts = new List<KeyValuePair<int, SegmentContext>>();
 
 			DbConnection connection = this.CreateConnection();
 			using ( DbCommand command = CreateCommand( sbCommand.ToString(), connection ) )
@@ -2331,7 +2331,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						string targetText = reader.GetString( 2 ).Trim();
 						sourceTranslations.Add( new KeyValuePair<int, string>( sourceID, sourceText ) );
 						sourceTranslations.Add( new KeyValuePair<int, string>( targetID, targetText ) );
-						targetContexts.Add( new KeyValuePair<int, SegmentContext>( sourceID, new SegmentContext( sourceContext ) ) );
+						sourceContexts.Add( new KeyValuePair<int, SegmentContext>( sourceID, new SegmentContext( sourceContext ) ) );
 					}
 				}
 			}
@@ -2352,10 +2352,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				ITokenizedString target = this.BuildSegmentWithMarkup( targetID, targetText );
 
 				// Only need to check single context.
-				if ( !string.IsNullOrEmpty( targetContexts [ i / 2 ].Value.GetDbString() ) )
+				if ( !string.IsNullOrEmpty( sourceContexts [ i / 2 ].Value.GetDbString() ) )
 				{
 					SegmentContext context = new SegmentContext( preContextSource.ToLowerInvariant(), postContextSource.ToLowerInvariant() );
-					targetContexts[ i / 2 ].Value.ContainsSegmentContext( context );
+					sourceContexts[ i / 2 ].Value.ContainsSegmentContext( context );
 				}
 				ITranslationSuggestion sugg = new TranslationSuggestion( realSource, target, preContextSource, postContextSource, 0, SourceUrl );
 				result.Add( sugg );
@@ -2397,7 +2397,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 			List<KeyValuePair<int,string>> sourceTranslations = new List<KeyValuePair<int, string>>();
 
-			List<KeyValuePair<int,SegmentContext>> Contexts = new List<KeyValuePair<int, SegmentContext>>();
+			List<KeyValuePair<int,SegmentContext>> contexts = new List<KeyValuePair<int, SegmentContext>>();
 
 			List<Dictionary<string,string>> preTmxStrings = new List<Dictionary<string,string>>();
 			List<Dictionary<string,DateTime?>> preTmxDates = new List<Dictionary<string,DateTime?>>();
@@ -2461,7 +2461,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						string targetText = reader.GetString( 2 ).Trim();
 						sourceTranslations.Add( new KeyValuePair<int, string>( sourceID, sourceText ) );
 						sourceTranslations.Add( new KeyValuePair<int, string>( targetID, targetText ) );
-						Contexts.Add( new KeyValuePair<int, SegmentContext>( sourceID, reader.IsDBNull( 5 ) ? new SegmentContext()
+						contexts.Add( new KeyValuePair<int, SegmentContext>( sourceID, reader.IsDBNull( 5 ) ? new SegmentContext()
 							: new SegmentContext( reader.GetString( 5 ) ) ) );
 					}
 				}
@@ -2489,49 +2489,49 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				tu.CreationId = preString["transCreator"];
 				tu.CreationDate = new DateTime?(DateTime.SpecifyKind(preDate["transCreated"].Value,DateTimeKind.Local).ToUniversalTime());
 
-				TranslationUnitVariant tuv_1 = new TranslationUnitVariant();
-				TranslationUnitVariant tuv_2 = new TranslationUnitVariant();
+				TranslationUnitVariant tuvTarget = new TranslationUnitVariant();
+				TranslationUnitVariant tuvSource = new TranslationUnitVariant();
 
-				tuv_1.Language = targetLanguage;
-				tuv_2.Language = sourceLanguage;
+				tuvTarget.Language = targetLanguage;
+				tuvSource.Language = sourceLanguage;
 
-				tuv_1.ID = targetID;
-				tuv_2.ID = sourceID;
-				tuv_1.TokenizedString = target;
+				tuvTarget.ID = targetID;
+				tuvSource.ID = sourceID;
+				tuvTarget.TokenizedString = target;
 
-				tuv_2.TokenizedString = realSource;
-				tuv_1.ChangeDate = new DateTime?(DateTime.SpecifyKind( preDate[ "targetDateModified" ].Value, DateTimeKind.Local ).ToUniversalTime());
+				tuvSource.TokenizedString = realSource;
+				tuvTarget.ChangeDate = new DateTime?(DateTime.SpecifyKind( preDate[ "targetDateModified" ].Value, DateTimeKind.Local ).ToUniversalTime());
 
-				tuv_2.ChangeDate = new DateTime?(DateTime.SpecifyKind( preDate[ "sourceDateModified" ].Value, DateTimeKind.Local ).ToUniversalTime());
+				tuvSource.ChangeDate = new DateTime?(DateTime.SpecifyKind( preDate[ "sourceDateModified" ].Value, DateTimeKind.Local ).ToUniversalTime());
 
-				tuv_1.Client = preString[ "targetClient" ];
-				tuv_2.Client = preString[ "sourceClient" ];
+				tuvTarget.Client = preString[ "targetClient" ];
+				tuvSource.Client = preString[ "sourceClient" ];
 
-				tuv_1.CreationDate = new DateTime?(DateTime.SpecifyKind( preDate[ "targetCreatedOn" ].Value, DateTimeKind.Local ).ToUniversalTime());
-				tuv_2.CreationDate = new DateTime?(DateTime.SpecifyKind( preDate[ "sourceCreatedOn" ].Value, DateTimeKind.Local ).ToUniversalTime());
+				tuvTarget.CreationDate = new DateTime?(DateTime.SpecifyKind( preDate[ "targetCreatedOn" ].Value, DateTimeKind.Local ).ToUniversalTime());
+				tuvSource.CreationDate = new DateTime?(DateTime.SpecifyKind( preDate[ "sourceCreatedOn" ].Value, DateTimeKind.Local ).ToUniversalTime());
 
-				tuv_1.Creator = preString[ "targetCreator" ];
-				tuv_2.Creator = preString[ "sourceCreator" ];
+				tuvTarget.Creator = preString[ "targetCreator" ];
+				tuvSource.Creator = preString[ "sourceCreator" ];
 
-				tuv_1.Document = preString[ "targetDocument" ];
-				tuv_2.Document = preString[ "sourceDocument" ];
+				tuvTarget.Document = preString[ "targetDocument" ];
+				tuvSource.Document = preString[ "sourceDocument" ];
 
-				tuv_1.Domain = preString[ "targetDomain" ];
-				tuv_2.Domain = preString[ "sourceDomain" ];
+				tuvTarget.Domain = preString[ "targetDomain" ];
+				tuvSource.Domain = preString[ "sourceDomain" ];
 
-				tuv_1.LastModifier = preString[ "targetLastModifier" ];
-				tuv_2.LastModifier = preString[ "sourceLastModifier" ];
+				tuvTarget.LastModifier = preString[ "targetLastModifier" ];
+				tuvSource.LastModifier = preString[ "sourceLastModifier" ];
 
-				tuv_1.Project = preString[ "targetProject" ];
-				tuv_2.Project = preString[ "sourceProject" ];
+				tuvTarget.Project = preString[ "targetProject" ];
+				tuvSource.Project = preString[ "sourceProject" ];
 
-				if ( !string.IsNullOrEmpty( Contexts [ i / 2 ].Value.GetDbString() ) )
+				if ( !string.IsNullOrEmpty( contexts [ i / 2 ].Value.GetDbString() ) )
 				{
-					tu.Context = Contexts[ i / 2 ].Value.GetDbString();
+					tu.Context = contexts[ i / 2 ].Value.GetDbString();
 				}
 
-				tu.Add( tuv_2 );
-				tu.Add( tuv_1 );
+				tu.Add( tuvSource );
+				tu.Add( tuvTarget );
 
 				result.Add( tu );
 			}
@@ -2829,14 +2829,14 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				AddWithValue( cmd
 					, "sourceID", sourceID );
 				AddWithValue( cmd, "languageCode", targetLanguage );
-				using ( DbDataReader r = cmd.ExecuteReader() )
+				using ( DbDataReader reader = cmd.ExecuteReader() )
 				{
-					while ( r.Read() )
+					while ( reader.Read() )
 					{
-						int segid = r.GetInt32( 1 );
-						string matchText = r.GetString( 2 );
+						int segid = reader.GetInt32( 1 );
+						string matchText = reader.GetString( 2 );
 						segmentinfo[segid] = matchText;
-						conflictinfo[segid] = r.GetInt32( 0 );
+						conflictinfo[segid] = reader.GetInt32( 0 );
 					}
 				}
 			}
@@ -3016,10 +3016,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 
 					// Get all new translation origins
 					List<int> newTranslationOrigins = new List<int>();
-					string seriescmd = "SELECT sourceSegment_id FROM Translations WHERE targetSegment_id = @newID";
+					string originListCmd = "SELECT sourceSegment_id FROM Translations WHERE targetSegment_id = @newID";
 
 					conn = this.CreateConnection();
-					using (DbCommand cmd = CreateCommand(seriescmd, conn))
+					using (DbCommand cmd = CreateCommand(originListCmd, conn))
 					{
 						AddWithValue(cmd, "newID", parentID);
 						using (DbDataReader reader = cmd.ExecuteReader())
@@ -3367,12 +3367,12 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						string rawText = reader.GetString(4);
 
 						// Do inline meta-data filtering
-						bool checkedMarker = !useCreatedFilter || (creationTime != null && DateTime.Compare((DateTime)creationTime, createdStart) > 0 && DateTime.Compare((DateTime)creationTime, createdEnd) < 0);
-						bool checkedModMarker = !useModifiedFilter || (lastModified != null && DateTime.Compare((DateTime)lastModified, modifiedStart) > 0 && DateTime.Compare((DateTime)lastModified, modifiedEnd) < 0);
+						bool inCreatedRange = !useCreatedFilter || (creationTime != null && DateTime.Compare((DateTime)creationTime, createdStart) > 0 && DateTime.Compare((DateTime)creationTime, createdEnd) < 0);
+						bool inModifiedRange = !useModifiedFilter || (lastModified != null && DateTime.Compare((DateTime)lastModified, modifiedStart) > 0 && DateTime.Compare((DateTime)lastModified, modifiedEnd) < 0);
 
-						if (checkedMarker)
+						if (inCreatedRange)
 						{
-							if (checkedModMarker)
+							if (inModifiedRange)
 							{
 								if (!result.ContainsKey(segmentID))
 								{
@@ -3653,21 +3653,21 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 							{
 								if (segments.ContainsKey(reader.GetInt32(0)))
 								{
-									List<ITagToken> temps = result.ContainsKey(reader.GetInt32(0)) ? result[reader.GetInt32(0)] as List<ITagToken> : new List<ITagToken>();
+									List<ITagToken> tags = result.ContainsKey(reader.GetInt32(0)) ? result[reader.GetInt32(0)] as List<ITagToken> : new List<ITagToken>();
 
-									string localText = segments[reader.GetInt32(0)];
+									string segmentText = segments[reader.GetInt32(0)];
 
 									int tokenID = reader.GetInt32(1);
 									TagType type = (TagType)reader.GetInt16(2);
 									int location = reader.GetInt32(3);
 									string content = reader.GetString(4);
 									TagToken tag = new TagToken(location, content, type, tokenID);
-									if (location >= localText.Length || (location >= 0 && localText[location] != tag.Marker[0]))
+									if (location >= segmentText.Length || (location >= 0 && segmentText[location] != tag.Marker[0]))
 									{
-										tag.Location = location = localText.Length - 1;
+										tag.Location = location = segmentText.Length - 1;
 									}
-									temps.Add(tag);
-									result[reader.GetInt32(0)] = temps;
+									tags.Add(tag);
+									result[reader.GetInt32(0)] = tags;
 								}
 							}
 						}
