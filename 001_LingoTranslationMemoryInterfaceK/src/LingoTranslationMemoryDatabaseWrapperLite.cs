@@ -573,7 +573,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				}
 				pos++;
 				string sourceLanguage = reader.GetString( pos ); pos++;
-				TranslationUnitVariant tuvSource = new TranslationUnitVariant( sourceLanguage, (ITokenizedString)null );
+				TranslationUnitVariant tuvSource = new TranslationUnitVariant( sourceLanguage, null );
 				tuvSource.ID = sourceId;
 				tuvSource.SegmentText = sourceSegmentText;
 				sourceCreated = System.DateTime.SpecifyKind( sourceCreated, DateTimeKind.Local );
@@ -642,7 +642,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				pos++;
 				sourceLanguage = reader.GetString( pos ); pos++;
 
-				TranslationUnitVariant tuvTarget = new TranslationUnitVariant( sourceLanguage, (ITokenizedString)null );
+				TranslationUnitVariant tuvTarget = new TranslationUnitVariant( sourceLanguage, null );
 				tuvTarget.ID = sourceId;
 				tuvTarget.SegmentText = sourceSegmentText;
 				sourceCreated = System.DateTime.SpecifyKind( sourceCreated, DateTimeKind.Local );
@@ -1149,9 +1149,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						return lines;
 					}
 				}
-				int id = GetLastIdentity(connection);
-
-				return id;
+				return GetLastIdentity(connection);
 			}
 			finally
 			{
@@ -1309,8 +1307,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 						return lines;
 					}
 				}
-				int id = GetLastIdentity(connection);
-				return id;
+				return GetLastIdentity(connection);
 			}
 			finally
 			{
@@ -2059,7 +2056,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			// Calculate filters.
 			ITokenizedString trimmedSegment = segment.Trim();
 
-			int minLength = (int)((float)threshold / 100d * trimmedSegment.Length);
+			int minLength = (int)(threshold / 100d * trimmedSegment.Length);
 			int maxLength = (trimmedSegment.Length * 2) - minLength;
 
 			StringBuilder sbCommand = new StringBuilder();
@@ -2783,8 +2780,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				{
 					while( reader.Read() )
 					{
-						int temp = reader.GetInt32( 0 );
-						result.Add( temp );
+						result.Add( reader.GetInt32( 0 ) );
 					}
 				}
 			}
@@ -2846,13 +2842,11 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 			foreach ( KeyValuePair<int, string> kvp in segmentinfo )
 			{
-				ITokenizedString text = this.BuildSegmentWithMarkup( kvp.Key, kvp.Value );
-				ITokenizedString localTarget = text;
+				ITokenizedString localTarget = this.BuildSegmentWithMarkup( kvp.Key, kvp.Value );
 				string targetContext = "";
 				string sourceContext = "";
-				TranslationSuggestion sug = new TranslationSuggestion( null, localTarget, sourceContext,
+				yield return new TranslationSuggestion( null, localTarget, sourceContext,
 					targetContext, conflictinfo[kvp.Key], SourceUrl );
-				yield return sug;
 			}
 			yield break;
 		}
@@ -3579,8 +3573,6 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			string sql = "SELECT [TokenId], [Type], [Location], [Text] " +
 				"FROM [Markup] WHERE [segment_id] = @segmentID ORDER BY [Location] ASC";
 
-			ITokenizedString result;
-
 			IList<ITagToken> tags = new List<ITagToken>();
 
 			DbConnection connection = this.CreateConnection();
@@ -3614,8 +3606,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 					connection.Dispose();
 				}
 			}
-			result = new TokenizedString(segmentText, tags);
-			return result;
+			return new TokenizedString(segmentText, tags);
 		}
 
 		private void BulkStoreMarkup(int segmentID, TokenizedString segment)
