@@ -65,9 +65,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			if (obj == null || GetType() != obj.GetType())
 				return false;
 
-			var temp = obj as Conflict;
-
-			return (this.CompareTo(temp) == 0);
+			return (this.CompareTo(obj as Conflict) == 0);
 		}
 
 		public override int GetHashCode()

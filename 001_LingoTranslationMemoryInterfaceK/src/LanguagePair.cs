@@ -113,8 +113,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		#region ICloneable implementation
 		public object Clone()
 		{
-			LanguagePair pair = this.MemberwiseClone() as LanguagePair;
-			return pair;
+			return this.MemberwiseClone();
 		}
 		#endregion
 		#endregion
