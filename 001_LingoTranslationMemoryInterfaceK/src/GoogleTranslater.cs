@@ -92,8 +92,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			}
 			catch (WebException tex)
 			{
-				Exception tex2 = new ApplicationException("To use Google's translation service, you must be connected to the internet.", tex);
-				new UserAssistent () { ThrowExceptions = false, Message = tex2.Message }.ReportException();
+				Exception userException = new ApplicationException("To use Google's translation service, you must be connected to the internet.", tex);
+				new UserAssistent () { ThrowExceptions = false, Message = userException.Message }.ReportException();
 				mResult = src;
 				return;
 			}
@@ -116,8 +116,8 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				}
 				else if (wex.Status == WebExceptionStatus.ProtocolError)
 				{
-					Exception tex2 = new ApplicationException (string.Format ("Google does not currently support translating from {0} to {1}.  Sorry!",XmlLanguageManager.Shared.GetFullName(mSourceLanguage), XmlLanguageManager.Shared.GetFullName(mTargetLanguage)), wex);
-					new UserAssistent () { ThrowExceptions = false, Message = tex2.Message }.ReportException();
+					Exception userException = new ApplicationException (string.Format ("Google does not currently support translating from {0} to {1}.  Sorry!",XmlLanguageManager.Shared.GetFullName(mSourceLanguage), XmlLanguageManager.Shared.GetFullName(mTargetLanguage)), wex);
+					new UserAssistent () { ThrowExceptions = false, Message = userException.Message }.ReportException();
 					mResult = src;
 					return;
 				}
