@@ -581,9 +581,9 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			return tmxfile;
 		}
 		
-		private int GetCount(string p, string filter, string creator, string project, string domain, string client, string document, string lastModifier, string sourceLanguage, string targetLanguage)			
+		private int GetCount(string coreQuery, string filter, string creator, string project, string domain, string client, string document, string lastModifier, string sourceLanguage, string targetLanguage)			
 		{
-			string sql = string.Format("SELECT COUNT(*) FROM ({0}) AS sub", p);
+			string sql = string.Format("SELECT COUNT(*) FROM ({0}) AS sub", coreQuery);
 			DbConnection dbConnection = this.CreateConnection();
 			
 			try
@@ -2588,36 +2588,36 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				Dictionary<string, DateTime?> preDate = preTmxDates[i / 2];
 				translationUnit.CreationId = preString["transCreator"];
 				translationUnit.CreationDate = preDate["transCreated"];
-				TranslationUnitVariant targetVariant = new TranslationUnitVariant();
-				TranslationUnitVariant sourceVariant = new TranslationUnitVariant();
-				targetVariant.Language = targetLanguage;
-				sourceVariant.Language = sourceLanguage;
-				targetVariant.ID = targetID;
-				sourceVariant.ID = sourceID;
-				targetVariant.TokenizedString = target;
-				sourceVariant.TokenizedString = realSource;
-				targetVariant.ChangeDate = preDate["targetDateModified"];
-				sourceVariant.ChangeDate = preDate["sourceDateModified"];
-				targetVariant.Client = preString["targetClient"];
-				sourceVariant.Client = preString["sourceClient"];
-				targetVariant.CreationDate = preDate["targetCreatedOn"];
-				sourceVariant.CreationDate = preDate["sourceCreatedOn"];
-				targetVariant.Creator = preString["targetCreator"];
-				sourceVariant.Creator = preString["sourceCreator"];
-				targetVariant.Document = preString["targetDocument"];
-				sourceVariant.Document = preString["sourceDocument"];
-				targetVariant.Domain = preString["targetDomain"];
-				sourceVariant.Domain = preString["sourceDomain"];
-				targetVariant.LastModifier = preString["targetLastModifier"];
-				sourceVariant.LastModifier = preString["sourceLastModifier"];
-				targetVariant.Project = preString["targetProject"];
-				sourceVariant.Project = preString["sourceProject"];
+				TranslationUnitVariant tuvTarget = new TranslationUnitVariant();
+				TranslationUnitVariant tuvSource = new TranslationUnitVariant();
+				tuvTarget.Language = targetLanguage;
+				tuvSource.Language = sourceLanguage;
+				tuvTarget.ID = targetID;
+				tuvSource.ID = sourceID;
+				tuvTarget.TokenizedString = target;
+				tuvSource.TokenizedString = realSource;
+				tuvTarget.ChangeDate = preDate["targetDateModified"];
+				tuvSource.ChangeDate = preDate["sourceDateModified"];
+				tuvTarget.Client = preString["targetClient"];
+				tuvSource.Client = preString["sourceClient"];
+				tuvTarget.CreationDate = preDate["targetCreatedOn"];
+				tuvSource.CreationDate = preDate["sourceCreatedOn"];
+				tuvTarget.Creator = preString["targetCreator"];
+				tuvSource.Creator = preString["sourceCreator"];
+				tuvTarget.Document = preString["targetDocument"];
+				tuvSource.Document = preString["sourceDocument"];
+				tuvTarget.Domain = preString["targetDomain"];
+				tuvSource.Domain = preString["sourceDomain"];
+				tuvTarget.LastModifier = preString["targetLastModifier"];
+				tuvSource.LastModifier = preString["sourceLastModifier"];
+				tuvTarget.Project = preString["targetProject"];
+				tuvSource.Project = preString["sourceProject"];
 				if (!string.IsNullOrEmpty(contexts[i / 2].Value.GetDbString()))
 				{
 					translationUnit.Context = contexts[i / 2].Value.GetDbString();
 				}
-				translationUnit.Add(sourceVariant);
-				translationUnit.Add(targetVariant);
+				translationUnit.Add(tuvSource);
+				translationUnit.Add(tuvTarget);
 				result.Add(translationUnit);
 			}
 			return result;
@@ -2672,16 +2672,16 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 				ITokenizedString realSource = BuildSegmentWithMarkup(sourceID, sourceText);
 				ITokenizedString target = BuildSegmentWithMarkup(targetID, targetText);
 				TranslationUnit translationUnit = new TranslationUnit();
-				TranslationUnitVariant targetVariant = new TranslationUnitVariant();
-				TranslationUnitVariant sourceVariant = new TranslationUnitVariant();
-				targetVariant.Language = targetLanguage;
-				sourceVariant.Language = sourceLanguage;
-				targetVariant.ID = targetID;
-				sourceVariant.ID = sourceID;
-				targetVariant.TokenizedString = target;
-				sourceVariant.TokenizedString = realSource;
-				translationUnit.Add(sourceVariant);
-				translationUnit.Add(targetVariant);
+				TranslationUnitVariant tuvTarget = new TranslationUnitVariant();
+				TranslationUnitVariant tuvSource = new TranslationUnitVariant();
+				tuvTarget.Language = targetLanguage;
+				tuvSource.Language = sourceLanguage;
+				tuvTarget.ID = targetID;
+				tuvSource.ID = sourceID;
+				tuvTarget.TokenizedString = target;
+				tuvSource.TokenizedString = realSource;
+				translationUnit.Add(tuvSource);
+				translationUnit.Add(tuvTarget);
 				result.Add(translationUnit);
 			}
 			return result;
