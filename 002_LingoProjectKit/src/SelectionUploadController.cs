@@ -71,8 +71,8 @@ namespace TELTATRO.LingoProjectKit
 					else if ((transUnitIndex + 1) < xlf.TranslationUnits.Count)
 					{
 						XliffKit.TranslationUnit nextUnit = xlf.TranslationUnits[transUnitIndex + 1];
-						var bunch = nextUnit.SegSource ?? nextUnit.Source;
-						nextSrcSegment = (bunch != null && bunch.Count > 0) ? bunch[0] : null;
+						var nextSourceContent = nextUnit.SegSource ?? nextUnit.Source;
+						nextSrcSegment = (nextSourceContent != null && nextSourceContent.Count > 0) ? nextSourceContent[0] : null;
 					}
 					else
 					{
@@ -158,13 +158,13 @@ namespace TELTATRO.LingoProjectKit
 		{
 			string prevSourceValue = "";
 			string nextSourceValue = "";
-			int sourceValue = 0;
+			int index = 0;
 
 			foreach (LingoStringMapEntry entry in lingoStringMap.Entries)
 			{
-				if ((sourceValue + 1) < lingoStringMap.Entries.Count)
+				if ((index + 1) < lingoStringMap.Entries.Count)
 				{
-					nextSourceValue = lingoStringMap.Entries[sourceValue + 1].SourceValue;
+					nextSourceValue = lingoStringMap.Entries[index + 1].SourceValue;
 				}
 				else
 				{
@@ -180,7 +180,7 @@ namespace TELTATRO.LingoProjectKit
 				null));
 
 				prevSourceValue = entry.SourceValue;
-				sourceValue++;
+				index++;
 			}
 
 			return null;
