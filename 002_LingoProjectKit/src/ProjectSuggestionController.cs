@@ -99,11 +99,11 @@ namespace TELTATRO.LingoProjectKit
 				.Where(
 					a => TargetLanguages.Contains(a.l))
 				.Select(
-					a => new { u = a, status = Project.GetTranslationStatus(a.u, a.l)  })
+					a => new { a, status = Project.GetTranslationStatus(a.u, a.l)  })
 				.Where(
 						a => a.status == null || a.status.Code == "in-progress" || a.status.Code == "untranslated")			
 				.Select(
-					a => a.u.u)
+					a => a.a.u)
 				.Distinct();		
 		}
 
