@@ -193,8 +193,7 @@ namespace TELTATRO.LingoProjectKit {
 												continue;
 											}
 										}
-										var kvp = Filters.Where(pair => pair.Key.HasExtensionIn(url.Extension) && pair.Key.ToFolder().IsPrefixOf(url)).FirstOrDefault();
-										filter = kvp.Value;
+										filter = Filters.Where(pair => pair.Key.HasExtensionIn(url.Extension) && pair.Key.ToFolder().IsPrefixOf(url)).FirstOrDefault().Value;
 										existsMatchingFilter = true;
 										break;
 									}
