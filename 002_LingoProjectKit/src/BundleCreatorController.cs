@@ -109,8 +109,8 @@ namespace TELTATRO.LingoProjectKit
 			Dictionary<string, int> retVal =  base.ProcessXliff(xlf, projectDup);
 			if (xlf.Original.HasExtensionIn(FileSystem.PropertyFileExtension))
 			{
-				IUrl fi = xlf.Original.RemoveExtension();
-				IUrl generatedImage = this.Project.GetTargetUrl(fi).ToExtension(fi.Extension);
+				IUrl image = xlf.Original.RemoveExtension();
+				IUrl generatedImage = this.Project.GetTargetUrl(image).ToExtension(image.Extension);
 				if (xlf.Original.DoesFileExist() && xlf.Skeleton.DoesFileExist() && mType != BundleType.LingoBundle)
 				{
 					generatedImage = generatedImage.GetLanguageUrl(xlf.TargetLanguage);
@@ -335,11 +335,11 @@ namespace TELTATRO.LingoProjectKit
 								{
 									if (bundledFile.HasExtensionIn(LingoProject.ImageExtensionList))
 									{
-										IUrl u2 = bundledFile.GetLanguageUrl(language);
-										if (u2.DoesExist())
+										IUrl languageImage = bundledFile.GetLanguageUrl(language);
+										if (languageImage.DoesExist())
 										{
 											// also add overlaid image per target language
-											bundle.AddFile(u2);
+											bundle.AddFile(languageImage);
 										}
 									}
 
@@ -425,21 +425,20 @@ namespace TELTATRO.LingoProjectKit
 				ExecContext.LogStandard("Adding files to the bundle...");
 				foreach (IUrl u in FilesToBundle.Where(a=>(a.HasExtensionIn("skl;props") == false) && a.DoesFileExist()).Distinct())
 				{
-					IUrl u2 = (IUrl)u;
-					if (u2.HasExtensionIn("skl;props"))
+					if (u.HasExtensionIn("skl;props"))
 						continue;
 
 					foreach(var language in this.TargetLanguages)
 					{
-						IUrl tempU = u2;
-						if (Project.GetTranslationStatus(u2, language) == null)
-							tempU = tempU.GetUrlWithoutLanguage(); // handle bundles made before the text freeze so we could have everything at the proper URL
-						Project.SetTranslationStatus(tempU, FileTranslationStatus.SentForTranslation, language);
+						IUrl statusUrl = u;
+						if (Project.GetTranslationStatus(u, language) == null)
+							statusUrl = statusUrl.GetUrlWithoutLanguage(); // handle bundles made before the text freeze so we could have everything at the proper URL
+						Project.SetTranslationStatus(statusUrl, FileTranslationStatus.SentForTranslation, language);
 					}
 
-					Url relative = u2.ToFolder().ToRelative(Project.TargetFolder);
+					Url relative = u.ToFolder().ToRelative(Project.TargetFolder);
 					string lfsPath =  string.Format("{0}/{1}", Project.NewBundleUrl.NameWithoutExtension, relative.ToString());
-					if (u2.HasExtensionIn(LingoProject.ImageExtensionList))
+					if (u.HasExtensionIn(LingoProject.ImageExtensionList))
                     {
 						// on image files bundle the output image
 						if (GeneratedLocalizedImages != null && GeneratedLocalizedImages.Contains(u)) {
@@ -448,10 +447,10 @@ namespace TELTATRO.LingoProjectKit
 						} else {
 							foreach (var language in this.TargetLanguages)
 							{
-								IUrl u3 = u2.GetLanguageUrl(language);
-								if (u3.DoesExist() == false)
-									FileSystem.Shared.Copy(u2, u3);
-								bundle.AddFile(u3.ToFileSystemPath(), lfsPath);
+								IUrl languageImage = u.GetLanguageUrl(language);
+								if (languageImage.DoesExist() == false)
+									FileSystem.Shared.Copy(u, languageImage);
+								bundle.AddFile(languageImage.ToFileSystemPath(), lfsPath);
 							}
 						}
 					}
@@ -510,10 +509,10 @@ namespace TELTATRO.LingoProjectKit
 		{
 			if (node == null)
 				return 0;
-			XmlNode temp = node.LookupDecendantWithId(row.ToString());
-			if (temp == null)
+			XmlNode rowNode = node.LookupDecendantWithId(row.ToString());
+			if (rowNode == null)
 				return 0;
-			XmlNodeList children = temp.LookupDecendants("td");
+			XmlNodeList children = rowNode.LookupDecendants("td");
 			if (children == null || children.Count < 2)
 				return 0;
 			return children[0].InnerText.GetIntValue(0);
@@ -523,10 +522,10 @@ namespace TELTATRO.LingoProjectKit
 		{
 			if (node == null)
 				return 0;
-			XmlNode temp = node.LookupDecendantWithId(row.ToString());
-			if (temp == null)
+			XmlNode rowNode = node.LookupDecendantWithId(row.ToString());
+			if (rowNode == null)
 				return 0;
-			XmlNodeList children = temp.LookupDecendants("td");
+			XmlNodeList children = rowNode.LookupDecendants("td");
 			if (children == null || children.Count < 2)
 				return 0;
 			return children[1].InnerText.GetIntValue(0);
