@@ -91,10 +91,10 @@ namespace TELTATRO.LingoProjectKit
 
       string name;
       string ext = candidate.Extension;
-      int num = 1;
+      int number = 1;
 
-      prefix = StringHelpers.ExtractNumberSuffix(prefix, ref num);
-      name = prefix + (num++);
+      prefix = StringHelpers.ExtractNumberSuffix(prefix, ref number);
+      name = prefix + (number++);
 
       if (!string.IsNullOrEmpty(ext))
       {
@@ -105,7 +105,7 @@ namespace TELTATRO.LingoProjectKit
 
       while (mTargetFiles.IndexOf(result) >= 0)
       {
-        name = prefix + (num++);
+        name = prefix + (number++);
 
         if (ext != null)
         {
@@ -408,7 +408,7 @@ namespace TELTATRO.LingoProjectKit
       {
         try
         {
-          var frameProp = new XmlDocument();
+          var htmlXml = new XmlDocument();
           XDocument linqDoc = null;
 
           string extensions = "dita;htm;html;xml;flsnp;flmsp";
@@ -422,7 +422,7 @@ namespace TELTATRO.LingoProjectKit
               try
               {
                 htmlDoc.Load(file, Encoding.UTF8);
-                frameProp = htmlDoc.ToXmlDocument();
+                htmlXml = htmlDoc.ToXmlDocument();
               }
               catch (HtmlException)
               {
@@ -446,7 +446,7 @@ namespace TELTATRO.LingoProjectKit
           if (linqDoc == null)
           {
             // If linqDoc is null, then it came from htm/html.
-            linqDoc = System.Xml.Linq.XDocument.Parse(frameProp.InnerXml, LoadOptions.PreserveWhitespace);
+            linqDoc = System.Xml.Linq.XDocument.Parse(htmlXml.InnerXml, LoadOptions.PreserveWhitespace);
           }
 
           XName attributeName = XNamespace.Xml + "space";
@@ -639,9 +639,9 @@ namespace TELTATRO.LingoProjectKit
 
         if (!this.IgnoreXliffFiles)
         {
-          foreach (string animal in mLanguages)
+          foreach (string language in mLanguages)
           {
-            XliffFile xliff = XliffFile.GetXliff(original, animal);
+            XliffFile xliff = XliffFile.GetXliff(original, language);
 
             if (xliff != null)
             {
@@ -697,9 +697,9 @@ namespace TELTATRO.LingoProjectKit
 
       if (!this.IgnoreXliffFiles)
       {
-        foreach (string animal in mLanguages)
+        foreach (string language in mLanguages)
         {
-          XliffFile xliff = XliffFile.GetXliff(orig, animal);
+          XliffFile xliff = XliffFile.GetXliff(orig, language);
 
           if (xliff != null)
           {
@@ -707,7 +707,7 @@ namespace TELTATRO.LingoProjectKit
           }
 
           //We also want to update xml files if needed for partial importing
-          xliff = XliffFile.GetXliff(target, animal);
+          xliff = XliffFile.GetXliff(target, language);
 
           if (xliff != null)
           {
@@ -752,9 +752,9 @@ namespace TELTATRO.LingoProjectKit
 
           if (!this.IgnoreXliffFiles)
           {
-            foreach (string animal in mLanguages)
+            foreach (string language in mLanguages)
             {
-              XliffFile xliff = XliffFile.GetXliff(fromValue, animal);
+              XliffFile xliff = XliffFile.GetXliff(fromValue, language);
 
               if (xliff != null)
               {
@@ -814,13 +814,13 @@ namespace TELTATRO.LingoProjectKit
       }
 
       //Copy mif import folders
-      IUrl mimicImportsFolder = this.OriginalFolder.AddFolder(md.SourceUrl.AddExtension("mifimports").Name);
+      IUrl mifimportsFolder = this.OriginalFolder.AddFolder(md.SourceUrl.AddExtension("mifimports").Name);
 
-      if (mimicImportsFolder.DoesDirectoryExist())
+      if (mifimportsFolder.DoesDirectoryExist())
       {
-        IUrl mifimportsFolderTarget = this.TargetFolder.AddFolder(mimicImportsFolder.Name);
+        IUrl mifimportsFolderTarget = this.TargetFolder.AddFolder(mifimportsFolder.Name);
         FileSystem.CreateDirectory(mifimportsFolderTarget);
-        FileSystem.CopyContents(FileCopy.Local, mimicImportsFolder, mifimportsFolderTarget, null,
+        FileSystem.CopyContents(FileCopy.Local, mifimportsFolder, mifimportsFolderTarget, null,
                                 null, FileTreeOperation.Recursion, FolderCopy.IncludeFoldersOnly, ReadOnlyAction.ForceNormal, PostCopyAction.None);
       }
     }
@@ -889,9 +889,9 @@ namespace TELTATRO.LingoProjectKit
 
       if (!this.IgnoreXliffFiles)
       {
-        foreach (string animal in mLanguages)
+        foreach (string language in mLanguages)
         {
-          XliffFile xliff = XliffFile.GetXliff(source, animal);
+          XliffFile xliff = XliffFile.GetXliff(source, language);
 
           if (xliff != null)
           {
