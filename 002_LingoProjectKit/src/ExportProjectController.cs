@@ -169,10 +169,10 @@ namespace TELTATRO.LingoProjectKit
 			//LingoProject attributes. The short translatable keywords are captured very late in the TMX parsing. So, the caching code for concepts is inside
 			//of the baseurl and divides concepts incorrectly. It was just easier and less risky to create an entirely new lingoproject to get around the 
 			//problem.
-			LingoProject TempLingoProject = null;
+			LingoProject oldLingoProject = null;
 			if (LingoProject.SupportsKeywords)
 			{
-				TempLingoProject = UpdateKeywords();
+				oldLingoProject = UpdateKeywords();
 			}
 			WorkingFolder = LingoProject.TargetFolder;
 
@@ -194,7 +194,7 @@ namespace TELTATRO.LingoProjectKit
 			else if (LingoProject is DitaLingoProject)
 				ExportDitaProject(fs);
 			else if (LingoProject is FrameLingoProject)
-				ExportFrameProject(fs, TempLingoProject.BaseUrl);
+				ExportFrameProject(fs, oldLingoProject.BaseUrl);
 			else if (LingoProject is InDesignLingoProject)
 				ExportInDesignProject(fs);
 			else if (LingoProject is McappLingoProject)
@@ -203,7 +203,7 @@ namespace TELTATRO.LingoProjectKit
 			{
 
 				IUrl ConceptBaseFolder = LingoProject.BaseUrl;
-				LingoProject = TempLingoProject;
+				LingoProject = oldLingoProject;
 				FileSystem.Shared.TryDeleteFolder(ConceptBaseFolder);
 			}
 
@@ -401,14 +401,14 @@ namespace TELTATRO.LingoProjectKit
 			string ImportObjectFileDi = "ImportObFileDI";
 			string ImportObjectFile = "ImportObFile";
 
-			var AFrames = (from aframe in book.RootNode.CollectChildNodesByTagName(AFrameCategory)
+			var importObjects = (from aframe in book.RootNode.CollectChildNodesByTagName(AFrameCategory)
 						   from frame in aframe.CollectChildNodesByTagName(FrameCategory)
 						   from importObject in frame.CollectChildNodesByTagName(ImportObjectCatgeory)
 						   select importObject)
 						   .ToList();
 
 
-			var diGraphics = from importObject in AFrames
+			var diGraphics = from importObject in importObjects
 							 let diFilename = importObject.GetChildStringValue(ImportObjectFileDi)
 							 where !String.IsNullOrEmpty(diFilename)
 							 let cnv = new MifDIPath2UrlConverter(diFilename)
@@ -416,7 +416,7 @@ namespace TELTATRO.LingoProjectKit
 							 where img.DoesFileExist()
 							 select new { importObject = importObject, Image = img };
 
-			var nondiGraphics = from importObject in AFrames
+			var nondiGraphics = from importObject in importObjects
 								let filename = importObject.GetChildStringValue(ImportObjectFile)
 								where !String.IsNullOrEmpty(filename)
 								let nondiimg = new Url(filename)
@@ -425,9 +425,9 @@ namespace TELTATRO.LingoProjectKit
 
 			foreach (var graphic in nondiGraphics.Union(diGraphics))
 			{
-				var outputfragment = graphic.Image;
-				IUrl destinationfragment = DestinationFolder.AddFileEscaped(outputfragment.Name);
-				FileSystem.Shared.CopyFile(outputfragment, destinationfragment, DeleteOldAction.AsConfigured,
+				var image = graphic.Image;
+				IUrl imageTarget = DestinationFolder.AddFileEscaped(image.Name);
+				FileSystem.Shared.CopyFile(image, imageTarget, DeleteOldAction.AsConfigured,
 					ReadOnlyAction.AsConfigured);
 			}
 
@@ -873,13 +873,13 @@ namespace TELTATRO.LingoProjectKit
 			}
 
 			// replace project with the new version of backup files
-			var files1 = from outfile in files
+			var backedUpFiles = from outfile in files
 						 let full = new Url(WorkingFolder, (IUrl)outfile)
 						 let backup = full.AddExtension("backup")
 						 where backup.DoesFileExist()
 						 select new { FullPath = full, Backup = (IUrl)backup };
 
-			foreach (var file in files1)
+			foreach (var file in backedUpFiles)
 			{
 				ExecContext.ThrowOnAborted();
 				ExecContext.IncProgress();
@@ -903,7 +903,7 @@ namespace TELTATRO.LingoProjectKit
 
 			fs.CreateDirectory(destFolder);
 			UrlList files = fs.CollectFiles(sourceFolder, "*", FileTreeOperation.AllDirectories);
-			UrlList filesUpdated = new UrlList();
+			UrlList foldersUpdated = new UrlList();
 
 			// Initialize progress status bar
 			ExecContext.SetProgress(0, files.Count * 2);
@@ -931,7 +931,7 @@ namespace TELTATRO.LingoProjectKit
 							{
 								xlf.Restore(destFile);
 								SaveToZipHelper(outPackage, destFile, destFolder);
-								filesUpdated.Add((Url)destFile.ToFolder());
+								foldersUpdated.Add((Url)destFile.ToFolder());
 							}
 							catch (Exception e)
 							{
@@ -953,12 +953,12 @@ namespace TELTATRO.LingoProjectKit
 				}
 
 				// Clean up old folders
-				foreach (var urlFolders in filesUpdated)
+				foreach (var updatedFolder in foldersUpdated)
 				{
-					if (urlFolders.DoesExist() && !urlFolders.Equals(destFolder))
+					if (updatedFolder.DoesExist() && !updatedFolder.Equals(destFolder))
 					{
 						//Delete old folders to prevent overwrite issues.
-						FileSystem.Shared.TryDeleteFolder(urlFolders);
+						FileSystem.Shared.TryDeleteFolder(updatedFolder);
 					}
 				}
 			}
