@@ -81,7 +81,7 @@ namespace TELTATRO.LingoProjectKit
 
 				var e = WorkingFiles.GetEnumerator();
 				if (e.MoveNext())
-					mOriginalFile = e.Current as IUrl;
+					mOriginalFile = e.Current;
 				return mOriginalFile;
 			}
 		}
@@ -284,13 +284,13 @@ namespace TELTATRO.LingoProjectKit
 			{
 				try
 				{
-					xlf.Restore((IUrl)outputMif);
+					xlf.Restore(outputMif);
 				}
 				catch (Exception e)
 				{
 					LogEntry le = new LogEntry();
 					le.Message = String.Format("There was an error exporting {0} to {1}. Please report to TorbeTra Software.",
-						xlf.SourceUrl.Name, ((IUrl)outputMif).Name);
+						xlf.SourceUrl.Name, outputMif.Name);
 					le.File = xlf.SourceUrl.ToFileSystemPath();
 					le.Subsystem = "Xliff Restore";
 					le.LongMessage = e.Message;
@@ -439,7 +439,7 @@ namespace TELTATRO.LingoProjectKit
 			Plugin.ConvertToFm(f, binaryOutput, true, false);
 			fs.DeleteFile(f);
 			fs.TryMoveFile(binaryOutput, f);
-			fs.TryDeleteFile((IUrl)new Url(binaryOutput.ToString() + ".lck"));
+			fs.TryDeleteFile(new Url(binaryOutput.ToString() + ".lck"));
 		}
 
 		private void ExportDitaProject(FileSystem fs)
@@ -675,9 +675,7 @@ namespace TELTATRO.LingoProjectKit
 						DocToHelpLingoProject.ProcessDocToHelpXml(TargetFile);
 					}
 
-					bool bHasBaseLingoExtension =
-						u.HasExtensionIn(FrameLingoProject.TranslationCandidateExtensions);
-					if (bHasBaseLingoExtension)
+					if (u.HasExtensionIn(FrameLingoProject.TranslationCandidateExtensions))
 					{
 						// load original Mif and review all images and special import file
 						MifDocument mainXlfFileOutput = destFile.LoadMifDocument();
@@ -845,7 +843,7 @@ namespace TELTATRO.LingoProjectKit
 
 			// export all files listed in the manifest into a new package
 			ExecContext.SetProgress(0, files.Count * 2);
-			using (var package = (IFilePackage)FileSystem.Shared.CreatePackage(originalProjectUrl))
+			using (var package = FileSystem.Shared.CreatePackage(originalProjectUrl))
 			{
 				package.ReferenceFolder = WorkingFolder;
 				foreach (Url file in files)
@@ -854,10 +852,10 @@ namespace TELTATRO.LingoProjectKit
 					ExecContext.IncProgress();
 
 					var full = new Url(WorkingFolder, file);
-					var xlf = XliffFile.GetXliff((IUrl)full, mTargetLanguage);
+					var xlf = XliffFile.GetXliff(full, mTargetLanguage);
 					if (xlf == null)
 					{
-						fs.CopyFile((IUrl)full, full.AddExtension("backup"));
+						fs.CopyFile(full, full.AddExtension("backup"));
 						ScrambleUrlIfTrial(full);
 					}
 					else
@@ -866,18 +864,18 @@ namespace TELTATRO.LingoProjectKit
 					}
 
 					if (full.HasExtensionIn(cleanupExtensions))
-						CleanupXmlFile(fs, (IUrl)full);
+						CleanupXmlFile(fs, full);
 
-					package.AddFile((IUrl)full);
+					package.AddFile(full);
 				}
 			}
 
 			// replace project with the new version of backup files
 			var backedUpFiles = from outfile in files
-						 let full = new Url(WorkingFolder, (IUrl)outfile)
+						 let full = new Url(WorkingFolder, outfile)
 						 let backup = full.AddExtension("backup")
 						 where backup.DoesFileExist()
-						 select new { FullPath = full, Backup = (IUrl)backup };
+						 select new { FullPath = full, Backup = backup };
 
 			foreach (var file in backedUpFiles)
 			{
