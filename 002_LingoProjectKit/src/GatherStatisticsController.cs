@@ -340,8 +340,7 @@ namespace TELTATRO.LingoProjectKit
             XmlNode title = XmlNodeWrapper.AcquireChild( summaryNode, "h1" );
             title.InnerText = string.Format( "Statistics for {0}", Project.SourceUrl.Name );
 
-            string Status = "Processing files...";
-            ExecContext.SetStatus2( Status );
+            ExecContext.SetStatus2( "Processing files..." );
 
             Dictionary<string, int> duplicateDict = new Dictionary<string, int>();
 
@@ -459,31 +458,31 @@ namespace TELTATRO.LingoProjectKit
                     tempNoMatchCharacters = NoMatchCharacters - tempNoMatchCharacters;
 
                     XmlNodeList nodeList = XmlNodeWrapper.LookupDescendantsWithAttribute( individualFiles, "div", "TorbeTra:language", lang );
-                    XmlNode language = null;
+                    XmlNode fileDiv = null;
                     foreach( XmlNode node in nodeList )
                     {
                         if( XmlNodeWrapper.GetTorbeTraAttributeString( node, "originalUrl", string.Empty ) == targetUrl.ToRelative( Project.BaseUrl ).ToString() )
-                            language = node;
+                            fileDiv = node;
                     }
-                    if( language == null )
-                        language = XmlNodeWrapper.AddChild( individualFiles, "div" );
+                    if( fileDiv == null )
+                        fileDiv = XmlNodeWrapper.AddChild( individualFiles, "div" );
 
-                    XmlNodeWrapper.SetAttribute( language, "TorbeTra:originalUrl", Project.BaseUrl, targetUrl );
+                    XmlNodeWrapper.SetAttribute( fileDiv, "TorbeTra:originalUrl", Project.BaseUrl, targetUrl );
 
-                    XmlNodeWrapper.SetAttribute( language, "TorbeTra:language", lang );
+                    XmlNodeWrapper.SetAttribute( fileDiv, "TorbeTra:language", lang );
 
-                    XmlNode titleNode2 = XmlNodeWrapper.AcquireChild( language, "h3" );
-                    titleNode2.InnerText = string.Format( "Statistics for {0}",
+                    XmlNode fileTitle = XmlNodeWrapper.AcquireChild( fileDiv, "h3" );
+                    fileTitle.InnerText = string.Format( "Statistics for {0}",
                         Project.GetSourceUrl( fileUrl ).ToUIString() +
                         ( Project.Languages.Count > 1 ? " - " + XmlLanguageManager.Shared[ lang ].Language : string.Empty ) );
 
                     if( tempSegments == 0 )
                     {
-                        titleNode2.InnerText += ": (nothing to translate)";
+                        fileTitle.InnerText += ": (nothing to translate)";
                         ExecContext.IndentLog( "standard", -1 );
                         continue;
                     }
-                    XmlNode tableNode = XmlNodeWrapper.AcquireChild( language, "table" );
+                    XmlNode tableNode = XmlNodeWrapper.AcquireChild( fileDiv, "table" );
 
                     StringBuilder reportTable = new StringBuilder( "<thead><tr><th>" );
 
@@ -513,41 +512,41 @@ namespace TELTATRO.LingoProjectKit
                     projectElement.AppendChild( fileElement );
 
                     fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "duplicates", tempDeltaTMWords, tempTMMatches, tempDeltaTMCharacters ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "translated", (int)tempTranslatedWords, (int)tempTranslatedSegments, (int)tempTranslatedCharacters ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "context_Match", (int)tempContextMatchWords, (int)tempContextMatchSegments, (int)tempContextMatchCharacters ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "exact_Match", (int)tempExactMatchWords, (int)tempExactMatchSegments, (int)tempExactMatchCharacters ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_High", (int)tempAlmostExactWords, (int)tempAlmostExactSegments, (int)tempAlmostExactCharacters, 95, 99 ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_Med1", (int)tempGoodFuzzyWords, (int)tempGoodFuzzySegments, (int)tempGoodFuzzyCharacters, 85, 94 ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_Med2", (int)tempOKFuzzyWords, (int)tempOKFuzzySegments, (int)tempOKFuzzyCharacters, 75, 84 ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_Low", (int)tempBarelyFuzzyWords, (int)tempBarelyFuzzySegments, (int)tempBarelyFuzzyCharacters, 50, 74 ) );
-                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "no_Match", (int)tempNoMatchWords, (int)tempNoMatchSegments, (int)tempNoMatchCharacters ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "translated", tempTranslatedWords, tempTranslatedSegments, tempTranslatedCharacters ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "context_Match", tempContextMatchWords, tempContextMatchSegments, tempContextMatchCharacters ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "exact_Match", tempExactMatchWords, tempExactMatchSegments, tempExactMatchCharacters ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_High", tempAlmostExactWords, tempAlmostExactSegments, tempAlmostExactCharacters, 95, 99 ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_Med1", tempGoodFuzzyWords, tempGoodFuzzySegments, tempGoodFuzzyCharacters, 85, 94 ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_Med2", tempOKFuzzyWords, tempOKFuzzySegments, tempOKFuzzyCharacters, 75, 84 ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "fuzzy_Low", tempBarelyFuzzyWords, tempBarelyFuzzySegments, tempBarelyFuzzyCharacters, 50, 74 ) );
+                    fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "no_Match", tempNoMatchWords, tempNoMatchSegments, tempNoMatchCharacters ) );
                     fileElement.AppendChild( GetXMLNode( multipleFileStatsXML, "totals", tempWords + tempDeltaTMWords, tempSegments + tempTMMatches, tempCharacters + tempDeltaTMCharacters ) );
 
                     reportTable.Append( MakeRow( StatisticsRow.Duplicate, "Duplicates", tempTMMatches, tempDeltaTMWords, tempDeltaTMCharacters ) );
-                    reportTable.Append( MakeRow( StatisticsRow.Translated, "Translated", (int)tempTranslatedSegments, (int)tempTranslatedWords, (int)tempTranslatedCharacters ) );
-                    reportTable.Append( MakeRow( StatisticsRow.ContextMatch, "101%", (int)tempContextMatchSegments, (int)tempContextMatchWords, (int)tempContextMatchCharacters ) );
-                    reportTable.Append( MakeRow( StatisticsRow.ExactMatch, "100%", (int)tempExactMatchSegments, (int)tempExactMatchWords, (int)tempExactMatchCharacters ) );
+                    reportTable.Append( MakeRow( StatisticsRow.Translated, "Translated", tempTranslatedSegments, tempTranslatedWords, tempTranslatedCharacters ) );
+                    reportTable.Append( MakeRow( StatisticsRow.ContextMatch, "101%", tempContextMatchSegments, tempContextMatchWords, tempContextMatchCharacters ) );
+                    reportTable.Append( MakeRow( StatisticsRow.ExactMatch, "100%", tempExactMatchSegments, tempExactMatchWords, tempExactMatchCharacters ) );
                     if( TranslationMemory != null && TranslationMemory.SuggestionThreshold > 95 )
                         reportTable.Append( MakeNARow( StatisticsRow.AlmostMatch, "95% - 99%" ) );
                     else
-                        reportTable.Append( MakeRow( StatisticsRow.AlmostMatch, "95% - 99%", (int)tempAlmostExactSegments, (int)tempAlmostExactWords, (int)tempAlmostExactCharacters ) );
+                        reportTable.Append( MakeRow( StatisticsRow.AlmostMatch, "95% - 99%", tempAlmostExactSegments, tempAlmostExactWords, tempAlmostExactCharacters ) );
 
                     if( TranslationMemory != null && TranslationMemory.SuggestionThreshold > 85 )
                         reportTable.Append( MakeNARow( StatisticsRow.GoodFuzzy, "85% - 94%" ) );
                     else
-                        reportTable.Append( MakeRow( StatisticsRow.GoodFuzzy, "85% - 94%", (int)tempGoodFuzzySegments, (int)tempGoodFuzzyWords, (int)tempGoodFuzzyCharacters ) );
+                        reportTable.Append( MakeRow( StatisticsRow.GoodFuzzy, "85% - 94%", tempGoodFuzzySegments, tempGoodFuzzyWords, tempGoodFuzzyCharacters ) );
 
                     if( TranslationMemory != null && TranslationMemory.SuggestionThreshold > 75 )
                         reportTable.Append( MakeNARow( StatisticsRow.OKFuzzy, "75% - 84%" ) );
                     else
-                        reportTable.Append( MakeRow( StatisticsRow.OKFuzzy, "75% - 84%", (int)tempOKFuzzySegments, (int)tempOKFuzzyWords, (int)tempOKFuzzyCharacters ) );
+                        reportTable.Append( MakeRow( StatisticsRow.OKFuzzy, "75% - 84%", tempOKFuzzySegments, tempOKFuzzyWords, tempOKFuzzyCharacters ) );
 
                     if( TranslationMemory != null && TranslationMemory.SuggestionThreshold > 50 )
                         reportTable.Append( MakeNARow( StatisticsRow.BarelyFuzzy, "50% - 74%" ) );
                     else
-                        reportTable.Append( MakeRow( StatisticsRow.BarelyFuzzy, "50% - 74%", (int)tempBarelyFuzzySegments, (int)tempBarelyFuzzyWords, (int)tempBarelyFuzzyCharacters ) );
+                        reportTable.Append( MakeRow( StatisticsRow.BarelyFuzzy, "50% - 74%", tempBarelyFuzzySegments, tempBarelyFuzzyWords, tempBarelyFuzzyCharacters ) );
 
-                    reportTable.Append( MakeRow( StatisticsRow.NoMatch, "No Match", (int)tempNoMatchSegments, (int)tempNoMatchWords, (int)tempNoMatchCharacters ) );
+                    reportTable.Append( MakeRow( StatisticsRow.NoMatch, "No Match", tempNoMatchSegments, tempNoMatchWords, tempNoMatchCharacters ) );
                     reportTable.Append( MakeRow( StatisticsRow.Total, "Total", tempSegments + tempTMMatches, tempWords + tempDeltaTMWords, tempCharacters + tempDeltaTMCharacters ) );
 
                     reportTable.Append( "</tbody>" );
@@ -620,8 +619,8 @@ namespace TELTATRO.LingoProjectKit
 
             totalReportTable.Append( "</tbody>" );
 
-            XmlNode reportt = XmlNodeWrapper.AcquireChild( summaryNode, "table" );
-            reportt.InnerXml = totalReportTable.ToString();
+            XmlNode summaryTable = XmlNodeWrapper.AcquireChild( summaryNode, "table" );
+            summaryTable.InnerXml = totalReportTable.ToString();
 
             if( MissingNodes.Count > 0 )
                 HandleMissingNodes();
@@ -644,35 +643,34 @@ namespace TELTATRO.LingoProjectKit
 
             foreach( LingoStringMapEntry entry in lingoStringMap.Entries )
             {
-                var localentry = entry;
-                string str = localentry.SourceValue;
+                string str = entry.SourceValue;
 
-                string currentTranslation = localentry.NewTargetValue;
+                string currentTranslation = entry.NewTargetValue;
 
                 if( str != currentTranslation && currentTranslation != "" && TranslationMemory != null && TranslationMemory.AcceptSegments )
                 {
-                    localentry.Status = SegmentStatus.AcceptedTranslation;
+                    entry.Status = SegmentStatus.AcceptedTranslation;
                 }
 
-                if( localentry.Status == SegmentStatus.ApprovedTranslation ||
-                    localentry.Status == SegmentStatus.AcceptedTranslation ||
+                if( entry.Status == SegmentStatus.ApprovedTranslation ||
+                    entry.Status == SegmentStatus.AcceptedTranslation ||
 
-                    localentry.Status == SegmentStatus.AcceptedContext ||
-                    localentry.Status == SegmentStatus.Duplicate ||
+                    entry.Status == SegmentStatus.AcceptedContext ||
+                    entry.Status == SegmentStatus.Duplicate ||
 
-                    ( localentry.NewTargetValue != "" && localentry.NewTargetValue != localentry.SourceValue ) )
+                    ( entry.NewTargetValue != "" && entry.NewTargetValue != entry.SourceValue ) )
                 {
 
                     int tempWords = CountSegmentWords( str );
                     int tempCharacters = CountSegmentCharacters( str );
 
-                    if( localentry.Status == SegmentStatus.ApprovedTranslation )
+                    if( entry.Status == SegmentStatus.ApprovedTranslation )
                     {
                         ExactMatchSegments += 1;
                         ExactMatchWords += tempWords;
                         ExactMatchCharacters += tempCharacters;
                     }
-                    else if( localentry.Status == SegmentStatus.Duplicate )
+                    else if( entry.Status == SegmentStatus.Duplicate )
                     {
                         if( dupcounter.ContainsKey( str ) )
                         {
@@ -685,7 +683,7 @@ namespace TELTATRO.LingoProjectKit
                             projectDup[ str ] = projectDup.ContainsKey( str ) ? projectDup[ str ] + 1 : 1;
                         }
                     }
-                    else if( localentry.Status == SegmentStatus.AcceptedContext )
+                    else if( entry.Status == SegmentStatus.AcceptedContext )
                     {
                         ContextMatchSegments += 1;
                         ContextMatchWords += tempWords;
@@ -710,7 +708,7 @@ namespace TELTATRO.LingoProjectKit
                         else if( TranslationMemory.CopySource )
                             lingoStringMap.SetTranslation( str, lingoStringMap.Entries[ index ].SourceValue );
 
-                        localentry.Status = status;
+                        entry.Status = status;
                         changed++;
                     } );
                 }
@@ -786,28 +784,26 @@ namespace TELTATRO.LingoProjectKit
                 int i = -1;
 
                 //iterate over all source segments in translation unit
-                var _tu = tu;
-
-                foreach( Segment segment in _tu.SegSource ?? _tu.Source )
+                foreach( Segment segment in tu.SegSource ?? tu.Source )
                 {
                     ThrowOnAborted();
                     i++;
 
                     ITokenizedString str = segment.TokenizedString;
-                    ITokenizedString trans = _tu.Target[ i ].TokenizedString;
+                    ITokenizedString trans = tu.Target[ i ].TokenizedString;
 
                     int tempWords = CountSegmentWords( str.DisplayString );
                     int tempcharacters = CountSegmentCharacters( str.DisplayString );
 
                     bool isTranslated;
                     if( trans.DisplayString == "" ||
-                        trans.ComparisonString == ( _tu.SegSource != null ? _tu.SegSource[ i ].TokenizedString.ComparisonString :
-                        _tu.Source[ i ].TokenizedString.ComparisonString ) )
+                        trans.ComparisonString == ( tu.SegSource != null ? tu.SegSource[ i ].TokenizedString.ComparisonString :
+                        tu.Source[ i ].TokenizedString.ComparisonString ) )
                     {
-                        isTranslated = _tu.Target[ i ].Status == SegmentStatus.AcceptedTranslation
-                            || _tu.Target[ i ].Status == SegmentStatus.AcceptedContext
-                            || _tu.Target[ i ].Status == SegmentStatus.ApprovedTranslation
-                            || _tu.Target[ i ].Status == SegmentStatus.Duplicate;
+                        isTranslated = tu.Target[ i ].Status == SegmentStatus.AcceptedTranslation
+                            || tu.Target[ i ].Status == SegmentStatus.AcceptedContext
+                            || tu.Target[ i ].Status == SegmentStatus.ApprovedTranslation
+                            || tu.Target[ i ].Status == SegmentStatus.Duplicate;
                     }
                     else
                     {
@@ -817,13 +813,13 @@ namespace TELTATRO.LingoProjectKit
                     // the segment already holds a translation
                     if( isTranslated )
                     {
-                        if( _tu.Target[ i ].Status == SegmentStatus.ApprovedTranslation )
+                        if( tu.Target[ i ].Status == SegmentStatus.ApprovedTranslation )
                         {
                             ExactMatchSegments += 1;
                             ExactMatchWords += tempWords;
                             ExactMatchCharacters += tempcharacters;
                         }
-                        else if( _tu.Target[ i ].Status == SegmentStatus.Duplicate )
+                        else if( tu.Target[ i ].Status == SegmentStatus.Duplicate )
                         {
                             if( dupcounter.ContainsKey( str.ComparisonString ) )
                             {
@@ -836,7 +832,7 @@ namespace TELTATRO.LingoProjectKit
                                 projectDup[ str.ComparisonString ] = projectDup.ContainsKey( str.ComparisonString ) ? projectDup[ str.ComparisonString ] + 1 : 1;
                             }
                         }
-                        else if( _tu.Target[ i ].Status == SegmentStatus.AcceptedContext )
+                        else if( tu.Target[ i ].Status == SegmentStatus.AcceptedContext )
                         {
                             ContextMatchSegments += 1;
                             ContextMatchWords += tempWords;
@@ -849,14 +845,14 @@ namespace TELTATRO.LingoProjectKit
                             TranslatedCharacters += tempcharacters;
                         }
 
-                        if( _tu.Target[ i ].Status == SegmentStatus.ApprovedTranslation ||
-                            _tu.Target[ i ].Status == SegmentStatus.AcceptedContext ||
-                            _tu.Target[ i ].Status == SegmentStatus.Duplicate )
+                        if( tu.Target[ i ].Status == SegmentStatus.ApprovedTranslation ||
+                            tu.Target[ i ].Status == SegmentStatus.AcceptedContext ||
+                            tu.Target[ i ].Status == SegmentStatus.Duplicate )
                         {
                             if( TranslationMemory != null && TranslationMemory.AcceptSegments )
                             {
-                                _tu.Target[ i ].MatchPercent = _tu.Target[ i ].Status == SegmentStatus.AcceptedContext ? 101 : 100;
-                                _tu.Target[ i ].Status = SegmentStatus.AcceptedTranslation;
+                                tu.Target[ i ].MatchPercent = tu.Target[ i ].Status == SegmentStatus.AcceptedContext ? 101 : 100;
+                                tu.Target[ i ].Status = SegmentStatus.AcceptedTranslation;
                                 changed = true;
                             }
                         }
@@ -866,9 +862,9 @@ namespace TELTATRO.LingoProjectKit
                     }
                     else
                     {
-                        if( i + 1 < ( _tu.SegSource ?? _tu.Source ).Count )
+                        if( i + 1 < ( tu.SegSource ?? tu.Source ).Count )
                         {
-                            nextSeg = ( _tu.SegSource ?? _tu.Source )[ i + 1 ].TokenizedString;
+                            nextSeg = ( tu.SegSource ?? tu.Source )[ i + 1 ].TokenizedString;
                         }
                         else if( ( index + 1 ) < list.Count )
                         {
@@ -881,20 +877,20 @@ namespace TELTATRO.LingoProjectKit
                         }
 
                         var sug = ProcessWord( str, prevSeg, nextSeg, dupcounter, projectDup, isTranslated, xlf.TargetLanguage );
-                        ProcessSuggestion( str, sug, a =>
+                        ProcessSuggestion( str, sug, status =>
                         {
-                            if( a != SegmentStatus.NotTranslated )
+                            if( status != SegmentStatus.NotTranslated )
                             {
-                                _tu.Target[ i ].TokenizedString = ( _tu.SegSource ?? _tu.Source )[ i ].TokenizedString.ApplyTokensTo( sug.TargetSegment );
-                                _tu.Target[ i ].Status = a;
-                                _tu.Target[ i ].MatchPercent = sug.Rank;
+                                tu.Target[ i ].TokenizedString = ( tu.SegSource ?? tu.Source )[ i ].TokenizedString.ApplyTokensTo( sug.TargetSegment );
+                                tu.Target[ i ].Status = status;
+                                tu.Target[ i ].MatchPercent = sug.Rank;
                                 localtranssegs++;
                             }
                             else
                             {
-                                segment.Status = a;
+                                segment.Status = status;
                                 if( TranslationMemory.CopySource )
-                                    _tu.Target[ i ].TokenizedString = ( _tu.SegSource ?? _tu.Source )[ i ].TokenizedString;
+                                    tu.Target[ i ].TokenizedString = ( tu.SegSource ?? tu.Source )[ i ].TokenizedString;
                             }
                             changed = true;
                         } );
