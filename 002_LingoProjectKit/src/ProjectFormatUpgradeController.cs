@@ -161,16 +161,16 @@ namespace TELTATRO.LingoProjectKit
 				this.UpdateLanguageAndStatus(tgtGenCtrl.XliffsWithCounts.Select(x => x.Key.AddExtension("skl")).ToList<IUrl>(), false);
 
 				var srcXliffs = (from srcX in srcGenCtrl.XliffsWithCounts select new { subpath = srcX.Key.ToRelative(this.Project.SourceFolder).ToString(), srcX });
-				var pairs1 = srcXliffs.Join(tgtGenCtrl.XliffsWithCounts, a => a.subpath, tgtX => tgtX.Key.ToRelative(this.Project.TargetFolder).ToString(), (a, tgtX) => new { a, tgtX })
+				var xliffPairs = srcXliffs.Join(tgtGenCtrl.XliffsWithCounts, a => a.subpath, tgtX => tgtX.Key.ToRelative(this.Project.TargetFolder).ToString(), (a, tgtX) => new { a, tgtX })
 					.Where(a => (a.a.srcX.Value > 0 || a.tgtX.Value > 0))
 					.Select(a => new { SourceXliff = a.a.srcX, TargetXliff = a.tgtX })
 					.Distinct((a, b) => a.SourceXliff.Equals(b.SourceXliff));
 
 				this.ExecContext.SetStatus("Merging XLIFF files...");
 
-				var ps1 = pairs1.ToList();
-				this.ExecContext.SetProgress(0, ps1.Count);
-				foreach (var pair in ps1)
+				var pairList = xliffPairs.ToList();
+				this.ExecContext.SetProgress(0, pairList.Count);
+				foreach (var pair in pairList)
 				{
 					this.ThrowOnAborted();
 
@@ -178,8 +178,7 @@ namespace TELTATRO.LingoProjectKit
 
 					foreach (string code in this.Project.Languages)
 					{
-						var srcXliffRec = pair.SourceXliff;
-						var srcX = TELTATRO.XliffKit.XliffFile.GetXliff(srcXliffRec.Key, code);
+						var srcX = TELTATRO.XliffKit.XliffFile.GetXliff(pair.SourceXliff.Key, code);
 						var tgtX = TELTATRO.XliffKit.XliffFile.GetXliff(pair.TargetXliff.Key, code);
 						this.MergeXliff(srcX, tgtX);
 					}
@@ -188,19 +187,19 @@ namespace TELTATRO.LingoProjectKit
 
 				if (srcGenCtrl.XliffsWithCounts.Count > tgtGenCtrl.XliffsWithCounts.Count)
 				{
-					var a = srcGenCtrl.XliffsWithCounts.Where(x => x.Value > 0)
+					var sourceOnly = srcGenCtrl.XliffsWithCounts.Where(x => x.Value > 0)
 						.Select(x => x.Key.Name).Except(tgtGenCtrl.XliffsWithCounts.Where(x => x.Value > 0)
 							.Select(y => y.Key.Name));
 
-					foreach (string err in a)
+					foreach (string name in sourceOnly)
 					{
-						this.ExecContext.LogStandard(string.Format("Found {0} in Source side only. Please check the project.", err));
+						this.ExecContext.LogStandard(string.Format("Found {0} in Source side only. Please check the project.", name));
 					}
 				}
 				else if (tgtGenCtrl.XliffsWithCounts.Count > srcGenCtrl.XliffsWithCounts.Count)
 				{
-					var b = tgtGenCtrl.XliffsWithCounts.Where(x => !x.Key.ToReplacedPrefix(this.Project.TargetFolder, this.Project.SourceFolder).DoesFileExist());
-					foreach (var notMapped in b)
+					var targetOnly = tgtGenCtrl.XliffsWithCounts.Where(x => !x.Key.ToReplacedPrefix(this.Project.TargetFolder, this.Project.SourceFolder).DoesFileExist());
+					foreach (var notMapped in targetOnly)
 					{
 						if (notMapped.Key.Extension.EndsWith("map"))
 						{
@@ -217,13 +216,13 @@ namespace TELTATRO.LingoProjectKit
 
 				if (this.MessedUpXliff.Count > 0)
 				{
-					var pairs2 = this.MessedUpXliff.Select(d => new { d, s = this.Project.GetSourceUrl(d) })
+					var missingXliffs = this.MessedUpXliff.Select(d => new { d, s = this.Project.GetSourceUrl(d) })
 						.Select(a => new { a, sx = a.s.AddExtension(TELTATRO.XliffKit.XliffFile.Extension) })
 						.Where(a => a.sx.DoesFileExist())
 						.Select(a => new { a, dx = a.a.d.AddExtension(TELTATRO.XliffKit.XliffFile.Extension) })
 						.Where(a => !a.dx.DoesFileExist());
 
-					var assembledXliff = pairs2.Select(a => new
+					var assembledXliff = missingXliffs.Select(a => new
 					{
 						Xliff = TELTATRO.XliffKit.XliffFile.GetXliff(a.a.sx, this.Project.Languages[0]),
 						XliffTarget = a.dx,
@@ -263,9 +262,9 @@ namespace TELTATRO.LingoProjectKit
 
 					var existingProjectFiles = this.MessedUpXliff.Where(d => !this.Project.CollectFiles().Contains(d))
 						.Select(d => new { d, possibleOriginal = possiblator(d) });
-					var id = existingProjectFiles.Join(tgtGenCtrl.GeneratedXliffs
+					var filesWithCounts = existingProjectFiles.Join(tgtGenCtrl.GeneratedXliffs
 						, a => a.possibleOriginal, x => x.Original, (a, x) => new System.Collections.Generic.KeyValuePair<TELTATRO.CoreKit.IUrl, int>(a.d, x.Count));
-					this.Project.AddFiles(this.Project.OriginalProject, id, null, this.Project.Languages[0]);
+					this.Project.AddFiles(this.Project.OriginalProject, filesWithCounts, null, this.Project.Languages[0]);
 
 					this.UpdateLanguageAndStatus();
 
@@ -343,14 +342,14 @@ namespace TELTATRO.LingoProjectKit
 		private TELTATRO.CoreKit.IUrl
 		Rebundle(System.Collections.Generic.IEnumerable<TELTATRO.CoreKit.IUrl> sentout)
 		{
-			BundleCreatorController tmp = new
+			BundleCreatorController bundleCtrl = new
 				BundleCreatorController(this.Project, this.TranslationMemory, BundleType.XlfBundle, false, false, this.Project.Languages);
 
-			tmp.ExecContext = this.ExecContext;
-			tmp.GatheredFiles = sentout;
-			tmp.Process();
+			bundleCtrl.ExecContext = this.ExecContext;
+			bundleCtrl.GatheredFiles = sentout;
+			bundleCtrl.Process();
 
-			return tmp.GeneratedBundle;
+			return bundleCtrl.GeneratedBundle;
 		}
 
 		private void
@@ -572,33 +571,33 @@ namespace TELTATRO.LingoProjectKit
 			}
 		}
 
-		private void ApplyTranslationsToPreviouslyCorruptedFiles(TELTATRO.AppKit.ITranslationMemoryController tm, System.Collections.Generic.IList<TELTATRO.CoreKit.IUrl> iList)
+		private void ApplyTranslationsToPreviouslyCorruptedFiles(TELTATRO.AppKit.ITranslationMemoryController tm, System.Collections.Generic.IList<TELTATRO.CoreKit.IUrl> files)
 		{
 			var applyTMCtrl = new ProjectSuggestionController(this.Project, tm, true);
 
-			applyTMCtrl.GatheredFiles = iList;
+			applyTMCtrl.GatheredFiles = files;
 			applyTMCtrl.ExecContext = this.ExecContext;
 
 			applyTMCtrl.Process();
 		}
 
-		private void MergeXliff(TELTATRO.XliffKit.XliffFile s, TELTATRO.XliffKit.XliffFile t)
+		private void MergeXliff(TELTATRO.XliffKit.XliffFile sourceXliff, TELTATRO.XliffKit.XliffFile targetXliff)
 		{
-			if ((s.TranslationUnits.Count != t.TranslationUnits.Count) || (s.Count != t.Count))
+			if ((sourceXliff.TranslationUnits.Count != targetXliff.TranslationUnits.Count) || (sourceXliff.Count != targetXliff.Count))
 			{
-				s.SaveTo(t.SourceUrl, false);
-				this.MessedUpXliff.Add(t.SourceUrl);
+				sourceXliff.SaveTo(targetXliff.SourceUrl, false);
+				this.MessedUpXliff.Add(targetXliff.SourceUrl);
 				return;
 			}
 
-			this.SetProgress2(0, s.TranslationUnits.Count);
+			this.SetProgress2(0, sourceXliff.TranslationUnits.Count);
 
-			for (int i = 0; i < s.TranslationUnits.Count; i++)
+			for (int i = 0; i < sourceXliff.TranslationUnits.Count; i++)
 			{
 				ThrowOnAborted();
 
-				var su = s.TranslationUnits[i];
-				var tu = t.TranslationUnits[i];
+				var su = sourceXliff.TranslationUnits[i];
+				var tu = targetXliff.TranslationUnits[i];
 
 				var tstate = tu.Target.State;
 				tu.Target.Segments.Clear();
@@ -608,17 +607,17 @@ namespace TELTATRO.LingoProjectKit
 
 				if ((tstate == TELTATRO.XliffKit.TargetState.MTApproved) || ((tu.Target.State == TELTATRO.XliffKit.TargetState.Translated) && (null != tu.SegSource) && (tu.Original != tu.Translation)))
 				{
-					foreach (var _ in tu.Target.SegmentEnumerable)
+					foreach (var segment in tu.Target.SegmentEnumerable)
 					{
-						_.Status = TELTATRO.XliffKit.SegmentStatus.MatchExcellent;
+						segment.Status = TELTATRO.XliffKit.SegmentStatus.MatchExcellent;
 					}
 				}
 
 				this.IncProgress2(1);
 			}
 
-			s.Cleanup();
-			t.Save();
+			sourceXliff.Cleanup();
+			targetXliff.Save();
 		}
 		
 		private void
@@ -629,8 +628,8 @@ namespace TELTATRO.LingoProjectKit
 			for (int i = 0; i < files.Count(); ++i)
 			{
 				string filename = files.ElementAt(i);
-				var urlQTI = new TELTATRO.CoreKit.Url(filename);
-				string data = TELTATRO.CoreKit.FileSystem.Shared.ReadStringFromDisk(urlQTI);
+				var xliffUrl = new TELTATRO.CoreKit.Url(filename);
+				string data = TELTATRO.CoreKit.FileSystem.Shared.ReadStringFromDisk(xliffUrl);
 				int fileIndex = data.IndexOf(@"<file");
 				if (fileIndex < 0)
 				{
@@ -639,11 +638,11 @@ namespace TELTATRO.LingoProjectKit
 				if (false == data.Substring(0, fileIndex).Contains(@"xmlns="))
 				{
 					data = data.Replace("<xliff", "<xliff xmlns=\"urn:oasis:names:tc:xliff:document:1.2\"");
-					if (urlQTI.DoesFileExist())
+					if (xliffUrl.DoesFileExist())
 					{
-						TELTATRO.CoreKit.FileSystem.Shared.SetReadOnly(urlQTI, false);
+						TELTATRO.CoreKit.FileSystem.Shared.SetReadOnly(xliffUrl, false);
 					}
-					TELTATRO.CoreKit.FileSystem.Shared.WriteToDisk(data, urlQTI);
+					TELTATRO.CoreKit.FileSystem.Shared.WriteToDisk(data, xliffUrl);
 				}
 			}
 		}
