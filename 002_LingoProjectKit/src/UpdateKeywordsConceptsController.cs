@@ -137,26 +137,26 @@ namespace TELTATRO.LingoProjectKit
                                                       });
 
             // Update keywords
-            foreach (IUrl sth in Project.SourceFilesWithKeywords)
+            foreach (IUrl sourceFile in Project.SourceFilesWithKeywords)
             {
-                IUrl th = Project.GetTargetUrl(sth);
+                IUrl targetFile = Project.GetTargetUrl(sourceFile);
                 ExecContext.ThrowOnAborted();
                 ExecContext.IncProgress(1);
-                if (!th.DoesFileExist())
+                if (!targetFile.DoesFileExist())
                     continue;
 
-                if (th.HasExtensionIn(flareKeywordExts))
+                if (targetFile.HasExtensionIn(flareKeywordExts))
                 {
-                    mChangeCount += UpdateIndexInTopic(th, kw, MostlyMatchesNormal);
+                    mChangeCount += UpdateIndexInTopic(targetFile, kw, MostlyMatchesNormal);
                 } 
-                else if (th.HasExtensionIn(CatapultIndexLinkFile.ExtensionList))
+                else if (targetFile.HasExtensionIn(CatapultIndexLinkFile.ExtensionList))
                 {
-                    mChangeCount += UpdateKeywordsInLinkFile(th.AddExtension(XliffFile.SkeletonExtension), kw);
+                    mChangeCount += UpdateKeywordsInLinkFile(targetFile.AddExtension(XliffFile.SkeletonExtension), kw);
                 } 
-                else if (th.HasExtensionIn(FrameLingoProject.TranslationCandidateExtensions))
+                else if (targetFile.HasExtensionIn(FrameLingoProject.TranslationCandidateExtensions))
                 {
                     // Get the markers from the skeleton.
-                    IUrl skel = th.AddExtension(XliffFile.SkeletonExtension);
+                    IUrl skel = targetFile.AddExtension(XliffFile.SkeletonExtension);
                     MifDocument mifdoc = new MifDocument();
                     Parser p = new Parser();
                     p.Settings.ExtractImportObjects = false;
@@ -168,7 +168,7 @@ namespace TELTATRO.LingoProjectKit
                         mifdoc.Save(skel);
                         mChangeCount += changecount;
                     }
-                    IUrl xliff = XliffFile.GetXliffUrl(th, mTargetLanguage, true);
+                    IUrl xliff = XliffFile.GetXliffUrl(targetFile, mTargetLanguage, true);
                     changecount = UpdateIndexInXliff(xliff, kw, MostlyMatchesMif);
                     if (changecount > 0)
                     {
@@ -180,15 +180,15 @@ namespace TELTATRO.LingoProjectKit
             ExecContext.SetProgress(0, Project.SourceFilesWithConcepts.Count);
 
             // Update concepts
-            foreach (IUrl sth in Project.SourceFilesWithConcepts)
+            foreach (IUrl sourceFile in Project.SourceFilesWithConcepts)
             {
-                IUrl th = Project.GetTargetUrl(sth);
+                IUrl targetFile = Project.GetTargetUrl(sourceFile);
                 ExecContext.ThrowOnAborted();
                 ExecContext.IncProgress(1);
-                if (!th.DoesFileExist())
+                if (!targetFile.DoesFileExist())
                     continue;
                     
-                mChangeCount += UpdateConceptsInTopic(th, concepts, MostlyMatchesNormal);
+                mChangeCount += UpdateConceptsInTopic(targetFile, concepts, MostlyMatchesNormal);
             }
 
            {
@@ -309,13 +309,13 @@ namespace TELTATRO.LingoProjectKit
                 return UpdateIndexInXliff(topic, entries, mostlyMatches);
             }
 
-            CatapultTopicFile topictpc = new CatapultTopicFile(FlareProject);
-            topictpc.Load(topic);
-            topictpc.CacheLinkSet();
+            CatapultTopicFile topicFile = new CatapultTopicFile(FlareProject);
+            topicFile.Load(topic);
+            topicFile.CacheLinkSet();
             int changeCount = 0;
-            if (topictpc.XmlLoadException == null)
+            if (topicFile.XmlLoadException == null)
             {
-                changeCount = UpdateOldTopic(topictpc, entries, false);
+                changeCount = UpdateOldTopic(topicFile, entries, false);
             }
             return changeCount;
         }
@@ -334,13 +334,13 @@ namespace TELTATRO.LingoProjectKit
                 return UpdateConceptsInXliff(topic, entries, mostlyMatches);
             }
 
-            CatapultTopicFile topictfe = new CatapultTopicFile(FlareProject);
-            topictfe.Load(topic);
-            topictfe.CacheLinkSet();
+            CatapultTopicFile topicFile = new CatapultTopicFile(FlareProject);
+            topicFile.Load(topic);
+            topicFile.CacheLinkSet();
             int changeCount = 0;
-            if (topictfe.XmlLoadException == null)
+            if (topicFile.XmlLoadException == null)
             {
-                changeCount = UpdateOldTopic(topictfe, entries, true);
+                changeCount = UpdateOldTopic(topicFile, entries, true);
             }
             return changeCount;
         }
@@ -440,8 +440,7 @@ namespace TELTATRO.LingoProjectKit
             //Regex pattern to strip out the Mif marker tags.
             Regex r = new Regex(@"^(\<\$.*?\>)*(.*$)");
             Match m = r.Match(segContent);
-            bool result = m.Groups[2].Value.Equals(indexEntry);
-            return result;
+            return m.Groups[2].Value.Equals(indexEntry);
         }
 
         private bool MostlyMatchesNormal(string segContent, string indexEntry)
