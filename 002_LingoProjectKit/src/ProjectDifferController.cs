@@ -144,7 +144,7 @@ namespace TELTATRO.LingoProjectKit
                 var d2h = new DatabaseWrapper(NewerProject.SourceProjectFiles.FirstOrDefault().ToFileSystemPath());
                 var d2hProjectFiles = d2h.GetProjectFiles();
                 // keep only newer files that belong to the Doc-To-Help project
-                newerList = new List<IUrl>(newerList.Where(@file => d2hProjectFiles.Where(d2hFile => NewerProject.SourceFolder.AddFile(d2hFile.Name).Equals(@file)).Count() > 0));
+                newerList = new List<IUrl>(newerList.Where(file => d2hProjectFiles.Where(d2hFile => NewerProject.SourceFolder.AddFile(d2hFile.Name).Equals(file)).Count() > 0));
             }
 
             if (NewerProject.IndexMapUrl.DoesFileExist() && NewerProject.IndexMap.Count > 0
@@ -229,10 +229,10 @@ namespace TELTATRO.LingoProjectKit
                 if (CorruptedFiles != null && CorruptedFiles.Contains(newer))
                     continue;
 
-                int l = 0;
+                int langNumber = 0;
                 foreach (String lang in NewerProject.Languages)
                 {
-                    l++;
+                    langNumber++;
                     ThrowOnAborted();
                     IUrl older = GetOlderSourceUrl(newer);
                     XliffFile newerXliff = XliffFile.GetXliff(newer, NewerProject.SourceLanguage,
@@ -244,8 +244,8 @@ namespace TELTATRO.LingoProjectKit
                         {
                             FileSystem.Shared.CopyFile(newer, olderTarget);
                             string s = string.Format("Copying missing base file {0} because the XLIFF file was found...", olderTarget.Name);
-                            LogEntry l0 = new LogEntry("Differ", s, -1) { File = olderTarget.ToFileSystemPath() };
-                            ExecContext.LogException(l0);
+                            LogEntry logEntry = new LogEntry("Differ", s, -1) { File = olderTarget.ToFileSystemPath() };
+                            ExecContext.LogException(logEntry);
                         }
                         XliffFile oldXliff = null;
                         try
@@ -260,7 +260,7 @@ namespace TELTATRO.LingoProjectKit
                             LogEntry logEntry = new LogEntry("Differ", s, -1) { File = olderTarget.ToFileSystemPath() };
                             ExecContext.LogException(logEntry);
 
-                            if (l == 1)
+                            if (langNumber == 1)
                             {
                                 ChangeCount++;
                                 DiffFiles++;
@@ -284,7 +284,7 @@ namespace TELTATRO.LingoProjectKit
                             }
                             if (xliffChangedCount > 0 || !older.HasExtensionIn(LingoProject.PowerPointExtensionList) && DetailedBinaryDiff(older, newer) != XmlDiffStatus.None)
                             {
-                                if (l == 1)
+                                if (langNumber == 1)
                                 {
                                     ChangeCount += Math.Max(1, xliffChangedCount);
                                     DiffFiles++;
@@ -305,18 +305,17 @@ namespace TELTATRO.LingoProjectKit
                         if (!older.DoesFileExist())
                         {
                             NewFiles[newer] = 0;
-                            if (l == 1)
+                            if (langNumber == 1)
                             {
                                 ChangeCount++;
                             }
                             continue;
                         }
                         NewerProject.SetFileProperty(newer, "modified", OlderProject.LookupFileProperty(older, "modified", lang), lang);
-                        bool xmlCandidate = newer.IsXmlDiffCandidate();
-                        if (!xmlCandidate)
+                        if (!newer.IsXmlDiffCandidate())
                         {
                             NewerProject.SetFileDiffStatus(newer, diff);
-                            if (diff != XmlDiffStatus.None && l == 1)
+                            if (diff != XmlDiffStatus.None && langNumber == 1)
                             {
                                 ChangeCount++;
                             }
