@@ -71,18 +71,18 @@ namespace TELTATRO.LingoProjectKit
             /*
              *	Copies skeleton and property files that have no counterpart in the target folder yet
              */
-            var betterCheck = from extra in FileSystem.Shared.CollectFiles(mLingoProject.SourceFolder, "*.skl;*.props", FileTreeOperation.DepthFirst).Cast<IUrl>()
+            var filesWithoutTarget = from extra in FileSystem.Shared.CollectFiles(mLingoProject.SourceFolder, "*.skl;*.props", FileTreeOperation.DepthFirst).Cast<IUrl>()
                               select new {extra, tgt = mLingoProject.GetTargetUrl(extra)} into a
                               where !a.tgt.DoesFileExist()
                               select new {Diffed = a.extra, Target = a.tgt};
 
-            foreach (var thing in betterCheck)
+            foreach (var file in filesWithoutTarget)
             {
-                if (!thing.Target.ToFolder().DoesDirectoryExist())
+                if (!file.Target.ToFolder().DoesDirectoryExist())
                 {
-                    FileSystem.Shared.CreateDirectory(thing.Target.ToFolder());
+                    FileSystem.Shared.CreateDirectory(file.Target.ToFolder());
                 }
-                FileSystem.Shared.CopyFile(thing.Diffed, thing.Target);
+                FileSystem.Shared.CopyFile(file.Diffed, file.Target);
             }
             ExecContext.LogStandard("Applying differences files...");
             SetProgress2(0, srcList.Count);
@@ -116,10 +116,10 @@ namespace TELTATRO.LingoProjectKit
                 }
                 else
                 {
-                    foreach (String l in mLingoProject.Languages)
+                    foreach (String lang in mLingoProject.Languages)
                     {
-                        FileTranslationStatus beforeStatus = mLingoProject.GetTranslationStatus(tgtUrl, l);
-                        XliffFile xliff = XliffFile.GetXliff(fileUrl, (mLingoProject.Languages.Count > 1 ? l : null));
+                        FileTranslationStatus beforeStatus = mLingoProject.GetTranslationStatus(tgtUrl, lang);
+                        XliffFile xliff = XliffFile.GetXliff(fileUrl, (mLingoProject.Languages.Count > 1 ? lang : null));
                         if (xliff != null)
                         {
                             if (diffStatus != XmlDiffStatus.None && beforeStatus?.Code == "bundled") {
@@ -137,29 +137,28 @@ namespace TELTATRO.LingoProjectKit
                             {
                                 xliff.SaveCopyTo(xliffUrl);
                             }
-                            var afterStatus = mLingoProject.GetTranslationStatus(tgtUrl, l);
+                            var afterStatus = mLingoProject.GetTranslationStatus(tgtUrl, lang);
                             if (afterStatus == null)
                             {
-                                mLingoProject.AddFile(null, tgtUrl, xliff.Count, null, l);
+                                mLingoProject.AddFile(null, tgtUrl, xliff.Count, null, lang);
                             }
                             else
                             {
-                                mLingoProject.SetFileProperty(tgtUrl, "segmentCount", xliff.Count, l);
+                                mLingoProject.SetFileProperty(tgtUrl, "segmentCount", xliff.Count, lang);
                                 if (
                                     (afterStatus.Equals(FileTranslationStatus.Completed) ||
                                      afterStatus.Equals(FileTranslationStatus.Reviewed) ||
                                      afterStatus.Equals(FileTranslationStatus.Approved))
                                      && diffStatus != XmlDiffStatus.None)
                                 {
-                                    mLingoProject.SetTranslationStatus(tgtUrl, FileTranslationStatus.InProgress, l);
+                                    mLingoProject.SetTranslationStatus(tgtUrl, FileTranslationStatus.InProgress, lang);
                                 }
                             }
                         }
                         else if (!fileUrl.AddExtension(XliffFile.Extension).DoesFileExist()
                                  && !fileUrl.ToExtension(XliffFile.Extension).DoesFileExist())
                         {
-                            bool xmlCandidate = fileUrl.IsXmlDiffCandidate();
-                            if (!xmlCandidate)
+                            if (!fileUrl.IsXmlDiffCandidate())
                             {
                                 if (fileUrl.DoesFileExist()) {
                                     FileSystem.Shared.CopyFile(fileUrl, tgtUrl);
@@ -178,7 +177,7 @@ namespace TELTATRO.LingoProjectKit
                             }
                             else
                             {
-                                mLingoProject.SetTranslationStatus(tgtUrl, FileTranslationStatus.Untranslated, l);
+                                mLingoProject.SetTranslationStatus(tgtUrl, FileTranslationStatus.Untranslated, lang);
                             }
                             ThrowOnAborted();
                             XmlDocument revisedDoc = new XmlDocument();
@@ -195,7 +194,7 @@ namespace TELTATRO.LingoProjectKit
                                 if (segmenter != null)
                                     revisedDoc = segmenter.Segment(revisedDoc);
                                 XmlDocumentWrapper.Save(revisedDoc, fileUrl);
-                                mLingoProject.SetFileProperty(tgtUrl, "segmentCount", revisedDoc.DocumentElement.GetTorbeTraAttributeInt("segmentCount"), l);
+                                mLingoProject.SetFileProperty(tgtUrl, "segmentCount", revisedDoc.DocumentElement.GetTorbeTraAttributeInt("segmentCount"), lang);
                                 FileSystem.Shared.CopyFile(fileUrl, tgtUrl);
                                 continue;
                             }
@@ -227,7 +226,7 @@ namespace TELTATRO.LingoProjectKit
                                     XmlDocumentWrapper.Save(originalDoc, tgtUrl);
                                 }
                             }
-                            mLingoProject.SetFileProperty(tgtUrl, "segmentCount", revisedDoc.DocumentElement.GetTorbeTraAttributeInt("segmentCount"), l);
+                            mLingoProject.SetFileProperty(tgtUrl, "segmentCount", revisedDoc.DocumentElement.GetTorbeTraAttributeInt("segmentCount"), lang);
                             mChangeCount += changeCount;
                             #endregion
                         }
