@@ -73,14 +73,14 @@ namespace TELTATRO.LingoProjectKit
 						// get the values - we just need the names, essentially
 						foreach (string variable in cf.Variables)
 						{
-							string folder = null, var = null;
-							FileTagSetFile.SplitLongFileTag(variable, out folder, out var);
+							string folder = null, varName = null;
+							FileTagSetFile.SplitLongFileTag(variable, out folder, out varName);
 
 							// system variables are not replaced
 							if (folder.Equals(system))
 								continue;
 
-							relevantvars[variable] = GetVariableValue(proj, folder, var);
+							relevantvars[variable] = GetVariableValue(proj, folder, varName);
 						}
 
 						if (cf is CatapultTocFile)
@@ -97,18 +97,18 @@ namespace TELTATRO.LingoProjectKit
 							// Just rip the new values into the file.
 							var doc = XDocument.Parse(cf.Document.OuterXml, LoadOptions.PreserveWhitespace);
 							XNamespace mc = XmlDocumentWrapper.MadCapURI;
-							XName var = mc + "variable";
+							XName variableName = mc + "variable";
 
 							// Query for all variable instances where the name does not start with 'System'
 							// ToList is required to detach from XDocument (each element return will vaporize on changes to document)
-							List<XElement> deleteme = (from n in doc.Descendants(var)
+							List<XElement> deleteme = (from n in doc.Descendants(variableName)
 													   where !(n.Attribute("name").Value.StartsWith("System."))
 													   select n).ToList();
 							foreach (XElement del in deleteme)
 							{
-								string o = relevantvars[del.Attribute("name").Value];
-								if (o != null)
-									del.ReplaceWith(o);
+								string value = relevantvars[del.Attribute("name").Value];
+								if (value != null)
+									del.ReplaceWith(value);
 							}
 							doc.Save(u);
 						}
