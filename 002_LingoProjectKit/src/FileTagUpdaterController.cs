@@ -10,10 +10,10 @@ namespace TELTATRO.LingoProjectKit
 	{
 		protected IDictionary<IUrl, StringList> NewTagSettings { get; set; }
 		protected IFileTagProvider TagProvider { get;  set; }
-		public FileTagUpdaterController(IFileTagProvider p, IDictionary<IUrl, StringList> newtagsettings)
+		public FileTagUpdaterController(IFileTagProvider tagProvider, IDictionary<IUrl, StringList> newTagSettings)
 		{
-			TagProvider = p;
-			NewTagSettings = newtagsettings;
+			TagProvider = tagProvider;
+			NewTagSettings = newTagSettings;
 
 		}
 
