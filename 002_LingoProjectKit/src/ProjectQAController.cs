@@ -98,7 +98,7 @@ namespace TELTATRO.LingoProjectKit
 
 		public override void Process()
 		{
-			List<IUrl> files = GatherFiles().ToList(); ;
+			List<IUrl> files = GatherFiles().ToList();
 
 			ExecContext.SetProgress(0, files.Count);
 			ExecContext.SetStatus("Performing QA...");
@@ -129,7 +129,7 @@ namespace TELTATRO.LingoProjectKit
 			if (string.IsNullOrEmpty(Report.InnerXml))
 				Report.InnerXml = "<html/>";
 
-			XmlNode head = (Report.DocumentElement as XmlNode).AcquireChild("head");
+			XmlNode head = Report.DocumentElement.AcquireChild("head");
 			XmlNode meta = head.AcquireChild("meta");
 			meta.SetAttributeString("http-equiv", "Content-Type");
 			meta.SetAttributeString("content", "text/xml;charset=utf-8;doctype='http://www.w3.org/xhtml.dtd'");
@@ -138,11 +138,11 @@ namespace TELTATRO.LingoProjectKit
 			style.SetAttributeString("type", "text/css");
 			style.InnerText = "body { font-family: \"Helvetica\"; }";
 
-			XmlNode body = (Report.DocumentElement as XmlNode).AcquireChild("body");
+			XmlNode body = Report.DocumentElement.AcquireChild("body");
 
 			XmlNode root = body.AcquireChild("Project");
-			string projectUrl = Project.SourceUrl.Name ?? "";
-			root.SetAttributeString("Name", projectUrl);
+			string projectName = Project.SourceUrl.Name ?? "";
+			root.SetAttributeString("Name", projectName);
 
 			XmlNode qaReports = body.AquireChildWithAttribute("div", "id", "QAsummary");
 
