@@ -59,9 +59,8 @@ namespace TELTATRO.LingoProjectKit
 		{
 			mSourceRTL = XmlLanguageManager.Shared[sourceLang].IsRightToLeft;
 			mTargetRTL = XmlLanguageManager.Shared[targetLang].IsRightToLeft;
-			char[] delimitChars = { ' ', ':' ,';','\t' };
-			List<String> sourcewords = source.DisplayString.Split(delimitChars).ToList();
-			List<String> targetWords = target.DisplayString.Split(delimitChars).ToList();
+			List<String> sourcewords = source.DisplayString.Split(mDelimiterChars).ToList();
+			List<String> targetWords = target.DisplayString.Split(mDelimiterChars).ToList();
 			bool match = false;
 			foreach (String wordSource in sourcewords)
 			{
@@ -155,11 +154,11 @@ namespace TELTATRO.LingoProjectKit
 				tableStr.Append("Location");
 				tableStr.Append("</th></tr></thead><tbody>");
 
-				foreach (Tuple<String,String,String> g in mNumberMismatches)
+				foreach (Tuple<String,String,String> tup in mNumberMismatches)
 				{
-				    String source = g.Item1;
-				    String target = g.Item2;
-				    String location = g.Item3;
+				    String source = tup.Item1;
+				    String target = tup.Item2;
+				    String location = tup.Item3;
 				  
 				    tableStr.AppendLine(MakeRow(source.Replace("\n"," ").Replace("\t"," "),target.Replace("\n"," ").Replace("\t"," "),location));
 					hasError = true;
