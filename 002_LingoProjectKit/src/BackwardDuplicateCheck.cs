@@ -39,8 +39,8 @@ namespace TELTATRO.LingoProjectKit
 
             XmlNode body = XmlNodeWrapper.AcquireChild(report.DocumentElement, "body");
             XmlNode div = XmlNodeWrapper.AquireChildWithAttribute(body, "div", "id", "QAReport");
-            XmlNode h2 = XmlNodeWrapper.AquireChildWithAttribute(div, "div", "id", "TargetDuplicateCheck");
-            XmlNode InfoHeader = XmlNodeWrapper.AcquireChild(h2, "h2");
+            XmlNode targetDuplicateCheckDiv = XmlNodeWrapper.AquireChildWithAttribute(div, "div", "id", "TargetDuplicateCheck");
+            XmlNode InfoHeader = XmlNodeWrapper.AcquireChild(targetDuplicateCheckDiv, "h2");
             InfoHeader.InnerText = String.Format(Name + " for {0}", mProjectUrl.Name);
 
             var sb = new StringBuilder("<thead><tr><th>");
@@ -71,12 +71,12 @@ namespace TELTATRO.LingoProjectKit
 
             if (!ret)
             {
-                XmlNode NoErrorsHeader = XmlNodeWrapper.AcquireChild(h2, "h3");
+                XmlNode NoErrorsHeader = XmlNodeWrapper.AcquireChild(targetDuplicateCheckDiv, "h3");
                 NoErrorsHeader.InnerText = String.Format("No errors found");
                 return (false);
             }
 
-            XmlNode table = XmlNodeWrapper.AquireChildWithAttribute(h2, "table", "border", "1");
+            XmlNode table = XmlNodeWrapper.AquireChildWithAttribute(targetDuplicateCheckDiv, "table", "border", "1");
             table.InnerXml = sb.ToString();
             return (ret);
         }

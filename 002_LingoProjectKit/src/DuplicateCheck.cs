@@ -38,8 +38,8 @@ namespace TELTATRO.LingoProjectKit
             
             XmlNode body = XmlNodeWrapper.AcquireChild (report.DocumentElement, "body");
             XmlNode div = XmlNodeWrapper.AquireChildWithAttribute (body, "div", "id", "QAReport");
-            XmlNode h2 = XmlNodeWrapper.AquireChildWithAttribute (div, "div", "id", "DuplicateCheck");
-            XmlNode InfoHeader = XmlNodeWrapper.AcquireChild (h2, "h2");
+            XmlNode duplicateCheckDiv = XmlNodeWrapper.AquireChildWithAttribute (div, "div", "id", "DuplicateCheck");
+            XmlNode InfoHeader = XmlNodeWrapper.AcquireChild (duplicateCheckDiv, "h2");
             InfoHeader.InnerText = String.Format (Name + " for {0}", mProjectUrl.Name);
             
             var sb = new StringBuilder ("<thead><tr><th>");
@@ -70,12 +70,12 @@ namespace TELTATRO.LingoProjectKit
 
             if (!ret)
             {
-                XmlNode NoErrorsHeader = XmlNodeWrapper.AcquireChild (h2, "h3");
+                XmlNode NoErrorsHeader = XmlNodeWrapper.AcquireChild (duplicateCheckDiv, "h3");
                 NoErrorsHeader.InnerText = String.Format ("No errors found");
                 return (false);
             }
 
-            XmlNode table = XmlNodeWrapper.AquireChildWithAttribute (h2, "table", "border", "1");
+            XmlNode table = XmlNodeWrapper.AquireChildWithAttribute (duplicateCheckDiv, "table", "border", "1");
             table.InnerXml = sb.ToString();
             return (ret);
         }

@@ -37,18 +37,18 @@ namespace TELTATRO.LingoProjectKit
 
             XmlNode body = XmlNodeWrapper.AcquireChild (report.DocumentElement, "body");
             XmlNode div = XmlNodeWrapper.AquireChildWithAttribute (body, "div", "id", "QAReport");
-            XmlNode h2 = XmlNodeWrapper.AquireChildWithAttribute (div, "div", "id", "EmptyCheck");
-            XmlNode InfoHeader = XmlNodeWrapper.AcquireChild (h2, "h2");
+            XmlNode emptyCheckDiv = XmlNodeWrapper.AquireChildWithAttribute (div, "div", "id", "EmptyCheck");
+            XmlNode InfoHeader = XmlNodeWrapper.AcquireChild (emptyCheckDiv, "h2");
             InfoHeader.InnerText = String.Format (Name + " for {0}", mProjectUrl.Name);
 
             if (mEmptyTargets.Count == 0)
             {
-                XmlNode NoErrorsHeader = XmlNodeWrapper.AcquireChild (h2, "h3");
+                XmlNode NoErrorsHeader = XmlNodeWrapper.AcquireChild (emptyCheckDiv, "h3");
                 NoErrorsHeader.InnerText = String.Format("No errors found");
                 return (false);
             }
 
-            XmlNode table = XmlNodeWrapper.AquireChildWithAttribute (h2, "table", "border", "1");
+            XmlNode table = XmlNodeWrapper.AquireChildWithAttribute (emptyCheckDiv, "table", "border", "1");
             var sb = new StringBuilder ("<thead><tr><th>");
             sb.Append ("Source Segment");
             sb.Append ("</th><th>");
