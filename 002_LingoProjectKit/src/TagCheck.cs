@@ -161,7 +161,7 @@ namespace TELTATRO.LingoProjectKit
 			return true;
 		}
 
-		private List<String> ReportTagProblems(XliffKit.TranslationUnit tu,ITokenizedString s,ITokenizedString t)
+		private List<String> ReportTagProblems(XliffKit.TranslationUnit tu,ITokenizedString segmentSource,ITokenizedString segmentTarget)
 		{
 			StringBuilder sourceBuilder = new StringBuilder();
 			foreach (Segment item in tu?.SegSource.Segments ?? new List<Segment>())
@@ -179,11 +179,11 @@ namespace TELTATRO.LingoProjectKit
 
 			List<String> errorList = new List<String>();
 
-			if ((t != TokenizedString.Empty) && (t.DisplayString != ""))
+			if ((segmentTarget != TokenizedString.Empty) && (segmentTarget.DisplayString != ""))
 			{
-				if (!(s.MatchesTagsWith(t)))
+				if (!(segmentSource.MatchesTagsWith(segmentTarget)))
 				{
-					if (!(s.TaggedString.Equals(t.TaggedString)))
+					if (!(segmentSource.TaggedString.Equals(segmentTarget.TaggedString)))
 					{
 						errorList.Add("Source/Target tags do not match");
 					}
