@@ -148,21 +148,21 @@ namespace TELTATRO.LingoProjectKit
 				sourceTermsCountInSourceSide.Add(new Tuple<string, int>(searchedSourceTerm, countOfTermOccurancesInSourceSideStr));
 			}
 
-			var source2 = sourceFile.NameWithoutExtension.Contains(".props") ? sourceFile.RemoveExtension() : sourceFile;
-			source2 = Multilingual ? source2.RemoveExtension().GetUrlWithoutLanguage().AddExtension(source2.Extension) : source2;
-			var sourceRelative = "<a href=\"" + XmlNodeCreator.ToXmlText(sourceFile.RemoveExtension().ToFileSystemPath()) + "\">" + XmlNodeCreator.ToXmlText(source2.GetFileName()) + "</a>";
+			var file = sourceFile.NameWithoutExtension.Contains(".props") ? sourceFile.RemoveExtension() : sourceFile;
+			file = Multilingual ? file.RemoveExtension().GetUrlWithoutLanguage().AddExtension(file.Extension) : file;
+			var sourceLocation = "<a href=\"" + XmlNodeCreator.ToXmlText(sourceFile.RemoveExtension().ToFileSystemPath()) + "\">" + XmlNodeCreator.ToXmlText(file.GetFileName()) + "</a>";
 			if (Multilingual)
 			{
-				sourceRelative += " - " + XmlLanguageManager.Shared[targetLang].Language;
+				sourceLocation += " - " + XmlLanguageManager.Shared[targetLang].Language;
 			}
 
-			foreach (string s in searchedSourceTermsUnique)
+			foreach (string searchedSourceTerm in searchedSourceTermsUnique)
 			{
 				int countOfTermOccurancesInTargetSideStr = 0;
 				string searchedTargetTerm = string.Empty;
 				foreach (KeyValuePair<ITermbaseTerm, ITermbaseTerm> pair in sourceTermsFoundInTermbase)
 				{
-					if (s == pair.Key.Text)
+					if (searchedSourceTerm == pair.Key.Text)
 					{
 						searchedTargetTerm = pair.Value.Text;
 						if (Registry.Shared.GetBool ("QA/TermCase", false))
@@ -175,12 +175,12 @@ namespace TELTATRO.LingoProjectKit
 						}
 					}
 				}
-				foreach (var t in sourceTermsCountInSourceSide)
+				foreach (var sourceTermCount in sourceTermsCountInSourceSide)
 				{
-					if (t.Item1 == s && t.Item2 > countOfTermOccurancesInTargetSideStr)
+					if (sourceTermCount.Item1 == searchedSourceTerm && sourceTermCount.Item2 > countOfTermOccurancesInTargetSideStr)
 					{
 						mTerminologyChecker.Add(new Tuple<string, string, string, string>(source.DisplayString,
-							target.DisplayString, sourceRelative + " Segment #" + segmentIndex, searchedTargetTerm));
+							target.DisplayString, sourceLocation + " Segment #" + segmentIndex, searchedTargetTerm));
 					}
 				}
 			}
@@ -226,9 +226,9 @@ namespace TELTATRO.LingoProjectKit
 
 		private string MakeRow(string source, string target, string location, string problemString)
 		{
-			var source2 = mSourceRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(source)) : XmlNodeCreator.ToXmlText(source);
-			var target2 = mTargetRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(target)) : XmlNodeCreator.ToXmlText(target);
-			return string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>", source2, target2, location, XmlNodeCreator.ToXmlText(problemString));
+			var sourceRow = mSourceRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(source)) : XmlNodeCreator.ToXmlText(source);
+			var targetRow = mTargetRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(target)) : XmlNodeCreator.ToXmlText(target);
+			return string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>", sourceRow, targetRow, location, XmlNodeCreator.ToXmlText(problemString));
 		}
 	}
 }

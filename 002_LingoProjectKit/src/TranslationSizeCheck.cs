@@ -85,9 +85,9 @@ namespace TELTATRO.LingoProjectKit
 
 		private string MakeRow(string source, string target, string difference, string location)
 		{
-			var source2 = mSourceRTL ? String.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(source)) : XmlNodeCreator.ToXmlText(source);
-			var target2 = mTargetRTL ? String.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(target)) : XmlNodeCreator.ToXmlText(target);
-			return String.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>", source2, target2, XmlNodeCreator.ToXmlText(difference), location);
+			var sourceRow = mSourceRTL ? String.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(source)) : XmlNodeCreator.ToXmlText(source);
+			var targetRow = mTargetRTL ? String.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(target)) : XmlNodeCreator.ToXmlText(target);
+			return String.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>", sourceRow, targetRow, XmlNodeCreator.ToXmlText(difference), location);
 		}
 
 		public bool PerformQA(TranslationUnit tu, ITokenizedString source, ITokenizedString target, int segmentIndex, int tuID, IUrl sourceFile, string sourceLang, string targetLang)
@@ -107,14 +107,14 @@ namespace TELTATRO.LingoProjectKit
 				var sourceString = source.TaggedString;
 				var targetString = target.TaggedString;
 				var plusMinus = sourceLength > targetLength ? "-" + percent.ToString() + "%" : "+" + percent.ToString() + "%";
-				var source2 = sourceFile.NameWithoutExtension.Contains(".props") ? sourceFile.RemoveExtension() : sourceFile;
-				source2 = Multilingual ? source2.RemoveExtension().GetUrlWithoutLanguage().AddExtension(source2.Extension) : source2;
-				var sourceRelative = "<a href=\"" + XmlNodeCreator.ToXmlText(sourceFile.RemoveExtension().ToFileSystemPath()) + "\">" + XmlNodeCreator.ToXmlText(source2.GetFileName()) + "</a>";
+				var file = sourceFile.NameWithoutExtension.Contains(".props") ? sourceFile.RemoveExtension() : sourceFile;
+				file = Multilingual ? file.RemoveExtension().GetUrlWithoutLanguage().AddExtension(file.Extension) : file;
+				var sourceLocation = "<a href=\"" + XmlNodeCreator.ToXmlText(sourceFile.RemoveExtension().ToFileSystemPath()) + "\">" + XmlNodeCreator.ToXmlText(file.GetFileName()) + "</a>";
 				if (Multilingual)
 				{
-					sourceRelative += " - " + XmlLanguageManager.Shared[targetLang].Language;
+					sourceLocation += " - " + XmlLanguageManager.Shared[targetLang].Language;
 				}
-				var locationString = sourceRelative + " Segment #" + segmentIndex;
+				var locationString = sourceLocation + " Segment #" + segmentIndex;
 				mDiffSizeSegments.Add(new Tuple<String, String, String, String>(sourceString, targetString, plusMinus, locationString));
 			}	
 			return true;

@@ -50,12 +50,12 @@ namespace TELTATRO.LingoProjectKit
 			{
 				return true;
 			}
-			var source2 = sourceFile.NameWithoutExtension.Contains(".props") ? sourceFile.RemoveExtension() : sourceFile;
-			source2 = Multilingual ? source2.RemoveExtension().GetUrlWithoutLanguage().AddExtension(source2.Extension) : source2;
-			var sourceRelative = "<a href=\"" + XmlNodeCreator.ToXmlText(sourceFile.RemoveExtension().ToFileSystemPath()) + "\">" + XmlNodeCreator.ToXmlText(source2.GetFileName()) + "</a>";
+			var file = sourceFile.NameWithoutExtension.Contains(".props") ? sourceFile.RemoveExtension() : sourceFile;
+			file = Multilingual ? file.RemoveExtension().GetUrlWithoutLanguage().AddExtension(file.Extension) : file;
+			var sourceLocation = "<a href=\"" + XmlNodeCreator.ToXmlText(sourceFile.RemoveExtension().ToFileSystemPath()) + "\">" + XmlNodeCreator.ToXmlText(file.GetFileName()) + "</a>";
 			if (Multilingual)
 			{
-				sourceRelative += " - " + XmlLanguageManager.Shared[targetLang].Language;
+				sourceLocation += " - " + XmlLanguageManager.Shared[targetLang].Language;
 			}
 			if ((String.IsNullOrWhiteSpace(source.DisplayString.FirstOrDefault().ToString()) 
 				== String.IsNullOrWhiteSpace(target.DisplayString.First().ToString())
@@ -67,13 +67,13 @@ namespace TELTATRO.LingoProjectKit
 				if (spacePatternSource.Count != spacePatternTarget.Count)
 				{
 					mWhitespaceChecker.Add(new Tuple<String, String, String>(source.DisplayString,
-						target.DisplayString, sourceRelative + " Segment #" + segmentIndex));
+						target.DisplayString, sourceLocation + " Segment #" + segmentIndex));
 				}
 			}
 			else
 			{
 				mWhitespaceChecker.Add(new Tuple<String, String, String>(source.DisplayString,
-					target.DisplayString, sourceRelative + " Segment #" + segmentIndex));
+					target.DisplayString, sourceLocation + " Segment #" + segmentIndex));
 			}
 			return true;
 		}
@@ -87,16 +87,16 @@ namespace TELTATRO.LingoProjectKit
 		{
 			var body = XmlNodeWrapper.AcquireChild(report.DocumentElement, "body");
 			var qaReportNode = XmlNodeWrapper.AquireChildWithAttribute(body, "div", "id", "QAReport");
-			var terminologyCheckNode = XmlNodeWrapper.AquireChildWithAttribute(qaReportNode, "div", "id", "WhitespaceCheck");
-			var ruleTitleNode = XmlNodeWrapper.AcquireChild(terminologyCheckNode, "h2");
+			var whitespaceCheckNode = XmlNodeWrapper.AquireChildWithAttribute(qaReportNode, "div", "id", "WhitespaceCheck");
+			var ruleTitleNode = XmlNodeWrapper.AcquireChild(whitespaceCheckNode, "h2");
 			ruleTitleNode.InnerText = String.Format(Name + " for {0}", mProjectUrl.Name);
 			if (mWhitespaceChecker.Count == 0)
 			{
-				var noErrorsNode = XmlNodeWrapper.AcquireChild(terminologyCheckNode, "h3");
+				var noErrorsNode = XmlNodeWrapper.AcquireChild(whitespaceCheckNode, "h3");
 				noErrorsNode.InnerText = string.Format("No errors found");
 				return false;
 			}
-			var whitespeaceTableNode = XmlNodeWrapper.AquireChildWithAttribute(terminologyCheckNode, "table", "border", "1");
+			var whitespeaceTableNode = XmlNodeWrapper.AquireChildWithAttribute(whitespaceCheckNode, "table", "border", "1");
 
 			var whitespaceTableSb = new StringBuilder("<thead><tr><th>");
 			whitespaceTableSb.Append("Source Segment");
@@ -121,9 +121,9 @@ namespace TELTATRO.LingoProjectKit
 
 		private string MakeRow(string source, string target, string location)
 		{
-			var source2 = mSourceRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(source)) : XmlNodeCreator.ToXmlText(source);
-			var target2 = mTargetRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(target)) : XmlNodeCreator.ToXmlText(target);
-			return string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td></tr>", source2, target2, location);
+			var sourceRow = mSourceRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(source)) : XmlNodeCreator.ToXmlText(source);
+			var targetRow = mTargetRTL ? string.Format("<div dir=\"rtl\">{0}</div>", XmlNodeCreator.ToXmlText(target)) : XmlNodeCreator.ToXmlText(target);
+			return string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td></tr>", sourceRow, targetRow, location);
 		}
 	}
 }
