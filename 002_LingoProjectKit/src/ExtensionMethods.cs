@@ -85,8 +85,8 @@ namespace TELTATRO.LingoProjectKit
 
 			using (StreamReader sr = new StreamReader(FileSystem.Shared.OpenFile(u)))
 			{
-				string ln1 = sr.ReadLine();
-				return ln1 != null && ln1.StartsWith("<Book ", StringComparison.InvariantCultureIgnoreCase);
+				string firstLine = sr.ReadLine();
+				return firstLine != null && firstLine.StartsWith("<Book ", StringComparison.InvariantCultureIgnoreCase);
 			}
 		}
 
