@@ -156,12 +156,12 @@ namespace TELTATRO.LingoProjectKit
 
 		#region Fetching/Updating
 
-		internal ConceptEntry AquireEntry(string x)
+		internal ConceptEntry AquireEntry(string term)
         {
             // first look for an exact match
             foreach (var e in mEntries)
             {
-                if (x.Equals(e.Term, System.StringComparison.InvariantCultureIgnoreCase))
+                if (term.Equals(e.Term, System.StringComparison.InvariantCultureIgnoreCase))
                     return e;
             }
 
@@ -170,15 +170,15 @@ namespace TELTATRO.LingoProjectKit
             int i = 0;
             foreach (var e in mEntries)
             {
-                int cmp = x.ToLower().CompareTo(e.Term.ToLower());
-                if (cmp < 0)        // from x to entry is going downhill, so we've found the right spot to insert
+                int cmp = term.ToLower().CompareTo(e.Term.ToLower());
+                if (cmp < 0)        // from term to entry is going downhill, so we've found the right spot to insert
                 {
                     insp = i;
                     break;
                 }
                 ++i;
             }
-            var newKw = new ConceptEntry(x, null);
+            var newKw = new ConceptEntry(term, null);
             mEntries.Insert(insp, newKw);
             return newKw;
         }
