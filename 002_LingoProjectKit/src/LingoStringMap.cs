@@ -34,8 +34,7 @@ namespace TELTATRO.LingoProjectKit
             {
                 if (Root == null)
                     return null;
-                var fileTransationStatus = XmlNodeWrapper.GetAttributeString(Root, "FileTranslationStatus", null);
-                return fileTransationStatus;
+                return XmlNodeWrapper.GetAttributeString(Root, "FileTranslationStatus", null);
             }
             set
             {
@@ -76,17 +75,17 @@ namespace TELTATRO.LingoProjectKit
         {
             Entries.Clear();
 
-            var ret = from node in Root.Cast<XmlNode>()
+            var entries = from node in Root.Cast<XmlNode>()
                              where (node.Name == "Entry")
                              select new LingoStringMapEntry(node);
 
-            Entries.AddRange (ret);
+            Entries.AddRange (entries);
 
-            var doc = XmlNodeWrapper.GetAttributeString (Root, "NeedsRefreshCorrection", null);
+            var needsRefreshCorrection = XmlNodeWrapper.GetAttributeString (Root, "NeedsRefreshCorrection", null);
 
-            if (!String.IsNullOrEmpty (doc))
+            if (!String.IsNullOrEmpty (needsRefreshCorrection))
             {
-                NeedsRefreshCorrection = Value.GetBooleanValue(doc);
+                NeedsRefreshCorrection = Value.GetBooleanValue(needsRefreshCorrection);
             }
             else
             {
