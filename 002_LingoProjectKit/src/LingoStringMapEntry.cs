@@ -129,12 +129,12 @@ namespace TELTATRO.LingoProjectKit
 			return e.ToString();
 		}
 
-		private ITokenizedString Tokenize(string p)
+		private ITokenizedString Tokenize(string text)
 		{
 			List<ITagToken> Tags = new List<ITagToken>();
 			if (FormatterRegex == null)
 				FormatterRegex = new Regex(@"<(?<tagContent>(?<tagName>\$|/|\w+)[^>]*)>");
-			string ts = FormatterRegex.Replace(p,
+			string ts = FormatterRegex.Replace(text,
 			                                   m =>
 			                                   {
 			                                   	string kind = m.Groups["tagName"].Value;
@@ -148,8 +148,7 @@ namespace TELTATRO.LingoProjectKit
 			                                   	Tags.Add(t);
 			                                   	return t.Marker;
 			                                   });
-			ITokenizedString Result = new TokenizedString(ts, Tags);
-			return Result;
+			return new TokenizedString(ts, Tags);
 		}
 
 		public bool Equals(LingoStringMapEntry other)
