@@ -23,7 +23,6 @@ namespace TELTATRO.LingoProjectKit
 
 		public virtual object GetDefaultValue(PropertyPath path, object defValue)
 		{
-			XmlNode Root = this.Root;
 			string First = path.TryGetAt(0);
 			if (First == "attribute" || First == "nattribute" || First == "iattribute")
 			{
