@@ -127,22 +127,22 @@ namespace TELTATRO.LingoProjectKit {
 
 				XmlDocument d = new System.Xml.XmlDocument();
 				IUrl xmlUrl = GetXmlFile(SourceProject);
-				string val = null;
+				string sourceLanguage = null;
 				if (xmlUrl.DoesFileExist()) {
 					d.LoadWithoutDocType(xmlUrl);
 					if (d.DocumentElement.Prefix == "w") {
 						// Word 2007 file
 						XmlNode n = d.DocumentElement.LookupDescendantWithAttribute("w:lang", "w:val", null);
-						val = n.GetAttributeString("w:val", string.Empty).ToLowerInvariant();
+						sourceLanguage = n.GetAttributeString("w:val", string.Empty).ToLowerInvariant();
 					} else {
-						val = d.DocumentElement.GetAttributeString("xml:lang", string.Empty);
+						sourceLanguage = d.DocumentElement.GetAttributeString("xml:lang", string.Empty);
 					}
 				}
 
-				if (string.IsNullOrEmpty(val)) {
-					val = Registry.Shared.GetString("DefaultLanguages/SourceLanguage", "en");
+				if (string.IsNullOrEmpty(sourceLanguage)) {
+					sourceLanguage = Registry.Shared.GetString("DefaultLanguages/SourceLanguage", "en");
 				}
-				this.SourceLanguage = val;
+				this.SourceLanguage = sourceLanguage;
 			}
 			FileFormatVersion = 2;
 		}
@@ -156,19 +156,19 @@ namespace TELTATRO.LingoProjectKit {
 				allFiles.AddRange(RootRfs.CollectFilesDeepWithEvaluator(dataFolder, ShouldCache));
 			}
 			foreach (Url u in allFiles) {
-				IUrl s = GetSourceUrl(u);
-				int i = DetermineSegmentCount(u, null);
-				DateTime created = s.TryGetCreationTime().ToUniversalTime();
-				DateTime lastWrite = s.TryGetLastWriteTime().ToUniversalTime();
-				FilePropertyCache.AddFile(u, i, created, lastWrite, null, null);
+				IUrl sourceUrl = GetSourceUrl(u);
+				int segmentCount = DetermineSegmentCount(u, null);
+				DateTime created = sourceUrl.TryGetCreationTime().ToUniversalTime();
+				DateTime lastWrite = sourceUrl.TryGetLastWriteTime().ToUniversalTime();
+				FilePropertyCache.AddFile(u, segmentCount, created, lastWrite, null, null);
 				SetTranslationStatus(u, DetermineTranslationStatus(u, null), null);
 			}
 			#region Get flatnames
 			// get the "flatnames" for the bundled files
 			XmlNode bf = Root.LookupChild("BundledFiles");
 			if (bf != null) {
-				var files = bf.LookupChildren("File").Cast<XmlNode>().Select(n => new { n, p = n.GetAttributeUrl("Path", BaseUrl, null) })
-						.Select(a => new { a, f = a.n.GetAttributeUrl("FlattenedUrl", BaseUrl, null) }).Where(a => a.a.p != null && a.f != null).Select(a => new { Original = a.a.p, Flat = a.f });
+				var files = bf.LookupChildren("File").Cast<XmlNode>().Select(n => new { n, path = n.GetAttributeUrl("Path", BaseUrl, null) })
+						.Select(file => new { file, flat = file.n.GetAttributeUrl("FlattenedUrl", BaseUrl, null) }).Where(a => a.file.path != null && a.flat != null).Select(a => new { Original = a.file.path, Flat = a.flat });
 				foreach (var f in files) {
 					FilePropertyCache.SetFlatUrl(f.Original, f.Flat);
 				}
@@ -525,25 +525,25 @@ namespace TELTATRO.LingoProjectKit {
 		}
 
 		internal LingoIndexStringMap GetIndexMap() {
-			LingoIndexStringMap m = new LingoIndexStringMap();
-			IUrl i = IndexMapUrl;
-			if (i.DoesFileExist()) {
-				m.Load(i);
+			LingoIndexStringMap map = new LingoIndexStringMap();
+			IUrl mapUrl = IndexMapUrl;
+			if (mapUrl.DoesFileExist()) {
+				map.Load(mapUrl);
 			} else {
-				m.SourceUrl = i;
+				map.SourceUrl = mapUrl;
 			}
-			return m;
+			return map;
 		}
 
 		internal LingoConceptStringMap GetConceptMap() {
-			LingoConceptStringMap m = new LingoConceptStringMap();
-			IUrl i = ConceptMapUrl;
-			if (i.DoesFileExist()) {
-				m.Load(i);
+			LingoConceptStringMap map = new LingoConceptStringMap();
+			IUrl mapUrl = ConceptMapUrl;
+			if (mapUrl.DoesFileExist()) {
+				map.Load(mapUrl);
 			} else {
-				m.SourceUrl = i;
+				map.SourceUrl = mapUrl;
 			}
-			return m;
+			return map;
 		}
 
 		#endregion Virtual Methods
