@@ -1301,8 +1301,7 @@ namespace TELTATRO.LingoProjectKit {
 				return url;
 			}
 
-			IUrl s = url.ToReplacedPrefix(TargetFolder, SourceFolder);
-			return s;
+			return url.ToReplacedPrefix(TargetFolder, SourceFolder);
 		}
 		#endregion TranslationStatus
 
@@ -1354,8 +1353,8 @@ namespace TELTATRO.LingoProjectKit {
 			}
 
 			if (ProjectTMController != null) {
-				foreach (ITranslationMemoryConnection csl in ProjectTMController.TMConnections) {
-					TranslationMemoryConnection tmc = csl as TranslationMemoryConnection;
+				foreach (ITranslationMemoryConnection connection in ProjectTMController.TMConnections) {
+					TranslationMemoryConnection tmc = connection as TranslationMemoryConnection;
 					XmlNode tmcNode = Root.AddChild("TMConnection");
 					// Set TM Connections to Reference .db's in current project
 					if (tmc.ConnectionUrl.HasExtensionIn("db")) {
@@ -1376,24 +1375,24 @@ namespace TELTATRO.LingoProjectKit {
 					if (!tb.IsActive) {
 						continue;
 					}
-					XmlNode tmcNode = Root.AddChild("TermConnection");
+					XmlNode termNode = Root.AddChild("TermConnection");
 					if (tb.Local) {
-						tmcNode.SetAttribute("Connection", tb.SourceUrl);
+						termNode.SetAttribute("Connection", tb.SourceUrl);
 					} else {
-						tmcNode.SetAttributeString("Connection", StringCipher.Encrypt(tb.SourceUrl.ToString(), mLingoProjectPass));
+						termNode.SetAttributeString("Connection", StringCipher.Encrypt(tb.SourceUrl.ToString(), mLingoProjectPass));
 					}
-					tmcNode.SetAttribute("ReadOnly", !tb.IsWritable);
-					tmcNode.SetAttribute("Type", tb.Local ? "StandAlone" : "Server");
+					termNode.SetAttribute("ReadOnly", !tb.IsWritable);
+					termNode.SetAttribute("Type", tb.Local ? "StandAlone" : "Server");
 					if (tb.Rank > 0) {
-						tmcNode.SetAttribute("Rank", tb.Rank.ToString());
+						termNode.SetAttribute("Rank", tb.Rank.ToString());
 					}
 				}
 			}
 
 			if (ProjectMTController != null) {
-				foreach (IMTWrapper csl in ProjectMTController.Wrappers) {
-					XmlNode tmcNode = Root.AddChild("MTConnection");
-					tmcNode.SetAttribute("Provider", csl.MTProviderName());
+				foreach (IMTWrapper wrapper in ProjectMTController.Wrappers) {
+					XmlNode mtNode = Root.AddChild("MTConnection");
+					mtNode.SetAttribute("Provider", wrapper.MTProviderName());
 				}
 			}
 
@@ -1409,11 +1408,11 @@ namespace TELTATRO.LingoProjectKit {
 		#region Static Methods
 
 		public static IUrl LocateProjectUrl(IUrl member) {
-			UrlList l = null;
+			UrlList projectFiles = null;
 			while (!member.IsEmpty) {
-				l = FileSystem.Shared.CollectFiles(member, Url.ExtensionListToPatternList(LingoProject.ExtensionList), FileTreeOperation.OnlyTopFiles);
-				if (l.Count > 0) {
-					return l[0];
+				projectFiles = FileSystem.Shared.CollectFiles(member, Url.ExtensionListToPatternList(LingoProject.ExtensionList), FileTreeOperation.OnlyTopFiles);
+				if (projectFiles.Count > 0) {
+					return projectFiles[0];
 				}
 				member = member.ToFolder();
 			}
@@ -1457,8 +1456,8 @@ namespace TELTATRO.LingoProjectKit {
 			}
 			if (ExportingFolder != null) {
 				Bundles.Clear();
-				foreach (var sl in FileSystem.Shared.CollectFiles(ExportingFolder, "*.zip;*.liprjzip", FileTreeOperation.OnlyTopFiles)) {
-					Bundles.Add(sl);
+				foreach (var bundle in FileSystem.Shared.CollectFiles(ExportingFolder, "*.zip;*.liprjzip", FileTreeOperation.OnlyTopFiles)) {
+					Bundles.Add(bundle);
 				}
 			}
 		}
