@@ -1675,22 +1675,22 @@ namespace TELTATRO.LingoProjectKit {
 				return false;
 			}
 			#endregion
-			bool b = CanCreateFrom(u);
+			bool canTranslate = CanCreateFrom(u);
 
 			#region Capture images with no text and no callouts
 			// Exclude capture files with no text and no callouts
-			if (b) {
-				object i = LookupFileProperty(u, "segmentCount", string.Empty);
-				if (i != null) {
-					int si = Value.GetIntValue(i, -1);
-					if (si == 0 && !u.HasExtensionIn(LingoProject.ImageExtensionList)) {
-						b = false;
+			if (canTranslate) {
+				object segmentCount = LookupFileProperty(u, "segmentCount", string.Empty);
+				if (segmentCount != null) {
+					int count = Value.GetIntValue(segmentCount, -1);
+					if (count == 0 && !u.HasExtensionIn(LingoProject.ImageExtensionList)) {
+						canTranslate = false;
 					}
 				}
 			}
 			#endregion Capture images with no text and no callouts
 
-			return b;
+			return canTranslate;
 		}
 
 		public static bool CanCreateFrom(IUrl u) {
@@ -1728,11 +1728,11 @@ namespace TELTATRO.LingoProjectKit {
 		/// <param name="url">The url to the file.</param>
 		/// <returns>The name of the file type.</returns>
 		public string GetFileType(IUrl url) {
-			string s = FilePropertyCache.GetFileTypeDisplayName(url);
-			if (string.IsNullOrEmpty(s)) {
+			string fileType = FilePropertyCache.GetFileTypeDisplayName(url);
+			if (string.IsNullOrEmpty(fileType)) {
 				return CatapultProject.GetFileType(url);
 			}
-			return s;
+			return fileType;
 		}
 
 		/// <summary>
@@ -1883,14 +1883,14 @@ namespace TELTATRO.LingoProjectKit {
 		/// <param name="urls">The urls to show in the properties dialog</param>
 		public virtual void SetupPropertiesDialog(PropertiesDialog dialog, UrlList urls) {
 			dialog.HelpSystemCSHID = "Properties_Dialog_Generic";
-			TranslationPropertiesDialogPage t = new TranslationPropertiesDialogPage();
-			t.HelpSystemCSHID = "Properties_Dialog_Generic_Translation_Tab";
-			dialog.AddPage(t, "Translation", "Translation");
+			TranslationPropertiesDialogPage translationPage = new TranslationPropertiesDialogPage();
+			translationPage.HelpSystemCSHID = "Properties_Dialog_Generic_Translation_Tab";
+			dialog.AddPage(translationPage, "Translation", "Translation");
 			// Open the basic file page
 			BasicFilePropertyDialogPage basicPage = new BasicFilePropertyDialogPage(false);
 			string filter = "(multiple)";
 			if (urls.Count == 1) {
-				XliffFile xlf = XliffFile.GetXliff((IUrl)urls[0], Languages[0]);
+				XliffFile xlf = XliffFile.GetXliff(urls[0], Languages[0]);
 				if (xlf != null) {
 					filter = xlf.Filter;
 				}
@@ -1969,17 +1969,17 @@ namespace TELTATRO.LingoProjectKit {
 			// Use Reflection to call the Document property
 			string assemblyName="TELTATRO.GridViewEditorKit";
 			string className="GridViewEditor";
-			string methodName = "Document";
+			string propertyName = "Document";
 			Url pluginFile = new Url(string.Format("app:{0}.dll", assemblyName));
 			if (!pluginFile.DoesFileExist()) {
 				throw new ApplicationException();
 			}
-			Assembly a = Assembly.LoadFile(pluginFile.ToFileSystemPath());
-			Type t = a.GetType(string.Format("{0}.{1}", assemblyName, className));
-			PropertyInfo pinfo = t.GetProperty(methodName);
+			Assembly assembly = Assembly.LoadFile(pluginFile.ToFileSystemPath());
+			Type type = assembly.GetType(string.Format("{0}.{1}", assemblyName, className));
+			PropertyInfo pinfo = type.GetProperty(propertyName);
 #endregion secret managed code
-			MethodInfo prop = pinfo.GetGetMethod();
-			return (XmlDocument)prop.Invoke(e, new object[]{});
+			MethodInfo getter = pinfo.GetGetMethod();
+			return (XmlDocument)getter.Invoke(e, new object[]{});
 		}
 		#endregion FileReadOnly
 
@@ -2166,14 +2166,14 @@ namespace TELTATRO.LingoProjectKit {
 				FilePropertyCache.Connect();
 				FilePropertyCache.BeginTransaction();
 				foreach (KeyValuePair<IUrl, int> pair in files) {
-					StringList c = null;
+					StringList fileTags = null;
 					if (tags != null) {
-						tags.TryGetValue(pair.Key, out c);
+						tags.TryGetValue(pair.Key, out fileTags);
 					}
 					if(this is FolderLingoProject)
-						AddFile(originalRoot.ToFolder(), pair.Key, pair.Value, c, language, oldProject);
+						AddFile(originalRoot.ToFolder(), pair.Key, pair.Value, fileTags, language, oldProject);
 					else
-						AddFile(originalRoot, pair.Key, pair.Value, c, language, oldProject);
+						AddFile(originalRoot, pair.Key, pair.Value, fileTags, language, oldProject);
 					if (IsLingoBundle) {
 						mProjectFiles[GetSourceUrl(pair.Key)] = GetTargetUrl(pair.Key);
 					}
@@ -2271,8 +2271,8 @@ namespace TELTATRO.LingoProjectKit {
 		public UrlList RemoveAllFilesExcepting(UrlList retainedFiles) {
 			UrlList failedList = new UrlList();
 			UrlList targetFiles = FileSystem.Shared.CollectFiles(TargetFolder, FileTreeOperation.Recursive);
-			foreach (Url u1 in targetFiles) {
-				IUrl u = u1;
+			foreach (Url targetFile in targetFiles) {
+				IUrl u = targetFile;
 				if (u.HasExtensionIn("skl") ||
 					u.HasExtensionIn("xlf")) {
 					u = u.RemoveExtension();
@@ -2280,8 +2280,8 @@ namespace TELTATRO.LingoProjectKit {
 				string targetFileName = u.GetFileNameAndExtension();
 				#region isInRetainedList
 				bool isInRetainedList = true;
-				foreach (IUrl k in retainedFiles) {
-					IUrl url = k;
+				foreach (IUrl retainedFile in retainedFiles) {
+					IUrl url = retainedFile;
 					if (url.HasExtensionIn("skl") ||
 						url.HasExtensionIn("xlf")) {
 						url = url.RemoveExtension();
@@ -2294,16 +2294,16 @@ namespace TELTATRO.LingoProjectKit {
 				#endregion isInRetainedList
 				if (isInRetainedList) {
 					// Files open in an editor are not deleted
-					Editor ed = CurrentEditor == null ? null : CurrentEditor.RootEditor;
-					Editor e = ed == null ? null : ed.FindContainedEditor(u);
-					if (e != null) {
-						if (!u1.HasExtensionIn("skl") && !u1.HasExtensionIn("xlf")) {
+					Editor rootEditor = CurrentEditor == null ? null : CurrentEditor.RootEditor;
+					Editor editor = rootEditor == null ? null : rootEditor.FindContainedEditor(u);
+					if (editor != null) {
+						if (!targetFile.HasExtensionIn("skl") && !targetFile.HasExtensionIn("xlf")) {
 							UserAssistent ua = new UserAssistent();
 							ua.ReportWarning1(string.Format("Warning: \"{0}\" is in an open tab and may not be deleted.\nClose this tab and try again.", targetFileName));
-							failedList.Add(u1);
+							failedList.Add(targetFile);
 						}
 					} else {
-						RemoveSpecificFile(u1);
+						RemoveSpecificFile(targetFile);
 					}
 				}
 			}
@@ -2405,7 +2405,6 @@ namespace TELTATRO.LingoProjectKit {
 		#endregion source
 
 		public static void AddSupportFileTypeFilters(OpenFileDialog dlg) {
-			StringList s = new StringList(';');
 			Dialog.AddFilterAll(dlg);
 			foreach (string key in SupportedFileTypes.Keys) {
 				Dialog.AddFilterExtensionList(dlg, key, SupportedFileTypes[key]);
