@@ -2499,7 +2499,7 @@ namespace TELTATRO.LingoProjectKit {
 		/// <param name="url">The url to the file.</param>
 		/// <returns>An instance of the LingoProject given.</returns>
 		public static LingoProject Create(IUrl url) {
-			LingoProject l = null;
+			LingoProject project = null;
 			IUrl sourceUrl = url;
 			bool isProjectXml = url.HasExtensionIn(ExtensionList);
 			if (isProjectXml) {
@@ -2507,12 +2507,12 @@ namespace TELTATRO.LingoProjectKit {
 				// Does not override SourceUrl of Lingo Project.
 				XmlDocument d = new XmlDocument();
 				d.Load(url);
-				XmlNodeList n = d.DocumentElement.LookupChildrenWithAttribute("ProjectFile", "Source", null);
-				if (n == null || n.Count == 0) {
+				XmlNodeList projectFileNodes = d.DocumentElement.LookupChildrenWithAttribute("ProjectFile", "Source", null);
+				if (projectFileNodes == null || projectFileNodes.Count == 0) {
 					sourceUrl = d.DocumentElement.GetAttributeUrl("SourceProject", url.ToFolder(), null);
 				} else {
-					foreach (XmlNode xn in n) {
-						IUrl source = xn.GetAttributeUrl("Source", url.ToFolder(), null);
+					foreach (XmlNode projectFileNode in projectFileNodes) {
+						IUrl source = projectFileNode.GetAttributeUrl("Source", url.ToFolder(), null);
 						if (sourceUrl == url || source.GetFileName().StartsWith("*")) {
 							sourceUrl = source;
 						}
@@ -2522,30 +2522,30 @@ namespace TELTATRO.LingoProjectKit {
 
 			// the individual project types
 			if (PackageLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new PackageLingoProject();
+				project = new PackageLingoProject();
 			} else if (DocToHelpLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new DocToHelpLingoProject();
+				project = new DocToHelpLingoProject();
 			} else if (FrameLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new FrameLingoProject();
+				project = new FrameLingoProject();
 			} else if (DitaLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new DitaLingoProject();
+				project = new DitaLingoProject();
 			} else if (CatapultLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new CatapultLingoProject();
+				project = new CatapultLingoProject();
 			} else if (MimicLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new MimicLingoProject();
+				project = new MimicLingoProject();
 			} else if (McappLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new McappLingoProject();
+				project = new McappLingoProject();
 			} else if (FolderLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new FolderLingoProject();
+				project = new FolderLingoProject();
 			} else if (CanCreateFrom(sourceUrl)) {
-				l = new QuantizedLingoProject(sourceUrl);
+				project = new QuantizedLingoProject(sourceUrl);
 			} else if (InDesignLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new InDesignLingoProject();
+				project = new InDesignLingoProject();
 			}
-			if (isProjectXml && l != null) {
-				l.Load(url);
+			if (isProjectXml && project != null) {
+				project.Load(url);
 			}
-			return l;
+			return project;
 		}
 
 		/// <summary>
@@ -2733,7 +2733,7 @@ namespace TELTATRO.LingoProjectKit {
 					#endregion
 				} else {
 					#region string to url conversion
-					bool b;
+					bool connected;
 					IUrl url = new Url(LingoProjectDecrypt(tmConnection.GetAttributeString("Connection", null)));
 					if (url.ToString() == "") {
 						url = new Url(DataProtectionHelper.Decrypt(tmConnection.GetAttributeString("Connection", null)));
@@ -2742,9 +2742,9 @@ namespace TELTATRO.LingoProjectKit {
 						url = tmConnection.GetAttributeUrl("Connection", new Url(mProjectTMController.ServerName), null);
 					}
 					LingoTranslationMemoryConnection tmc = new LingoTranslationMemoryConnection(url, readOnly, rank);
-					b = tmc.TryConnect(new ExecContext());
+					connected = tmc.TryConnect(new ExecContext());
 					#endregion
-					if (!b) {
+					if (!connected) {
 						TMReportString.Add(url.ToString());
 					} else {
 						newController.TMConnections.Add(tmc);
@@ -2759,42 +2759,41 @@ namespace TELTATRO.LingoProjectKit {
 		}
 
 		private void CheckAddTMToList(IUrl connectionUrl) {
-			Registry reg1 = Registry.SharedTorbeTra;
-			StringList list = reg1.GetProtectedStringList(GlobalVariables.TranslationMemoryProvidersKey);
+			Registry registry = Registry.SharedTorbeTra;
+			StringList list = registry.GetProtectedStringList(GlobalVariables.TranslationMemoryProvidersKey);
 			if (!list.ContainsNoCase(connectionUrl.ToString())) {
 				list.Insert(0, connectionUrl.ToString());
-				reg1.SetProtectedList(GlobalVariables.TranslationMemoryProvidersKey, list);
+				registry.SetProtectedList(GlobalVariables.TranslationMemoryProvidersKey, list);
 			}
 		}
 
 		private void CreateProjectTM(IUrl sourceUrl, bool isLite) {
-			using (DatabaseInstaller c = isLite ? new DatabaseInstallerLite() : new DatabaseInstaller()) {
-				c.ExecContext = this.ExecContext;
+			using (DatabaseInstaller installer = isLite ? new DatabaseInstallerLite() : new DatabaseInstaller()) {
+				installer.ExecContext = this.ExecContext;
 				if (isLite) {
-					c.DatabaseName = sourceUrl.ToString();
+					installer.DatabaseName = sourceUrl.ToString();
 				} else {
-					c.DatabaseName = sourceUrl.GetFileName();
-					c.ServerName = sourceUrl.GetServerName();
-					c.TrustedAuthentication = true;
+					installer.DatabaseName = sourceUrl.GetFileName();
+					installer.ServerName = sourceUrl.GetServerName();
+					installer.TrustedAuthentication = true;
 				}
-				c.SetupDatabase();
-				IUrl connectionUrl = c.ConnectionUrl;
-				CheckAddTMToList(connectionUrl);
+				installer.SetupDatabase();
+				CheckAddTMToList(installer.ConnectionUrl);
 			}
 		}
 
 		protected virtual ITermbaseAdminController LoadProjectTermController() {
-			XmlNodeList tmConnections = Root.LookupChildren("TermConnection");
+			XmlNodeList termConnections = Root.LookupChildren("TermConnection");
 			TermbaseManager controller = new TermbaseManager();
 			UserAssistent u = new UserAssistent();
-			List<string> TMReportString = new List<string>();
-			foreach (XmlNode tmConnection in tmConnections) {
+			List<string> TermbaseReportString = new List<string>();
+			foreach (XmlNode termConnection in termConnections) {
 				IUrl url;
-				bool readOnly = tmConnection.GetAttributeBool("ReadOnly", false);
-				string type = tmConnection.GetAttributeString("Type", "");
-				string rank = tmConnection.GetAttributeString("Rank", null);
+				bool readOnly = termConnection.GetAttributeBool("ReadOnly", false);
+				string type = termConnection.GetAttributeString("Type", "");
+				string rank = termConnection.GetAttributeString("Rank", null);
 				if (type == "StandAlone") {
-					url = tmConnection.GetAttributeUrl("Connection", TermbaseManager.LocalDatabaseFolder, null);
+					url = termConnection.GetAttributeUrl("Connection", TermbaseManager.LocalDatabaseFolder, null);
 					if (!url.DoesExist() && !TermbaseManager.LocalDatabaseFolder.AddFile(url.GetFileNameAndExtension()).DoesFileExist()) {
 						// re-check databases folder for open or modify date file and if exists retarget, otherwise create initial file.
 						if (this.RecreateTMAndTermbases) {
@@ -2803,11 +2802,11 @@ namespace TELTATRO.LingoProjectKit {
 								controller.AddTermbaseWithName(url.ToFileSystemPath());
 							} catch {
 								controller.Termbases.RemoveAt(controller.Termbases.Count - 1);
-								TMReportString.Add(url.ToString());
+								TermbaseReportString.Add(url.ToString());
 								continue;
 							}
 						} else {
-							TMReportString.Add(url.ToString());
+							TermbaseReportString.Add(url.ToString());
 							continue;
 						}
 					} else if (!url.DoesExist() && TermbaseManager.LocalDatabaseFolder.AddFile(url.GetFileNameAndExtension()).DoesFileExist()) {
@@ -2816,17 +2815,16 @@ namespace TELTATRO.LingoProjectKit {
 							controller.AddTermbaseWithName(url.ToFileSystemPath());
 						}
 					} else if (!url.DoesExist()) {
-						TMReportString.Add(url.ToString());
+						TermbaseReportString.Add(url.ToString());
 						continue;
 					}
 				} else {
 					string sDecrypt;
 					try {
 						// Must be a URL to connect to a DB and shared folders should no longer be used to store local termbase db's
-						var sEncrypt = tmConnection.GetAttributeString("Connection", null);
-						sDecrypt = LingoProjectDecrypt(sEncrypt);
+						sDecrypt = LingoProjectDecrypt(termConnection.GetAttributeString("Connection", null));
 					} catch {
-						TMReportString.Add(string.Format("Unknown TM"));
+						TermbaseReportString.Add(string.Format("Unknown TM"));
 						continue;
 					}
 					url = new Url(sDecrypt);
@@ -2836,38 +2834,38 @@ namespace TELTATRO.LingoProjectKit {
 							controller.AddServerTermbaseWithName(url);
 							// touch the entry count in the termbase so if there is a problem with this URL, it will register as a failure to add
 							controller.Termbases[controller.Termbases.Count - 1].ResetData();
-							int x = controller.Termbases[controller.Termbases.Count - 1].TermCount;
+							int termCount = controller.Termbases[controller.Termbases.Count - 1].TermCount;
 						}
 					} catch {
 						// if there was an error in the termbase text count, remove it from the list.
 						controller.Termbases.RemoveAt(controller.Termbases.Count - 1);
-						TMReportString.Add(url.ToString());
+						TermbaseReportString.Add(url.ToString());
 						continue;
 					}
 				}
 				CheckAddTermbaseToList(url);
-				ITermbase ttm = controller.Termbases.Where(tb => tb.SourceUrl.EqualsPlain(url)).First();
-				ttm.IsActive = true;
-				ttm.IsWritable = !readOnly;
+				ITermbase termbase = controller.Termbases.Where(tb => tb.SourceUrl.EqualsPlain(url)).First();
+				termbase.IsActive = true;
+				termbase.IsWritable = !readOnly;
 				int ranking = 0;
 				if (int.TryParse(rank, out ranking)) {
-					ttm.Rank = ranking;
+					termbase.Rank = ranking;
 				} else {
-					ttm.Rank = -1;
+					termbase.Rank = -1;
 				}
 			}
-			if (TMReportString.Count > 0) {
-				SavedException = new Exception("The following project Termbase(s) could not be created or connected to and has been removed: " + string.Join(",", TMReportString.ToArray()));
+			if (TermbaseReportString.Count > 0) {
+				SavedException = new Exception("The following project Termbase(s) could not be created or connected to and has been removed: " + string.Join(",", TermbaseReportString.ToArray()));
 			}
 			return controller;
 		}
 
 		private void CheckAddTermbaseToList(IUrl connectionUrl) {
-			Registry reg1 = Registry.SharedTorbeTra;
-			StringList list = reg1.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey);
+			Registry registry = Registry.SharedTorbeTra;
+			StringList list = registry.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey);
 			if (!list.ContainsNoCase(connectionUrl.ToString())) {
 				list.Insert(0, connectionUrl.ToString());
-				reg1.SetProtectedList(GlobalVariables.TermbaseProvidersKey, list);
+				registry.SetProtectedList(GlobalVariables.TermbaseProvidersKey, list);
 			}
 		}
 
