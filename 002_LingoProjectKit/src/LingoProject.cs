@@ -127,22 +127,22 @@ namespace TELTATRO.LingoProjectKit {
 
 				XmlDocument d = new System.Xml.XmlDocument();
 				IUrl xmlUrl = GetXmlFile(SourceProject);
-				string val = null;
+				string sourceLanguage = null;
 				if (xmlUrl.DoesFileExist()) {
 					d.LoadWithoutDocType(xmlUrl);
 					if (d.DocumentElement.Prefix == "w") {
 						// Word 2007 file
 						XmlNode n = d.DocumentElement.LookupDescendantWithAttribute("w:lang", "w:val", null);
-						val = n.GetAttributeString("w:val", string.Empty).ToLowerInvariant();
+						sourceLanguage = n.GetAttributeString("w:val", string.Empty).ToLowerInvariant();
 					} else {
-						val = d.DocumentElement.GetAttributeString("xml:lang", string.Empty);
+						sourceLanguage = d.DocumentElement.GetAttributeString("xml:lang", string.Empty);
 					}
 				}
 
-				if (string.IsNullOrEmpty(val)) {
-					val = Registry.Shared.GetString("DefaultLanguages/SourceLanguage", "en");
+				if (string.IsNullOrEmpty(sourceLanguage)) {
+					sourceLanguage = Registry.Shared.GetString("DefaultLanguages/SourceLanguage", "en");
 				}
-				this.SourceLanguage = val;
+				this.SourceLanguage = sourceLanguage;
 			}
 			FileFormatVersion = 2;
 		}
@@ -156,19 +156,19 @@ namespace TELTATRO.LingoProjectKit {
 				allFiles.AddRange(RootRfs.CollectFilesDeepWithEvaluator(dataFolder, ShouldCache));
 			}
 			foreach (Url u in allFiles) {
-				IUrl s = GetSourceUrl(u);
-				int i = DetermineSegmentCount(u, null);
-				DateTime created = s.TryGetCreationTime().ToUniversalTime();
-				DateTime lastWrite = s.TryGetLastWriteTime().ToUniversalTime();
-				FilePropertyCache.AddFile(u, i, created, lastWrite, null, null);
+				IUrl sourceUrl = GetSourceUrl(u);
+				int segmentCount = DetermineSegmentCount(u, null);
+				DateTime created = sourceUrl.TryGetCreationTime().ToUniversalTime();
+				DateTime lastWrite = sourceUrl.TryGetLastWriteTime().ToUniversalTime();
+				FilePropertyCache.AddFile(u, segmentCount, created, lastWrite, null, null);
 				SetTranslationStatus(u, DetermineTranslationStatus(u, null), null);
 			}
 			#region Get flatnames
 			// get the "flatnames" for the bundled files
 			XmlNode bf = Root.LookupChild("BundledFiles");
 			if (bf != null) {
-				var files = bf.LookupChildren("File").Cast<XmlNode>().Select(n => new { n, p = n.GetAttributeUrl("Path", BaseUrl, null) })
-						.Select(a => new { a, f = a.n.GetAttributeUrl("FlattenedUrl", BaseUrl, null) }).Where(a => a.a.p != null && a.f != null).Select(a => new { Original = a.a.p, Flat = a.f });
+				var files = bf.LookupChildren("File").Cast<XmlNode>().Select(n => new { n, path = n.GetAttributeUrl("Path", BaseUrl, null) })
+						.Select(file => new { file, flat = file.n.GetAttributeUrl("FlattenedUrl", BaseUrl, null) }).Where(a => a.file.path != null && a.flat != null).Select(a => new { Original = a.file.path, Flat = a.flat });
 				foreach (var f in files) {
 					FilePropertyCache.SetFlatUrl(f.Original, f.Flat);
 				}
@@ -525,25 +525,25 @@ namespace TELTATRO.LingoProjectKit {
 		}
 
 		internal LingoIndexStringMap GetIndexMap() {
-			LingoIndexStringMap m = new LingoIndexStringMap();
-			IUrl i = IndexMapUrl;
-			if (i.DoesFileExist()) {
-				m.Load(i);
+			LingoIndexStringMap map = new LingoIndexStringMap();
+			IUrl mapUrl = IndexMapUrl;
+			if (mapUrl.DoesFileExist()) {
+				map.Load(mapUrl);
 			} else {
-				m.SourceUrl = i;
+				map.SourceUrl = mapUrl;
 			}
-			return m;
+			return map;
 		}
 
 		internal LingoConceptStringMap GetConceptMap() {
-			LingoConceptStringMap m = new LingoConceptStringMap();
-			IUrl i = ConceptMapUrl;
-			if (i.DoesFileExist()) {
-				m.Load(i);
+			LingoConceptStringMap map = new LingoConceptStringMap();
+			IUrl mapUrl = ConceptMapUrl;
+			if (mapUrl.DoesFileExist()) {
+				map.Load(mapUrl);
 			} else {
-				m.SourceUrl = i;
+				map.SourceUrl = mapUrl;
 			}
-			return m;
+			return map;
 		}
 
 		#endregion Virtual Methods
@@ -1301,8 +1301,7 @@ namespace TELTATRO.LingoProjectKit {
 				return url;
 			}
 
-			IUrl s = url.ToReplacedPrefix(TargetFolder, SourceFolder);
-			return s;
+			return url.ToReplacedPrefix(TargetFolder, SourceFolder);
 		}
 		#endregion TranslationStatus
 
@@ -1354,8 +1353,8 @@ namespace TELTATRO.LingoProjectKit {
 			}
 
 			if (ProjectTMController != null) {
-				foreach (ITranslationMemoryConnection csl in ProjectTMController.TMConnections) {
-					TranslationMemoryConnection tmc = csl as TranslationMemoryConnection;
+				foreach (ITranslationMemoryConnection connection in ProjectTMController.TMConnections) {
+					TranslationMemoryConnection tmc = connection as TranslationMemoryConnection;
 					XmlNode tmcNode = Root.AddChild("TMConnection");
 					// Set TM Connections to Reference .db's in current project
 					if (tmc.ConnectionUrl.HasExtensionIn("db")) {
@@ -1376,24 +1375,24 @@ namespace TELTATRO.LingoProjectKit {
 					if (!tb.IsActive) {
 						continue;
 					}
-					XmlNode tmcNode = Root.AddChild("TermConnection");
+					XmlNode termNode = Root.AddChild("TermConnection");
 					if (tb.Local) {
-						tmcNode.SetAttribute("Connection", tb.SourceUrl);
+						termNode.SetAttribute("Connection", tb.SourceUrl);
 					} else {
-						tmcNode.SetAttributeString("Connection", StringCipher.Encrypt(tb.SourceUrl.ToString(), mLingoProjectPass));
+						termNode.SetAttributeString("Connection", StringCipher.Encrypt(tb.SourceUrl.ToString(), mLingoProjectPass));
 					}
-					tmcNode.SetAttribute("ReadOnly", !tb.IsWritable);
-					tmcNode.SetAttribute("Type", tb.Local ? "StandAlone" : "Server");
+					termNode.SetAttribute("ReadOnly", !tb.IsWritable);
+					termNode.SetAttribute("Type", tb.Local ? "StandAlone" : "Server");
 					if (tb.Rank > 0) {
-						tmcNode.SetAttribute("Rank", tb.Rank.ToString());
+						termNode.SetAttribute("Rank", tb.Rank.ToString());
 					}
 				}
 			}
 
 			if (ProjectMTController != null) {
-				foreach (IMTWrapper csl in ProjectMTController.Wrappers) {
-					XmlNode tmcNode = Root.AddChild("MTConnection");
-					tmcNode.SetAttribute("Provider", csl.MTProviderName());
+				foreach (IMTWrapper wrapper in ProjectMTController.Wrappers) {
+					XmlNode mtNode = Root.AddChild("MTConnection");
+					mtNode.SetAttribute("Provider", wrapper.MTProviderName());
 				}
 			}
 
@@ -1409,11 +1408,11 @@ namespace TELTATRO.LingoProjectKit {
 		#region Static Methods
 
 		public static IUrl LocateProjectUrl(IUrl member) {
-			UrlList l = null;
+			UrlList projectFiles = null;
 			while (!member.IsEmpty) {
-				l = FileSystem.Shared.CollectFiles(member, Url.ExtensionListToPatternList(LingoProject.ExtensionList), FileTreeOperation.OnlyTopFiles);
-				if (l.Count > 0) {
-					return l[0];
+				projectFiles = FileSystem.Shared.CollectFiles(member, Url.ExtensionListToPatternList(LingoProject.ExtensionList), FileTreeOperation.OnlyTopFiles);
+				if (projectFiles.Count > 0) {
+					return projectFiles[0];
 				}
 				member = member.ToFolder();
 			}
@@ -1457,8 +1456,8 @@ namespace TELTATRO.LingoProjectKit {
 			}
 			if (ExportingFolder != null) {
 				Bundles.Clear();
-				foreach (var sl in FileSystem.Shared.CollectFiles(ExportingFolder, "*.zip;*.liprjzip", FileTreeOperation.OnlyTopFiles)) {
-					Bundles.Add(sl);
+				foreach (var bundle in FileSystem.Shared.CollectFiles(ExportingFolder, "*.zip;*.liprjzip", FileTreeOperation.OnlyTopFiles)) {
+					Bundles.Add(bundle);
 				}
 			}
 		}
@@ -1676,22 +1675,22 @@ namespace TELTATRO.LingoProjectKit {
 				return false;
 			}
 			#endregion
-			bool b = CanCreateFrom(u);
+			bool canTranslate = CanCreateFrom(u);
 
 			#region Capture images with no text and no callouts
 			// Exclude capture files with no text and no callouts
-			if (b) {
-				object i = LookupFileProperty(u, "segmentCount", string.Empty);
-				if (i != null) {
-					int si = Value.GetIntValue(i, -1);
-					if (si == 0 && !u.HasExtensionIn(LingoProject.ImageExtensionList)) {
-						b = false;
+			if (canTranslate) {
+				object segmentCount = LookupFileProperty(u, "segmentCount", string.Empty);
+				if (segmentCount != null) {
+					int count = Value.GetIntValue(segmentCount, -1);
+					if (count == 0 && !u.HasExtensionIn(LingoProject.ImageExtensionList)) {
+						canTranslate = false;
 					}
 				}
 			}
 			#endregion Capture images with no text and no callouts
 
-			return b;
+			return canTranslate;
 		}
 
 		public static bool CanCreateFrom(IUrl u) {
@@ -1729,11 +1728,11 @@ namespace TELTATRO.LingoProjectKit {
 		/// <param name="url">The url to the file.</param>
 		/// <returns>The name of the file type.</returns>
 		public string GetFileType(IUrl url) {
-			string s = FilePropertyCache.GetFileTypeDisplayName(url);
-			if (string.IsNullOrEmpty(s)) {
+			string fileType = FilePropertyCache.GetFileTypeDisplayName(url);
+			if (string.IsNullOrEmpty(fileType)) {
 				return CatapultProject.GetFileType(url);
 			}
-			return s;
+			return fileType;
 		}
 
 		/// <summary>
@@ -1884,14 +1883,14 @@ namespace TELTATRO.LingoProjectKit {
 		/// <param name="urls">The urls to show in the properties dialog</param>
 		public virtual void SetupPropertiesDialog(PropertiesDialog dialog, UrlList urls) {
 			dialog.HelpSystemCSHID = "Properties_Dialog_Generic";
-			TranslationPropertiesDialogPage t = new TranslationPropertiesDialogPage();
-			t.HelpSystemCSHID = "Properties_Dialog_Generic_Translation_Tab";
-			dialog.AddPage(t, "Translation", "Translation");
+			TranslationPropertiesDialogPage translationPage = new TranslationPropertiesDialogPage();
+			translationPage.HelpSystemCSHID = "Properties_Dialog_Generic_Translation_Tab";
+			dialog.AddPage(translationPage, "Translation", "Translation");
 			// Open the basic file page
 			BasicFilePropertyDialogPage basicPage = new BasicFilePropertyDialogPage(false);
 			string filter = "(multiple)";
 			if (urls.Count == 1) {
-				XliffFile xlf = XliffFile.GetXliff((IUrl)urls[0], Languages[0]);
+				XliffFile xlf = XliffFile.GetXliff(urls[0], Languages[0]);
 				if (xlf != null) {
 					filter = xlf.Filter;
 				}
@@ -1970,17 +1969,17 @@ namespace TELTATRO.LingoProjectKit {
 			// Use Reflection to call the Document property
 			string assemblyName="TELTATRO.GridViewEditorKit";
 			string className="GridViewEditor";
-			string methodName = "Document";
+			string propertyName = "Document";
 			Url pluginFile = new Url(string.Format("app:{0}.dll", assemblyName));
 			if (!pluginFile.DoesFileExist()) {
 				throw new ApplicationException();
 			}
-			Assembly a = Assembly.LoadFile(pluginFile.ToFileSystemPath());
-			Type t = a.GetType(string.Format("{0}.{1}", assemblyName, className));
-			PropertyInfo pinfo = t.GetProperty(methodName);
+			Assembly assembly = Assembly.LoadFile(pluginFile.ToFileSystemPath());
+			Type type = assembly.GetType(string.Format("{0}.{1}", assemblyName, className));
+			PropertyInfo pinfo = type.GetProperty(propertyName);
 #endregion secret managed code
-			MethodInfo prop = pinfo.GetGetMethod();
-			return (XmlDocument)prop.Invoke(e, new object[]{});
+			MethodInfo getter = pinfo.GetGetMethod();
+			return (XmlDocument)getter.Invoke(e, new object[]{});
 		}
 		#endregion FileReadOnly
 
@@ -2167,14 +2166,14 @@ namespace TELTATRO.LingoProjectKit {
 				FilePropertyCache.Connect();
 				FilePropertyCache.BeginTransaction();
 				foreach (KeyValuePair<IUrl, int> pair in files) {
-					StringList c = null;
+					StringList fileTags = null;
 					if (tags != null) {
-						tags.TryGetValue(pair.Key, out c);
+						tags.TryGetValue(pair.Key, out fileTags);
 					}
 					if(this is FolderLingoProject)
-						AddFile(originalRoot.ToFolder(), pair.Key, pair.Value, c, language, oldProject);
+						AddFile(originalRoot.ToFolder(), pair.Key, pair.Value, fileTags, language, oldProject);
 					else
-						AddFile(originalRoot, pair.Key, pair.Value, c, language, oldProject);
+						AddFile(originalRoot, pair.Key, pair.Value, fileTags, language, oldProject);
 					if (IsLingoBundle) {
 						mProjectFiles[GetSourceUrl(pair.Key)] = GetTargetUrl(pair.Key);
 					}
@@ -2272,8 +2271,8 @@ namespace TELTATRO.LingoProjectKit {
 		public UrlList RemoveAllFilesExcepting(UrlList retainedFiles) {
 			UrlList failedList = new UrlList();
 			UrlList targetFiles = FileSystem.Shared.CollectFiles(TargetFolder, FileTreeOperation.Recursive);
-			foreach (Url u1 in targetFiles) {
-				IUrl u = u1;
+			foreach (Url targetFile in targetFiles) {
+				IUrl u = targetFile;
 				if (u.HasExtensionIn("skl") ||
 					u.HasExtensionIn("xlf")) {
 					u = u.RemoveExtension();
@@ -2281,8 +2280,8 @@ namespace TELTATRO.LingoProjectKit {
 				string targetFileName = u.GetFileNameAndExtension();
 				#region isInRetainedList
 				bool isInRetainedList = true;
-				foreach (IUrl k in retainedFiles) {
-					IUrl url = k;
+				foreach (IUrl retainedFile in retainedFiles) {
+					IUrl url = retainedFile;
 					if (url.HasExtensionIn("skl") ||
 						url.HasExtensionIn("xlf")) {
 						url = url.RemoveExtension();
@@ -2295,16 +2294,16 @@ namespace TELTATRO.LingoProjectKit {
 				#endregion isInRetainedList
 				if (isInRetainedList) {
 					// Files open in an editor are not deleted
-					Editor ed = CurrentEditor == null ? null : CurrentEditor.RootEditor;
-					Editor e = ed == null ? null : ed.FindContainedEditor(u);
-					if (e != null) {
-						if (!u1.HasExtensionIn("skl") && !u1.HasExtensionIn("xlf")) {
+					Editor rootEditor = CurrentEditor == null ? null : CurrentEditor.RootEditor;
+					Editor editor = rootEditor == null ? null : rootEditor.FindContainedEditor(u);
+					if (editor != null) {
+						if (!targetFile.HasExtensionIn("skl") && !targetFile.HasExtensionIn("xlf")) {
 							UserAssistent ua = new UserAssistent();
 							ua.ReportWarning1(string.Format("Warning: \"{0}\" is in an open tab and may not be deleted.\nClose this tab and try again.", targetFileName));
-							failedList.Add(u1);
+							failedList.Add(targetFile);
 						}
 					} else {
-						RemoveSpecificFile(u1);
+						RemoveSpecificFile(targetFile);
 					}
 				}
 			}
@@ -2406,7 +2405,6 @@ namespace TELTATRO.LingoProjectKit {
 		#endregion source
 
 		public static void AddSupportFileTypeFilters(OpenFileDialog dlg) {
-			StringList s = new StringList(';');
 			Dialog.AddFilterAll(dlg);
 			foreach (string key in SupportedFileTypes.Keys) {
 				Dialog.AddFilterExtensionList(dlg, key, SupportedFileTypes[key]);
@@ -2501,7 +2499,7 @@ namespace TELTATRO.LingoProjectKit {
 		/// <param name="url">The url to the file.</param>
 		/// <returns>An instance of the LingoProject given.</returns>
 		public static LingoProject Create(IUrl url) {
-			LingoProject l = null;
+			LingoProject project = null;
 			IUrl sourceUrl = url;
 			bool isProjectXml = url.HasExtensionIn(ExtensionList);
 			if (isProjectXml) {
@@ -2509,12 +2507,12 @@ namespace TELTATRO.LingoProjectKit {
 				// Does not override SourceUrl of Lingo Project.
 				XmlDocument d = new XmlDocument();
 				d.Load(url);
-				XmlNodeList n = d.DocumentElement.LookupChildrenWithAttribute("ProjectFile", "Source", null);
-				if (n == null || n.Count == 0) {
+				XmlNodeList projectFileNodes = d.DocumentElement.LookupChildrenWithAttribute("ProjectFile", "Source", null);
+				if (projectFileNodes == null || projectFileNodes.Count == 0) {
 					sourceUrl = d.DocumentElement.GetAttributeUrl("SourceProject", url.ToFolder(), null);
 				} else {
-					foreach (XmlNode xn in n) {
-						IUrl source = xn.GetAttributeUrl("Source", url.ToFolder(), null);
+					foreach (XmlNode projectFileNode in projectFileNodes) {
+						IUrl source = projectFileNode.GetAttributeUrl("Source", url.ToFolder(), null);
 						if (sourceUrl == url || source.GetFileName().StartsWith("*")) {
 							sourceUrl = source;
 						}
@@ -2524,30 +2522,30 @@ namespace TELTATRO.LingoProjectKit {
 
 			// the individual project types
 			if (PackageLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new PackageLingoProject();
+				project = new PackageLingoProject();
 			} else if (DocToHelpLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new DocToHelpLingoProject();
+				project = new DocToHelpLingoProject();
 			} else if (FrameLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new FrameLingoProject();
+				project = new FrameLingoProject();
 			} else if (DitaLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new DitaLingoProject();
+				project = new DitaLingoProject();
 			} else if (CatapultLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new CatapultLingoProject();
+				project = new CatapultLingoProject();
 			} else if (MimicLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new MimicLingoProject();
+				project = new MimicLingoProject();
 			} else if (McappLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new McappLingoProject();
+				project = new McappLingoProject();
 			} else if (FolderLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new FolderLingoProject();
+				project = new FolderLingoProject();
 			} else if (CanCreateFrom(sourceUrl)) {
-				l = new QuantizedLingoProject(sourceUrl);
+				project = new QuantizedLingoProject(sourceUrl);
 			} else if (InDesignLingoProject.CanCreateFrom(sourceUrl)) {
-				l = new InDesignLingoProject();
+				project = new InDesignLingoProject();
 			}
-			if (isProjectXml && l != null) {
-				l.Load(url);
+			if (isProjectXml && project != null) {
+				project.Load(url);
 			}
-			return l;
+			return project;
 		}
 
 		/// <summary>
@@ -2735,7 +2733,7 @@ namespace TELTATRO.LingoProjectKit {
 					#endregion
 				} else {
 					#region string to url conversion
-					bool b;
+					bool connected;
 					IUrl url = new Url(LingoProjectDecrypt(tmConnection.GetAttributeString("Connection", null)));
 					if (url.ToString() == "") {
 						url = new Url(DataProtectionHelper.Decrypt(tmConnection.GetAttributeString("Connection", null)));
@@ -2744,9 +2742,9 @@ namespace TELTATRO.LingoProjectKit {
 						url = tmConnection.GetAttributeUrl("Connection", new Url(mProjectTMController.ServerName), null);
 					}
 					LingoTranslationMemoryConnection tmc = new LingoTranslationMemoryConnection(url, readOnly, rank);
-					b = tmc.TryConnect(new ExecContext());
+					connected = tmc.TryConnect(new ExecContext());
 					#endregion
-					if (!b) {
+					if (!connected) {
 						TMReportString.Add(url.ToString());
 					} else {
 						newController.TMConnections.Add(tmc);
@@ -2761,42 +2759,41 @@ namespace TELTATRO.LingoProjectKit {
 		}
 
 		private void CheckAddTMToList(IUrl connectionUrl) {
-			Registry reg1 = Registry.SharedTorbeTra;
-			StringList list = reg1.GetProtectedStringList(GlobalVariables.TranslationMemoryProvidersKey);
+			Registry registry = Registry.SharedTorbeTra;
+			StringList list = registry.GetProtectedStringList(GlobalVariables.TranslationMemoryProvidersKey);
 			if (!list.ContainsNoCase(connectionUrl.ToString())) {
 				list.Insert(0, connectionUrl.ToString());
-				reg1.SetProtectedList(GlobalVariables.TranslationMemoryProvidersKey, list);
+				registry.SetProtectedList(GlobalVariables.TranslationMemoryProvidersKey, list);
 			}
 		}
 
 		private void CreateProjectTM(IUrl sourceUrl, bool isLite) {
-			using (DatabaseInstaller c = isLite ? new DatabaseInstallerLite() : new DatabaseInstaller()) {
-				c.ExecContext = this.ExecContext;
+			using (DatabaseInstaller installer = isLite ? new DatabaseInstallerLite() : new DatabaseInstaller()) {
+				installer.ExecContext = this.ExecContext;
 				if (isLite) {
-					c.DatabaseName = sourceUrl.ToString();
+					installer.DatabaseName = sourceUrl.ToString();
 				} else {
-					c.DatabaseName = sourceUrl.GetFileName();
-					c.ServerName = sourceUrl.GetServerName();
-					c.TrustedAuthentication = true;
+					installer.DatabaseName = sourceUrl.GetFileName();
+					installer.ServerName = sourceUrl.GetServerName();
+					installer.TrustedAuthentication = true;
 				}
-				c.SetupDatabase();
-				IUrl connectionUrl = c.ConnectionUrl;
-				CheckAddTMToList(connectionUrl);
+				installer.SetupDatabase();
+				CheckAddTMToList(installer.ConnectionUrl);
 			}
 		}
 
 		protected virtual ITermbaseAdminController LoadProjectTermController() {
-			XmlNodeList tmConnections = Root.LookupChildren("TermConnection");
+			XmlNodeList termConnections = Root.LookupChildren("TermConnection");
 			TermbaseManager controller = new TermbaseManager();
 			UserAssistent u = new UserAssistent();
-			List<string> TMReportString = new List<string>();
-			foreach (XmlNode tmConnection in tmConnections) {
+			List<string> TermbaseReportString = new List<string>();
+			foreach (XmlNode termConnection in termConnections) {
 				IUrl url;
-				bool readOnly = tmConnection.GetAttributeBool("ReadOnly", false);
-				string type = tmConnection.GetAttributeString("Type", "");
-				string rank = tmConnection.GetAttributeString("Rank", null);
+				bool readOnly = termConnection.GetAttributeBool("ReadOnly", false);
+				string type = termConnection.GetAttributeString("Type", "");
+				string rank = termConnection.GetAttributeString("Rank", null);
 				if (type == "StandAlone") {
-					url = tmConnection.GetAttributeUrl("Connection", TermbaseManager.LocalDatabaseFolder, null);
+					url = termConnection.GetAttributeUrl("Connection", TermbaseManager.LocalDatabaseFolder, null);
 					if (!url.DoesExist() && !TermbaseManager.LocalDatabaseFolder.AddFile(url.GetFileNameAndExtension()).DoesFileExist()) {
 						// re-check databases folder for open or modify date file and if exists retarget, otherwise create initial file.
 						if (this.RecreateTMAndTermbases) {
@@ -2805,11 +2802,11 @@ namespace TELTATRO.LingoProjectKit {
 								controller.AddTermbaseWithName(url.ToFileSystemPath());
 							} catch {
 								controller.Termbases.RemoveAt(controller.Termbases.Count - 1);
-								TMReportString.Add(url.ToString());
+								TermbaseReportString.Add(url.ToString());
 								continue;
 							}
 						} else {
-							TMReportString.Add(url.ToString());
+							TermbaseReportString.Add(url.ToString());
 							continue;
 						}
 					} else if (!url.DoesExist() && TermbaseManager.LocalDatabaseFolder.AddFile(url.GetFileNameAndExtension()).DoesFileExist()) {
@@ -2818,17 +2815,16 @@ namespace TELTATRO.LingoProjectKit {
 							controller.AddTermbaseWithName(url.ToFileSystemPath());
 						}
 					} else if (!url.DoesExist()) {
-						TMReportString.Add(url.ToString());
+						TermbaseReportString.Add(url.ToString());
 						continue;
 					}
 				} else {
 					string sDecrypt;
 					try {
 						// Must be a URL to connect to a DB and shared folders should no longer be used to store local termbase db's
-						var sEncrypt = tmConnection.GetAttributeString("Connection", null);
-						sDecrypt = LingoProjectDecrypt(sEncrypt);
+						sDecrypt = LingoProjectDecrypt(termConnection.GetAttributeString("Connection", null));
 					} catch {
-						TMReportString.Add(string.Format("Unknown TM"));
+						TermbaseReportString.Add(string.Format("Unknown TM"));
 						continue;
 					}
 					url = new Url(sDecrypt);
@@ -2838,38 +2834,38 @@ namespace TELTATRO.LingoProjectKit {
 							controller.AddServerTermbaseWithName(url);
 							// touch the entry count in the termbase so if there is a problem with this URL, it will register as a failure to add
 							controller.Termbases[controller.Termbases.Count - 1].ResetData();
-							int x = controller.Termbases[controller.Termbases.Count - 1].TermCount;
+							int termCount = controller.Termbases[controller.Termbases.Count - 1].TermCount;
 						}
 					} catch {
 						// if there was an error in the termbase text count, remove it from the list.
 						controller.Termbases.RemoveAt(controller.Termbases.Count - 1);
-						TMReportString.Add(url.ToString());
+						TermbaseReportString.Add(url.ToString());
 						continue;
 					}
 				}
 				CheckAddTermbaseToList(url);
-				ITermbase ttm = controller.Termbases.Where(tb => tb.SourceUrl.EqualsPlain(url)).First();
-				ttm.IsActive = true;
-				ttm.IsWritable = !readOnly;
+				ITermbase termbase = controller.Termbases.Where(tb => tb.SourceUrl.EqualsPlain(url)).First();
+				termbase.IsActive = true;
+				termbase.IsWritable = !readOnly;
 				int ranking = 0;
 				if (int.TryParse(rank, out ranking)) {
-					ttm.Rank = ranking;
+					termbase.Rank = ranking;
 				} else {
-					ttm.Rank = -1;
+					termbase.Rank = -1;
 				}
 			}
-			if (TMReportString.Count > 0) {
-				SavedException = new Exception("The following project Termbase(s) could not be created or connected to and has been removed: " + string.Join(",", TMReportString.ToArray()));
+			if (TermbaseReportString.Count > 0) {
+				SavedException = new Exception("The following project Termbase(s) could not be created or connected to and has been removed: " + string.Join(",", TermbaseReportString.ToArray()));
 			}
 			return controller;
 		}
 
 		private void CheckAddTermbaseToList(IUrl connectionUrl) {
-			Registry reg1 = Registry.SharedTorbeTra;
-			StringList list = reg1.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey);
+			Registry registry = Registry.SharedTorbeTra;
+			StringList list = registry.GetProtectedStringList(GlobalVariables.TermbaseProvidersKey);
 			if (!list.ContainsNoCase(connectionUrl.ToString())) {
 				list.Insert(0, connectionUrl.ToString());
-				reg1.SetProtectedList(GlobalVariables.TermbaseProvidersKey, list);
+				registry.SetProtectedList(GlobalVariables.TermbaseProvidersKey, list);
 			}
 		}
 
