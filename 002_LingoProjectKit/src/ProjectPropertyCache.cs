@@ -455,9 +455,9 @@ namespace TELTATRO.LingoProjectKit
                 cmd.Dispose();
             }
 
-            var x = (from kvp in mFiles where kvp.Value.Id == fileId select kvp.Value);
+            var fileMetadata = (from kvp in mFiles where kvp.Value.Id == fileId select kvp.Value);
             
-            AddFileTags(conn, x.FirstOrDefault(), tags.Distinct());
+            AddFileTags(conn, fileMetadata.FirstOrDefault(), tags.Distinct());
 
             if (conn != Connection)
                 conn.Dispose();
@@ -654,8 +654,8 @@ namespace TELTATRO.LingoProjectKit
                     conn.Dispose();
             }
 
-            var x = from md in mFiles.Values where md.DiffStatus != XmlDiffStatus.Equal select md;
-            foreach (LingoFileMetadata info in x)
+            var changed = from md in mFiles.Values where md.DiffStatus != XmlDiffStatus.Equal select md;
+            foreach (LingoFileMetadata info in changed)
             {
                 info.DiffStatus = XmlDiffStatus.Equal;
             }
@@ -680,11 +680,9 @@ namespace TELTATRO.LingoProjectKit
         /// <returns></returns>
         public virtual IEnumerable<IUrl> GetUpdatedFiles()
         {
-            var x = from md in mFiles.Values
+            return from md in mFiles.Values
                     where md.DiffStatus != XmlDiffStatus.Equal
                     select md.Url.ToReplacedPrefix(TargetFolder, SourceFolder);
-
-			return x;
 		}
 
         /// <summary>
@@ -844,17 +842,17 @@ namespace TELTATRO.LingoProjectKit
             int id; 
             lock (SourceUrl)
             {
-                DbConnection c = CreateConnection();
-                using (DbCommand cmd = CreateCommand(sql, c))
+                DbConnection conn = CreateConnection();
+                using (DbCommand cmd = CreateCommand(sql, conn))
                 {
 
                     AddWithValue(cmd, "code", status.Code);
                     AddWithValue(cmd, "displayName", status.Display);
                     cmd.ExecuteNonQuery();
                 }
-                id = GetLastIdentity(c);
-                if (c != Connection)
-                    c.Dispose();
+                id = GetLastIdentity(conn);
+                if (conn != Connection)
+                    conn.Dispose();
             }
 
             return id;
@@ -1095,10 +1093,10 @@ namespace TELTATRO.LingoProjectKit
             if (u.IsInternalXliff() || u.HasExtensionIn("xml;props"))
             {
                 //we don't keep metadata for xliff or conditions files, only the converted
-                IUrl convrt = u.RemoveExtension();
-                LingoFileMetadata md2 = GetMetadata(convrt, language);
-                if (md2 != null || !u.HasExtensionIn("xml"))
-                    return md2;
+                IUrl converted = u.RemoveExtension();
+                LingoFileMetadata convertedMetadata = GetMetadata(converted, language);
+                if (convertedMetadata != null || !u.HasExtensionIn("xml"))
+                    return convertedMetadata;
             }
 
             if (SourceFolder.IsPrefixOf(u))
@@ -1107,8 +1105,7 @@ namespace TELTATRO.LingoProjectKit
                 if (mFiles.TryGetValue(u, out md))
                     return md;
 
-                var oth = (from kvp in mFiles where kvp.Key.HasExtensionIn(u.Extension) && TargetFolder.IsPrefixOf(kvp.Key) && kvp.Key.EqualsPlain(u) select kvp.Value).FirstOrDefault();
-                return oth;
+                return (from kvp in mFiles where kvp.Key.HasExtensionIn(u.Extension) && TargetFolder.IsPrefixOf(kvp.Key) && kvp.Key.EqualsPlain(u) select kvp.Value).FirstOrDefault();
             }
             else if (TargetFolder.IsPrefixOf(u))
             {
@@ -1122,8 +1119,7 @@ namespace TELTATRO.LingoProjectKit
 
         protected void AddFileTags(DbConnection conn, LingoFileMetadata info, IEnumerable<string> tags)
         {
-            string sql;
-            sql = "INSERT INTO [File_Tag]([file_id], [tag_id]) VALUES (@fileID, @tagID)";
+            string sql = "INSERT INTO [File_Tag]([file_id], [tag_id]) VALUES (@fileID, @tagID)";
 
             foreach (string tag in tags)
             {
