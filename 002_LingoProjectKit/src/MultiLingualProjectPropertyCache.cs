@@ -31,10 +31,10 @@ namespace TELTATRO.LingoProjectKit
 		{
 			get
 			{
-				return (from md in mMultiLingualFiles.Values
-						from s in md
-						where !String.IsNullOrEmpty(s.FlatName)
-						select s
+				return (from entries in mMultiLingualFiles.Values
+						from md in entries
+						where !String.IsNullOrEmpty(md.FlatName)
+						select md
 					).FirstOrDefault() != null;
 			}
 		}
@@ -48,13 +48,13 @@ namespace TELTATRO.LingoProjectKit
 					this.Cache();
 				}
 
-				var cf = (from md in mMultiLingualFiles.Values
-						  from a in md
-						  where a.TranslationStatus.Code == "completed"
-						  select a.Url
+				var completedFiles = (from entries in mMultiLingualFiles.Values
+						  from md in entries
+						  where md.TranslationStatus.Code == "completed"
+						  select md.Url
 						 );
 
-				return cf.Distinct();
+				return completedFiles.Distinct();
 			}
 		}
 
@@ -99,14 +99,14 @@ namespace TELTATRO.LingoProjectKit
 						connection.Dispose();
 					}
 				}
-				var cf = (from s in mMultiLingualFiles.Values
-						  from md in s
+				var recentlyCompletedFiles = (from entries in mMultiLingualFiles.Values
+						  from md in entries
 						  where md.TranslationStatus.Code == "completed" &&
 								md.StatusChanged.CompareTo(lastExport) == 1
 						  select md.Url
 					);
 
-				mRecentlyCompletedFiles.AddRange(cf.Distinct());
+				mRecentlyCompletedFiles.AddRange(recentlyCompletedFiles.Distinct());
 				return mRecentlyCompletedFiles;
 			}
 		}
@@ -115,8 +115,8 @@ namespace TELTATRO.LingoProjectKit
 
 		internal override Dictionary<IUrl, LingoFileMetadata> GetLingoFileMetaData(String language = null)
 		{
-			return mMultiLingualFiles.Cast<KeyValuePair<IUrl, List<LingoFileMetadata>>>()
-							.Select(kvp => new KeyValuePair<IUrl, LingoFileMetadata>(kvp.Key, kvp.Value.Where(val => val.TargetLanguage == language || language == null).FirstOrDefault()))
+			return mMultiLingualFiles
+							.Select(kvp => new KeyValuePair<IUrl, LingoFileMetadata>(kvp.Key, kvp.Value.Where(md => md.TargetLanguage == language || language == null).FirstOrDefault()))
 							.Where(kvp => kvp.Value != null)
 							.ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
@@ -315,9 +315,9 @@ namespace TELTATRO.LingoProjectKit
 				this.CleanupMissingFiles();
 			}
 
-			foreach (var lm in mMultiLingualFiles.Values)
+			foreach (var entries in mMultiLingualFiles.Values)
 			{
-				RetrieveTags(lm);
+				RetrieveTags(entries);
 			}
 		}
 
@@ -328,8 +328,8 @@ namespace TELTATRO.LingoProjectKit
 		/// <returns></returns>
 		public override IUrl LookupUnbundledUrl(IUrl flat)
 		{
-			IUrl url = (from s in mMultiLingualFiles.Values
-						from md in s
+			IUrl url = (from entries in mMultiLingualFiles.Values
+						from md in entries
 						where md.FlatName == flat.Name
 						select md.Url
 					).FirstOrDefault();
@@ -342,12 +342,12 @@ namespace TELTATRO.LingoProjectKit
 		/// <returns>Collection of IUrl.</returns>
 		public override IEnumerable<IUrl> GetUpdatedFiles()
 		{
-			var cf = (from s in mMultiLingualFiles.Values
-					  from md in s
+			var updatedFiles = (from entries in mMultiLingualFiles.Values
+					  from md in entries
 					  where md.DiffStatus != XmlDiffStatus.Equal
 					  select md.Url.ToReplacedPrefix(this.TargetFolder, this.SourceFolder)
 				);
-			return cf.Distinct();
+			return updatedFiles.Distinct();
 		}
 
 		public override void SetLastUpdated(IUrl url, DateTime dt, String language)
@@ -380,39 +380,39 @@ namespace TELTATRO.LingoProjectKit
 		#region IProjectPropertyCache Members
 		public override void AddFile(IUrl url, Int32 segmentCount, DateTime created, DateTime modified, StringList tags, String language, LingoProject oldProject)
 		{
-			List<LingoFileMetadata> md = null;
-			LingoFileMetadata md2 = null;
+			List<LingoFileMetadata> entries = null;
+			LingoFileMetadata md = null;
 
-			if (!mMultiLingualFiles.TryGetValue(url, out md))
+			if (!mMultiLingualFiles.TryGetValue(url, out entries))
 			{
-				md = new List<LingoFileMetadata>();
-				md2 = new LingoFileMetadata(url);
-				md.Add(md2);
+				entries = new List<LingoFileMetadata>();
+				md = new LingoFileMetadata(url);
+				entries.Add(md);
 			}
 			else
 			{
-				foreach (var tmp in md)
+				foreach (var candidate in entries)
 				{
-					if (tmp.TargetLanguage == language)
+					if (candidate.TargetLanguage == language)
 					{
-						md2 = tmp;
+						md = candidate;
 						break;
 					}
 				}
 			}
-			if (md2 == null)
+			if (md == null)
 			{
-				md2 = new LingoFileMetadata(url);
-				md.Add(md2);
+				md = new LingoFileMetadata(url);
+				entries.Add(md);
 			}
 
-			if (md2.SegmentCount >= 0)
+			if (md.SegmentCount >= 0)
 			{
-				if (md2.SegmentCount == segmentCount)
+				if (md.SegmentCount == segmentCount)
 				{
 					return;
 				}
-				this.SetSegmentCount(md2, segmentCount);
+				this.SetSegmentCount(md, segmentCount);
 				return;
 			}
 
@@ -428,12 +428,12 @@ namespace TELTATRO.LingoProjectKit
 					defaultStatus = status;
 				}
 			}
-			md2.TranslationStatus = defaultStatus;
-			md2.Title = this.DetermineTitle(url);
-			md2.Created = created;
-			md2.LastUpdated = modified;
-			md2.SegmentCount = segmentCount;
-			md2.TargetLanguage = language;
+			md.TranslationStatus = defaultStatus;
+			md.Title = this.DetermineTitle(url);
+			md.Created = created;
+			md.LastUpdated = modified;
+			md.SegmentCount = segmentCount;
+			md.TargetLanguage = language;
 
 			const String sqlFile = @"INSERT INTO [File] ([Path], [file_type_id], [Title], [Created]) VALUES" +
 											" (@path, @fileType, @title, @created)";
@@ -442,7 +442,7 @@ namespace TELTATRO.LingoProjectKit
 				DbConnection connection = this.CreateConnection();
 
 				var id = this.FindFileId(url, connection);
-				var type = this.FindFileTypeId(url, connection);
+				var fileType = this.FindFileTypeId(url, connection);
 				var newEntry = false;
 				if (id == 0)
 				{
@@ -450,35 +450,35 @@ namespace TELTATRO.LingoProjectKit
 					{
 						String relativePathName = this.GetRelativePath(url).ToString();
 						AddWithValue(fileCommand, "path", relativePathName);
-						AddWithValue(fileCommand, "fileType", type);
-						AddWithValue(fileCommand, "title", md2.Title);
+						AddWithValue(fileCommand, "fileType", fileType);
+						AddWithValue(fileCommand, "title", md.Title);
 						AddWithValue(fileCommand, "created", created);
 						fileCommand.ExecuteNonQuery();
 					}
 					id = this.GetLastIdentity(connection);
 					newEntry = true;
 				}
-				md2.Id = id;
+				md.Id = id;
 
 				if (newEntry && id > 0 && tags != null && tags.Count > 0)
 				{
-					AddFileTags(connection, md2, tags);
+					AddFileTags(connection, md, tags);
 				}
 				else if (tags != null && tags.Count > 0)
 				{
-					md2.AddFileTags(tags);
+					md.AddFileTags(tags);
 				}
 
 				// get the file type
-				const String sq = @"SELECT [DisplayName] FROM [FileType] WHERE [id] = @typeID";
-				using (DbCommand command = this.CreateCommand(sq, connection))
+				const String sqlFileType = @"SELECT [DisplayName] FROM [FileType] WHERE [id] = @typeID";
+				using (DbCommand command = this.CreateCommand(sqlFileType, connection))
 				{
-					AddWithValue(command, "typeID", type);
+					AddWithValue(command, "typeID", fileType);
 					using (IDataReader rdr = command.ExecuteReader())
 					{
 						if (rdr.Read() && !rdr.IsDBNull(0))
 						{
-							md2.FileType = rdr.GetString(0);
+							md.FileType = rdr.GetString(0);
 						}
 					}
 				}
@@ -488,7 +488,7 @@ namespace TELTATRO.LingoProjectKit
 										"@count, @created, @modified, @translationStatus, @language)";
 				using (DbCommand command = this.CreateCommand(sqlXliff, connection))
 				{
-					AddWithValue(command, "fileid", md2.Id);
+					AddWithValue(command, "fileid", md.Id);
 					AddWithValue(command, "count", segmentCount);
 					AddWithValue(command, "translationStatus", defaultStatus.Id);
 					AddWithValue(command, "created", created);
@@ -501,7 +501,7 @@ namespace TELTATRO.LingoProjectKit
 					connection.Dispose();
 				}
 			}
-			mMultiLingualFiles[url] = md;
+			mMultiLingualFiles[url] = entries;
 			mTranslatableFiles = null;
 		}
 
@@ -511,8 +511,8 @@ namespace TELTATRO.LingoProjectKit
 			{
 				return mTranslatableFiles.Distinct<IUrl>();
 			}
-			mTranslatableFiles = (from s in mMultiLingualFiles.Values
-								  from lfm in s
+			mTranslatableFiles = (from entries in mMultiLingualFiles.Values
+								  from lfm in entries
 								  where lfm.SegmentCount > 0 || lfm.Url.HasExtensionIn(LingoProject.ImageExtensionList)
 								  select lfm.Url
 									).Distinct<IUrl>().ToList<IUrl>();
@@ -528,11 +528,11 @@ namespace TELTATRO.LingoProjectKit
 				return;
 			}
 
-			const String sql1 = "DELETE FROM [Bundle_File] WHERE [file_id] = @id";
+			const String sqlBundleFile = "DELETE FROM [Bundle_File] WHERE [file_id] = @id";
 			lock (SourceUrl)
 			{
 				var connection = CreateConnection();
-				using (var command = CreateCommand(sql1, connection))
+				using (var command = CreateCommand(sqlBundleFile, connection))
 				{
 					AddWithValue(command, "id", md.Id);
 					command.ExecuteNonQuery();
@@ -543,11 +543,11 @@ namespace TELTATRO.LingoProjectKit
 				}
 			}
 
-			const String sql2 = "DELETE FROM [File_Tag] WHERE [file_id] = @id";
+			const String sqlFileTag = "DELETE FROM [File_Tag] WHERE [file_id] = @id";
 			lock (SourceUrl)
 			{
 				var connection = CreateConnection();
-				using (var command = CreateCommand(sql2, connection))
+				using (var command = CreateCommand(sqlFileTag, connection))
 				{
 					AddWithValue(command, "id", md.Id);
 					command.ExecuteNonQuery();
@@ -558,11 +558,11 @@ namespace TELTATRO.LingoProjectKit
 				}
 			}
 
-			const String sql3 = "DELETE FROM [File] WHERE [id] = @id";
+			const String sqlFile = "DELETE FROM [File] WHERE [id] = @id";
 			lock (SourceUrl)
 			{
 				var connection = CreateConnection();
-				using (var command = CreateCommand(sql3, connection))
+				using (var command = CreateCommand(sqlFile, connection))
 				{
 					AddWithValue(command, "id", md.Id);
 					command.ExecuteNonQuery();
@@ -586,28 +586,28 @@ namespace TELTATRO.LingoProjectKit
 
 		protected override LingoFileMetadata GetMetadata(IUrl u, String language)
 		{
-			List<LingoFileMetadata> md = null;
+			List<LingoFileMetadata> entries = null;
 
 			#region Retrieving using url and lang
-			if (mMultiLingualFiles.TryGetValue(u, out md))
+			if (mMultiLingualFiles.TryGetValue(u, out entries))
 			{
-				foreach (var val in md)
+				foreach (var md in entries)
 				{
-					if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+					if (md.TargetLanguage == language || String.IsNullOrEmpty(language))
 					{
-						return val;
+						return md;
 					}
 				}
 
 			}
 			else if (u.GetFileName().LastIndexOf("_") > -1
-				 && mMultiLingualFiles.TryGetValue(u.GetUrlWithoutLanguage(), out md))
+				 && mMultiLingualFiles.TryGetValue(u.GetUrlWithoutLanguage(), out entries))
 			{
-				foreach (var val in md)
+				foreach (var md in entries)
 				{
-					if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+					if (md.TargetLanguage == language || String.IsNullOrEmpty(language))
 					{
-						return val;
+						return md;
 					}
 				}
 			}
@@ -616,11 +616,11 @@ namespace TELTATRO.LingoProjectKit
 			#region Xml file and xml in props checks
 			if (u.IsInternalXliff() || u.HasExtensionIn("xml;props"))
 			{
-				var removedExt = u.RemoveExtension();
-				var preResult = this.GetMetadata(removedExt, language);
-				if (preResult != null || !u.HasExtensionIn("xml"))
+				var converted = u.RemoveExtension();
+				var convertedMetadata = this.GetMetadata(converted, language);
+				if (convertedMetadata != null || !u.HasExtensionIn("xml"))
 				{
-					return preResult;
+					return convertedMetadata;
 				}
 			}
 			#endregion
@@ -629,13 +629,13 @@ namespace TELTATRO.LingoProjectKit
 			if (this.SourceFolder.IsPrefixOf(u))
 			{
 				u = u.ToReplacedPrefix(this.SourceFolder, this.TargetFolder);
-				if (mMultiLingualFiles.TryGetValue(u, out md))
+				if (mMultiLingualFiles.TryGetValue(u, out entries))
 				{
-					foreach (var val in md)
+					foreach (var md in entries)
 					{
-						if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+						if (md.TargetLanguage == language || String.IsNullOrEmpty(language))
 						{
-							return val;
+							return md;
 						}
 					}
 				}
@@ -645,7 +645,7 @@ namespace TELTATRO.LingoProjectKit
 							  select kvp.Value).FirstOrDefault();
 				if (result != null)
 				{
-					return result.Where(mdclose => mdclose.TargetLanguage == language).FirstOrDefault();
+					return result.Where(md => md.TargetLanguage == language).FirstOrDefault();
 				}
 			}
 			#endregion
@@ -654,13 +654,13 @@ namespace TELTATRO.LingoProjectKit
 			if (this.TargetFolder.IsPrefixOf(u))
 			{
 				u = u.ToReplacedPrefix(this.TargetFolder, this.SourceFolder);
-				if (mMultiLingualFiles.TryGetValue(u, out md))
+				if (mMultiLingualFiles.TryGetValue(u, out entries))
 				{
-					foreach (var val in md)
+					foreach (var md in entries)
 					{
-						if (val.TargetLanguage == language || String.IsNullOrEmpty(language))
+						if (md.TargetLanguage == language || String.IsNullOrEmpty(language))
 						{
-							return val;
+							return md;
 						}
 					}
 				}
@@ -680,9 +680,9 @@ namespace TELTATRO.LingoProjectKit
 				AddWithValue(command, "fileId", fileId);
 				command.ExecuteNonQuery();
 			}
-			AddFileTags(connection, (from x in (from x in mMultiLingualFiles select from md in x.Value where md.Id == fileId select md)
-									 where x.Count() > 0
-									 select x).FirstOrDefault().ElementAt(0), tags.Distinct());
+			AddFileTags(connection, (from matches in (from kvp in mMultiLingualFiles select from md in kvp.Value where md.Id == fileId select md)
+									 where matches.Count() > 0
+									 select matches).FirstOrDefault().ElementAt(0), tags.Distinct());
 			if (connection != Connection)
 			{
 				connection.Dispose();
@@ -732,13 +732,13 @@ namespace TELTATRO.LingoProjectKit
 				}
 			}
 
-			var val = mMultiLingualFiles[oldSource];
-			foreach (var s in val)
+			var entries = mMultiLingualFiles[oldSource];
+			foreach (var entry in entries)
 			{
-				s.Url = newSource;
+				entry.Url = newSource;
 			}
 
-			mMultiLingualFiles.Add(newSource, val);
+			mMultiLingualFiles.Add(newSource, entries);
 			mMultiLingualFiles.Remove(oldSource);
 		}
 
@@ -763,11 +763,11 @@ namespace TELTATRO.LingoProjectKit
 				}
 			}
 
-			var ls = from s in mMultiLingualFiles.Values
-					 from md in s
+			var changed = from entries in mMultiLingualFiles.Values
+					 from md in entries
 					 where md.DiffStatus != XmlDiffStatus.Equal
 					 select md;
-			foreach (LingoFileMetadata md in ls)
+			foreach (LingoFileMetadata md in changed)
 			{
 				md.DiffStatus = XmlDiffStatus.Equal;
 			}
