@@ -294,8 +294,7 @@ namespace TELTATRO.LingoProjectKit {
           if (targetFile == null)
             continue;
           IUrl relativeUrl = u.ToRelative(CatapultProject.TargetFolder).RemoveExtension();
-          DialogItem i = new DialogItem(relativeUrl.ToFileSystemPath() + ".*", mTargetFilter + relativeUrl.ToFileSystemPath() + " (" + ((targetFile.Type == "WebHelp2") ? "HTML5" : targetFile.Type) + ")");
-          filters.Add(i);
+          filters.Add(new DialogItem(relativeUrl.ToFileSystemPath() + ".*", mTargetFilter + relativeUrl.ToFileSystemPath() + " (" + ((targetFile.Type == "WebHelp2") ? "HTML5" : targetFile.Type) + ")"));
         } catch {
         }
       }
@@ -307,27 +306,27 @@ namespace TELTATRO.LingoProjectKit {
     }
 
     public override bool TargetDisplay(IUrl file, string filter) {
-      string targetFile = filter.Remove(0, mTargetFilter.Length);
-      Url targetUrl = CatapultProject.TargetFolder.AddFile(targetFile.Substring(0, targetFile.LastIndexOf('(') - 1), CatapultTargetFile.Extension) as Url;
+      string targetName = filter.Remove(0, mTargetFilter.Length);
+      Url targetUrl = CatapultProject.TargetFolder.AddFile(targetName.Substring(0, targetName.LastIndexOf('(') - 1), CatapultTargetFile.Extension) as Url;
       if (TargetFiles.ContainsKey(targetUrl))
         return TargetFiles[targetUrl].Contains(file);
 
       Dictionary<Url, Url> referenceMap = new Dictionary<Url, Url>();
 
-      CatapultTargetFile tFile = CatapultProject.TryLoadTarget(targetUrl);
+      CatapultTargetFile targetFile = CatapultProject.TryLoadTarget(targetUrl);
       CatapultTocFile toc = null;
       try {
-        toc = tFile.LoadMasterToc();
+        toc = targetFile.LoadMasterToc();
       } catch {
         IUrl tocFileUrl = CatapultProject.GetMasterTocUrl();
         toc = CatapultProject.TryLoadToc(tocFileUrl);
       }
-      if (toc == null || tFile == null)
+      if (toc == null || targetFile == null)
         return true;
 
       CatapultProjectKit.ExportProjectController exportProject = new CatapultProjectKit.ExportProjectController(CatapultProject, null, null, null, null);
 
-      ConditionApplyer hcXmlCondition = new ConditionApplyer(tFile.LookupAttribute("ConditionTagExpression"), CatapultProject.GetConditionTags());
+      ConditionApplyer hcXmlCondition = new ConditionApplyer(targetFile.LookupAttribute("ConditionTagExpression"), CatapultProject.GetConditionTags());
       hcXmlCondition.ExecContext = ExecContext;
 
       CatapultTocFile applyedConditionsTocFile = exportProject.ApplyConditions(toc, hcXmlCondition);
@@ -336,9 +335,9 @@ namespace TELTATRO.LingoProjectKit {
       UrlDictionary includedFiles = new UrlDictionary();
 
       using (DependencyComputer comp = new DependencyComputer(CatapultProject)) {
-        includedFiles.AddUnique((Url)tFile.SourceUrl);
-        comp.CollectReferences((Url)tFile.SourceUrl, includedFiles, hcXmlCondition);
-        exportProject.CollectReferencedContent(tFile, comp, includedFiles, hcXmlCondition);
+        includedFiles.AddUnique((Url)targetFile.SourceUrl);
+        comp.CollectReferences((Url)targetFile.SourceUrl, includedFiles, hcXmlCondition);
+        exportProject.CollectReferencedContent(targetFile, comp, includedFiles, hcXmlCondition);
         exportProject.AddFiles(tocOrderList, includedFiles, referenceMap, comp, hcXmlCondition);
       }
       includedFiles.AddUnique(IndexMapUrl as Url);
@@ -471,8 +470,7 @@ namespace TELTATRO.LingoProjectKit {
           return mTargetFilesWithConcepts;
 
         mTargetFilesWithConcepts = new List<IUrl>();
-        IEnumerable<IUrl> list = SourceFilesWithConcepts.Select(u => GetTargetUrl(u));
-        mTargetFilesWithConcepts.AddRange(list);
+        mTargetFilesWithConcepts.AddRange(SourceFilesWithConcepts.Select(u => GetTargetUrl(u)));
         return mTargetFilesWithConcepts;
       }
     }
@@ -486,7 +484,7 @@ namespace TELTATRO.LingoProjectKit {
         // CatapultSearchFilterSetsFile.LoadFilters sets the filter file to search in.
         // Since source and target files are different for Flare we need to find them ourselves.
         // Preference is given to the skl files.
-        return CatapultProject.CollectSearchFilterSets().Cast<Url>().Select(u => new { u = u, skel = u.AddExtension("skl") }).Select(a => a.skel.DoesFileExist() ? (IUrl)a.skel : a.u);
+        return CatapultProject.CollectSearchFilterSets().Cast<Url>().Select(u => new { u = u, skel = u.AddExtension("skl") }).Select(a => a.skel.DoesFileExist() ? a.skel : a.u);
       }
     }
 
