@@ -24,7 +24,7 @@ namespace TELTATRO.LingoProjectKit
 
 		LingoIndexFile mIndexFile;
 		LingoConceptSet mConceptSet;
-		String mExportFilename;
+		String mExportApplicationName;
 
 		internal QuantizedLingoProject(IUrl main)
 			: base()
@@ -32,25 +32,25 @@ namespace TELTATRO.LingoProjectKit
 			Evaluator = new CollectorDelegate(ShouldShowInFileList);
 
 			if (main.HasExtensionIn(QuantizedLingoProject.ImageExtensionList))
-				mExportFilename = "Capture";
+				mExportApplicationName = "Capture";
 			else if (main.HasExtensionIn("mimov"))
-				mExportFilename = "Mimic";
+				mExportApplicationName = "Mimic";
 			else if (main.HasExtensionIn(QuantizedLingoProject.WordDocumentExtensionList))
-				mExportFilename = "Word";
+				mExportApplicationName = "Word";
 			else if (main.HasExtensionIn( QuantizedLingoProject.PowerPointExtensionList))
-				mExportFilename = "PowerPoint";
+				mExportApplicationName = "PowerPoint";
 			else if (main.HasExtensionIn( QuantizedLingoProject.ExcelExtensionList))
-				mExportFilename = "Excel";
+				mExportApplicationName = "Excel";
 			else if (main.HasExtensionIn("mcdraw"))
-				mExportFilename = "Draw";
+				mExportApplicationName = "Draw";
 			else if (main.HasExtensionIn( FrameLingoProject.TranslationCandidateExtensions))
-				mExportFilename = "FrameMaker";
+				mExportApplicationName = "FrameMaker";
 			else if (main.HasExtensionIn("txml"))
-				mExportFilename = "WordFast";
+				mExportApplicationName = "WordFast";
 			else if (main.HasExtensionIn("ttx; sdlxliff"))
-				mExportFilename = "SDL Trados";
+				mExportApplicationName = "SDL Trados";
 			else
-				mExportFilename = "default application";
+				mExportApplicationName = "default application";
 		}
 
 		Boolean ShouldShowInFileList(IUrl u)
@@ -246,10 +246,9 @@ namespace TELTATRO.LingoProjectKit
 			}
 		}
 
-		private string GetKeywordContents(String p)
+		private string GetKeywordContents(String markerText)
 		{
-			Regex regex = new Regex(@"(<\$.*?>)+");
-			return regex.Replace(p, String.Empty);
+			return new Regex(@"(<\$.*?>)+").Replace(markerText, String.Empty);
 		}
 
 		IndexCacheEntryCollection AddMifEntries(MifDocument mifdoc)
@@ -258,8 +257,8 @@ namespace TELTATRO.LingoProjectKit
 			StringComparer sorter = new StringSorter(SourceLanguage);
 			foreach (MifNode marker in mifdoc.Markers())
 			{
-				StringList list = new StringList(GetKeywordContents(marker.ValueInUnicode), 'K');
-				IndexCacheEntry entry = new IndexCacheEntry(list, new StringList(), new StringList(), -1);
+				StringList terms = new StringList(GetKeywordContents(marker.ValueInUnicode), 'K');
+				IndexCacheEntry entry = new IndexCacheEntry(terms, new StringList(), new StringList(), -1);
 				indexEntries.Add(entry);
 
 				// Add Entry to IndexFile
@@ -282,14 +281,13 @@ namespace TELTATRO.LingoProjectKit
 			XmlDocumentWrapper.Load(inputDocument, u);
 			XmlNodeList concepts = XmlNodeWrapper.LookupDecendants(inputDocument.DocumentElement, "MadCap:concept");
 			ConceptCacheEntryCollection entries = new ConceptCacheEntryCollection();
-			foreach (XmlNode keyword in concepts)
+			foreach (XmlNode concept in concepts)
 			{
-				ConceptCacheEntry entry = CreateConceptCacheEntry(keyword);
+				ConceptCacheEntry entry = CreateConceptCacheEntry(concept);
 				entries.Add(entry);
 
-				String term = entry.Term;
-				ConceptEntry indexEntry = mConceptSet.AquireEntry(term);
-				indexEntry.AddLink(null, u, entry.Conditions, new StringList());
+				ConceptEntry conceptEntry = mConceptSet.AquireEntry(entry.Term);
+				conceptEntry.AddLink(null, u, entry.Conditions, new StringList());
 			}
 
 			if (entries.Count > 0)
@@ -469,12 +467,12 @@ namespace TELTATRO.LingoProjectKit
 
 		public override String ExportApplicationName
 		{
-			get { return mExportFilename; }
+			get { return mExportApplicationName; }
 		}
 
 		public override String ExportApplicationID
 		{
-			get { return mExportFilename == "default application" ? null : base.ExportApplicationID; }
+			get { return mExportApplicationName == "default application" ? null : base.ExportApplicationID; }
 		}
 
 		public override Boolean SupportsPaste
@@ -529,18 +527,18 @@ namespace TELTATRO.LingoProjectKit
 			if (!ProjectFiles.ContainsKey(sourceFile))
 				return base.GetTargetUrl(sourceFile);
 
-			IUrl s = ProjectFiles[sourceFile];
-			if (s == null)
-				s = GetXmlFile(ProjectFiles[GetXmlFile(sourceFile)]);
+			IUrl target = ProjectFiles[sourceFile];
+			if (target == null)
+				target = GetXmlFile(ProjectFiles[GetXmlFile(sourceFile)]);
 			else
 			{
-				((Url)s).Tag = sourceFile.Tag;
-				return s;
+				((Url)target).Tag = sourceFile.Tag;
+				return target;
 			}
 
-			s = sourceFile.ToReplacedPrefix(SourceFolder, TargetFolder);
-			((Url)s).Tag = sourceFile.Tag;
-			return s;
+			target = sourceFile.ToReplacedPrefix(SourceFolder, TargetFolder);
+			((Url)target).Tag = sourceFile.Tag;
+			return target;
 		}
 	}
 
