@@ -98,7 +98,6 @@ namespace TELTATRO.LingoProjectKit {
       if (indexUrl.DoesFileExist() && mIndexFile.TryLoad(indexUrl)) {
         return;
       }
-      DateTime now = DateTime.MinValue;
       mIndexFile.SourceUrl = indexUrl;
       UrlList sourceFiles = CollectSourceFiles();
       foreach (Url u in sourceFiles) {
@@ -124,7 +123,6 @@ namespace TELTATRO.LingoProjectKit {
       if (indexUrl.DoesFileExist() && mConceptSet.TryLoad(indexUrl)) {
         return;
       }
-      DateTime now = DateTime.MinValue;
       mConceptSet.SourceUrl = indexUrl;
       UrlList sourceFiles = CollectSourceFiles();
       foreach (Url u in sourceFiles) {
@@ -145,19 +143,19 @@ namespace TELTATRO.LingoProjectKit {
       StringComparer comparer = new TELTATRO.CoreKit.StringSorter(SourceLanguage);
       XmlDocument doc = new XmlDocument();
       doc.Load(u);
-      XmlNodeList indices = doc.DocumentElement.LookupDecendants("MadCap:keyword");
-      var sortedIndices = new IndexCacheEntryCollection();
-      foreach (XmlNode node in indices) {
+      XmlNodeList keywords = doc.DocumentElement.LookupDecendants("MadCap:keyword");
+      var cacheEntries = new IndexCacheEntryCollection();
+      foreach (XmlNode node in keywords) {
         IndexCacheEntry entry = CreateIndexCacheEntry(node);
-        sortedIndices.Add(entry);
-        IndexEntry ie = mIndexFile.RootEntry;
+        cacheEntries.Add(entry);
+        IndexEntry indexEntry = mIndexFile.RootEntry;
         foreach (String level in entry.Levels) {
-          ie = ie.AquireEntry(level, comparer, null);
+          indexEntry = indexEntry.AquireEntry(level, comparer, null);
         }
-        ie.AddLink(null, u, entry.Conditions, new StringList(), StringComparer.InvariantCultureIgnoreCase);
+        indexEntry.AddLink(null, u, entry.Conditions, new StringList(), StringComparer.InvariantCultureIgnoreCase);
       }
-      if (sortedIndices.Count > 0) {
-        mIndexFile.FilesWithKeywords[u] = sortedIndices.ToString();
+      if (cacheEntries.Count > 0) {
+        mIndexFile.FilesWithKeywords[u] = cacheEntries.ToString();
       }
     }
     private void AddConceptEntries(IUrl u) {
@@ -172,9 +170,8 @@ namespace TELTATRO.LingoProjectKit {
       foreach (XmlNode node in concepts) {
         ConceptCacheEntry entry = CreateConceptCacheEntry(node);
         cacheEntries.Add(entry);
-        String term = entry.Term;
-        ConceptEntry ce = mConceptSet.AquireEntry(term);
-        ce.AddLink(null, u, entry.Conditions, new StringList());
+        ConceptEntry conceptEntry = mConceptSet.AquireEntry(entry.Term);
+        conceptEntry.AddLink(null, u, entry.Conditions, new StringList());
       }
       if (cacheEntries.Count > 0) {
         mConceptSet.FilesWithConcepts[u] = cacheEntries.ToString();
@@ -207,8 +204,7 @@ namespace TELTATRO.LingoProjectKit {
           position = node.GetAttributeInt("MadCap:position", -1);
         }
       }
-      var entry = new IndexCacheEntry(levels, conditions, new StringList(), position);
-      return entry;
+      return new IndexCacheEntry(levels, conditions, new StringList(), position);
     }
     private ConceptCacheEntry CreateConceptCacheEntry(XmlNode node) {
       String term = node.GetAttributeString("term", String.Empty);
@@ -232,8 +228,7 @@ namespace TELTATRO.LingoProjectKit {
           position = node.GetAttributeInt("MadCap:position", -1);
         }
       }
-      var entry = new ConceptCacheEntry(term, conditions, new StringList(), position);
-      return entry;
+      return new ConceptCacheEntry(term, conditions, new StringList(), position);
     }
 
     public override string GetVariableValue(string longname) {
@@ -288,16 +283,11 @@ namespace TELTATRO.LingoProjectKit {
       return TargetPackage.Name;
     }
     public override void LoadFileFilters(DialogItemList filters) {
-      var item1 = new DialogItem(TranslationCandidatePatterns, "Translation Candidates");
-      filters.Add(item1);
-      var item2 = new DialogItem("*.*", "All Files (*.*)");
-      filters.Add(item2);
-      var item3 = new DialogItem(CatapultTopicFile.FilePatterns, String.Format("Topic Files ({0})", CatapultTopicFile.FilePatterns));
-      filters.Add(item3);
-      var item4 = new DialogItem(CatapultCssFile.FilePatterns, String.Format("Stylesheet Files ({0})", CatapultCssFile.FilePatterns));
-      filters.Add(item4);
-      var item5 = new DialogItem(ImagePatternList, String.Format("Image Files ({0})", ImagePatternList));
-      filters.Add(item5);
+      filters.Add(new DialogItem(TranslationCandidatePatterns, "Translation Candidates"));
+      filters.Add(new DialogItem("*.*", "All Files (*.*)"));
+      filters.Add(new DialogItem(CatapultTopicFile.FilePatterns, String.Format("Topic Files ({0})", CatapultTopicFile.FilePatterns)));
+      filters.Add(new DialogItem(CatapultCssFile.FilePatterns, String.Format("Stylesheet Files ({0})", CatapultCssFile.FilePatterns)));
+      filters.Add(new DialogItem(ImagePatternList, String.Format("Image Files ({0})", ImagePatternList)));
     }
     public override void AddFiles(IUrl originalRoot, IEnumerable<KeyValuePair<IUrl, Int32>> files, IDictionary<IUrl, StringList> tags, String language) {
       IUrl archive = SourcePackage.ToReplacedPrefix(SourceFolder, originalRoot);
