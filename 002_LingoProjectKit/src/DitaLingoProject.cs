@@ -69,14 +69,14 @@ namespace TELTATRO.LingoProjectKit
             // First we need to determine if we're putting together a new Index from scratch, or
             // if we have been made aware of just one or a few files that need to be considered.
             // We determine this by seeing if we have no files in our list.
-            bool andIndexMapUpdatedFromScratch = mTargetFilesWithKeywords == null || mTargetFilesWithKeywords.Count == 0;
+            bool indexMapUpdatedFromScratch = mTargetFilesWithKeywords == null || mTargetFilesWithKeywords.Count == 0;
 
             // If we're updating the index, then we'll use the cached list of files already established
             IEnumerable<IUrl> urls;
-            if (andIndexMapUpdatedFromScratch)
+            if (indexMapUpdatedFromScratch)
             {
                 mTargetFilesWithKeywords = new List<IUrl>();
-                urls = CollectFiles().Cast<IUrl>();
+                urls = CollectFiles();
             }
             else
             {
@@ -102,7 +102,7 @@ namespace TELTATRO.LingoProjectKit
                             }
                         }
                         
-                        if (andIndexMapUpdatedFromScratch && !found)
+                        if (indexMapUpdatedFromScratch && !found)
                         {
                             mTargetFilesWithKeywords.Add(GetTargetUrl(url));
                             found = true;
@@ -112,7 +112,7 @@ namespace TELTATRO.LingoProjectKit
                 found = false;
             }
 
-            if( andIndexMapUpdatedFromScratch )
+            if( indexMapUpdatedFromScratch )
             {
                 IndexMap.ReflectUpdate();
             }
@@ -276,12 +276,12 @@ namespace TELTATRO.LingoProjectKit
         {
             UrlList urls = new UrlList();
 
-            var q = from maproot in fs.CollectFiles(SourceFolder, "*.ditamap", FileTreeOperation.FilesOnly)
+            var reachableFiles = from maproot in fs.CollectFiles(SourceFolder, "*.ditamap", FileTreeOperation.FilesOnly)
                     let map = new DitamapDitaXmlFile(maproot)
                     from reached in map.ReachableFiles
                     select reached.ToUrl();
 
-            urls.AddRange(q);
+            urls.AddRange(reachableFiles);
 
             return urls;
         }
