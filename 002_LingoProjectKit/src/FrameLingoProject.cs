@@ -78,14 +78,14 @@ namespace TELTATRO.LingoProjectKit
             // First we need to determine if we're putting together a new Index from scratch, or
             // if we have been made aware of just one or a few files that need to be considered.
             // We determine this by seeing if we have no files in our list.
-            bool andIndexMapUpdatedFromScratch = mSourceFilesWithKeywords == null || mSourceFilesWithKeywords.Count == 0;
+            bool indexMapUpdatedFromScratch = mSourceFilesWithKeywords == null || mSourceFilesWithKeywords.Count == 0;
 
             // If we're updating the index, then we'll use the cached list of files already established
             IEnumerable<IUrl> urls;
-            if (andIndexMapUpdatedFromScratch)
+            if (indexMapUpdatedFromScratch)
             {
                 mSourceFilesWithKeywords = new List<IUrl>();
-                urls = CollectSourceFiles().Where(u => u.HasExtensionIn(TranslationCandidateExtensions)).Cast<IUrl>();
+                urls = CollectSourceFiles().Where(u => u.HasExtensionIn(TranslationCandidateExtensions));
             }
             else
             {
@@ -109,7 +109,7 @@ namespace TELTATRO.LingoProjectKit
                         IndexMap.AddKey(chunk, chunk);
                     }
 
-                    if (andIndexMapUpdatedFromScratch && !found)
+                    if (indexMapUpdatedFromScratch && !found)
                     {
                         mSourceFilesWithKeywords.Add(url);
                         found = true;
@@ -118,7 +118,7 @@ namespace TELTATRO.LingoProjectKit
                 found = false;
             }
 
-            if( andIndexMapUpdatedFromScratch )
+            if( indexMapUpdatedFromScratch )
             {
                 IndexMap.ReflectUpdate();
             }
