@@ -41,11 +41,11 @@ namespace TELTATRO.LingoProjectKit
             DialogItem translationCandidates = new DialogItem(TranslationCandidatePatterns, "Translation Candidates");
             filters.Add(translationCandidates);
 
-            DialogItem mifMovieFiles = new DialogItem("*.mimov", "Mimic Movies");
-            filters.Add(mifMovieFiles);
+            DialogItem mimicMovieFiles = new DialogItem("*.mimov", "Mimic Movies");
+            filters.Add(mimicMovieFiles);
 
-            DialogItem mifProjectFiles = new DialogItem("*.miprj", "Mimic Project Data");
-            filters.Add(mifProjectFiles);
+            DialogItem mimicProjectFiles = new DialogItem("*.miprj", "Mimic Project Data");
+            filters.Add(mimicProjectFiles);
         }
 
         public override void RenameBasisProject(string updatedName)
