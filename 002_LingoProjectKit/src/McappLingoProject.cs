@@ -42,7 +42,7 @@ namespace TELTATRO.LingoProjectKit
 		{
 			IUrl oldBasisFile = ProjectFiles.Keys.First();
 			IUrl newBasisL10NUrl = SourceFolder.AddFileEscaped(updatedName).ToExtension(oldBasisFile.Extension);
-			IUrl trans = ProjectFiles[oldBasisFile];
+			IUrl oldTransFile = ProjectFiles[oldBasisFile];
 			IUrl newTransL10NUrl = TargetFolder.AddFileEscaped(updatedName).ToExtension(oldBasisFile.Extension);
 			ProjectFiles[newBasisL10NUrl] = newTransL10NUrl;
 
@@ -60,13 +60,13 @@ namespace TELTATRO.LingoProjectKit
 				FileSystem.Shared.MoveFile(oldBasisFile, newBasisL10NUrl);
 			}
 
-			if (trans.DoesFileExist())
+			if (oldTransFile.DoesFileExist())
 			{
 				if (newTransL10NUrl.DoesFileExist())
 				{
 					FileSystem.Shared.DeleteFile(newTransL10NUrl);
 				}
-				FileSystem.Shared.MoveFile(trans, newTransL10NUrl);
+				FileSystem.Shared.MoveFile(oldTransFile, newTransL10NUrl);
 			}
 
 			FilePropertyCache.RenameBasisProject(oldBasisFile, newBasisL10NUrl);
