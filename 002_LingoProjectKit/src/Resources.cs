@@ -6,7 +6,6 @@ using TELTATRO.XmlKit;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.LingoMachineTranslationKit;
 
-using TELTATRO.XliffKit;
 using System.Drawing.Imaging;
 using Ionic.Zip;
 

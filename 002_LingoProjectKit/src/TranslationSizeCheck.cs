@@ -6,7 +6,6 @@ using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
 using TELTATRO.XliffKit;
 using TELTATRO.XmlKit;
-using TELTATRO.CoreKit;
 using System.Text;
 
 namespace TELTATRO.LingoProjectKit
