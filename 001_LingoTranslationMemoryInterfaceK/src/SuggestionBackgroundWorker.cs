@@ -49,10 +49,10 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			var exact = (Results ?? new ITranslationSuggestion[] { }).Where(r => r.Rank >= 100);
 			if (!exact.Any())
 			{
-				var temp = TranslationMemory.Suggest(SourceLanguage, Segment,
+				var suggestions = TranslationMemory.Suggest(SourceLanguage, Segment,
 							PrevSegment, PostSegment, TargetLanguage);
 
-				Results = Results.Union(temp, (a, b) => (a.SourceSegment.Equals(b.SourceSegment) && a.TargetSegment.Equals(b.TargetSegment)) && a.TmSource.Equals(b.TmSource)).ToList();
+				Results = Results.Union(suggestions, (a, b) => (a.SourceSegment.Equals(b.SourceSegment) && a.TargetSegment.Equals(b.TargetSegment)) && a.TmSource.Equals(b.TmSource)).ToList();
 			}
 		}
 	}
