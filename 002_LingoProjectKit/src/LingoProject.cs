@@ -2278,8 +2278,8 @@ namespace TELTATRO.LingoProjectKit {
 					u = u.RemoveExtension();
 				}
 				string targetFileName = u.GetFileNameAndExtension();
-				#region isInRetainedList
-				bool isInRetainedList = true;
+				#region isNotInRetainedList
+				bool isNotInRetainedList = true;
 				foreach (IUrl retainedFile in retainedFiles) {
 					IUrl url = retainedFile;
 					if (url.HasExtensionIn("skl") ||
@@ -2288,11 +2288,11 @@ namespace TELTATRO.LingoProjectKit {
 					}
 					string retainedFileName = url.GetFileNameAndExtension();
 					if (targetFileName.Equals(retainedFileName)) {
-						isInRetainedList = false;
+						isNotInRetainedList = false;
 					}
 				}
-				#endregion isInRetainedList
-				if (isInRetainedList) {
+				#endregion isNotInRetainedList
+				if (isNotInRetainedList) {
 					// Files open in an editor are not deleted
 					Editor rootEditor = CurrentEditor == null ? null : CurrentEditor.RootEditor;
 					Editor editor = rootEditor == null ? null : rootEditor.FindContainedEditor(u);
