@@ -2854,14 +2854,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			using (DbCommand dbCommand = this.CreateCommand(sql, dbConnection))
 			{
 				AddWithValue(dbCommand, "id", segid);
-				try
-				{
-					result = (int)dbCommand.ExecuteScalar();
-				}
-				catch
-				{
-					throw;
-				}
+				result = (int)dbCommand.ExecuteScalar();
 			}
 			if (dbConnection != this.Connection)
 			{

@@ -40,7 +40,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 		{
 			get
 			{
-				if (!mSchemaVersion.HasValue || !mSchemaVersion.HasValue)
+				if (!mSchemaVersion.HasValue)
 				{
 					mSchemaVersion = LookupSchemaVersion();
 				}
@@ -2749,14 +2749,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit
 			{
 				command.Connection = Connection;
 				AddWithValue( command, "id", segid );
-				try
-				{
-					result = Int32.Parse( command.ExecuteScalar().ToString() );
-				}
-				catch
-				{
-					throw;
-				}
+				result = Int32.Parse( command.ExecuteScalar().ToString() );
 			}
 			if ( connection != this.Connection )
 			{

@@ -159,7 +159,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 
         internal override bool NeedsSchemaUpdate {
             get {
-                if (LingoDatabaseWrapper == null && this.LingoDatabaseWrapper == null) return false;
+                if (LingoDatabaseWrapper == null) return false;
                 return LingoDatabaseWrapper.NeedsSchemaUpdate;
             }
         }
@@ -297,7 +297,7 @@ namespace TELTATRO.LingoTranslationMemoryInterfaceKit {
 
         internal override bool NeedsSchemaUpdate {
             get {
-                if (LingoDatabaseWrapper == null && this.LingoDatabaseWrapper == null) return false;
+                if (LingoDatabaseWrapper == null) return false;
                 return LingoDatabaseWrapper.NeedsSchemaUpdate;
             }
         }
